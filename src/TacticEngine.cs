@@ -44,17 +44,6 @@ namespace RankAndFile
             tacticId != null && _remaining.TryGetValue(tacticId, out var v) ? v : 0.0;
     }
 
-    public enum TacticStatus
-    {
-        Ok,
-        NotOfficer,
-        UnknownTactic,
-        RankTooLow,
-        KeyNotAssigned,
-        OnCooldown,
-        NotEnoughCommand
-    }
-
     public struct TacticResult
     {
         public TacticStatus Status;

@@ -38,18 +38,4 @@ namespace RankAndFile
 		}
 	}
 
-	/// <summary>
-	/// A position's key: its X and Z rounded to whole tiles.
-	/// </summary>
-	public static class StandardKey
-	{
-		public static string Of(Pos p)
-		{
-			// Invariant culture keeps the key the same in every locale. Math.Round rounds halves
-			// to even, so 2.5 gives "2" and 3.5 gives "4".
-			return System.Math.Round(p.X).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + ","
-				+ System.Math.Round(p.Z).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-		}
-	}
-
 }
