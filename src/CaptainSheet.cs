@@ -507,9 +507,9 @@ namespace RankAndFile
             {
                 MilStyle.LoadFonts();
                 var col = kind == NoteKind.Warn ? MilStyle.Warn : kind == NoteKind.Good ? MilStyle.Good : MilStyle.Dim;
-                var t = MilStyle.Font(new Label { Text = text, AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }, MilStyle.Text, 14, kind == NoteKind.Note ? MilStyle.Dim : MilStyle.Ink);
+                var t = MilStyle.Font(new Label { Text = text, AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill }, MilStyle.Text, 14, kind == NoteKind.Info ? MilStyle.Dim : MilStyle.Ink);
                 // Plain notes are added bare. Only warn and good notes get the colour strip.
-                if (kind == NoteKind.Note) { Add(t); return; }
+                if (kind == NoteKind.Info) { Add(t); return; }
                 // A colour strip beside a strong note — instrument callouts,
                 // not underlined lines floating over their column.
                 var row = new HBoxContainer();

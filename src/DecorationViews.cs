@@ -107,7 +107,7 @@ internal static class DecorationViews
     {
         string t = d.Name.ToUpperInvariant() + "\n" + d.Criterion;
         // The count line appears only for medals awarded more than once.
-        if (d.Kind == DecorationKind.Medal && count > 1) t += "\nAwarded " + count + " times";
+        if (d.Kind == AwardKind.Medal && count > 1) t += "\nAwarded " + count + " times";
         if (d.Id == "drill" && drillFocus >= 0) t += "\nLast drill: " + (DrillFocus)drillFocus;
         return t + "\n" + d.Effect;
     }

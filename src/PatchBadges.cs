@@ -30,7 +30,7 @@ internal static class PatchBadges
 
         switch (p.Kind)
         {
-            case PatchKind.Unit: // the shield with three chevrons.
+            case PatchKind.Veteran: // the shield with three chevrons.
                 Cloth_(box, SquadPatches.Shield(w, h, 0), SquadPatches.Shield(w, h, 3.5), p.Earned, rim, stitch);
                 // Three chevrons stacked downward: their centres sit at 42%, 53% and 64% of the
                 // height. With h = 40 that puts them at about 16.8, 21.2 and 25.6.

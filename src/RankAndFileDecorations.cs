@@ -407,7 +407,7 @@ namespace RankAndFile
             foreach (var patientId in _medicsByPatient.Keys.ToList())
             {
                 var state = stateOf(patientId);
-                if (state == PatientState.Unresolved) continue;    // not settled yet: hold
+                if (state == PatientState.Down) continue;    // not settled yet: hold
                 if (state == PatientState.Up)
                     foreach (var medicId in _medicsByPatient[patientId]) due.Add((medicId, patientId));
                 _medicsByPatient.Remove(patientId);

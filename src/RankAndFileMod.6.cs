@@ -285,7 +285,7 @@ namespace RankAndFile
                     // refuses is reported back through why, which is both logged and shown.
                     DrillStatus st = _drill.TryBegin(sq.MemberIds, out string why);
                     Info("[drill] " + sq.Name + ": " + why);
-                    return st == DrillStatus.Begun ? sq.Name + " drill: " + DrillCatalog.Get(_drill.Focus).Name : "Drill refused — " + why;
+                    return st == DrillStatus.Ok ? sq.Name + " drill: " + DrillCatalog.Get(_drill.Focus).Name : "Drill refused — " + why;
                 },
                 EndDrill = () =>
                 {

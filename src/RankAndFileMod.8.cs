@@ -420,7 +420,7 @@ namespace RankAndFile
             // rest.
             foreach (var h in selected) { var id = IdOf(h); if (!string.IsNullOrEmpty(id)) ids.Add(id); }
             var st = _drill.TryBegin(ids, out var msg);
-            if (st != DrillStatus.Started)
+            if (st != DrillStatus.Ok)
             {
                 Warn("drill refused — " + msg);
                 return;

@@ -140,7 +140,7 @@ namespace RankAndFile
                         // Pawns with no officer record are given Rank.None and level 0 for the
                         // suppression lookup.
                         return _suppression.LevelOf(id, rank, level); },
-                _drill != null ? _drill.Focus : DrillFocus.LineFormation,
+                _drill != null ? _drill.Focus : DrillFocus.Combined,
                 _drill != null && _drill.Running, _drill != null && _drill.ChainOfCommand,
                 // The enlisted grade, from combat actions only.
                 id => EnlistedGrades.For(CombatActionsOf(id)));
@@ -197,7 +197,7 @@ namespace RankAndFile
                 case "drill.begin":
                 {
                     if (_drill == null) return false;
-                    if (_drill.TryBegin(squad.MemberIds, out var why) != DrillBeginResult.Ok)
+                    if (_drill.TryBegin(squad.MemberIds, out var why) != DrillStatus.Ok)
                     { Warn("drill refused — " + why); return false; }
                     Info(why);
                     return true;

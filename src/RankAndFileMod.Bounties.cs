@@ -330,9 +330,9 @@ namespace RankAndFile
             bool atCamp = map.Data?.Destination != null;   // his camp vs our colony
             foreach (var force in _officers.Forces)
             {
-                // Only a named force whose colours are still Unknown and whose officer lives
+                // Only a named force whose colours are still None and whose officer lives
                 // plants; Standing afterwards keeps each force to one standard.
-                if (force.BossName == null || force.Colours != ColoursState.Unknown || !force.OfficerAlive) continue;
+                if (force.BossName == null || force.Colours != ColoursState.None || !force.OfficerAlive) continue;
                 var officer = HostileHumans().FirstOrDefault(h => IdOf(h) == force.OfficerId);
                 if (officer == null || officer.Map != map || IsDeadOrDowned(officer)) continue;
                 var t = officer.PositionWorld.ToMapSpace();

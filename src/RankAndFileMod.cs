@@ -521,7 +521,7 @@ namespace RankAndFile
             Bounty b = _bounties.Bounties.FirstOrDefault(x => x.Id == bountyId);
             // Only an open bounty pays. A capture and a death for the same officer, or a repeat,
             // are ignored after the first claim.
-            if (b == null || b.Status != Bounty.Open) return;
+            if (b == null || b.Status != BountyStatus.Open) return;
 
             Human killer = killerId != null ? PawnById(killerId) : null;
             // With no known killer, credit goes to the first living expedition member in key

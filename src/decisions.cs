@@ -242,7 +242,7 @@ internal sealed class DecisionNode_HoldFormation : DecisionNode
             double discipline = TacticalRuntime.DisciplineOf(human, squad);
             // A suppressed soldier keeps formation only if his discipline holds under fire.
             // Otherwise the cover nodes get him.
-            if (TacticalRuntime.SuppressionOf(human) != SuppressionLevel.None && !DisciplinePolicy.HoldsUnderFire(discipline)) return false;
+            if (TacticalRuntime.SuppressionOf(human) != SuppressionLevel.Calm && !DisciplinePolicy.HoldsUnderFire(discipline)) return false;
             if (TacticalRuntime.InContact(squad)) return false;
             if (!TacticalRuntime.SlotFor(human, squad, out var slot)) return false;
 
