@@ -215,11 +215,11 @@ namespace RankAndFile
                         AuraSharePct = (int)Math.Round(PerkAura.Share(rec.Rank) * 100.0),
                         AuraEffects = pick.AuraStats.Select((st, i) =>
                         {
-                            double shared = PerkAura.Scaled(st.Value, PerkAura.Share(rec.Rank));
+                            double shared = PerkAura.Scaled(st.Factor, PerkAura.Share(rec.Rank));
                             // Aura rows borrow the officer-side label at the same index, so the
                             // squad row names the same trait. They fall back to the aura stat's
                             // own label once Effects runs out.
-                            return ((i < pick.Effects.Length ? pick.Effects[i].Label : st.Label), SignedPct(shared));
+                            return ((i < pick.Effects.Length ? pick.Effects[i].Label : st.Stat), SignedPct(shared));
                         }).ToArray(),
                     };
                     if (d.Detail.Taken)

@@ -119,7 +119,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         SquadEmblemWindow.Open(new SquadEmblemHost
         {
             SquadName = id => _squads.TryGet(id, out var s) && s != null ? s.Name : id,
-            Library = () => EmblemLibrary().Select(e => (e.key, EmblemRules.Label(e.key), Thumb(e.key))).ToList(),
+            Library = () => EmblemLibrary().Select(e => (e.Key, EmblemRules.Label(e.Key), Thumb(e.Key))).ToList(),
             Current = id => _squads.TryGet(id, out var s) && s != null && EmblemImage(s.Emblem) != null ? s.Emblem : null,
             SetEmblem = (id, key) => { _squads.SetEmblem(id, key); Info("[emblems] " + (_squads.TryGet(id, out var s) ? s?.Name : id) + " takes " + EmblemRules.Label(key) + "."); },
             FlagColours = FlagColours,
@@ -145,7 +145,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
     {
         if (!_squads.TryGet(squadId, out var sq) || sq == null) return;
         // Cycle takes the library keys in order and steps from the squad's current emblem by step.
-        string key = EmblemRules.Cycle(EmblemLibrary().Select(e => e.key).ToList(), sq.Emblem, step);
+        string key = EmblemRules.Cycle(EmblemLibrary().Select(e => e.Key).ToList(), sq.Emblem, step);
         _squads.SetEmblem(squadId, key); Info("[emblems] " + sq.Name + " takes " + EmblemRules.Label(key) + ".");
     }
     /// <summary>

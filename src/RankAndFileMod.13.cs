@@ -64,8 +64,8 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
     readonly Dictionary<string, double> _autoMaintainAt = new(StringComparer.Ordinal);
     readonly Dictionary<string, PerkPlan> _perkPlans = new(StringComparer.Ordinal);
     readonly Dictionary<string, int> _bountyOfficers = new(StringComparer.Ordinal);
-    // Deaths turned into a bounty, by officer id, with when they happened.
-    readonly Dictionary<string, (int when, Human victim, string faction)> _bountyDeaths = new(StringComparer.Ordinal);
+    // Deaths turned into a bounty, by officer id, with the bounty, the officer and his killer.
+    readonly Dictionary<string, (int Bounty, Human H, string Killer)> _bountyDeaths = new(StringComparer.Ordinal);
     /// <summary>
     /// Holds the map weakly, so it never keeps a finished map alive. It starts empty.
     /// </summary>

@@ -141,7 +141,7 @@ namespace RankAndFile
             }
             var exp = new Expedition { MemberStates = members, Destination = dests[di].Dest };
             mgr.StartExpedition(exp);
-            Info("[dev] expedition to " + dests[di].Name + " with " + members.Count + " member(s): "
+            Info("[dev] expedition to " + dests[di].Label + " with " + members.Count + " member(s): "
                 + (mgr.Current == exp ? "started (" + exp.State + ")." : "REFUSED by the game."));
         }
 

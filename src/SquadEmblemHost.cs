@@ -18,13 +18,13 @@ internal sealed class SquadEmblemHost
     public Func<List<(string file, string name, Godot.Texture2D? tex)>>? Library;
     public Func<string, string>? Current;
     public Action<string, string>? SetEmblem;
-    /// <summary>(background hex, icon hex) for a squad's flag.</summary>
-    public Func<string, (string bg, string icon)>? FlagColours;
+    /// <summary>(cloth hex, trim hex) for a squad's flag.</summary>
+    public Func<string, (string cloth, string trim)>? FlagColours;
     public Action<string, string, string>? SetFlagColours;
     /// <summary>A squad's current flag composite — the button's live face. Null = the default banner.</summary>
     public Func<string, Godot.Texture2D?>? FlagPreview;
-    /// <summary>(note, icon offset east, icon offset north, ASCII icon) for a squad's emblem style.</summary>
-    public Func<string, (string note, int east, int north, string ascii)>? EmblemStyle;
+    /// <summary>(trim style, emblem size %, shift down %, emblem colour hex) for a squad's emblem style.</summary>
+    public Func<string, (string trim, int size, int down, string? patch)>? EmblemStyle;
     public Action<string, string, int?, int?, string>? SetEmblemStyle;
     /// <summary>What the selector's tile paints for a squad.</summary>
     public Func<string, Godot.Texture2D?>? EmblemIcon;

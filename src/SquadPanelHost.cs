@@ -22,19 +22,19 @@ namespace RankAndFile
         public Action<string, string> Rename;         // squadId, name
         public Action<string, int, string> RenameHonour;          // squadId, rank level, new name
         /// <summary>
-        /// Per squad id: the standard's name, whether it is in use, and whether the map made it.
+        /// Per squad id: the standard's status line, whether the squad flies its own, and whether one can be claimed.
         /// </summary>
-        public Func<string, (string name, bool inUse, bool mapMade)> StandardStatus;
+        public Func<string, (string text, bool owned, bool available)> StandardStatus;
         public Func<string, string> ClaimStandard;
         public Func<string, string> ReleaseStandard;
-        public Func<string, (string current, Godot.Texture2D tex)> EmblemOf;   // squadId -> (current emblem, its icon)
+        public Func<string, (string label, Godot.Texture2D tex)> EmblemOf;   // squadId -> (current emblem's label, its icon)
         public Action<string> OpenEmblemEditor;       // squadId: open the flag editor over the panel
         public Action<string> Disband;
         public Action<string, string> MakeLeader;     // pawnId, squadId
         public Action<string> OpenDetail;             // squadId
         public Action<string> SelectPawn;             // pawnId
         public Action<string> SelectSquad;            // squadId
-        public Func<string, string, (int matched, int total, int stock, int personal)> KitStatus;
+        public Func<string, string, (int Want, int Have, int Need, int Stock)> KitStatus;
         public Action<string, string, int> SetKit;    // squadId, slot, count
         public Func<string, string> IssueKit;
         public Func<string, (string now, string eye, string rep, string step)> DoctrinePreview;
@@ -48,17 +48,17 @@ namespace RankAndFile
         /// <summary>
         /// One call returns the whole drill state, so the panel reads it in a single fetch.
         /// </summary>
-        public Func<(bool on, string status, DrillFocus focus, string department, bool sqdFree)> DrillState;
+        public Func<(bool Active, string Summary, DrillFocus Focus, string Why, bool Eligible)> DrillState;
         public Action<int> CycleDrillFocus;           // dir
         public Func<string, string> DrillNow;
         public Func<string> EndDrill;
         public Func<string, CustomDoctrine> CustomOf; // squadId
         public Func<string, string> NewCustom;        // squadId
         /// <summary>
-        /// Each entry carries a key for SetKit and a display name, along with civ.
+        /// Each entry carries an item id and a display name, along with the count in stock.
         /// </summary>
-        public Func<List<(string key, string name, int civ)>> WeaponChoices;
-        public Func<List<(string key, string name, int civ)>> ApparelChoices;
+        public Func<List<(string id, string label, int stock)>> WeaponChoices;
+        public Func<List<(string id, string label, int stock)>> ApparelChoices;
         public Action<string> CustomChanged;
         public Func<string, string> ItemLabel;        // item def -> display label
         public Action<string> DeleteCustom;
