@@ -2508,7 +2508,7 @@ namespace RankAndFile
         // ---------------------------------------------------------------- dispatches
         internal static int DispatchCount => _dispatchBox == null || !GodotObject.IsInstanceValid(_dispatchBox) ? 0 : _dispatchBox.GetChildCount(false);
 
-        internal static void Dispatch(string kicker, string title, string body, PatchView? patch, Action onOpen)
+        internal static void Dispatch(string kicker, string title, string body, PatchView? patch = null, Action onClick = null)
         {
             try
             {
@@ -2564,7 +2564,7 @@ namespace RankAndFile
                 void dismiss() { if (!GodotObject.IsInstanceValid(card)) return; card.GetParent()?.RemoveChild(card); card.QueueFree(); }
                 // The card is dismissed before the open action, so a throwing action still leaves
                 // it gone.
-                open.Pressed += () => { dismiss(); try { onOpen?.Invoke(); } catch (Exception e) { Log.Warn("[dispatch] open failed: " + e.Message); } };
+                open.Pressed += () => { dismiss(); try { onClick?.Invoke(); } catch (Exception e) { Log.Warn("[dispatch] open failed: " + e.Message); } };
                 x.Pressed += dismiss;
 
                 _dispatchBox.AddChild(card);

@@ -60,7 +60,7 @@ public static class EmblemRules
     }
 
     /// <summary>Hex → 0..1 channels. A bad or missing value falls back rather than blackening a standard.</summary>
-    public static (double r, double g, double b) Rgb(string? hex, string fallback)
+    public static (double r, double g, double b) Rgb(string? hex, string? fallback = null)
     {
         // If neither value is a valid hex colour, the result is black.
         string? c = CleanHex(hex) ?? CleanHex(fallback) ?? "000000";

@@ -184,8 +184,9 @@ internal static class MilStyle
 
     /// <summary>Flat text button with mil styling: no fill at rest, hairline border, hover lifts to ink.
     /// Text is forced caps; labels stay ASCII so the font can't tofu them.</summary>
-    internal static void Button(Button b, bool outlined)
+    internal static void Button(Button b, bool outlined = false, bool hover = false)
     {
+        outlined |= hover; // hover: true is the outlined action button
         LoadFonts();
         // All three boxes keep a 1px border, transparent where unwanted, and the same content
         // margins. That way the label does not shift between rest, hover and disabled.

@@ -159,7 +159,7 @@ internal static class FieldManualWindow {
     else media.AddChild(new ColorRect { Color = MilStyle.Track, Size = new Vector2(1180, 400), MouseFilter = Control.MouseFilterEnum.Ignore });
     // Added after the picture so the gradient is drawn over it and under the text.
     media.AddChild(Shade(1180, 400));     // bottom darkness so the type reads
-    media.AddChild(MilStyle.Brackets(new Color(MilStyle.Accent, 0.9f), 10, 10, 10, 10, arm: 18, thick: 2));
+    media.AddChild(MilStyle.Brackets(new Color(MilStyle.Accent, 0.9f), 10, 10, 10, 10, len: 18, w: 2));
 
     // the type, over the band: eyebrow, title, tagline
     var head = new VBoxContainer { Position = new Vector2(34, 238), CustomMinimumSize = new Vector2(1112, 0), MouseFilter = Control.MouseFilterEnum.Ignore };

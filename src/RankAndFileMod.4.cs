@@ -433,7 +433,7 @@ public sealed partial class RankAndFileMod
 						Info($"[dev] stdproj {a[1]} (squad {_squads.SquadOf(stdOwner ?? "")?.Name ?? "-"}): "
 							+ $"projects through {stdMine.Count}/{stdAll.Count} standard(s): "
 							+ string.Join(", ", stdAll.Select(p =>
-								$"({p.X:0},{p.Z:0}) {(stdMine.Contains(p) ? $"in range of {NickOf(StructureAdapter.OwnerOfHeld(p) ?? "?")}" : "off every squad")}")));
+								$"({p.X:0},{p.Z:0}) {(stdMine.Contains(p) ? $"in range of {(_squads.TryGet(Standards.OwnerOf(p) ?? "", out SquadRecord hsq) && hsq != null ? hsq.Name : "?")}" : "off every squad")}")));
 						break;
 					case "snipe":
 						DevSnipe(a.Length > 1 ? a[1] : null,
@@ -663,8 +663,8 @@ public sealed partial class RankAndFileMod
 							sb.Append(NickOf(h)).Append(" drafted=").Append(h.Combat?.IsDrafted)
 							   .Append(" traits=").Append(string.Join(",", names)).Append('\n');
 						}
-						sb.Append("research=").Append(string.Join(",", new[] { "RankAndFile_OfficerCommission",
-							"RankAndFile_FieldCommand", "RankAndFile_DrillRegimen", "RankAndFile_QuartermasterCorps" }
+						sb.Append("research=").Append(string.Join(",", new[] { "OfficerCommission",
+							"FieldCommand", "RankAndFile_DrillRegimen", "RankAndFile_QuartermasterCorps" }
 							.Select(r => r + ":" + ResearchComplete(r)))).Append('\n');
 						// The snapshot goes into the log folder. A name equal to "dev_trigger"
 						// would be picked up as the trigger file on a later poll.
@@ -817,8 +817,9 @@ public sealed partial class RankAndFileMod
 									("dev1", new System.Numerics.Vector2(640, 900), true, false),
 									("dev2", new System.Numerics.Vector2(1290, 900),               true, true),
 								};
-								return new SquadRosterData("Dev squad", System.Drawing.Color.SteelBlue,
-									"They hold the high ground.", "enemies in sight", rows, new[] { "stand" }, true);
+								var d = new SquadRosterData { HasSquad = true, SquadName = "Dev squad" };
+								foreach (var (id, _, drilled, captain) in rows) d.Members.Add(new SquadMemberView { AgentId = id, Name = id, IsDrilled = drilled, IsCaptain = captain });
+								return d;
 							},
 							RosterAction);
 						break;

@@ -387,7 +387,7 @@ namespace RankAndFile
                     RecordHistory(n, HistoryKind.Formed, null);
                     Info("created " + n.Name + " (empty — drag colonists into it).");
                 },
-                Rename = (sid, name) => { _ = RenameSquad(sid, name); },
+                Rename = (sid, name) => { RenameSquad(sid, name); },
                 StandardStatus = StandardStatus,
                 ClaimStandard = ClaimNearestStandard,
                 ReleaseStandard = ReleaseStandard,

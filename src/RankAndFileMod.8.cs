@@ -394,7 +394,7 @@ namespace RankAndFile
             PlanFor(id).Reset();
             Info("[respec] " + NameOf(pawn) + " gave up " + string.Join(", ", quote.Removed.Select(o => PerkCatalog.Get(o)?.Name ?? o))
                  + " — " + quote.Removed.Count + " point(s) back, owes " + quote.XpDebt.ToString("0")
-                 + " Captaincy XP, retraining " + 2d + " days, next respec in " + VolleySeconds + " days.");
+                 + " Captaincy XP, retraining " + PerkRespec.RetrainingDays + " days, next respec in " + PerkRespec.CooldownDays + " days.");
         }
 
         private void AssignDrillMasterSelected()

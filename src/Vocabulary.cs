@@ -222,7 +222,7 @@ namespace RankAndFile
         void SubHeader(string text);
         void Row(string label, string value);
         void Meter(string label, double fraction01, string caption);
-        void Note(string text, NoteKind kind);
+        void Note(string text, NoteKind kind = NoteKind.Info);
         void PromoteButton(Rank rank, bool enabled, string disabledReason);
         void Perk(string perkId, string label, bool taken, bool staged, bool takeable, string disabledReason);
         /// <summary>
@@ -231,11 +231,11 @@ namespace RankAndFile
         /// </summary>
         void ActionBar(string caption, string[] actionIds, string[] labels, bool[] enabled, int primary);
         void TacticButton(string tacticId, string label, bool enabled, string disabledReason, int slot, double commandCost);
-        void Banner(string eyebrow, string title, string badge, int pips, Rank insignia);
+        void Banner(string eyebrow, string title, string badge = null, int pips = 0, Rank insignia = Rank.None);
         void Readouts(string[] captions, string[] values, string[] notes);
-        void Choice(string label, string value, string actionId, bool enabled, string disabledReason);
-        void Member(string actionId, string tag, string name, string summary, double discipline01, bool lead);
-        void ActionButton(string actionId, string label, bool enabled, string disabledReason);
+        void Choice(string label, string value, string actionId, bool enabled = true, string disabledReason = null);
+        void Member(string actionId, string tag, string name, string summary, double discipline01, bool isCaptain);
+        void ActionButton(string actionId, string label, bool enabled = true, string disabledReason = null);
         void Separator();
     }
 
