@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace RankAndFile;
 
 /// Decides, each raid, whether the invasion gets an officer and a guard retinue, and tracks the resulting

@@ -1,3 +1,5 @@
+using System;
+
 namespace RankAndFile;
 
 /// Watches a fight from first sight to its end so it can be scored. It starts when a hostile is first seen

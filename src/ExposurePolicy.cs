@@ -1,3 +1,5 @@
+using System;
+
 namespace RankAndFile;
 
 /// Shock for a fired-upon pawn. The squad's resilience divides the base shock, and the result is bounded

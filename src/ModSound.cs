@@ -31,7 +31,7 @@ internal static class ModSound
             // I/O failures fall to the empty catch, so a failed log write never reaches the
             // caller.
             File.AppendAllText(Path.Combine(Path.GetTempPath(), "ashforge_sounds.log"),
-                $"{DateTime.Now:HH:mm:ss} {mod} {id}{Environment.NewLine}");
+                $"{DateTime.Now:HH:mm:ss} {mod} {id}{System.Environment.NewLine}");
         }
         catch { }
     }

@@ -1,3 +1,5 @@
+using System;
+
 namespace RankAndFile;
 
 /// Reads the raid payload, which arrives as a plain object and may take several shapes.

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Ascent;
 using Ascent.Engine;
 using Ascent.Entities;
