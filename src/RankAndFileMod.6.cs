@@ -873,5 +873,8 @@ namespace RankAndFile
             Info("[dev] squad Alpha: " + sq.MemberIds.Count.ToString() + " member(s), captain "
                  + NickOf(officer) + ", " + fs + ", stance " + sq.Stance);
         }
+
+        /// <summary>The doctrine preview's name for a weapon dec: its label, else the dec name.</summary>
+        private static string DoctrineNickname(string dec) => WeaponLabel(dec);
     }
 }
