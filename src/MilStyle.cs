@@ -191,16 +191,16 @@ internal static class MilStyle
         // All three boxes keep a 1px border, transparent where unwanted, and the same content
         // margins. That way the label does not shift between rest, hover and disabled.
         var normal = Flat(new Color(0, 0, 0, 0), outlined ? Steel : new Color(0, 0, 0, 0), 1);
-        var hover = Flat(new Color(Ink, 0.07f), Dim, 1);
+        var lift = Flat(new Color(Ink, 0.07f), Dim, 1);
         var disabled = Flat(new Color(0, 0, 0, 0), outlined ? new Color(TrackEdge, 0.6f) : new Color(0, 0, 0, 0), 1);
-        foreach (var sb in new[] { normal, hover, disabled })
+        foreach (var sb in new[] { normal, lift, disabled })
         {
             sb.ContentMarginLeft = sb.ContentMarginRight = 10;
             sb.ContentMarginTop = sb.ContentMarginBottom = 4;
         }
         b.AddThemeStyleboxOverride("normal", normal);
-        b.AddThemeStyleboxOverride("hover", hover);
-        b.AddThemeStyleboxOverride("pressed", hover);
+        b.AddThemeStyleboxOverride("hover", lift);
+        b.AddThemeStyleboxOverride("pressed", lift);
         // Focus reuses the resting box, so keyboard focus draws no extra frame.
         b.AddThemeStyleboxOverride("focus", normal);
         b.AddThemeStyleboxOverride("disabled", disabled);
