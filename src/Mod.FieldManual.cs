@@ -283,7 +283,7 @@ internal static class FieldManualWindow {
         Color = MilStyle.Track, Size = new Vector2(PicW, PicH), MouseFilter = Control.MouseFilterEnum.Ignore
       });
       // Shows the missing name so an absent picture is easy to spot on the page.
-      var gone = MilStyle.MonoLabel("picture missing: " + page.Image, MilStyle.Dim, 12, outline: false);
+      var gone = MilStyle.MonoLabel("picture missing: " + page.Image, MilStyle.Dim, 12);
       gone.Position = new Vector2(16, 16);
       media.AddChild(gone);
     }
@@ -303,7 +303,7 @@ internal static class FieldManualWindow {
     var side = new VBoxContainer { CustomMinimumSize = new Vector2(380, PicH) };
     side.AddThemeConstantOverride("separation", 10);
     mid.AddChild(side);
-    side.AddChild(MilStyle.MonoLabel("PAGE " + (_page + 1) + " OF " + ch.Pages.Count, MilStyle.Accent, 12, outline: false));
+    side.AddChild(MilStyle.MonoLabel("PAGE " + (_page + 1) + " OF " + ch.Pages.Count, MilStyle.Accent, 12));
     side.AddChild(MilStyle.Font(new Label {
       Text = page.Title, AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(380, 0)
     }, MilStyle.TextBold, 30, MilStyle.Ink));

@@ -663,7 +663,7 @@ namespace RankAndFile
                     }
 
                     (Pos at, bool filtered) = dots[i];
-                    Vector3I t = at.ToMapSpace();
+                    Vector3I t = TacticalRuntime.Vec(at).ToMapSpace();
                     Tile tile = h.ActiveMap.GetTileAt(t);
                     if (tile == null)
                     {
