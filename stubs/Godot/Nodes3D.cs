@@ -137,3 +137,15 @@ namespace Godot
 
     public class WorldEnvironment : Node { public Environment Environment { get; set; } }
 }
+
+namespace Godot
+{
+    /// <summary>Base of the host's animation trees; it holds the libraries added to it.</summary>
+    public class AnimationTree : Node
+    {
+        private readonly System.Collections.Generic.Dictionary<string, AnimationLibrary> _libs = new();
+        public Error AddAnimationLibrary(StringName name, AnimationLibrary library) { _libs[name] = library; return Error.Ok; }
+        public AnimationLibrary GetAnimationLibrary(StringName name) => _libs.GetValueOrDefault(name);
+        public bool HasAnimationLibrary(StringName name) => _libs.ContainsKey(name);
+    }
+}
