@@ -1,0 +1,251 @@
+// Stand-in for the game's world layer (namespace Ascent.Worlds): the running world with its maps,
+// factions and their relationships, research and the game clock. World.Tick() is the host's
+// one-tick entry point; World.CreateNew(seed) starts a fresh world.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Ascent.Entities;
+using Ascent.Maps;
+using Godot;
+
+namespace Ascent.Worlds
+{
+    public class World
+    {
+        public static World Active { get; private set; }
+        /// <summary>Raised at the end of every tick (the loader runs the mods' tick work on it).</summary>
+        public static event Action<World> Ticked;
+        /// <summary>Game seconds per tick at time scale 1 (60 ticks a second).</summary>
+        public const double TickSeconds = 1.0 / 60.0;
+
+        public int Seed { get; private set; }
+        public Random Random { get; private set; }
+        public List<Map> Maps { get; } = new List<Map>();
+        public Map ActiveMap { get; private set; }
+        public Map HomeMap { get; private set; }
+        public FactionManager FactionManager { get; private set; }
+        public ExpeditionManager ExpeditionManager { get; private set; }
+        public ResearchManager ResearchManager { get; private set; }
+        public GameTime Time { get; private set; }
+        public long Ticks { get; private set; }
+        private Map pendingMap;
+
+        /// <summary>Starts a new world with one home map of the given size and makes it the active world.</summary>
+        public static World CreateNew(int seed, int width = 64, int depth = 64)
+        {
+            var w = new World
+            {
+                Seed = seed,
+                Random = new Random(seed),
+                FactionManager = new FactionManager(),
+                ExpeditionManager = new ExpeditionManager(),
+                ResearchManager = new ResearchManager(),
+                Time = new GameTime(),
+            };
+            Active = w;
+            w.FactionManager.GetOrInitializeFaction(FactionDecOf.Player);
+            var home = new Map(w, width, depth);
+            w.Maps.Add(home);
+            w.HomeMap = home;
+            w.SetActiveMap(home);
+            return w;
+        }
+
+        /// <summary>Drops the active world (back to the main menu).</summary>
+        public static void Close() { Ascent.UI.Selection.Clear(); Ascent.UI.GameUI.Teardown(); Active = null; }
+
+        /// <summary>Puts what a read save holds into this fresh world: the clock, research and the humans.</summary>
+        internal void Restore(SaveData data)
+        {
+            Time.Set(data.LoadedTime);
+            foreach (var r in data.LoadedResearch ?? new List<ResearchItemDec>()) ResearchManager.Complete(r, true);
+            foreach (var h in data.LoadedHumans ?? new List<Human>())
+            {
+                if (h == null || h.Health.IsDead) continue;
+                FactionManager.GetOrInitializeFaction(h.Faction);
+                h.Spawn(HomeMap, HomeMap.Clamp(h.PositionWorld), h.Rotation, false);
+            }
+        }
+
+        /// <summary>Makes <paramref name="map"/> the map shown and played, then activates it.</summary>
+        public void SetActiveMap(Map map)
+        {
+            if (map != null && !Maps.Contains(map)) Maps.Add(map);
+            pendingMap = map;
+            ActivateMap();
+        }
+
+        /// <summary>Activates the map chosen by SetActiveMap (the game's map switch).</summary>
+        public void ActivateMap()
+        {
+            if (pendingMap == null) pendingMap = ActiveMap ?? HomeMap;
+            ActiveMap = pendingMap;
+            Ascent.UI.Selection.Clear();
+        }
+
+        internal void RemoveMap(Map map)
+        {
+            Maps.Remove(map);
+            if (ActiveMap == map) SetActiveMap(HomeMap);
+        }
+
+        /// <summary>Advances the world by one tick: clock, every map's agents, projectiles and trackers.</summary>
+        public void Tick()
+        {
+            Ticks++;
+            double dt = TickSeconds * Time.TimeScale;
+            Time.Advance(dt);
+            FactionManager.Tick(Time.CurrentTime);
+            ExpeditionManager.Tick(this);
+            foreach (var map in Maps.ToList()) map.Tick(dt);
+            Ascent.UI.Mouse.ActiveMode?.Update();
+            Ticked?.Invoke(this);
+        }
+
+        /// <summary>Runs <paramref name="n"/> ticks.</summary>
+        public void Tick(int n) { for (int i = 0; i < n; i++) Tick(); }
+    }
+
+    public class FactionDec : Dec.Dec
+    {
+        public string DisplayName { get; set; }
+        public bool NoRelationshipChange { get; set; }
+        public bool IsPlayer { get; set; }
+        /// <summary>Relationship value with any faction not listed in StartRelations.</summary>
+        public int DefaultRelation { get; set; }
+        public Dictionary<FactionDec, int> StartRelations { get; set; } = new Dictionary<FactionDec, int>();
+    }
+
+    [global::Dec.StaticReferences]
+    public static class FactionDecOf
+    {
+        public static FactionDec Player;
+        public static FactionDec Animals;
+    }
+
+    public enum FactionRelationship { Friendly, Neutral, Hostile, Enemy }
+
+    public class Faction
+    {
+        public FactionDec Dec { get; }
+        internal readonly Dictionary<FactionDec, int> Relations = new Dictionary<FactionDec, int>();
+        private readonly FactionManager manager;
+        internal Faction(FactionDec dec, FactionManager manager) { Dec = dec; this.manager = manager; }
+
+        public void AdjustRelationship(Faction other, int amount) => manager.ChangeRelationship(Dec, other.Dec, amount);
+        public int GetCurrentRelationship(FactionDec other) => manager.ValueOf(Dec, other);
+    }
+
+    public class FactionManager
+    {
+        private readonly Dictionary<FactionDec, Faction> factions = new Dictionary<FactionDec, Faction>();
+        private readonly List<(FactionDec a, FactionDec b, int value, GameTimeDate expiry)> temporary = new List<(FactionDec, FactionDec, int, GameTimeDate)>();
+        public IEnumerable<Faction> Factions => factions.Values;
+
+        public Faction GetOrInitializeFaction(FactionDec dec)
+        {
+            if (dec == null) return null;
+            if (!factions.TryGetValue(dec, out var f))
+            {
+                f = new Faction(dec, this);
+                factions[dec] = f;
+            }
+            return f;
+        }
+
+        /// <summary>The relationship value of a towards b: set value, else start value, plus temporary ones.</summary>
+        internal int ValueOf(FactionDec a, FactionDec b)
+        {
+            if (a == null || b == null) return 0;
+            if (a == b) return 100;
+            var fa = GetOrInitializeFaction(a);
+            int v;
+            if (!fa.Relations.TryGetValue(b, out v))
+            {
+                if (a.StartRelations != null && a.StartRelations.TryGetValue(b, out var s)) v = s;
+                else if (b.StartRelations != null && b.StartRelations.TryGetValue(a, out var s2)) v = s2;
+                else v = Math.Min(a.DefaultRelation, b.DefaultRelation);
+            }
+            foreach (var t in temporary)
+                if ((t.a == a && t.b == b) || (t.a == b && t.b == a)) v += t.value;
+            return Math.Clamp(v, -100, 100);
+        }
+
+        public FactionRelationship GetRelationship(FactionDec a, FactionDec b)
+        {
+            int v = ValueOf(a, b);
+            if (v >= 50) return FactionRelationship.Friendly;
+            if (v > -25) return FactionRelationship.Neutral;
+            if (v > -75) return FactionRelationship.Hostile;
+            return FactionRelationship.Enemy;
+        }
+
+        public void AddTemporaryRelationship(FactionDec a, FactionDec b, int value, GameTimeDate expiry)
+            => temporary.Add((a, b, value, expiry));
+
+        public void ChangeRelationship(FactionDec a, FactionDec b, int delta)
+        {
+            if (a == null || b == null || a == b) return;
+            if (a.NoRelationshipChange || b.NoRelationshipChange) return;
+            int v = Math.Clamp(ValueOf(a, b) - TemporaryOf(a, b) + delta, -100, 100);
+            GetOrInitializeFaction(a).Relations[b] = v;
+            GetOrInitializeFaction(b).Relations[a] = v;
+        }
+
+        private int TemporaryOf(FactionDec a, FactionDec b)
+            => temporary.Where(t => (t.a == a && t.b == b) || (t.a == b && t.b == a)).Sum(t => t.value);
+
+        public IEnumerable<FactionDec> FactionsWithRelationship(FactionRelationship relationship, FactionDec of)
+            => Dec.Database<FactionDec>.List.Where(f => f != of && GetRelationship(of, f) == relationship);
+
+        internal void Tick(GameTimeDate now) => temporary.RemoveAll(t => t.expiry.TotalSeconds <= now.TotalSeconds);
+    }
+
+    public class ResearchManager
+    {
+        private readonly HashSet<ResearchItemDec> done = new HashSet<ResearchItemDec>();
+        public IEnumerable<ResearchItemDec> Completed => done;
+
+        public bool IsTechUnlocked(ResearchItemDec dec) => dec != null && done.Contains(dec);
+
+        /// <summary>Completes a research item once all its prerequisites are done.</summary>
+        public bool Complete(ResearchItemDec dec, bool force = false)
+        {
+            if (dec == null || (!force && dec.Prerequisites != null && dec.Prerequisites.Any(p => !done.Contains(p)))) return false;
+            done.Add(dec);
+            return true;
+        }
+
+        private void DevModeCompleteTechAndPrereqs(ResearchItemDec dec)
+        {
+            if (dec == null || done.Contains(dec)) return;
+            if (dec.Prerequisites != null)
+                foreach (var p in dec.Prerequisites) DevModeCompleteTechAndPrereqs(p);
+            done.Add(dec);
+        }
+    }
+
+    public class GameTime
+    {
+        private GameTimeDate now = new GameTimeDate(8 * 3600); // day 0, 08:00
+        public GameTimeDate CurrentTime => now;
+        public int CurrentDay => (int)(now.TotalSeconds / 86400);
+        public int CurrentHour => (int)(now.TotalSeconds % 86400 / 3600);
+        public int CurrentMinute => (int)(now.TotalSeconds % 3600 / 60);
+        /// <summary>Game seconds per real second.</summary>
+        public float TimeScale { get; set; } = 1f;
+        internal void Advance(double seconds) => now.AddTime(0, 0, 0, seconds);
+        internal void Set(double totalSeconds) => now = new GameTimeDate(totalSeconds);
+    }
+
+    public struct GameTimeDate
+    {
+        private double seconds;
+        public GameTimeDate(double totalSeconds) { seconds = totalSeconds; }
+        public GameTimeDate(GameTimeDate copy) { seconds = copy.seconds; }
+        public double TotalSeconds => seconds;
+        public void AddTime(double days, double hours, double minutes, double secs)
+            => seconds += days * 86400 + hours * 3600 + minutes * 60 + secs;
+        public override string ToString() => $"day {(int)(seconds / 86400)} {(int)(seconds % 86400 / 3600):00}:{(int)(seconds % 3600 / 60):00}";
+    }
+}
