@@ -171,9 +171,14 @@ namespace Godot
         internal virtual Vector2 GetMinimumSize() => Vector2.Zero;
         public Vector2 GetCombinedMinimumSize()
         {
+            if (MinSizeCache != null && MinSizeCache.TryGetValue(this, out var cached)) return cached;
             var m = GetMinimumSize();
-            return new Vector2(Math.Max(m.X, CustomMinimumSize.X), Math.Max(m.Y, CustomMinimumSize.Y));
+            var r = new Vector2(Math.Max(m.X, CustomMinimumSize.X), Math.Max(m.Y, CustomMinimumSize.Y));
+            if (MinSizeCache != null) MinSizeCache[this] = r;
+            return r;
         }
+        // Set while a hit test runs (nothing changes meanwhile), so minimum sizes are worked out once.
+        internal static Dictionary<Control, Vector2>? MinSizeCache;
 
         public void SetAnchorAndOffset(Side side, float anchor, float offset, bool pushOppositeAnchor = false)
         {
@@ -658,10 +663,15 @@ namespace Godot
 
         private Control? ControlAt(Vector2 p)
         {
-            var all = ControlsBackToFront();
-            for (int i = all.Count - 1; i >= 0; i--)
-                if (all[i].MouseFilter != Control.MouseFilterEnum.Ignore && all[i].GetGlobalRect().HasPoint(p) && !Clipped(all[i], p)) return all[i];
-            return null;
+            Control.MinSizeCache = new();
+            try
+            {
+                var all = ControlsBackToFront();
+                for (int i = all.Count - 1; i >= 0; i--)
+                    if (all[i].MouseFilter != Control.MouseFilterEnum.Ignore && all[i].GetGlobalRect().HasPoint(p) && !Clipped(all[i], p)) return all[i];
+                return null;
+            }
+            finally { Control.MinSizeCache = null; }
         }
         private static bool Clipped(Control c, Vector2 p)
         {
@@ -725,25 +735,24 @@ namespace Godot
                 old?.RaiseMouseExited();
                 target?.RaiseMouseEntered();
             }
-            if (me is InputEventMouseButton mb && mb.ButtonIndex == MouseButton.Left)
+            var mb = me as InputEventMouseButton;
+            if (mb is { ButtonIndex: MouseButton.Left, Pressed: true })
             {
-                if (mb.Pressed)
-                {
-                    _mouseFocus = target;
-                    Control? focusable = target;
-                    while (focusable != null && focusable.FocusMode == Control.FocusModeEnum.None) focusable = focusable.GetParent() as Control;
-                    SetFocus(focusable);
-                }
-                else
-                {
-                    var pressedOn = _mouseFocus; _mouseFocus = null;
-                    if (pressedOn is BaseButton b && IsInstanceValid(b) && b.GetGlobalRect().HasPoint(me.Position)) { b.EmitPressed(); _handled = true; }
-                }
+                _mouseFocus = target;
+                Control? focusable = target;
+                while (focusable != null && focusable.FocusMode == Control.FocusModeEnum.None) focusable = focusable.GetParent() as Control;
+                SetFocus(focusable);
             }
             for (Control? c = target; c != null && !_handled; c = c.GetParent() as Control)
             {
                 c.RaiseGuiInput(me);
                 if (c.MouseFilter == Control.MouseFilterEnum.Stop) _handled = true;
+            }
+            if (mb is { ButtonIndex: MouseButton.Left, Pressed: false })
+            {
+                // A button is pressed when the left button goes up over the button it went down on.
+                var pressedOn = _mouseFocus; _mouseFocus = null;
+                if (pressedOn is BaseButton b && IsInstanceValid(b) && b.GetGlobalRect().HasPoint(me.Position)) { b.EmitPressed(); _handled = true; }
             }
         }
     }
