@@ -70,8 +70,11 @@ namespace Dec
             }
         }
 
-        /// <summary>Resolves references, fills the static references and runs PostLoad on the decs this parser read.</summary>
-        public void Finish()
+        /// <summary>
+        /// Resolves the references read so far and fills the static references, so the decs can be
+        /// used before PostLoad (the game builds its world from them while mods still load).
+        /// </summary>
+        public void Resolve()
         {
             foreach (var r in resolves)
             {
@@ -79,6 +82,12 @@ namespace Dec
             }
             resolves.Clear();
             Database.FillStaticReferences(Errors);
+        }
+
+        /// <summary>Resolves, then runs PostLoad on every dec this parser read, in load order.</summary>
+        public void Finish()
+        {
+            Resolve();
             foreach (var dec in loaded)
             {
                 try { dec.PostLoad(); }
