@@ -583,15 +583,19 @@ namespace Godot
         public enum AlignmentMode { Begin, Center, End }
         public AlignmentMode Alignment { get; set; }
         internal override Rect2 ContentRect() => new Rect2(Vector2.Zero, Size);
+        internal virtual bool Vertical => false;
+        /// <summary>Children in rows (columns when vertical), wrapping at the container's edge.</summary>
         internal override Rect2 ChildRect(Control child)
         {
-            float width = Size.X, hs = GetThemeConstant("h_separation", 4), vs = GetThemeConstant("v_separation", 4);
+            static Vector2 Swap(Vector2 v, bool s) => s ? new Vector2(v.Y, v.X) : v;
+            float width = Swap(Size, Vertical).X, hs = GetThemeConstant("h_separation", 4), vs = GetThemeConstant("v_separation", 4);
+            if (Vertical) (hs, vs) = (vs, hs);
             float x = 0, y = 0, line = 0;
             foreach (var c in VisibleControlChildren())
             {
-                var s = c.GetCombinedMinimumSize();
+                var s = Swap(c.GetCombinedMinimumSize(), Vertical);
                 if (x > 0 && x + s.X > width) { x = 0; y += line + vs; line = 0; }
-                if (c == child) return new Rect2(new Vector2(x, y), s);
+                if (c == child) return new Rect2(Swap(new Vector2(x, y), Vertical), Swap(s, Vertical));
                 x += s.X + hs; line = Math.Max(line, s.Y);
             }
             return new Rect2(Vector2.Zero, child.GetCombinedMinimumSize());
@@ -599,6 +603,7 @@ namespace Godot
     }
 
     public class HFlowContainer : FlowContainer { }
+    public class VFlowContainer : FlowContainer { internal override bool Vertical => true; }
 
     public class SubViewportContainer : Container
     {
