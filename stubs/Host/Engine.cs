@@ -52,6 +52,21 @@ namespace Ascent.Engine
         public static Vector3 ToWorldSpace(this Vector3I cell) => new Vector3(cell.X + 0.5f, cell.Y, cell.Z + 0.5f);
     }
 
+    /// <summary>Where the game's own content (decs) lies: GameData/ beside the running program.</summary>
+    public static class GameContent
+    {
+        public static string DataDir => System.IO.Path.Combine(AppContext.BaseDirectory, "GameData");
+    }
+
+    public static class NodeExtensions
+    {
+        /// <summary>Frees every child of the node at the end of the frame.</summary>
+        public static void QueueFreeAllChildren(this Node node)
+        {
+            foreach (var c in node.GetChildren()) c.QueueFree();
+        }
+    }
+
     public static class GameRoot
     {
         private static Node3D main;

@@ -498,7 +498,7 @@ namespace Ascent.Entities
     public class ItemDec : EntityDec
     {
         public Texture2D Icon { get; set; }
-        public object Recipe { get; set; }
+        public Dictionary<ItemDec, int> Recipe { get; set; }
         public object Renderer { get; set; }
         public int StackLimit { get; set; } = 1;
         public override Entity MakeEntity() => new Item(this);
@@ -890,7 +890,7 @@ namespace Ascent.Entities
         private bool drafted;
         private float cooldown, aim, reload;
         private int burstLeft;
-        private Vector3? overwatch;
+        private Vector3I? overwatch;
         public CombatSettings(Agent owner) { this.owner = owner; }
 
         public bool IsDrafted
@@ -908,7 +908,7 @@ namespace Ascent.Entities
         public Weapon ActiveWeapon => owner.Inventory.PrimaryWeapon;
         public bool AllowBurstFire { get; set; } = true;
         public Entity AttackTarget { get; private set; }
-        public Vector3? OverwatchTarget => overwatch;
+        public Vector3I? OverwatchTarget => overwatch;
         public bool IsReloading => reload > 0;
         public float ReloadProgress => reload <= 0 || ActiveWeapon == null ? 0 : 1f - reload / Math.Max(0.01f, ActiveWeapon.WeaponDec.ReloadTime);
 
@@ -917,7 +917,8 @@ namespace Ascent.Entities
             AttackTarget = target;
             if (target != null) owner.Tasks.Enqueue(new TaskFight(owner, target), true);
         }
-        public void SetOverwatchTarget(Vector3 at) { overwatch = at; }
+        /// <summary>Watches a map cell: enemies coming near it are engaged first.</summary>
+        public void SetOverwatchTarget(Vector3I at) { overwatch = at; }
         internal void ClearTarget() { AttackTarget = null; aim = 0; burstLeft = 0; }
 
         internal void Tick(double dt)
@@ -1521,7 +1522,7 @@ namespace Ascent.Entities
         }
     }
 
-    public class AgentAnimationTree : Node // AnimationTree once the Godot stand-in has it
+    public class AgentAnimationTree : AnimationTree
     {
         private Agent agent;
         private AnimTreeDec dec;

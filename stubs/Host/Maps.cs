@@ -25,6 +25,7 @@ namespace Ascent.Worlds
         private readonly Map map;
         internal Tile(Map map, Vector3I coordinates) { this.map = map; Coordinates = coordinates; }
         public Vector3I Coordinates { get; }
+        public Vector3I GlobalMapPosition => Coordinates;
         public List<Entity> EntitiesOnTile => map.EntitiesAt(Coordinates);
     }
 }
@@ -108,7 +109,9 @@ namespace Ascent.Maps
         {
             var rng = World.Random;
             dec ??= global::Dec.Database<AgentDec>.Get("Human");
-            string first = name ?? FirstNames[rng.Next(FirstNames.Length)];
+            var taken = new HashSet<string>(World.Maps.SelectMany(m => m.GetSpawnedEntities<Human>()).Select(x => x.Name.First));
+            var free = FirstNames.Where(n => !taken.Contains(n)).ToList();
+            string first = name ?? (free.Count > 0 ? free[rng.Next(free.Count)] : FirstNames[rng.Next(FirstNames.Length)]);
             string last = LastNames[rng.Next(LastNames.Length)];
             var h = new Human(dec, faction, new PawnName(first, last, name));
             h.ArchetypeDec = archetype;
