@@ -37,6 +37,8 @@ namespace Example
             parser.AddDirectory(Path.Combine(DirOf(typeof(World).Assembly), "Data"));
             parser.Resolve();
             Colony.Start(seed);
+            // The game's scene: its root node with the input handlers, the camera and the UI.
+            _ = Ascent.Engine.GameRoot.MainNode;
 
             var asm = LoadModAssembly();
             var mods = asm != null ? Loader.Load(new[] { asm }) : new List<ModContext>();
@@ -182,8 +184,9 @@ namespace Example
             return pressed;
         }
 
-        // Nodes under n in tree order, leaving out whatever is hidden (and all below it).
-        static IEnumerable<Node> Visible(Node n)
+        // Nodes under n in tree order (all the way down when deep), leaving out whatever is hidden
+        // and all below it.
+        static IEnumerable<Node> Visible(Node n, bool deep = true)
         {
             foreach (var c in n.GetChildren())
             {
@@ -191,29 +194,55 @@ namespace Example
                 if (c is Window w && !w.Visible) continue;
                 if (c is CanvasLayer l && !l.Visible) continue;
                 yield return c;
-                foreach (var d in Visible(c)) yield return d;
+                if (deep) foreach (var d in Visible(c)) yield return d;
             }
         }
 
-        /// <summary>The visible windows (windows and top-level controls) with their labels and buttons.</summary>
+        /// <summary>The visible windows (windows and top-level panels) with their labels and buttons.</summary>
         public void PrintUi()
         {
             int shown = 0;
-            foreach (var top in Visible(Tree.Root).Where(IsWindow))
+            foreach (var win in Windows(Tree.Root))
             {
-                var texts = new[] { top }.Concat(Visible(top)).Where(n => !ReferenceEquals(n, top) || !IsWindowContainer(n))
-                    .Select(TextOf).Where(t => t != null).ToList();
+                var texts = Contents(win).Select(TextOf).Where(t => t != null).ToList();
                 if (texts.Count == 0) continue;
                 shown++;
-                Console.WriteLine("window " + top.Name + " (" + top.GetType().Name + ")");
+                Console.WriteLine("window " + win.Name + " (" + win.GetType().Name + ")");
                 foreach (var t in texts) Console.WriteLine("  " + t);
             }
             if (shown == 0) Console.WriteLine("no visible window");
         }
 
-        // A window: a Godot window, or a control whose parent is not a control (a top-level panel).
-        static bool IsWindow(Node n) => n is Window || (n is Control && n.GetParent() is not Control);
-        static bool IsWindowContainer(Node n) => n is Window;
+        // The windows under n: Godot windows and top-level controls. A plain full-screen layer (a
+        // control that lets the mouse through, such as the game's UI root) is looked through.
+        static IEnumerable<Node> Windows(Node n)
+        {
+            foreach (var c in Visible(n, false))
+            {
+                if (c is Window)
+                {
+                    yield return c;
+                    foreach (var w in Visible(c).OfType<Window>()) yield return w;
+                }
+                else if (c is Control ctl && !IsLayer(ctl)) yield return c;
+                else foreach (var w in Windows(c)) yield return w;
+            }
+        }
+
+        static bool IsLayer(Control c) =>
+            c.MouseFilter == Control.MouseFilterEnum.Ignore && TextOf(c) == null
+            && (c.GetType() == typeof(Control) || c.GetType().Namespace != typeof(Control).Namespace);
+
+        // A window's visible nodes, leaving out the windows nested in it (they are listed on their own).
+        static IEnumerable<Node> Contents(Node win)
+        {
+            foreach (var c in Visible(win, false))
+            {
+                if (c is Window) continue;
+                yield return c;
+                foreach (var d in Contents(c)) yield return d;
+            }
+        }
 
         static string TextOf(Node n) => n switch
         {
