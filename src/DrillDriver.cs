@@ -789,7 +789,7 @@ namespace RankAndFile
         private static bool Standable(Human master, Pos p)
         {
             // Reachability is judged from the master's position and pathfinder.
-            try { return master.PathFinder.IsPathReachable(TacticalRuntime.Vec(p), default(Pathfinder.PathEndBehavior)); }
+            try { return master.PathFinder.IsPathReachable(TacticalRuntime.Vec(p), default(Ascent.Maps.Pathfinder.PathEndBehavior)); }
             catch { return false; }
         }
 

@@ -404,10 +404,10 @@ public sealed partial class RankAndFileMod
 							CycleEmblem(emSquad.Id, a[2] == "next" ? 1 : -1);
 							break;
 						}
-						// The name match uses IEquals against the library entries, and the
+						// The name match ignores case against the library entries, and the
 						// library's own spelling is what gets stored.
 						string emTrim = a[2] == "none" ? null
-							: EmblemLibrary().Select(e => e.Item1).FirstOrDefault(t => t.IEquals(a[2]));
+							: EmblemLibrary().Select(e => e.Item1).FirstOrDefault(t => string.Equals(t, a[2], StringComparison.OrdinalIgnoreCase));
 						if (a[2] != "none" && emTrim == null)
 						{
 							Warn($"[dev] no emblem '{a[2]}' ({EmblemLibrary().Count} in the library)");

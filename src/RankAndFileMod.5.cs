@@ -80,7 +80,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
             Inventory inv = h.Inventory;
             // Apparel is preferred; the primary weapon is dropped only when nothing is worn, and
             // one item is dropped per call.
-            Item worn = inv?.EquippedApparel.FirstOrDefault() ?? inv?.PrimaryWeapon;
+            Item worn = (Item)inv?.EquippedApparel.FirstOrDefault() ?? inv?.PrimaryWeapon;
             if (worn == null) { Warn($"{nick} has nothing to drop."); return; }
             bool ok = inv.TryDropItem(worn, true, false);
             Info($"[dev] {nick} dropped {worn} → {ok}");
