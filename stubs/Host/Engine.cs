@@ -75,15 +75,17 @@ namespace Ascent.Engine
         {
             get
             {
-                if (main != null && GodotObject.IsInstanceValid(main) && main.IsInsideTree()) return main;
                 var tree = (SceneTree)Godot.Engine.GetMainLoop();
-                main = new Node3D { Name = "Main" };
-                tree.Root.AddChild(main);
-                main.AddChild(new KeyInput { Name = "KeyInput" });
-                main.AddChild(new CameraFrameCommand { Name = "CameraFrameCommand" });
-                main.AddChild(new MouseInput { Name = "MouseInput" });
-                CameraManager.Attach(main);
-                tree.Root.AddChild(new GameUI { Name = "GameUI" });
+                if (main == null || !GodotObject.IsInstanceValid(main) || !main.IsInsideTree())
+                {
+                    main = new Node3D { Name = "Main" };
+                    tree.Root.AddChild(main);
+                    main.AddChild(new KeyInput { Name = "KeyInput" });
+                    main.AddChild(new CameraFrameCommand { Name = "CameraFrameCommand" });
+                    main.AddChild(new MouseInput { Name = "MouseInput" });
+                    CameraManager.Attach(main);
+                }
+                if (GameUI.Instance == null || !GodotObject.IsInstanceValid(GameUI.Instance)) tree.Root.AddChild(new GameUI { Name = "GameUI" });
                 return main;
             }
         }
@@ -104,6 +106,12 @@ namespace Ascent.Engine
                     if (Mouse.ActiveMode != null && Mouse.ActiveMode.OnEscapePressed()) break;
                     if (!(Mouse.ActiveMode is MouseModeSelect)) Mouse.ResetMode();
                     else Selection.Clear();
+                    break;
+                case Key.T:
+                    // Draft key: toggles the first selected colonist (the one the action bar shows).
+                    var h = Selection.Entities.OfType<Human>().FirstOrDefault(x => x.Faction == FactionDecOf.Player && x.CanAcceptOrders);
+                    if (h == null || k.CtrlPressed || k.AltPressed) return;
+                    h.Combat.IsDrafted = !h.Combat.IsDrafted;
                     break;
                 case Key.Key1: case Key.Key2: case Key.Key3:
                     if (time != null && !k.CtrlPressed && !k.AltPressed) time.TimeScale = (int)(k.PhysicalKeycode - Key.Key0);
@@ -158,18 +166,33 @@ namespace Ascent.Engine
     /// hand the press to the active mouse mode.</summary>
     public static class HostInput
     {
-        /// <summary>Presses and releases a key with the given modifiers held.</summary>
+        private static readonly List<InputEventKey> held = new List<InputEventKey>();
+
+        /// <summary>Presses a key with the given modifiers; it stays down (for code that polls
+        /// Input) until the end of the next world tick, then is released.</summary>
         public static void Key(Key key, bool ctrl = false, bool shift = false, bool alt = false)
         {
             _ = GameRoot.MainNode;
             if (ctrl) Godot.Input.SetKeyPressed(Godot.Key.Ctrl, true);
             if (shift) Godot.Input.SetKeyPressed(Godot.Key.Shift, true);
             if (alt) Godot.Input.SetKeyPressed(Godot.Key.Alt, true);
-            foreach (bool pressed in new[] { true, false })
-                Godot.Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = pressed, CtrlPressed = ctrl, ShiftPressed = shift, AltPressed = alt });
-            if (ctrl) Godot.Input.SetKeyPressed(Godot.Key.Ctrl, false);
-            if (shift) Godot.Input.SetKeyPressed(Godot.Key.Shift, false);
-            if (alt) Godot.Input.SetKeyPressed(Godot.Key.Alt, false);
+            var e = new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true, CtrlPressed = ctrl, ShiftPressed = shift, AltPressed = alt };
+            Godot.Input.ParseInputEvent(e);
+            held.Add(e);
+            if (World.Active == null) ReleaseHeld();
+        }
+
+        /// <summary>Releases the keys pressed through Key (the world calls it after each tick).</summary>
+        public static void ReleaseHeld()
+        {
+            foreach (var e in held.ToList())
+            {
+                Godot.Input.ParseInputEvent(new InputEventKey { Keycode = e.Keycode, PhysicalKeycode = e.PhysicalKeycode, Pressed = false, CtrlPressed = e.CtrlPressed, ShiftPressed = e.ShiftPressed, AltPressed = e.AltPressed });
+                if (e.CtrlPressed) Godot.Input.SetKeyPressed(Godot.Key.Ctrl, false);
+                if (e.ShiftPressed) Godot.Input.SetKeyPressed(Godot.Key.Shift, false);
+                if (e.AltPressed) Godot.Input.SetKeyPressed(Godot.Key.Alt, false);
+            }
+            held.Clear();
         }
 
         /// <summary>Clicks (press and release) a mouse button on the map at a world point.</summary>

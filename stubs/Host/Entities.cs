@@ -49,6 +49,9 @@ namespace Ascent.Entities
 
         protected virtual void OnSpawned() { }
 
+        /// <summary>Frees the node showing the entity (it left the map).</summary>
+        internal virtual void FreeRenderer() { }
+
         /// <summary>Takes the entity off its map without destroying it (picked up, left with an expedition).</summary>
         public virtual void DeSpawn()
         {
@@ -181,6 +184,9 @@ namespace Ascent.Entities
         }
 
         protected virtual void TickTrackers(double dt) => Mental.Tick(dt);
+
+        public override void DeSpawn() { FreeRenderer(); base.DeSpawn(); }
+        internal override void FreeRenderer() { (Renderer as RigRenderer)?.Node.QueueFree(); Renderer = null; }
 
         internal void OnDowned() { RefreshActiveTask(); Combat.ClearTarget(); }
         internal void OnDied()
@@ -337,7 +343,8 @@ namespace Ascent.Entities
         {
             if (Renderer == null && Dec?.Renderer is MeshRendererProps props) Renderer = new MeshRenderer(this, props);
         }
-        public override void DeSpawn() { (Renderer as MeshRenderer)?.Free(); Renderer = null; base.DeSpawn(); }
+        public override void DeSpawn() { FreeRenderer(); base.DeSpawn(); }
+        internal override void FreeRenderer() { (Renderer as MeshRenderer)?.Free(); Renderer = null; }
     }
 
     public class Item : Entity

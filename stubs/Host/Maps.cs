@@ -78,6 +78,9 @@ namespace Ascent.Maps
         internal void Unregister(Entity e) => entities.Remove(e);
         internal List<Entity> EntitiesAt(Vector3I cell) => entities.Where(e => e.PositionWorld.ToMapSpace() is var c && c.X == cell.X && c.Z == cell.Z).ToList();
 
+        /// <summary>Frees the nodes that show this map's entities (the map is closed).</summary>
+        internal void FreeRenderers() { foreach (var e in entities) e.FreeRenderer(); }
+
         public int GetTerrainHeightAtPosition(float x, float z) => 0;
 
         public TileData GetTileAt(Vector3 position) => TileAt(position.ToMapSpace());

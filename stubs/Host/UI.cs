@@ -407,8 +407,7 @@ namespace Ascent.UI
             World loaded = null;
             AshForge.ModLoader.ModSaves.ReadFile<SaveData>(path, d =>
             {
-                GameUI.Teardown();
-                Selection.Clear();
+                World.Close();
                 loaded = World.CreateNew(d.LoadedSeed, d.Bounds.X, d.Bounds.Z);
                 loaded.Restore(d);
                 loaded.ActivateMap();

@@ -48,11 +48,18 @@ namespace Ascent.Worlds
             w.Maps.Add(home);
             w.HomeMap = home;
             w.SetActiveMap(home);
+            _ = Ascent.Engine.GameRoot.MainNode;
             return w;
         }
 
         /// <summary>Drops the active world (back to the main menu).</summary>
-        public static void Close() { Ascent.UI.Selection.Clear(); Ascent.UI.GameUI.Teardown(); Active = null; }
+        public static void Close()
+        {
+            Ascent.UI.Selection.Clear();
+            Ascent.UI.GameUI.Teardown();
+            if (Active != null) foreach (var m in Active.Maps) m.FreeRenderers();
+            Active = null;
+        }
 
         /// <summary>Puts what a read save holds into this fresh world: the clock, research and the humans.</summary>
         internal void Restore(SaveData data)
@@ -100,6 +107,7 @@ namespace Ascent.Worlds
             foreach (var map in Maps.ToList()) map.Tick(dt);
             Ascent.UI.Mouse.ActiveMode?.Update();
             Ticked?.Invoke(this);
+            Ascent.Engine.HostInput.ReleaseHeld();
         }
 
         /// <summary>Runs <paramref name="n"/> ticks.</summary>
