@@ -207,7 +207,7 @@ namespace Ascent.AI
             if (!CanComplete()) return true;
             if (!WalkTowards(Agent, Item.PositionWorld, dt, 0.5f)) return false;
             var inv = Agent.Inventory;
-            if (Item is Weapon w && inv.PrimaryWeapon == null) inv.TryEquipWeapon(w, WeaponSlot.Primary, false);
+            if (Item is Weapon w) inv.TryEquipWeapon(w, WeaponSlot.Primary, false);
             else if (Item is Apparel a) inv.Wear(a);
             else inv.TryAddToInventory(Item, Item.StackCount, false);
             return true;
@@ -325,7 +325,7 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>Fetches a weapon when unarmed, ammunition for the wielded weapon when short, and the kit the loadout names.</summary>
+    /// <summary>Fetches the loadout's weapon (or any weapon when unarmed), ammunition for the wielded weapon when short, and the loadout's apparel.</summary>
     public class DecisionNode_FetchItems : DecisionNode
     {
         public override bool TryGetTaskFor(Agent agent, out Task task)
@@ -336,9 +336,11 @@ namespace Ascent.AI
             var loose = agent.Map.GetSpawnedEntities<Item>().Where(i => i.ReservedBy == null || i.ReservedBy == agent).ToList();
             Item want = null;
             var loadout = (agent as Human)?.Loadout;
-            if (inv.PrimaryWeapon == null)
-                want = loose.OfType<Weapon>().Where(w => loadout?.PrimaryWeapon == null || w.WeaponDec == loadout.PrimaryWeapon.Weapon).FirstOrDefault()
-                       ?? (loadout?.PrimaryWeapon == null ? null : null);
+            var wantWeapon = loadout?.PrimaryWeapon?.Weapon;
+            if (wantWeapon != null && inv.PrimaryWeapon?.WeaponDec != wantWeapon)
+                want = loose.OfType<Weapon>().FirstOrDefault(w => w.WeaponDec == wantWeapon);
+            else if (inv.PrimaryWeapon == null)
+                want = loose.OfType<Weapon>().FirstOrDefault();
             var ammo = inv.PrimaryWeapon?.WeaponDec?.Ammo;
             int wantRounds = loadout?.PrimaryWeapon != null && loadout.PrimaryWeapon.Weapon == inv.PrimaryWeapon?.WeaponDec
                 ? loadout.PrimaryWeapon.Quantity : (inv.PrimaryWeapon?.WeaponDec?.MagazineSize ?? 0);

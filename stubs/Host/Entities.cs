@@ -1402,17 +1402,17 @@ namespace Ascent.Entities
     public class StatWorker
     {
         public StatDec Stat { get; internal set; }
-        /// <summary>Base value, plus skill, trait and worn-apparel modifiers.</summary>
+        /// <summary>Base value plus skill and worn-apparel offsets, times the traits' factors.</summary>
         public virtual float GetValueFor(Entity entity)
         {
             float v = Stat?.BaseValue ?? 0f;
             if (entity is Human h && Stat != null)
             {
                 if (Stat.Skill != null) v += Stat.PerSkillLevel * h.Skills.GetLevel(Stat.Skill);
-                foreach (var t in h.Traits.GetAllTraits())
-                    if (t.StatMods != null && t.StatMods.TryGetValue(Stat, out var m)) v += m;
                 foreach (var a in h.Inventory.EquippedApparel)
                     if (a.ApparelDec.BaseStats != null && a.ApparelDec.BaseStats.TryGetValue(Stat, out var m)) v += m;
+                foreach (var t in h.Traits.GetAllTraits())
+                    if (t.StatMods != null && t.StatMods.TryGetValue(Stat, out var m)) v *= m;
             }
             return v;
         }
