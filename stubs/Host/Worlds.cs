@@ -131,6 +131,7 @@ namespace Ascent.Worlds
         public static FactionDec Animals;
     }
 
+    /// <summary>How one faction stands to another; factions at war are Hostile (Enemy is not given by relationship values).</summary>
     public enum FactionRelationship { Friendly, Neutral, Hostile, Enemy }
 
     public class Faction
@@ -184,8 +185,7 @@ namespace Ascent.Worlds
             int v = ValueOf(a, b);
             if (v >= 50) return FactionRelationship.Friendly;
             if (v > -25) return FactionRelationship.Neutral;
-            if (v > -75) return FactionRelationship.Hostile;
-            return FactionRelationship.Enemy;
+            return FactionRelationship.Hostile;
         }
 
         public void AddTemporaryRelationship(FactionDec a, FactionDec b, int value, GameTimeDate expiry)
