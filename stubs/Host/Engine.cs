@@ -207,7 +207,7 @@ namespace Ascent.Engine
             if (shift) Godot.Input.SetKeyPressed(Godot.Key.Shift, false);
         }
 
-        /// <summary>Drags with the left button from one world point to another (box select).</summary>
+        /// <summary>Drags with the left button from one world point to another (box select); the world ticks once per step, as time passes while the hand moves.</summary>
         public static void Drag(Vector3 from, Vector3 to, int steps = 4)
         {
             _ = GameRoot.MainNode;
@@ -220,6 +220,7 @@ namespace Ascent.Engine
                 Mouse.PointerWorld = p;
                 var s = CameraManager.ScreenOf(p);
                 Godot.Input.ParseInputEvent(new InputEventMouseMotion { Position = s, GlobalPosition = s, ButtonMask = MouseButtonMask.Left });
+                World.Active?.Tick();
             }
             var b = CameraManager.ScreenOf(to);
             Godot.Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = b, GlobalPosition = b });
