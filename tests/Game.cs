@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RankAndFile.Tests;
+
+/// The mod booted once per test run the way the example boots it (the loader patches the game
+/// with Harmony at Init, so a second boot in one process would patch twice). Tests drive it with
+/// the example's own lines and read what was printed.
+public static class Game
+{
+    static Session? session;
+    static string boot = "";
+
+    public static Session Session
+    {
+        get
+        {
+            if (session == null)
+            {
+                Godot.OS.UserDataDir = Path.Combine(Path.GetTempPath(), "raf-tests-" + Environment.ProcessId);
+                var s = new Session();
+                boot = Capture(() => s.Start());
+                session = s;
+            }
+            return session;
+        }
+    }
+
+    /// What the start printed (the loader's and Init's lines).
+    public static string BootLog { get { _ = Session; return boot; } }
+
+    /// Runs the example's lines and returns what they printed.
+    public static string Run(params string[] lines)
+    {
+        var s = Session;
+        return Capture(() => { foreach (var l in lines) s.Handle(l); });
+    }
+
+    static string Capture(Action act)
+    {
+        var old = Console.Out;
+        var sw = new StringWriter();
+        Console.SetOut(sw);
+        try { act(); }
+        finally { Console.SetOut(old); }
+        return sw.ToString();
+    }
+}
