@@ -173,7 +173,7 @@ namespace Ascent.AI
         internal override bool Step(double dt)
         {
             var h = (Human)Agent;
-            h.Needs.AddValue(rest, (float)(dt / 3600.0 * 0.15));
+            h.Needs.AddValue(rest, (float)(dt * World.ClockRate / 3600.0 * 0.15));
             return h.Needs.GetNormalizedValue(rest) >= 0.99f;
         }
     }

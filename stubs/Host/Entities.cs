@@ -156,9 +156,10 @@ namespace Ascent.Entities
         public override void Tick(double dt)
         {
             if (!IsSpawned) return;
-            Health.Tick(dt);
+            double clock = dt * World.ClockRate;
+            Health.Tick(clock);
             if (Health.IsDead) return;
-            TickTrackers(dt);
+            TickTrackers(clock);
             if (Health.IsDowned)
             {
                 if (ActiveTask != null) RefreshActiveTask();
@@ -322,7 +323,7 @@ namespace Ascent.Entities
             base.TickTrackers(dt);
             Needs.Tick(dt);
             Mood.Tick(dt);
-            Posture.Tick(dt);
+            Posture.Tick(dt / World.ClockRate);
         }
     }
 

@@ -15,8 +15,11 @@ namespace Ascent.Worlds
         public static World Active { get; private set; }
         /// <summary>Raised at the end of every tick (the loader runs the mods' tick work on it).</summary>
         public static event Action<World> Ticked;
-        /// <summary>Game seconds per tick at time scale 1 (60 ticks a second).</summary>
+        /// <summary>Seconds of motion per tick at time scale 1 (60 ticks a second): walking, shooting, flight.</summary>
         public const double TickSeconds = 1.0 / 60.0;
+        /// <summary>Clock seconds per second of motion: the game clock runs a minute per second, so a
+        /// day passes in 24 minutes of play (moods, needs, bleeding and healing go by the clock).</summary>
+        public const double ClockRate = 60.0;
 
         public int Seed { get; private set; }
         public Random Random { get; private set; }
@@ -101,7 +104,7 @@ namespace Ascent.Worlds
         {
             Ticks++;
             double dt = TickSeconds * Time.TimeScale;
-            Time.Advance(dt);
+            Time.Advance(dt * ClockRate);
             FactionManager.Tick(Time.CurrentTime);
             ExpeditionManager.Tick(this);
             foreach (var map in Maps.ToList()) map.Tick(dt);
