@@ -112,7 +112,8 @@ namespace Ascent.Maps
         {
             var rng = World.Random;
             dec ??= global::Dec.Database<AgentDec>.Get("Human");
-            var taken = new HashSet<string>(World.Maps.SelectMany(m => m.GetSpawnedEntities<Human>()).Select(x => x.Name.First));
+            var taken = new HashSet<string>(World.Maps.SelectMany(m => m.GetSpawnedEntities<Human>())
+                .Concat(World.ExpeditionManager.Current?.MemberStates.Keys ?? Enumerable.Empty<Human>()).Select(x => x.Name.First));
             var free = FirstNames.Where(n => !taken.Contains(n)).ToList();
             string first = name ?? (free.Count > 0 ? free[rng.Next(free.Count)] : FirstNames[rng.Next(FirstNames.Length)]);
             string last = LastNames[rng.Next(LastNames.Length)];
@@ -274,7 +275,8 @@ namespace Ascent.Maps
         public Expedition Current { get; private set; }
         public List<Destination> AvailableDestinations { get; } = new List<Destination>();
 
-        /// <summary>Sends the members off: they leave the home map, travel, and then play on the destination map.</summary>
+        /// <summary>Sends the members off: the destination's map is made (its camps on it) and the
+        /// members leave home (state Executing); after the journey they play on that map (OnExpeditionMap).</summary>
         public void StartExpedition(Expedition expedition)
         {
             if (Current != null || expedition?.Destination == null || expedition.MemberStates.Count == 0) return;
@@ -286,6 +288,7 @@ namespace Ascent.Maps
                 if (h.IsSpawned) h.DeSpawn();
                 expedition.MemberStates[h] = Expedition.MemberState.Travelling;
             }
+            MakeMap(World.Active, expedition.Destination);
         }
 
         internal void Tick(World world)
@@ -296,18 +299,12 @@ namespace Ascent.Maps
             else if (e.State == Expedition.ExpeditionState.Returning && (e.Timer -= World.TickSeconds) <= 0) Return(world, e);
         }
 
-        private void Arrive(World world, Expedition e)
+        private static void MakeMap(World world, Destination dest)
         {
-            var dest = e.Destination;
             var map = new Map(world, 48, 48);
             map.Data.Destination = dest;
             dest.ExpeditionMap = map;
-            int i = 0;
-            foreach (var h in e.MemberStates.Keys.ToList())
-            {
-                h.Spawn(map, new Vector3(4.5f + i++, 0, 4.5f), false);
-                e.MemberStates[h] = Expedition.MemberState.OnSite;
-            }
+            world.Maps.Add(map);
             var camp = dest.Dec?.Camp;
             for (int c = 0; camp != null && c < dest.Dec.CampCount; c++)
             {
@@ -315,6 +312,17 @@ namespace Ascent.Maps
                 var spots = Enumerable.Range(0, 3).Select(k => (new Vector3I(30 + k * 2, 0, 30 + c * 6), Direction.South)).ToList();
                 g.Objective = new Objective_GuardArea { Bounds = new AabbI(new Vector3I(26, -24, 26 + c * 6), new Vector3I(12, 48, 8)) };
                 g.SpawnAgents(camp, map, spots, "camp");
+            }
+        }
+
+        private void Arrive(World world, Expedition e)
+        {
+            var map = e.Destination.ExpeditionMap;
+            int i = 0;
+            foreach (var h in e.MemberStates.Keys.ToList())
+            {
+                h.Spawn(map, new Vector3(4.5f + i++, 0, 4.5f), false);
+                e.MemberStates[h] = Expedition.MemberState.OnSite;
             }
             world.SetActiveMap(map);
             e.State = Expedition.ExpeditionState.OnExpeditionMap;

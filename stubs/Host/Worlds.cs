@@ -47,6 +47,7 @@ namespace Ascent.Worlds
             };
             Active = w;
             w.FactionManager.GetOrInitializeFaction(FactionDecOf.Player);
+            foreach (var d in global::Dec.Database<Ascent.AI.DestinationDec>.List) w.ExpeditionManager.AvailableDestinations.Add(new Ascent.AI.Destination(d));
             var home = new Map(w, width, depth);
             w.Maps.Add(home);
             w.HomeMap = home;
