@@ -910,6 +910,7 @@ namespace Ascent.Entities
                 drafted = value;
                 if (!value) { ClearTarget(); overwatch = null; }
                 owner.RefreshActiveTask();
+                if (Ascent.UI.Selection.IsSelected(owner)) Ascent.UI.GameUI.Instance?.ActionBar.SelectionChanged();
             }
         }
         public PostureType DesiredPosture { get; set; }
