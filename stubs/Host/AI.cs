@@ -74,6 +74,8 @@ namespace Ascent.AI
     public class TaskFight : Task
     {
         public Agent Target { get; }
+        /// <summary>Whether the fighter closes in when out of range (a drafted soldier holds his ground unless ordered).</summary>
+        public bool Chase { get; set; } = true;
         public TaskFight(Agent agent, Agent target) : base(agent) { Target = target; }
         public override bool CanComplete() => base.CanComplete() && Target != null && Target.IsSpawned && !Target.IsDeadOrDowned;
         public override string InfoReadoutString => "fighting " + Target?.ShortNameOrLabel;
@@ -89,11 +91,16 @@ namespace Ascent.AI
             {
                 var dummy = Vector3.Zero;
                 bool inRange = dist <= w.WeaponDec.Range * 0.9f && LineOfSight.IsVisibleTo(Agent, Target, Agent.Map, ref dummy);
-                if (!inRange) { if (!Agent.Combat.IsDrafted || Agent.Tasks.Count == 0) WalkTowards(Agent, Target.PositionWorld, dt, w.WeaponDec.Range * 0.8f); return false; }
+                if (!inRange)
+                {
+                    if (!Chase) return true;
+                    WalkTowards(Agent, Target.PositionWorld, dt, w.WeaponDec.Range * 0.8f);
+                    return false;
+                }
                 c.TryShoot(Target, dt);
                 return false;
             }
-            if (dist > 1.2f) { WalkTowards(Agent, Target.PositionWorld, dt, 1.0f); return false; }
+            if (dist > 1.2f) { if (!Chase && dist > 3f) return true; WalkTowards(Agent, Target.PositionWorld, dt, 1.0f); return false; }
             c.TryMelee(Target);
             return false;
         }
@@ -290,7 +297,9 @@ namespace Ascent.AI
         {
             task = null;
             if (agent.Map == null) return false;
-            float radius = Math.Max(Radius, agent.Combat.ActiveWeapon?.WeaponDec?.Range ?? 0);
+            bool hold = agent.Combat.IsDrafted;
+            float range = agent.Combat.CanShoot ? agent.Combat.ActiveWeapon.WeaponDec.Range : 2f;
+            float radius = hold ? range : Math.Max(Radius, range);
             if (agent.Combat.AttackTarget is Agent set && !set.IsDeadOrDowned && set.IsSpawned) { task = new TaskFight(agent, set); return true; }
             Agent best = null; float bestD = float.MaxValue;
             foreach (var o in agent.Map.GetSpawnedEntities<Agent>())
@@ -301,7 +310,7 @@ namespace Ascent.AI
                 if (d < radius && d < bestD && LineOfSight.IsVisibleTo(agent, o, agent.Map, ref hit)) { best = o; bestD = d; }
             }
             if (best == null) return false;
-            task = new TaskFight(agent, best);
+            task = new TaskFight(agent, best) { Chase = !hold };
             return true;
         }
     }
