@@ -105,7 +105,14 @@ namespace Dec
             if (value == null) { el.SetAttributeValue("null", "true"); return; }
             var type = value.GetType();
             if (type != declared && !Util.IsSimple(declared)) el.SetAttributeValue("class", type.FullName);
-            if (Util.IsSimple(type)) { el.Value = Util.Format(value); return; }
+            if (Util.IsSimple(type))
+            {
+                var text = Util.Format(value);
+                // Text that XML cannot hold (control characters) is kept as base64.
+                if (text.All(XmlConvert.IsXmlChar)) el.Value = text;
+                else { el.SetAttributeValue("encoding", "base64"); el.Value = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text)); }
+                return;
+            }
             if (value is Dec dec) { el.Value = dec.DecName ?? ""; return; }
             if (value is IDictionary dict)
             {
@@ -165,7 +172,8 @@ namespace Dec
             if (refId != null) return SharedInstance(refId);
             var cls = (string)el.Attribute("class");
             var type = cls != null ? Util.FindType(cls) ?? throw new Exception($"no type {cls}") : declared;
-            if (Util.IsSimple(type)) return Util.Parse(el.Value, type);
+            if (Util.IsSimple(type))
+                return Util.Parse((string)el.Attribute("encoding") == "base64" ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(el.Value)) : el.Value, type);
             if (typeof(Dec).IsAssignableFrom(type)) return el.Value.Length == 0 ? null : Database.Get(type, el.Value);
             if (type.IsArray)
             {

@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 using Ascent.Entities;
 
@@ -304,8 +306,12 @@ namespace AshForge.ModLoader
                 {
                     string text = null;
                     if (!Loader.Guard("save slot " + (slot.Key ?? "(unkeyed)") + " of " + ctx.ModId, () => text = slot.Save())) continue;
-                    var el = new XElement("Slot", new XAttribute("mod", ctx.ModId), new XAttribute("version", slot.Version), text ?? "");
+                    var el = new XElement("Slot", new XAttribute("mod", ctx.ModId), new XAttribute("version", slot.Version));
                     if (slot.Key != null) el.SetAttributeValue("key", slot.Key);
+                    // Text that XML cannot hold (control separators) is kept as base64.
+                    text ??= "";
+                    if (text.All(XmlConvert.IsXmlChar)) el.Value = text;
+                    else { el.SetAttributeValue("encoding", "base64"); el.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(text)); }
                     mods.Add(el);
                 }
             return mods;
@@ -319,7 +325,8 @@ namespace AshForge.ModLoader
                 foreach (var slot in ctx.Slots)
                 {
                     var el = saved.FirstOrDefault(s => (string)s.Attribute("mod") == ctx.ModId && (string)s.Attribute("key") == slot.Key);
-                    var info = el == null ? new ModSaveLoad(false, null, 0) : new ModSaveLoad(true, el.Value, (int)el.Attribute("version"));
+                    var text = el == null ? null : (string)el.Attribute("encoding") == "base64" ? Encoding.UTF8.GetString(Convert.FromBase64String(el.Value)) : el.Value;
+                    var info = el == null ? new ModSaveLoad(false, null, 0) : new ModSaveLoad(true, text, (int)el.Attribute("version"));
                     Loader.Guard("load slot " + (slot.Key ?? "(unkeyed)") + " of " + ctx.ModId, () => slot.Load(info));
                 }
         }
