@@ -22,6 +22,8 @@ namespace Example
         public ModContext Mod { get; private set; }
         /// <summary>Problems the dec loading met (also printed).</summary>
         public List<string> DecErrors => parser.Errors;
+        /// <summary>Whether the start loads the combat-core mod's stand-in (stubs/CoreMod) beside the mod; `--no-core` or RAF_NO_CORE=1 leaves it out.</summary>
+        public bool WithCore { get; set; } = System.Environment.GetEnvironmentVariable("RAF_NO_CORE") != "1";
 
         /// <summary>
         /// Starts the game: the game's decs, a small colony, the mod loaded and initialised by the
@@ -34,14 +36,15 @@ namespace Example
             Tree = new SceneTree();
 
             // The game's own content ships beside the host's assembly; the world is built from it.
-            parser.AddDirectory(Path.Combine(DirOf(typeof(World).Assembly), "Data"));
+            parser.AddDirectory(Ascent.Engine.GameContent.DataDir);
             parser.Resolve();
             Colony.Start(seed);
             // The game's scene: its root node with the input handlers, the camera and the UI.
             _ = Ascent.Engine.GameRoot.MainNode;
 
-            var asm = LoadModAssembly();
-            var mods = asm != null ? Loader.Load(new[] { asm }) : new List<ModContext>();
+            var asm = LoadModAssembly(ModAssembly);
+            var core = WithCore ? LoadModAssembly("CoreMod") : null;
+            var mods = Loader.Load(new[] { core, asm }.Where(a => a != null));
             Mod = mods.FirstOrDefault(m => m.ModId == ModAssembly);
             if (Mod == null)
                 Console.WriteLine("[example] the mod's class (RankAndFileMod, implementing IAshForgeModContext) is not in the build yet; the colony runs without it.");
@@ -55,9 +58,9 @@ namespace Example
 
         static string DirOf(Assembly a) => Path.GetDirectoryName(a.Location);
 
-        static Assembly LoadModAssembly()
+        static Assembly LoadModAssembly(string name)
         {
-            try { return Assembly.Load(new AssemblyName(ModAssembly)); }
+            try { return Assembly.Load(new AssemblyName(name)); }
             catch (Exception e) { Console.WriteLine("[example] mod assembly not loaded: " + e.Message); return null; }
         }
 
@@ -85,13 +88,16 @@ namespace Example
                     case "dev": Dev(rest); break;
                     case "key": Key(words.Skip(1).ToList()); break;
                     case "click": Click(rest); break;
+                    case "type": Type(rest); break;
+                    case "mouse": MouseLine(words.Skip(1).ToList()); break;
+                    case "drag": DragLine(rest); break;
                     case "ui": PrintUi(); break;
                     case "pawns": PrintPawns(); break;
                     case "save": Colony.Save(rest); Console.WriteLine("saved to " + rest); break;
                     case "load": Colony.Load(rest); Tree.Step(World.TickSeconds); Console.WriteLine("loaded " + rest); break;
                     case "quit": return false;
                     default:
-                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT | ui | pawns | save FILE | load FILE | quit");
+                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT [#N] | type TEXT | mouse left|right X Z [shift] [alt] | drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT | ui | pawns | save FILE | load FILE | quit");
                         break;
                 }
             }
@@ -171,17 +177,105 @@ namespace Example
             return Enum.Parse<Key>(w, true);
         }
 
-        /// <summary>Presses the visible button showing text (exact first, then the first that starts so).</summary>
+        /// <summary>Presses the visible button showing text (exact first, then the first that starts so);
+        /// "TEXT #N" takes the Nth such button. An open popup menu's item showing text goes first.</summary>
         public bool Click(string text)
         {
+            int nth = 1, hash = text.LastIndexOf(" #", StringComparison.Ordinal);
+            if (hash > 0 && int.TryParse(text[(hash + 2)..], out nth)) text = text[..hash].Trim(); else nth = 1;
+            if (Visible(Tree.Root).OfType<PopupMenu>().LastOrDefault() is PopupMenu menu)
+            {
+                var items = Enumerable.Range(0, menu.ItemCount).Where(k => !menu.IsItemSeparator(k)).ToList();
+                int i = items.FirstOrDefault(k => menu.GetItemText(k).Equals(text, StringComparison.OrdinalIgnoreCase),
+                    items.FirstOrDefault(k => menu.GetItemText(k).StartsWith(text, StringComparison.OrdinalIgnoreCase), -1));
+                if (i >= 0)
+                {
+                    string item = menu.GetItemText(i);
+                    menu.PressItem(i);
+                    Tree.Step(World.TickSeconds);
+                    Console.WriteLine("clicked menu item [" + item + "]");
+                    return true;
+                }
+            }
+            // A click beside an open menu closes it, as in the game.
+            foreach (var open in Visible(Tree.Root).OfType<PopupMenu>().ToList()) open.Hide();
             var buttons = Visible(Tree.Root).OfType<Button>().ToList();
-            var b = buttons.FirstOrDefault(x => x.Text.Trim().Equals(text, StringComparison.OrdinalIgnoreCase))
-                ?? buttons.FirstOrDefault(x => x.Text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
-            if (b == null) { Console.WriteLine("no visible button '" + text + "'"); return false; }
+            var exact = buttons.Where(x => x.Text.Trim().Equals(text, StringComparison.OrdinalIgnoreCase)).ToList();
+            var b = (exact.Count > 0 ? exact : buttons.Where(x => x.Text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase)).ToList())
+                .Skip(nth - 1).FirstOrDefault();
+            if (b == null) { Console.WriteLine("no visible button '" + text + "'" + (nth > 1 ? " #" + nth : "")); return false; }
             bool pressed = b.EmitPressed();
             Tree.Step(World.TickSeconds);
             Console.WriteLine(pressed ? "clicked [" + b.Text + "]" : "button [" + b.Text + "] is disabled");
             return pressed;
+        }
+
+        /// <summary>Types text into the field that has the keyboard focus, then presses Enter there.</summary>
+        void Type(string text)
+        {
+            if (Tree.Root.GuiGetFocusOwner() is not LineEdit edit) { Console.WriteLine("no text field has the focus"); return; }
+            edit.Text = text;
+            foreach (bool down in new[] { true, false })
+                Input.ParseInputEvent(new InputEventKey { Keycode = Godot.Key.Enter, PhysicalKeycode = Godot.Key.Enter, Pressed = down });
+            Tree.Step(World.TickSeconds);
+            Console.WriteLine("typed '" + text + "' + Enter");
+        }
+
+        static float Num(string w) => float.Parse(w, System.Globalization.CultureInfo.InvariantCulture);
+        static bool Has(List<string> words, string w) => words.Any(x => x.Equals(w, StringComparison.OrdinalIgnoreCase));
+
+        // A click of the left or right button on the map at world point (X, Z), through the game's
+        // own mouse input; Alt is held for it when asked. Then one game tick and frame.
+        void MouseLine(List<string> w)
+        {
+            if (w.Count < 3) { Console.WriteLine("mouse left|right X Z [shift] [alt]"); return; }
+            var button = w[0].Equals("right", StringComparison.OrdinalIgnoreCase) ? MouseButton.Right : MouseButton.Left;
+            bool alt = Has(w, "alt");
+            if (alt) Input.SetKeyPressed(Godot.Key.Alt, true);
+            Ascent.Engine.HostInput.Click(new Vector3(Num(w[1]), 0, Num(w[2])), button, Has(w, "shift"));
+            Input.SetKeyPressed(Godot.Key.Alt, false);
+            World.Active?.Tick();
+            Tree.Step(World.TickSeconds);
+            Console.WriteLine("mouse " + button + " at (" + w[1] + ", " + w[2] + ")");
+        }
+
+        // "drag X1 Z1 X2 Z2 [shift]": a left-button drag over the map (Shift held when asked);
+        // "drag TEXT to TEXT": a left-button drag on the screen from the control showing the first
+        // text to the one showing the second.
+        void DragLine(string rest)
+        {
+            var w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (w.Count >= 4 && w.Take(4).All(x => float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)))
+            {
+                bool shift = Has(w, "shift");
+                if (shift) Input.SetKeyPressed(Godot.Key.Shift, true);
+                Ascent.Engine.HostInput.Drag(new Vector3(Num(w[0]), 0, Num(w[1])), new Vector3(Num(w[2]), 0, Num(w[3])));
+                World.Active?.Tick();
+                Input.SetKeyPressed(Godot.Key.Shift, false);
+                Tree.Step(World.TickSeconds);
+                Console.WriteLine("dragged over the map (" + w[0] + ", " + w[1] + ") → (" + w[2] + ", " + w[3] + ")" + (shift ? " +shift" : ""));
+                return;
+            }
+            int to = rest.IndexOf(" to ", StringComparison.OrdinalIgnoreCase);
+            Control from = to > 0 ? ShowingText(rest[..to].Trim()) : null, onto = to > 0 ? ShowingText(rest[(to + 4)..].Trim()) : null;
+            if (from == null || onto == null) { Console.WriteLine("drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT (both shown on screen)"); return; }
+            Vector2 a = from.GetGlobalRect().GetCenter(), b = onto.GetGlobalRect().GetCenter();
+            InputEventMouse At(InputEventMouse e, Vector2 p) { e.Position = p; e.GlobalPosition = p; return e; }
+            Input.ParseInputEvent(At(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }, a));
+            for (int i = 1; i <= 4; i++)
+                Input.ParseInputEvent(At(new InputEventMouseMotion { ButtonMask = MouseButtonMask.Left }, a + (b - a) * (i / 4f)));
+            Input.ParseInputEvent(At(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false }, b));
+            Tree.Step(World.TickSeconds);
+            Console.WriteLine("dragged " + rest);
+        }
+
+        // The visible label or button whose text is so (exact first, then the first that starts so).
+        Control ShowingText(string text)
+        {
+            var shown = Visible(Tree.Root).OfType<Control>().Where(c => c is Label or Button).ToList();
+            string T(Control c) => (c is Label l ? l.Text : ((Button)c).Text).Trim();
+            return shown.FirstOrDefault(c => T(c).Equals(text, StringComparison.OrdinalIgnoreCase))
+                ?? shown.FirstOrDefault(c => T(c).StartsWith(text, StringComparison.OrdinalIgnoreCase));
         }
 
         // Nodes under n in tree order (all the way down when deep), leaving out whatever is hidden
@@ -205,6 +299,8 @@ namespace Example
             foreach (var win in Windows(Tree.Root))
             {
                 var texts = Contents(win).Select(TextOf).Where(t => t != null).ToList();
+                if (win is PopupMenu pm)
+                    texts.AddRange(Enumerable.Range(0, pm.ItemCount).Select(i => pm.IsItemSeparator(i) ? "-- " + pm.GetItemText(i) : "[" + pm.GetItemText(i) + "]"));
                 if (texts.Count == 0) continue;
                 shown++;
                 Console.WriteLine("window " + win.Name + " (" + win.GetType().Name + ")");

@@ -748,6 +748,8 @@ namespace Godot
                 while (focusable != null && focusable.FocusMode == Control.FocusModeEnum.None) focusable = focusable.GetParent() as Control;
                 SetFocus(focusable);
             }
+            // While the left button is held, the control it went down on takes the motion and the release.
+            if (mb is not { Pressed: true } && _mouseFocus != null && IsInstanceValid(_mouseFocus) && _mouseFocus.IsInsideTree()) target = _mouseFocus;
             for (Control? c = target; c != null && !_handled; c = c.GetParent() as Control)
             {
                 c.RaiseGuiInput(me);
