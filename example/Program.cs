@@ -6,9 +6,10 @@ namespace Example
 {
     public static class Program
     {
-        public static int Main()
+        public static int Main(string[] args)
         {
             var session = new Session();
+            if (Array.IndexOf(args, "--no-core") >= 0) session.WithCore = false;
             session.Start();
             session.Run(Console.In);
             return 0;
