@@ -97,7 +97,7 @@ namespace Example
                     case "load": Colony.Load(rest); Tree.Step(World.TickSeconds); Console.WriteLine("loaded " + rest); break;
                     case "quit": return false;
                     default:
-                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT [#N] | type TEXT | mouse left|right X Z [shift] [alt] | drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT | ui | pawns | save FILE | load FILE | quit");
+                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT [#N] | type TEXT | mouse left|right X Z [shift] [alt] | mouse left|right|double TEXT [shift] | drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT | ui | pawns | save FILE | load FILE | quit");
                         break;
                 }
             }
@@ -200,13 +200,17 @@ namespace Example
             // A click beside an open menu closes it, as in the game.
             foreach (var open in Visible(Tree.Root).OfType<PopupMenu>().ToList()) open.Hide();
             var buttons = Visible(Tree.Root).OfType<Button>().ToList();
-            var exact = buttons.Where(x => x.Text.Trim().Equals(text, StringComparison.OrdinalIgnoreCase)).ToList();
-            var b = (exact.Count > 0 ? exact : buttons.Where(x => x.Text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase)).ToList())
+            // A button without text of its own shows the labels inside it (e.g. a member row).
+            IEnumerable<string> Shows(Button x) => x.Text.Trim().Length > 0 ? new[] { x.Text.Trim() } : Visible(x).OfType<Label>().Select(l => l.Text.Trim());
+            string Shown(Button x) => string.Join(" ", Shows(x).Where(t => t.Length > 0));
+            var exact = buttons.Where(x => Shows(x).Any(t => t.Equals(text, StringComparison.OrdinalIgnoreCase))).ToList();
+            var b = (exact.Count > 0 ? exact : buttons.Where(x => Shows(x).Any(t => t.StartsWith(text, StringComparison.OrdinalIgnoreCase))).ToList())
                 .Skip(nth - 1).FirstOrDefault();
             if (b == null) { Console.WriteLine("no visible button '" + text + "'" + (nth > 1 ? " #" + nth : "")); return false; }
+            string shown = Shown(b);
             bool pressed = b.EmitPressed();
             Tree.Step(World.TickSeconds);
-            Console.WriteLine(pressed ? "clicked [" + b.Text + "]" : "button [" + b.Text + "] is disabled");
+            Console.WriteLine(pressed ? "clicked [" + shown + "]" : "button [" + shown + "] is disabled");
             return pressed;
         }
 
@@ -228,16 +232,40 @@ namespace Example
         // own mouse input; Alt is held for it when asked. Then one game tick and frame.
         void MouseLine(List<string> w)
         {
+            if (w.Count >= 2 && !float.TryParse(w[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)) { ScreenClick(w); return; }
             if (w.Count < 3) { Console.WriteLine("mouse left|right X Z [shift] [alt]"); return; }
             var button = w[0].Equals("right", StringComparison.OrdinalIgnoreCase) ? MouseButton.Right : MouseButton.Left;
             bool alt = Has(w, "alt");
+            var at = new Vector3(Num(w[1]), 0, Num(w[2]));
+            LookAt(at);
             if (alt) Input.SetKeyPressed(Godot.Key.Alt, true);
-            Ascent.Engine.HostInput.Click(new Vector3(Num(w[1]), 0, Num(w[2])), button, Has(w, "shift"));
+            Ascent.Engine.HostInput.Click(at, button, Has(w, "shift"));
             Input.SetKeyPressed(Godot.Key.Alt, false);
             World.Active?.Tick();
             Tree.Step(World.TickSeconds);
             Console.WriteLine("mouse " + button + " at (" + w[1] + ", " + w[2] + ")");
         }
+
+        // "mouse left|right|double TEXT [shift]": a click on the screen at the control showing TEXT
+        // (a label, a button or a tile named by the first line of its tooltip); double clicks twice.
+        void ScreenClick(List<string> w)
+        {
+            bool dbl = w[0].Equals("double", StringComparison.OrdinalIgnoreCase), shift = Has(w, "shift");
+            string text = string.Join(" ", w.Skip(1).Where(x => !x.Equals("shift", StringComparison.OrdinalIgnoreCase)));
+            var c = ShowingText(text);
+            if (c == null) { Console.WriteLine("nothing on screen shows '" + text + "'"); return; }
+            var at = c.GetGlobalRect().GetCenter();
+            var button = w[0].Equals("right", StringComparison.OrdinalIgnoreCase) ? MouseButton.Right : MouseButton.Left;
+            for (int k = 0; k < (dbl ? 2 : 1); k++)
+                foreach (bool down in new[] { true, false })
+                    Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = down, DoubleClick = down && k == 1, ShiftPressed = shift, Position = at, GlobalPosition = at });
+            Tree.Step(World.TickSeconds);
+            Console.WriteLine((dbl ? "double-clicked " : button + " click on ") + text + (shift ? " +shift" : ""));
+        }
+
+        // The view is brought over the spot first (as the player scrolls there), so the pointer is
+        // on the map, not on a panel.
+        static void LookAt(Vector3 p) => Ascent.UI.CameraManager.OverridePositionAndRotation(p, null, null, true);
 
         // "drag X1 Z1 X2 Z2 [shift]": a left-button drag over the map (Shift held when asked);
         // "drag TEXT to TEXT": a left-button drag on the screen from the control showing the first
@@ -248,8 +276,10 @@ namespace Example
             if (w.Count >= 4 && w.Take(4).All(x => float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)))
             {
                 bool shift = Has(w, "shift");
+                Vector3 p1 = new(Num(w[0]), 0, Num(w[1])), p2 = new(Num(w[2]), 0, Num(w[3]));
+                LookAt((p1 + p2) * 0.5f);
                 if (shift) Input.SetKeyPressed(Godot.Key.Shift, true);
-                Ascent.Engine.HostInput.Drag(new Vector3(Num(w[0]), 0, Num(w[1])), new Vector3(Num(w[2]), 0, Num(w[3])));
+                Ascent.Engine.HostInput.Drag(p1, p2);
                 World.Active?.Tick();
                 Input.SetKeyPressed(Godot.Key.Shift, false);
                 Tree.Step(World.TickSeconds);
@@ -272,8 +302,8 @@ namespace Example
         // The visible label or button whose text is so (exact first, then the first that starts so).
         Control ShowingText(string text)
         {
-            var shown = Visible(Tree.Root).OfType<Control>().Where(c => c is Label or Button).ToList();
-            string T(Control c) => (c is Label l ? l.Text : ((Button)c).Text).Trim();
+            var shown = Visible(Tree.Root).OfType<Control>().Where(c => c is Label or Button || IsTile(c)).ToList();
+            string T(Control c) => (c is Label l ? l.Text : c is Button bt ? bt.Text : c.TooltipText.Split('\n')[0]).Trim();
             return shown.FirstOrDefault(c => T(c).Equals(text, StringComparison.OrdinalIgnoreCase))
                 ?? shown.FirstOrDefault(c => T(c).StartsWith(text, StringComparison.OrdinalIgnoreCase));
         }
@@ -345,8 +375,13 @@ namespace Example
             Button b => "[" + b.Text + "]" + (b.Disabled ? " (disabled)" : ""),
             Label l when !string.IsNullOrWhiteSpace(l.Text) => l.Text,
             LineEdit e => "<" + e.Text + ">",
+            Control c when IsTile(c) => "{" + c.TooltipText.Split('\n')[0] + string.Concat(c.GetChildren().OfType<Panel>()
+                .Where(o => o.Visible && !o.Name.ToString().StartsWith('@') && o.Name.ToString().Length > 0).Select(o => " +" + o.Name)) + "}",
             _ => null,
         };
+
+        // A panel with a tooltip and no text of its own (a tile of a strip, an option dots button).
+        static bool IsTile(Control c) => c is Panel && !string.IsNullOrEmpty(c.TooltipText);
 
         public void PrintPawns()
         {
