@@ -22,8 +22,6 @@ namespace Example
         public ModContext Mod { get; private set; }
         /// <summary>Problems the dec loading met (also printed).</summary>
         public List<string> DecErrors => parser.Errors;
-        /// <summary>Whether the start loads the combat-core mod's stand-in (stubs/CoreMod) beside the mod; `--no-core` or RAF_NO_CORE=1 leaves it out.</summary>
-        public bool WithCore { get; set; } = System.Environment.GetEnvironmentVariable("RAF_NO_CORE") != "1";
 
         /// <summary>
         /// Starts the game: the game's decs, a small colony, the mod loaded and initialised by the
@@ -43,8 +41,9 @@ namespace Example
             _ = Ascent.Engine.GameRoot.MainNode;
 
             var asm = LoadModAssembly(ModAssembly);
-            var core = WithCore ? LoadModAssembly("CoreMod") : null;
-            var mods = Loader.Load(new[] { core, asm }.Where(a => a != null));
+            // The other mods' stand-ins (stubs/) load first, each unless left out (StandIns.cs).
+            var others = StandIns.Names.Where(n => n == "CoreMod" ? WithCore : StandIns.Loads(n)).Select(LoadModAssembly);
+            var mods = Loader.Load(others.Append(asm).Where(a => a != null));
             Mod = mods.FirstOrDefault(m => m.ModId == ModAssembly);
             if (Mod == null)
                 Console.WriteLine("[example] the mod's class (RankAndFileMod, implementing IAshForgeModContext) is not in the build yet; the colony runs without it.");
@@ -58,9 +57,9 @@ namespace Example
 
         static string DirOf(Assembly a) => Path.GetDirectoryName(a.Location);
 
-        static Assembly LoadModAssembly(string name)
+        static Assembly LoadModAssembly()
         {
-            try { return Assembly.Load(new AssemblyName(name)); }
+            try { return Assembly.Load(new AssemblyName(ModAssembly)); }
             catch (Exception e) { Console.WriteLine("[example] mod assembly not loaded: " + e.Message); return null; }
         }
 
