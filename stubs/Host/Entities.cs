@@ -209,7 +209,7 @@ namespace Ascent.Entities
         public string Nickname => Name.Nick ?? Name.First;
         public Map ActiveMap => Map;
         public AttackController Attack { get; }
-        public bool CanAcceptOrders => IsSpawned && !IsDeadOrDowned && Faction == FactionDecOf.Player && !Mental.InMentalState;
+        public bool CanAcceptOrders => IsSpawned && !IsDeadOrDowned && !Mental.InMentalState;
         public Entity Corpse => Health.IsDead ? this : null;
         public Loadout Loadout { get; }
         public MoodTracker Mood { get; }
@@ -1501,7 +1501,6 @@ namespace Ascent.Entities
             foreach (var b in bodyRenders) Skeleton.AddChild(b);
             animTree = new AgentAnimationTree { Name = "AnimationTree" };
             AddChild(animTree);
-            animTree.Setup(agent, agent.Dec?.AnimTree ?? global::Dec.Database<AnimTreeDec>.Get("Humanoid"));
         }
 
         /// <summary>What the agent holds and carries now (shown as attachments).</summary>
@@ -1518,6 +1517,8 @@ namespace Ascent.Entities
         internal void Step(double delta)
         {
             if (TrackedAgent == null) return;
+            // The tree is initialised on the rig's first frame, when every dec (mods' too) has loaded.
+            if (animTree.TreeDec == null) animTree.Setup(TrackedAgent, TrackedAgent.Dec?.AnimTree ?? global::Dec.Database<AnimTreeDec>.Get("Humanoid"));
             animTree.Advance(delta);
             _Process(delta);
         }

@@ -349,13 +349,20 @@ namespace Ascent.Maps
     public static class LineOfSight
     {
         public static bool IsVisibleTo(Agent from, Agent to, Map map, ref Vector3 hit)
-            => IsVisibleTo(from, to, map, to?.PositionWorld ?? default, (to as Human)?.Posture.GetCurrentPosture(), ref hit);
+            => from != null && Trace(from.PositionWorld, to?.PositionWorld ?? default, (to as Human)?.Posture.GetCurrentPosture(), map, ref hit);
 
-        /// <summary>Visible unless a sight-blocking structure stands between; a prone target is hidden beyond 25 tiles.</summary>
+        /// <summary>Could <paramref name="from"/>, standing at <paramref name="at"/> in <paramref name="posture"/>, and <paramref name="to"/> see each other?</summary>
         public static bool IsVisibleTo(Agent from, Agent to, Map map, Vector3 at, PostureType posture, ref Vector3 hit)
         {
-            if (from == null || map == null) return false;
-            var a = from.PositionWorld;
+            if (from == null || to == null) return false;
+            var toPosture = (to as Human)?.Posture.GetCurrentPosture();
+            return Trace(at, to.PositionWorld, posture == PostureTypeOf.Prone ? posture : toPosture, map, ref hit);
+        }
+
+        /// <summary>Visible unless a sight-blocking structure stands between; a prone body is hidden beyond 25 tiles.</summary>
+        private static bool Trace(Vector3 a, Vector3 at, PostureType posture, Map map, ref Vector3 hit)
+        {
+            if (map == null) return false;
             float dist = Geo.FlatDist(a, at);
             if (posture != null && posture == PostureTypeOf.Prone && dist > 25f) { hit = at; return false; }
             int steps = (int)Math.Ceiling(dist * 2);

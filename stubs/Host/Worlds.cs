@@ -52,6 +52,9 @@ namespace Ascent.Worlds
             w.Maps.Add(home);
             w.HomeMap = home;
             w.SetActiveMap(home);
+            // A ruined wall stub east of the colony site: the one piece of cover on the open ground.
+            var wall = global::Dec.Database<StaticEntityDec>.Get("Wall");
+            for (int z = 29; wall != null && z <= 32; z++) home.PlaceStructure(wall, new Vector3I(36, 0, z));
             _ = Ascent.Engine.GameRoot.MainNode;
             return w;
         }
