@@ -340,7 +340,7 @@ internal sealed class DecisionNode_Ambush : DecisionNode
             if (map == null) return res;
             // Every living, undowned agent of a faction hostile to the player counts, anywhere on
             // the active map.
-            foreach (var a in map.GetSpawnedEntities<Agent>().Where(a => !a.IsDeadOrDowned && a.Faction != FactionDecOf.Player && Ascent.Worlds.World.Active.FactionManager.GetRelationship(a.Faction, FactionDecOf.Player) == FactionRelationship.Enemy))
+            foreach (var a in map.GetSpawnedEntities<Agent>().Where(a => !a.IsDeadOrDowned && a.Faction != FactionDecOf.Player && Ascent.Worlds.World.Active.FactionManager.GetRelationship(a.Faction, FactionDecOf.Player) == FactionRelationship.Hostile))
             {
                 var p = a.PositionWorld;
                 // Every such hostile is passed as seen, so the kill-zone test does not depend on
