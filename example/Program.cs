@@ -8,8 +8,8 @@ namespace Example
     {
         public static int Main(string[] args)
         {
+            StandIns.Parse(args);
             var session = new Session();
-            if (Array.IndexOf(args, "--no-core") >= 0) session.WithCore = false;
             session.Start();
             session.Run(Console.In);
             return 0;
