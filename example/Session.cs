@@ -92,11 +92,12 @@ namespace Example
                     case "drag": DragLine(rest); break;
                     case "ui": PrintUi(); break;
                     case "pawns": PrintPawns(); break;
+                    case "pawn": PrintPawn(rest); break;
                     case "save": Colony.Save(rest); Console.WriteLine("saved to " + rest); break;
                     case "load": Colony.Load(rest); Tree.Step(World.TickSeconds); Console.WriteLine("loaded " + rest); break;
                     case "quit": return false;
                     default:
-                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT [#N] | type TEXT | mouse left|right X Z [shift] [alt] | mouse left|right|double TEXT [shift] | drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT | ui | pawns | save FILE | load FILE | quit");
+                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT [#N] | type TEXT | mouse left|right X Z [shift] [alt] | mouse left|right|double TEXT [shift] | drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT | ui | pawns | pawn NAME | save FILE | load FILE | quit");
                         break;
                 }
             }
@@ -381,6 +382,20 @@ namespace Example
 
         // A panel with a tooltip and no text of its own (a tile of a strip, an option dots button).
         static bool IsTile(Control c) => c is Panel && !string.IsNullOrEmpty(c.TooltipText);
+
+        /// <summary>One pawn in full: its line, traits, mood and timed mood effects.</summary>
+        public void PrintPawn(string name)
+        {
+            var all = Colony.Agents().ToList();
+            var a = all.FirstOrDefault(x => Colony.NameOf(x).Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? all.FirstOrDefault(x => Colony.NameOf(x).StartsWith(name, StringComparison.OrdinalIgnoreCase));
+            if (a == null) { Console.WriteLine("no pawn named " + name); return; }
+            Console.WriteLine("  " + Colony.Describe(a));
+            if (a is not Human h) return;
+            Console.WriteLine("  traits: " + string.Join(", ", h.Traits.GetAllTraits().Select(t => t.DecName)));
+            Console.WriteLine($"  mood {h.Mood.CurrentMood:0.00}; effects: "
+                + string.Join(", ", h.Mood.TimedEffects.Select(e => $"{e.Key.DecName} ({e.Value:0.#} h)")));
+        }
 
         public void PrintPawns()
         {
