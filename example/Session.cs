@@ -192,7 +192,7 @@ namespace Example
                 {
                     string item = menu.GetItemText(i);
                     menu.PressItem(i);
-                    Tree.Step(World.TickSeconds);
+                    Settle();
                     Console.WriteLine("clicked menu item [" + item + "]");
                     return true;
                 }
@@ -209,9 +209,16 @@ namespace Example
             if (b == null) { Console.WriteLine("no visible button '" + text + "'" + (nth > 1 ? " #" + nth : "")); return false; }
             string shown = Shown(b);
             bool pressed = b.EmitPressed();
-            Tree.Step(World.TickSeconds);
+            Settle();
             Console.WriteLine(pressed ? "clicked [" + shown + "]" : "button [" + shown + "] is disabled");
             return pressed;
+        }
+
+        // A few frames of Godot's loop with the game clock still, so what a click started settles
+        // (UI swaps free the replaced layer on a short timer).
+        void Settle()
+        {
+            for (int f = 0; f < 6; f++) Tree.Step(World.TickSeconds);
         }
 
         /// <summary>Types text into the field that has the keyboard focus, then presses Enter there.</summary>
