@@ -43,9 +43,10 @@ internal static class ModSound
             try
             {
                 string asm = Path.GetDirectoryName(typeof(ModSound).Assembly.Location);
-                // The sounds folder sits beside the assembly's folder, not inside it: for
-                // bin/Raf.dll it is Assets/Sounds next to bin.
-                return string.IsNullOrEmpty(asm) ? "" : Path.GetFullPath(Path.Combine(asm, "..", "Assets", "Sounds"));
+                // The sounds folder sits beside the assembly's folder (Assets/Sounds next to bin
+                // for bin/Raf.dll), else beside the assembly itself, as ModAssetsDir looks.
+                string up = string.IsNullOrEmpty(asm) ? "" : Path.GetFullPath(Path.Combine(asm, "..", "Assets", "Sounds"));
+                return up.Length == 0 || Directory.Exists(up) ? up : Path.Combine(asm, "Assets", "Sounds");
             }
             catch { return ""; }
         }
