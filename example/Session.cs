@@ -22,6 +22,8 @@ namespace Example
         public ModContext Mod { get; private set; }
         /// <summary>Problems the dec loading met (also printed).</summary>
         public List<string> DecErrors => parser.Errors;
+        /// <summary>Whether the start loads the combat-core mod's stand-in (stubs/CoreMod) beside the mod; `--no-core` or RAF_NO_CORE=1 leaves it out.</summary>
+        public bool WithCore { get; set; } = StandIns.Loads("CoreMod");
 
         /// <summary>
         /// Starts the game: the game's decs, a small colony, the mod loaded and initialised by the
@@ -57,9 +59,9 @@ namespace Example
 
         static string DirOf(Assembly a) => Path.GetDirectoryName(a.Location);
 
-        static Assembly LoadModAssembly()
+        static Assembly LoadModAssembly(string name)
         {
-            try { return Assembly.Load(new AssemblyName(ModAssembly)); }
+            try { return Assembly.Load(new AssemblyName(name)); }
             catch (Exception e) { Console.WriteLine("[example] mod assembly not loaded: " + e.Message); return null; }
         }
 
@@ -90,6 +92,7 @@ namespace Example
                     case "type": Type(rest); break;
                     case "mouse": MouseLine(words.Skip(1).ToList()); break;
                     case "drag": DragLine(rest); break;
+                    case "trigger": Trigger.Run(this, rest); break;
                     case "ui": PrintUi(); break;
                     case "pawns": PrintPawns(); break;
                     case "pawn": PrintPawn(rest); break;
