@@ -567,7 +567,8 @@ namespace Ascent.Entities
 
     public class TraitDec : global::Dec.Dec
     {
-        public float SelectionWeight { get; set; }
+        /// <summary>Chargen's weight; a trait whose dec names none rolls at weight 1.</summary>
+        public float SelectionWeight { get; set; } = 1f;
         public Dictionary<StatDec, float> StatMods { get; set; } = new Dictionary<StatDec, float>();
         public List<TraitDec> ConflictsWith { get; set; } = new List<TraitDec>();
         public float MoodOffset { get; set; }
