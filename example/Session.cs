@@ -139,7 +139,8 @@ namespace Example
             if (label.Length == 0)
             {
                 foreach (var c in DevMenu.Commands) Console.WriteLine($"  [{c.Category}] {c.Label}");
-                Console.WriteLine(DevMenu.Commands.Count + " dev commands");
+                Console.WriteLine(DevMenu.Commands.Count + " dev commands: " + string.Join(", ",
+                    DevMenu.Commands.GroupBy(c => c.Category).Select(g => g.Count() + " in [" + g.Key + "]")));
                 return;
             }
             var cmd = DevMenu.Find(label);
