@@ -91,7 +91,7 @@ namespace RankAndFile
                     var end = World.Active.Time.CurrentTime;
                     // Only a copy of the current time is advanced, assuming the time value is a
                     // struct. The world clock itself is not moved.
-                    end.AddTime(1.0, 0, 0, 0);                     // +1 in-game hour
+                    end.AddTime(0, 1.0, 0, 0);                     // +1 in-game hour
                     grp.Objective = new Ascent.AI.Objective_VisitBase(area, end) { Walk = true };
                 }
                 else
