@@ -205,7 +205,8 @@ namespace Example
             foreach (var open in Visible(Tree.Root).OfType<PopupMenu>().ToList()) open.Hide();
             var buttons = Visible(Tree.Root).OfType<Button>().ToList();
             // A button without text of its own shows the labels inside it (e.g. a member row).
-            IEnumerable<string> Shows(Button x) => x.Text.Trim().Length > 0 ? new[] { x.Text.Trim() } : Visible(x).OfType<Label>().Select(l => l.Text.Trim());
+            // A button showing nothing at all (an icon tile) goes by the first line of its tooltip.
+            IEnumerable<string> Shows(Button x) => x.Text.Trim().Length > 0 ? new[] { x.Text.Trim() } : Visible(x).OfType<Label>().Select(l => l.Text.Trim()).DefaultIfEmpty(Tip(x));
             string Shown(Button x) => string.Join(" ", Shows(x).Where(t => t.Length > 0));
             var exact = buttons.Where(x => Shows(x).Any(t => t.Equals(text, StringComparison.OrdinalIgnoreCase))).ToList();
             var b = (exact.Count > 0 ? exact : buttons.Where(x => Shows(x).Any(t => t.StartsWith(text, StringComparison.OrdinalIgnoreCase))).ToList())
@@ -314,13 +315,15 @@ namespace Example
         Control ShowingText(string text)
         {
             var shown = Visible(Tree.Root).OfType<Control>().Where(c => c is Label or Button || IsTile(c)).ToList();
-            string T(Control c) => (c is Label l ? l.Text : c is Button bt ? bt.Text : c.TooltipText.Split('\n')[0]).Trim();
+            string T(Control c) => (c is Label l ? l.Text : c is Button bt && bt.Text.Trim().Length > 0 ? bt.Text : Tip(c)).Trim();
             return shown.FirstOrDefault(c => T(c).Equals(text, StringComparison.OrdinalIgnoreCase))
                 ?? shown.FirstOrDefault(c => T(c).StartsWith(text, StringComparison.OrdinalIgnoreCase));
         }
 
         // Nodes under n in tree order (all the way down when deep), leaving out whatever is hidden
         // and all below it.
+        static string Tip(Control c) => (c.TooltipText ?? "").Split('\n')[0].Trim();
+
         static IEnumerable<Node> Visible(Node n, bool deep = true)
         {
             foreach (var c in n.GetChildren())
@@ -383,7 +386,7 @@ namespace Example
 
         static string TextOf(Node n) => n switch
         {
-            Button b => "[" + b.Text + "]" + (b.Disabled ? " (disabled)" : ""),
+            Button b => "[" + b.Text + "]" + (b.Text.Length == 0 && Tip(b).Length > 0 ? " " + Tip(b) : "") + (b.Disabled ? " (disabled)" : ""),
             Label l when !string.IsNullOrWhiteSpace(l.Text) => l.Text,
             LineEdit e => "<" + e.Text + ">",
             Control c when IsTile(c) => "{" + c.TooltipText.Split('\n')[0] + string.Concat(c.GetChildren().OfType<Panel>()
