@@ -400,7 +400,7 @@ namespace Ascent.UI
             LastSavedPath = path;
         }
 
-        /// <summary>Loads a save into a new world, activates its map, then hands the mods their slots.</summary>
+        /// <summary>Loads a save into a new world (CreateNew activates its map), then hands the mods their slots.</summary>
         public static World LoadFrom(string path)
         {
             if (!File.Exists(path)) path = Resolve(path);
@@ -410,7 +410,6 @@ namespace Ascent.UI
                 World.Close();
                 loaded = World.CreateNew(d.LoadedSeed, d.Bounds.X, d.Bounds.Z);
                 loaded.Restore(d);
-                loaded.ActivateMap();
             });
             return loaded;
         }
