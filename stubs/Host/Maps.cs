@@ -179,9 +179,10 @@ namespace Ascent.Maps
         internal int LoadedSeed;
         internal List<Human> LoadedHumans;
         internal List<ResearchItemDec> LoadedResearch;
+        internal List<SavedThing> LoadedThings;
 
-        /// <summary>Records the game: clock, map size, research done and the map's humans (shared, so
-        /// other records that name a human name the same one).</summary>
+        /// <summary>Records the game: clock, map size, research done, the map's humans (shared, so
+        /// other records that name a human name the same one) and its structures and loose items.</summary>
         public void Record(global::Dec.Recorder recorder)
         {
             bool write = recorder.Mode == global::Dec.Recorder.Direction.Write;
@@ -197,11 +198,31 @@ namespace Ascent.Maps
             recorder.Record(ref d, "Depth");
             recorder.Record(ref research, "Research");
             recorder.Shared().Record(ref humans, "Humans");
+            var things = write ? map?.GetSpawnedEntities<Entity>().Where(e => e is StaticEntity || e is Item { Holder: null })
+                .Select(e => new SavedThing(e)).ToList() ?? new List<SavedThing>() : null;
+            recorder.Record(ref things, "Things");
             if (!write)
             {
                 Bounds = new Vector3I(w, 1, d);
-                LoadedSeed = seed; LoadedTime = time; LoadedHumans = humans; LoadedResearch = research;
+                LoadedSeed = seed; LoadedTime = time; LoadedHumans = humans; LoadedResearch = research; LoadedThings = things;
             }
+        }
+    }
+
+    /// <summary>A structure or a loose item stack in a save: its dec, tile and stack count.</summary>
+    public class SavedThing
+    {
+        public EntityDec Dec; public int X, Z, Count = 1;
+        SavedThing() { }
+        internal SavedThing(Entity e) { Dec = e.Dec; var c = e.PositionWorld.ToMapSpace(); X = c.X; Z = c.Z; if (e is Item it) Count = it.StackCount; }
+        void Record(global::Dec.Recorder r) { r.Record(ref Dec, "Dec"); r.Record(ref X, "X"); r.Record(ref Z, "Z"); r.Record(ref Count, "Count"); }
+
+        /// <summary>Puts it back on the map, unless the new map already has the same thing on that tile.</summary>
+        internal void Place(Map map)
+        {
+            var cell = new Vector3I(X, 0, Z);
+            if (Dec is StaticEntityDec sd) { if (!map.EntitiesAt(cell).Any(e => e.Dec == sd)) map.PlaceStructure(sd, cell); }
+            else if (Dec is ItemDec id) map.SpawnItem(id, cell, Count);
         }
     }
 

@@ -68,7 +68,7 @@ namespace Ascent.Worlds
             Active = null;
         }
 
-        /// <summary>Puts what a read save holds into this fresh world: the clock, research and the humans.</summary>
+        /// <summary>Puts what a read save holds into this fresh world: the clock, research, the humans, structures and items.</summary>
         internal void Restore(SaveData data)
         {
             Time.Set(data.LoadedTime);
@@ -79,6 +79,7 @@ namespace Ascent.Worlds
                 FactionManager.GetOrInitializeFaction(h.Faction);
                 h.Spawn(HomeMap, HomeMap.Clamp(h.PositionWorld), h.Rotation, false);
             }
+            foreach (var t in data.LoadedThings ?? new List<SavedThing>()) t.Place(HomeMap);
         }
 
         /// <summary>Makes <paramref name="map"/> the map shown and played, then activates it.</summary>
