@@ -221,7 +221,13 @@ namespace AshForge.ModLoader
                     catch (Exception e) { Console.WriteLine("[loader] cannot construct " + t.FullName + ": " + (e.InnerException ?? e)); continue; }
                     var ctx = new ModContext(asm.GetName().Name);
                     Mods.Add(ctx);
-                    if (!Guard("Init of " + t.FullName, () => mod.Init(ctx))) { Mods.Remove(ctx); continue; }
+                    if (!Guard("Init of " + t.FullName, () => mod.Init(ctx)))
+                    {
+                        // A mod whose Init failed is not loaded: nothing it registered stays.
+                        Mods.Remove(ctx);
+                        DevMenu.Commands.RemoveAll(c => c.ModId == ctx.ModId);
+                        continue;
+                    }
                     loaded.Add(ctx);
                     Console.WriteLine($"[loader] {t.FullName} initialised (id={ctx.ModId}): {ctx.SaveSlotCount} save slots, {ctx.ScheduleCount} schedules, "
                         + $"{ctx.SubscriptionCount} subscriptions, {DevMenu.Commands.Count(c => c.ModId == ctx.ModId)} dev commands, {ctx.Toggles.Count} toggles.");
