@@ -1498,6 +1498,11 @@ namespace Ascent.Entities
             AddChild(Skeleton);
             attachmentContainer = new Node3D { Name = "Attachments" };
             AddChild(attachmentContainer);
+            // The right hand's bone and the container the held piece's render sits in.
+            Skeleton.AddBone("HandAttachment_R");
+            var rightEquip = new Node3D { Name = "RightEquip" };
+            attachmentContainer.AddChild(rightEquip);
+            rightEquip.AddChild(new Node3D { Name = "Container" });
             bodyRenders = new[] { new MeshInstance3D { Name = "Body" }, new MeshInstance3D { Name = "Head" } };
             foreach (var b in bodyRenders) Skeleton.AddChild(b);
             animTree = new AgentAnimationTree { Name = "AnimationTree" };
