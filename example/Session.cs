@@ -342,7 +342,7 @@ namespace Example
             int shown = 0;
             foreach (var win in Windows(Tree.Root))
             {
-                var texts = Contents(win).Select(TextOf).Where(t => t != null).ToList();
+                var texts = Contents(win).Prepend(win).Select(TextOf).Where(t => t != null).ToList();
                 if (win is PopupMenu pm)
                     texts.AddRange(Enumerable.Range(0, pm.ItemCount).Select(i => pm.IsItemSeparator(i) ? "-- " + pm.GetItemText(i) : "[" + pm.GetItemText(i) + "]"));
                 if (texts.Count == 0) continue;
