@@ -209,20 +209,23 @@ namespace Ascent.Maps
         }
     }
 
-    /// <summary>A structure or a loose item stack in a save: its dec, tile and stack count.</summary>
+    /// <summary>A structure or a loose item stack in a save: its dec, where it stands (as placed, not
+    /// snapped to a tile: the mod keys its standards by position), its facing and stack count.</summary>
     public class SavedThing
     {
-        public EntityDec Dec; public int X, Z, Count = 1;
+        public EntityDec Dec; public float X, Z, Yaw; public int Count = 1;
         SavedThing() { }
-        internal SavedThing(Entity e) { Dec = e.Dec; var c = e.PositionWorld.ToMapSpace(); X = c.X; Z = c.Z; if (e is Item it) Count = it.StackCount; }
-        void Record(global::Dec.Recorder r) { r.Record(ref Dec, "Dec"); r.Record(ref X, "X"); r.Record(ref Z, "Z"); r.Record(ref Count, "Count"); }
+        internal SavedThing(Entity e) { Dec = e.Dec; X = e.PositionWorld.X; Z = e.PositionWorld.Z; Yaw = e.Rotation.Y; if (e is Item it) Count = it.StackCount; }
+        void Record(global::Dec.Recorder r) { r.Record(ref Dec, "Dec"); r.Record(ref X, "X"); r.Record(ref Z, "Z"); r.Record(ref Yaw, "Yaw"); r.Record(ref Count, "Count"); }
 
-        /// <summary>Puts it back on the map, unless the new map already has the same thing on that tile.</summary>
+        /// <summary>Puts it back on the map, unless the new map already has the same thing there.</summary>
         internal void Place(Map map)
         {
-            var cell = new Vector3I(X, 0, Z);
-            if (Dec is StaticEntityDec sd) { if (!map.EntitiesAt(cell).Any(e => e.Dec == sd)) map.PlaceStructure(sd, cell); }
-            else if (Dec is ItemDec id) map.SpawnItem(id, cell, Count);
+            var at = new Vector3(X, 0, Z);
+            if (Dec == null || map.EntitiesAt(at.ToMapSpace()).Any(e => e.Dec == Dec && e.PositionWorld.DistanceTo(at) < 0.01f)) return;
+            var e = Dec.MakeEntity();
+            if (e is Item it) { it.StackCount = Count; if (it is Weapon w) w.FillAmmo(); }
+            if (e is StaticEntity || e is Item) e.Spawn(map, at, new Vector3(0, Yaw, 0), false);
         }
     }
 
