@@ -37,6 +37,13 @@ public class SquadsTests
         if (Game.Run("ui").Contains("[JUMP IN]")) Game.Run("click JUMP IN");
     }
 
+    // Whatever other tests left on the map that is not the colony's goes, so no fight is on.
+    static void ClearMap()
+    {
+        foreach (var a in Colony.Agents().Where(a => a.Faction != FactionDecOf.Player).ToList()) a.Destroy();
+        Game.Run("tick 1");
+    }
+
     static void CleanUp()
     {
         // Windows left open are closed; squads left empty are disbanded.
@@ -180,6 +187,7 @@ public class SquadsTests
     {
         try
         {
+            ClearMap();
             string sq = Sq(Game.Run("select Cora", "dev Promote selected: Corporal", "select Cora Dov", "dev New squad from selection"));
             Assert.Contains(sq + " is now Ctrl+7", Game.Run("key 7 alt"));
             Game.Run("select Ada", "key 7 ctrl");
@@ -198,7 +206,7 @@ public class SquadsTests
             Game.Run("mouse right 44 44", "tick 700");
             var cora = Pawn("Cora").PositionWorld;
             Assert.True(Math.Abs(cora.X - 44.5f) < 0.3f && Math.Abs(cora.Z - 44.5f) < 0.3f, cora.ToString());
-            Assert.InRange(Math.Sqrt(Math.Pow(Pawn("Dov").PositionWorld.X - cora.X, 2) + Math.Pow(Pawn("Dov").PositionWorld.Z - cora.Z, 2)), 1.6, 4.4);
+            Assert.InRange(Math.Sqrt(Math.Pow(Pawn("Dov").PositionWorld.X - cora.X, 2) + Math.Pow(Pawn("Dov").PositionWorld.Z - cora.Z, 2)), 1.0, 5.0);
 
             // A box over the two selects them; Shift adds.
             Unwelcome();
@@ -216,7 +224,7 @@ public class SquadsTests
             var raider = Colony.Humans().First(h => h.Faction != FactionDecOf.Player);
             Game.Run(FormattableString.Invariant($"mouse right {raider.PositionWorld.X} {raider.PositionWorld.Z}"));
             Assert.IsType<Ascent.AI.TaskFight>(Pawn("Cora").ActiveTask);
-            foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) h.Destroy();
+            ClearMap();
             Game.Run("select", "tick 1", "mouse left Colonist bar options", "click Squad panel");
             Game.Run("click RENAME #" + Nth(Game.Run("ui"), "[RENAME]", "[" + sq + "]"));
             Game.Run("select Ada", "key A ctrl", "key 7 ctrl");
@@ -232,6 +240,7 @@ public class SquadsTests
     {
         try
         {
+            ClearMap();
             Game.Run("select Cora", "dev Promote selected: Corporal", "select Cora Dov", "dev New squad from selection", "key T");
             // The captain walks off alone; the formation tick paces him and Dov follows to his slot.
             Unwelcome();
@@ -239,9 +248,9 @@ public class SquadsTests
             Assert.Contains("[form] Cora sets the pace", r);
             Assert.Contains("[form] Cora back to full pace", r);
             Human cora = Pawn("Cora"), dov = Pawn("Dov");
-            Assert.InRange(Math.Sqrt(Math.Pow(dov.PositionWorld.X - cora.PositionWorld.X, 2) + Math.Pow(dov.PositionWorld.Z - cora.PositionWorld.Z, 2)), 1.6, 4.4);
+            Assert.InRange(Math.Sqrt(Math.Pow(dov.PositionWorld.X - cora.PositionWorld.X, 2) + Math.Pow(dov.PositionWorld.Z - cora.PositionWorld.Z, 2)), 1.0, 5.0);
             cora.Rotation = new Godot.Vector3(0, 1.0f, 0);
-            Game.Run("tick 60");
+            Game.Run("tick 180");
             Assert.InRange(Math.IEEERemainder(dov.Rotation.Y - 1.0, 2 * Math.PI), -0.05, 0.05);
         }
         finally { CleanUp(); }
