@@ -97,10 +97,16 @@ public class DrillTests
             Assert.Contains("next drill: Fire & Cover", Game.Run("dev Cycle drill focus"));
             Assert.Contains("drill refused — Fire & Cover: Research Fire and Movement first (Combined needs none)",
                 Game.Run("select Greta Hale", "dev Begin drill"));
+            ResearchGates.Done = done;
+            while (Drill.Focus != DrillFocus.Combined) Game.Run("dev Cycle drill focus");
+            // The squad panel's DRILL NOW flashes the refusal: a squad of the Drill Master alone.
+            Assert.Contains("DRILL REFUSED — SELECT THE COLONISTS TO DRILL", Game.Run("select Greta", "dev Promote selected: Serg",
+                "dev Assign selected as Drill", "dev New squad", "select Greta", "click SQUADS", "click DRILL NOW", "ui"));
         }
         finally
         {
             ResearchGates.Done = done;
+            Game.Run("click CLOSE", "select Greta", "dev Disband selected's squad", "dev Demote / retire selected");
             while (Drill.Focus != DrillFocus.Combined) Game.Run("dev Cycle drill focus");
             Game.Run("select");
         }
