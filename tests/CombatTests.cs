@@ -23,11 +23,21 @@ public class CombatTests
 
     static IEnumerable<Human> Hostiles() => Colony.Humans().Where(h => h.Faction != FactionDecOf.Player && !h.Health.IsDead);
 
+    /// Puts Esme at (x, z) and Finn two metres east of her.
+    static void Place(float x, float z)
+    {
+        Pawn("Esme").PositionWorld = new Godot.Vector3(x, 0, z);
+        Pawn("Finn").PositionWorld = new Godot.Vector3(x + 2, 0, z);
+    }
+
     static string Sq(string log) => Regex.Match(log, @"created (Squad \d+)").Groups[1].Value;
 
     /// How often each tactical node has fired this session, from the dev report.
     static Dictionary<string, int> Fired()
         => Regex.Matches(Game.Run("dev Tactical nodes"), @"(\w+)=(\d+)").ToDictionary(m => m.Groups[1].Value, m => int.Parse(m.Groups[2].Value));
+
+    /// Near misses the projectile patches have credited this session, from the dev trigger.
+    static int NearMisses() => int.Parse(Regex.Match(Game.Run("trigger nearmiss"), @"near misses: credited=(\d+)").Groups[1].Value);
 
     /// Runs <paramref name="act"/> with the combat-core mod's capability withdrawn (the mod's
     /// own nodes and suppression store run), then puts it back.
@@ -45,12 +55,15 @@ public class CombatTests
         }
     }
 
-    /// Ends any fight: every hostile on the map dies and the engagement check closes it.
+    /// Ends any fight: every hostile on the map dies, the engagement check closes it, and the
+    /// bodies are cleared off the map.
     static string EndFight()
     {
         HealthTracker.debug_noDamage = false;
         foreach (var h in Hostiles().ToList()) h.Health.Kill();
-        return Game.Run("tick 250");
+        var r = Game.Run("tick 250");
+        foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) h.DeSpawn();
+        return r;
     }
 
     static void CleanUp()
@@ -62,7 +75,9 @@ public class CombatTests
             if (h.Combat.IsDrafted) h.Combat.IsDrafted = false;
             Game.Run("select " + n, "dev Disband selected's squad", "dev Demote / retire selected");
         }
-        Game.Run("select", "tick 1");
+        Place(28.5f, 32.5f);
+        Game.Run("select", "tick 800"); // suppression wears off
+
     }
 
     [Fact]
@@ -77,12 +92,15 @@ public class CombatTests
                 HealthTracker.debug_noDamage = true;
                 Game.Run("select Esme", "dev Promote selected: Corporal", "select Esme Finn", "dev New squad from selection", "key T");
                 Assert.True(Pawn("Finn").Combat.IsDrafted);
+                Place(37.5f, 34.5f); // by the end of the ruined wall, in the open
+                Pawn("Finn").PositionWorld = new Godot.Vector3(37.5f, 0, 42.5f);
+                Game.Run("tick 60");
+                Assert.True(Gain("HoldFormation") > 0);
                 var r = Game.Run("dev Spawn a raid", "dev Form hostile officer force", "tick 900");
                 Assert.Contains("hostile officer force formed", r);
                 Assert.Matches(@"SeekCover: rt:\d+ exposed to \d → cover [\d.]+ tiles away", r);
                 Assert.True(Gain("SeekCover") > 0);
                 Assert.True(Gain("ScreenCaptain") > 0);
-                Assert.True(Gain("HoldFormation") > 0);
                 Assert.Contains("instrumented 2 tree(s): Humanlike [squad nodes], HostileHumanlike [screen]", Game.Run("dev Tactical nodes"));
 
                 Game.Run("select Esme", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance");
@@ -97,5 +115,57 @@ public class CombatTests
             });
         }
         finally { EndFight(); CleanUp(); }
+    }
+
+    [Fact]
+    public void NearMissesPinAndDecayAndPinnedInTheOpenSeatsTheMoodAndShock()
+    {
+        try
+        {
+            WithoutCore(() =>
+            {
+                HealthTracker.debug_noDamage = true;
+                Game.Run("select Esme Finn", "dev New squad from selection", "key T", "select Esme");
+                Assert.Contains("Esme — squad Squad", Game.Run("dev Tactics readout"));
+                Assert.Matches(@"suppression Shaken \(36%\)", Game.Run("dev Suppress selected", "dev Tactics readout"));
+                Assert.Matches(@"suppression Pinned \(72%\)", Game.Run("dev Suppress selected", "dev Tactics readout"));
+                int pct = int.Parse(Regex.Match(Game.Run("tick 90", "dev Tactics readout"), @"suppression \w+ \((\d+)%\)").Groups[1].Value);
+                Assert.InRange(pct, 1, 71);
+
+                // Out in the open, far from the wall, when a raid comes into sight: no cover in reach.
+                int credited = NearMisses();
+                var r = Game.Run("dev Spawn a raid");
+                var at = Hostiles().Last().PositionWorld;
+                Place(at.X - 14, at.Z);
+                r += Game.Run("tick 120");
+                Assert.Contains("no cover in reach → drops prone in place", r);
+                Assert.Matches(@"caught in the open: rt:\d+ \(.*\) — discipline −0\.\d+ \(shock now 0\.\d+\)", r);
+                Assert.Contains("[decor] latch: Esme pinned in the open.", r);
+                Assert.Contains(Pawn("Esme").Mood.TimedEffects.Keys, m => m.DecName == "RankAndFile_Mood_PinnedInOpen");
+                Assert.True(NearMisses() > credited);
+            });
+        }
+        finally { EndFight(); CleanUp(); }
+    }
+
+    [Fact]
+    public void SuppressionLevelsScaleWithRankAndDrilledMenShakeItOffFaster()
+    {
+        Assert.Equal(SuppressionLevel.Calm, SuppressionPolicy.LevelOf(34.9, Rank.None, 0));
+        Assert.Equal(SuppressionLevel.Shaken, SuppressionPolicy.LevelOf(35, Rank.None, 0));
+        Assert.Equal(SuppressionLevel.Pinned, SuppressionPolicy.LevelOf(70, Rank.None, 0));
+        Assert.Equal(SuppressionLevel.Shaken, SuppressionPolicy.LevelOf(70, Rank.Corporal, 0));
+        var st = new SuppressionState();
+        for (int i = 0; i < 7; i++) SuppressionPolicy.AddNearMiss(st, 1);
+        Assert.Equal(SuppressionPolicy.Max, st.Value);
+
+        var t = new SuppressionTracker();
+        t.AddNearMiss("green", 2); t.AddNearMiss("drilled", 2);
+        t.DecayAll(1, id => id == "drilled" ? DrillEffects.SuppressionDecayMult(DrillFocus.FireAndCover) : DrillEffects.SuppressionDecayMult(null));
+        Assert.Equal(36 - SuppressionPolicy.DecayPerSecond, t.ValueOf("green"));
+        Assert.True(t.ValueOf("drilled") < t.ValueOf("green"));
+        t.DecayAll(10);
+        Assert.Equal(0, t.ValueOf("green"));
+        Assert.Equal(SuppressionLevel.Calm, t.LevelOf("green", Rank.None, 0));
     }
 }
