@@ -42,6 +42,9 @@ public class DrillTests
     {
         try
         {
+            // The captain sheet's Drill Master role.
+            Assert.Contains("Greta is now Drill Master — a dedicated NCO", Game.Run("select Greta", "dev Promote selected: Serg",
+                "dev Open captain sheet", "click MAKE DRILL MASTER", "tick 5", "click X"));
             string begin = Begin();
             Assert.Contains("drill: Combined, 1 trainee(s) under Sergeant Greta", begin);
             string before = Game.Run("select Hale", "dev Read combat");
