@@ -119,6 +119,38 @@ public class RecordsTests
         }
     }
 
+    [Fact]
+    public void ABossTakenCaptivePaysTheBountyWithoutHisKit()
+    {
+        Spawn("Cato", 32);
+        try
+        {
+            RecordsDev.CloseUi();
+            Game.Run("select Cato", "dev Promote selected: Sergeant", "select");
+            string r = RecordsDev.Trigger("intel 100");
+            string boss = r.Split("REVEALED #")[1].Split(": ")[1].Split(" holds")[0];
+            RecordsDev.Trigger("expedition 0 Cato");
+            HealthTracker.debug_noDamage = true;
+            try { Game.Run("tick 1900"); }
+            finally { HealthTracker.debug_noDamage = false; }
+            var officer = World.Active.ActiveMap.GetSpawnedEntities<Human>().First(h => h.Name.Nick == boss);
+            var blunt = Dec.Database<DamageTypeDec>.Get("Blunt");
+            for (int i = 0; i < 80 && !officer.Health.IsDowned && !officer.Health.IsDead; i++)
+                officer.Health.Damage(new DamageData { Amount = 2f, Type = blunt, HitPart = i % 2 == 0 ? "LeftLeg" : "RightLeg", ReportLabel = "test" });
+            Assert.True(officer.Health.IsDowned);
+            Assert.Contains("took 1 captive(s)", Game.Run("dev Take downed hostiles captive"));
+            r = Game.Run("tick 121");
+            Assert.Contains(boss + " captured (credit Cato)", r);
+            Assert.Contains("+400 Captaincy XP for Cato", r);
+            Assert.DoesNotContain("elite kit dropped", r);
+            foreach (var h in World.Active.ActiveMap.GetSpawnedEntities<Human>().Where(h => h.Faction != FactionDecOf.Player)) h.Health.Kill();
+            RecordsDev.Trigger("expreturn");
+            Game.Run("tick 2000");
+            Assert.Same(World.Active.HomeMap, World.Active.ActiveMap);
+        }
+        finally { Retire("Cato"); }
+    }
+
     /// Allied militia guarding an area, the squad drafted inside it, a raid beaten: the deed.
     static string FightBesideTheMilitia()
     {
