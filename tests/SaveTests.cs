@@ -52,8 +52,8 @@ public class SaveTests
             // A short fight fills the combat log; the dev lines fill the rest.
             Game.Run("select Ada Cora Dov", "key T", "trigger raid e 1", "tick 600", "select Ada Cora Dov", "key T",
                 "select Ada", "dev Promote selected: Serg", "dev +1000 Captaincy XP", "select Ada Cora Dov", "dev New squad from selection",
-                "trigger plant Ada ; claimstd Ada ; customdoc Ada HuntingRifle 3 ; cite Ada 1 ; engage Ada ; intel 500 ; drillmark Hale 2 12 ; closeui",
-                "select", "tick 5", "drag Hale 'Hale' to Cora 'Cora'", "save " + F("A"));
+                "trigger plant Ada ; claimstd Ada ; customdoc Ada HuntingRifle 3 ; cite Ada 1 ; engage Ada ; intel 500 ; drillmark Hale 2 12",
+                "select", "tick 5", "click JUMP IN", "drag Hale 'Hale' to Cora 'Cora'", "save " + F("A"));
             var loaded = Game.Run("load " + F("A"));
             foreach (var line in new[] { "save-data loaded: 1 officer(s)", "squads loaded: 1 squad(s)", "bar order loaded: ", "drill roster loaded: 1 drilled",
                 "custom doctrines loaded: 1", "[standards] loaded 1 claim(s)", "open bount(ies)", "combat log loaded (existed=True)" })

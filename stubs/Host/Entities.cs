@@ -260,7 +260,7 @@ namespace Ascent.Entities
             int spare = weapon?.Ammo != null ? Inventory.GetStoredQuantity(weapon.Ammo) : 0;
             var apparel = write ? Inventory.EquippedApparel.Select(a => a.ApparelDec).ToList() : null;
             var injuries = write ? (Health as ComplexHealthTracker)?.AllInjuries.ToList() : null;
-            bool drafted = Combat.IsDrafted;
+            bool drafted = Combat.IsDrafted, dead = Health.IsDead;
             float mood = Mood.CurrentMood;
             r.Record(ref first, "First"); r.Record(ref last, "Last"); r.Record(ref nick, "Nick");
             r.Record(ref dec, "Dec"); r.Record(ref faction, "Faction"); r.Record(ref arch, "Archetype");
@@ -268,7 +268,7 @@ namespace Ascent.Entities
             r.Record(ref traits, "Traits"); r.Record(ref skills, "Skills");
             r.Record(ref weapon, "Weapon"); r.Record(ref ammo, "Ammo"); r.Record(ref spare, "SpareAmmo");
             r.Record(ref apparel, "Apparel"); r.Record(ref injuries, "Injuries");
-            r.Record(ref drafted, "Drafted"); r.Record(ref mood, "Mood");
+            r.Record(ref drafted, "Drafted"); r.Record(ref mood, "Mood"); r.Record(ref dead, "Dead");
             if (write) return;
             SetDec(dec); Faction = faction; ArchetypeDec = arch;
             Health = new ComplexHealthTracker(this, dec?.Health ?? new HealthProps());
@@ -284,6 +284,7 @@ namespace Ascent.Entities
             }
             foreach (var a in apparel ?? new List<ApparelDec>()) GiveApparel(a);
             foreach (var i in injuries ?? new List<Injury>()) ((ComplexHealthTracker)Health).AllInjuries.Add(i);
+            if (dead) Health.LoadDead();
             Mood.Set(mood);
             if (drafted) Combat.IsDrafted = true;
         }
@@ -714,6 +715,9 @@ namespace Ascent.Entities
         }
 
         public virtual void Tick(double dt) { }
+
+        /// <summary>A corpse read from a save: dead, with no death to report again.</summary>
+        internal void LoadDead() { IsDead = true; IsDowned = false; }
 
         protected void Report(DamageData data, float dealt)
         {

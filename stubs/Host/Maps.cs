@@ -181,7 +181,7 @@ namespace Ascent.Maps
         internal List<ResearchItemDec> LoadedResearch;
         internal List<SavedThing> LoadedThings;
 
-        /// <summary>Records the game: clock, map size, research done, the map's humans (shared, so
+        /// <summary>Records the game: clock, map size, research done, the map's humans and corpses (shared, so
         /// other records that name a human name the same one) and its structures and loose items.</summary>
         public void Record(global::Dec.Recorder recorder)
         {
@@ -192,7 +192,7 @@ namespace Ascent.Maps
             int w = write ? map?.Width ?? Bounds.X : 0, d = write ? map?.Depth ?? Bounds.Z : 0, seed = world?.Seed ?? 0;
             recorder.Record(ref seed, "Seed");
             var research = write ? world?.ResearchManager.Completed.ToList() ?? new List<ResearchItemDec>() : null;
-            var humans = write ? map?.GetSpawnedEntities<Human>().Where(h => !h.Health.IsDead).ToList() ?? new List<Human>() : null;
+            var humans = write ? map?.GetSpawnedEntities<Human>().ToList() ?? new List<Human>() : null;
             recorder.Record(ref time, "Time");
             recorder.Record(ref w, "Width");
             recorder.Record(ref d, "Depth");

@@ -68,14 +68,14 @@ namespace Ascent.Worlds
             Active = null;
         }
 
-        /// <summary>Puts what a read save holds into this fresh world: the clock, research, the humans, structures and items.</summary>
+        /// <summary>Puts what a read save holds into this fresh world: the clock, research, the humans (the dead as corpses), structures and items.</summary>
         internal void Restore(SaveData data)
         {
             Time.Set(data.LoadedTime);
             foreach (var r in data.LoadedResearch ?? new List<ResearchItemDec>()) ResearchManager.Complete(r, true);
             foreach (var h in data.LoadedHumans ?? new List<Human>())
             {
-                if (h == null || h.Health.IsDead) continue;
+                if (h == null) continue;
                 FactionManager.GetOrInitializeFaction(h.Faction);
                 h.Spawn(HomeMap, HomeMap.Clamp(h.PositionWorld), h.Rotation, false);
             }
