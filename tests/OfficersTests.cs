@@ -40,6 +40,7 @@ public class OfficersTests
 
     internal static void CleanUp()
     {
+        _ = Game.Session;
         foreach (var n in new[] { "Ada", "Bram" })
         {
             var h = Pawn(n);
@@ -80,15 +81,17 @@ public class OfficersTests
     {
         _ = Game.Session;
         var map = World.Active.ActiveMap;
-        var extra = Enumerable.Range(0, 4).Select(i => map.SpawnHuman("Rec" + i, FactionDecOf.Player, new Vector3I(10 + 2 * i, 0, 50))).ToList();
+        // Enough colonists that one captain per 6 gives more than one per 8.
+        int n = Colony.Humans().Count(h => h.Faction == FactionDecOf.Player), k = 0;
+        while ((n + k) / 6 == (n + k) / 8) k++;
+        var extra = Enumerable.Range(0, k).Select(i => map.SpawnHuman("Rec" + i, FactionDecOf.Player, new Vector3I(10 + 2 * i, 0, 50))).ToList();
         try
         {
             var r = Game.Run("select Ada", "dev Promote selected: Corporal", "dev Complete Officer Commission", "dev Complete Field Command", "tick 120", "dev List officers");
             Assert.Contains("FieldCommand completed via the game's ResearchManager (IsTechUnlocked=True", r);
             Assert.Contains(World.Active.ResearchManager.Completed, d => d.DecName == "FieldCommand");
-            // 12 colonists at one captain per 6.
-            Assert.Contains("/2, NCOs", r);
-            Assert.Contains("colonists=12", r);
+            Assert.Contains("/" + (n + k) / 6 + ", NCOs", r);
+            Assert.Contains("colonists=" + (n + k), r);
             Assert.Contains("Officer Commission research", Game.Run("dev Toggle Officer Commission research"));
             Game.Run("dev Toggle Officer Commission research");
         }
@@ -137,7 +140,23 @@ public class OfficersTests
     // a while, and other areas' panels may be up); it clears the selection once none is left.
     internal static void CloseWindows()
     {
+        _ = Game.Session;
         for (int i = 0; i < 4; i++) Game.Run("key Escape", "tick 5");
+    }
+
+    // No window up, no hostile left on the map, and no engagement open: an open one closes on the
+    // first engagement tick after the hostiles it saw are gone, so one is seen, then all go.
+    internal static void ClearField()
+    {
+        CloseWindows();
+        var map = World.Active.ActiveMap;
+        var raiders = Dec.Database<FactionDec>.Get("Raiders");
+        map.SpawnHuman("Yan", raiders, new Vector3I(60, 0, 60));
+        Game.Run("tick 120");
+        var fm = World.Active.FactionManager;
+        foreach (var a in map.GetSpawnedEntities<Agent>())
+            if (a.Faction != FactionDecOf.Player && fm.GetRelationship(a.Faction, FactionDecOf.Player) == FactionRelationship.Hostile) a.DeSpawn();
+        Game.Run("tick 240");
     }
 
     // What the game printed while it ran act (a death comes from the game, not from a typed line).
@@ -171,6 +190,7 @@ public class OfficersTests
     {
         try
         {
+            ClearField();   // no respec during a fight
             Game.Run("select Ada", "dev Promote selected: Sergeant", "dev Max out selected officer", "dev Open captain sheet", "tick 5");
             // Two staged, reset, one staged and accepted: only that one is taken.
             Game.Run("click STEADY HAND", "tick 5", "click SELECT", "tick 5", "click DEADEYE", "tick 5", "click SELECT", "tick 5", "click RESET", "tick 5");
@@ -191,15 +211,15 @@ public class OfficersTests
     [Fact]
     public void AnOfficersDeathHandsTheSquadToTheAideWithTheLossMoods()
     {
-        _ = Game.Session;
+        CleanUp();
         var ivo = World.Active.ActiveMap.SpawnHuman("Ivo", FactionDecOf.Player, new Vector3I(31, 0, 28));
         try
         {
             var r = Game.Run("select Ivo", "dev Promote selected: Sergeant", "select Ivo Bram", "dev New squad from selection",
                 "select Bram", "dev Open squad roster", "tick 5", "click APPOINT SELECTED MEMBER AS AIDE", "tick 5");
-            Assert.Contains("[succession] Bram is now aide to Ivo", r);
+            Assert.True(r.Contains("[succession] Bram is now aide to Ivo"), r);
             r = Captured(() => ivo.Health.Kill()) + Game.Run("tick 20");
-            Assert.Contains("[succession] Bram takes over Squad", r);
+            Assert.True(r.Contains("[succession] Bram takes over Squad"), r);
             Assert.Contains("[succession] Bram is confirmed Sergeant.", r);
             Assert.Equal(Rank.Sergeant, Rec("Bram")!.Rank);
             Assert.Contains(Pawn("Ada").Mood.TimedEffects.Keys, m => m.DecName.StartsWith("RankAndFile_Mood_CaptainLost_", StringComparison.Ordinal));

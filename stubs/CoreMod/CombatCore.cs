@@ -51,7 +51,6 @@ namespace CombatCore
             public List<Vector3> Round;
             public int Next;
             public double KillZone, Until;
-            public float Health;
             public Task Issued;
         }
 
@@ -83,6 +82,7 @@ namespace CombatCore
                 ["Guarding"] = (Func<object, bool>)(o => Doing(o, "guard")),
                 ["Patrolling"] = (Func<object, bool>)(o => Doing(o, "patrol")),
                 ["HoldingFire"] = (Func<object, bool>)(o => Doing(o, "holdfire")),
+                // A man holding fire who is hit springs the ambush.
                 ["NoteHit"] = (Action<object, object, double>)((victim, attacker, dealt) => { if (victim is Human h && Doing(h, "holdfire")) Spring(jobs[h].Party); }),
                 ["SuppressionOf"] = (Func<string, double>)(id => id != null && suppression.TryGetValue(id, out var v) ? v : 0),
                 ["AddSuppression"] = (Action<string, double>)AddSuppression,
@@ -153,7 +153,7 @@ namespace CombatCore
         static string HoldFire(IReadOnlyList<object> pawns, double killZone)
         {
             var party = new Party();
-            foreach (var h in Ready(pawns)) Start(h, new Job { Kind = "holdfire", KillZone = killZone, Health = h.Health.HealthRatio }, party);
+            foreach (var h in Ready(pawns)) Start(h, new Job { Kind = "holdfire", KillZone = killZone }, party);
             return party.Men.Count == 0 ? "nobody ready to hold fire" : null;
         }
 
@@ -225,7 +225,7 @@ namespace CombatCore
                         }
                         break;
                     case "holdfire":
-                        if (j.Party.Men.Any(m => NearestHostile(m, (float)j.KillZone) != null) || h.Health.HealthRatio < j.Health) Spring(j.Party);
+                        if (j.Party.Men.Any(m => NearestHostile(m, (float)j.KillZone) != null)) Spring(j.Party);
                         else if (j.Issued == null || idle) Issue(h, j, new TaskCombatIdle(h, 1e6));
                         break;
                     case "suppress":
