@@ -66,14 +66,13 @@ public class RecordsTests
 
             // The sources: Field Intelligence, a scout set from the board, a captive under interrogation.
             Research("RankAndFile_FieldIntelligence", true);
-            string intel = RecordsDev.Trigger("bounties");
-            Assert.Contains("COMMAND  ·  INTELLIGENCE", Game.Run("ui"));
+            Assert.Contains("COMMAND  ·  INTELLIGENCE", Game.Run("select Rexa", "tick 2", "click SQUADS", "tick 2", "click INTEL", "tick 2", "ui"));
             Game.Run("select Rolf", "click ASSIGN SELECTED", "tick 2");
             Assert.Contains("Rolf · fieldcraft", Game.Run("ui"));
             var captive = World.Active.HomeMap.SpawnHuman("Vask", Dec.Database<FactionDec>.Get("Raiders"), new Vector3I(4, 0, 4));
             captive.Health.Kill();   // a corpse is no captive
             Assert.Contains("[chains] took 0 captive(s)", Game.Run("dev Take downed hostiles captive"));
-            intel = RecordsDev.Trigger("intel");
+            string intel = RecordsDev.Trigger("intel");
             Assert.Contains("research True", intel);
             Assert.Contains("scout fieldcraft ", intel);
             Assert.DoesNotContain("scout fieldcraft -", intel);
@@ -92,6 +91,7 @@ public class RecordsTests
             Game.Run("click CLOSE", "tick 2");
 
             // The expedition: the boss is planted on the camp's map, and his death pays.
+            RecordsDev.CloseUi();
             r = RecordsDev.Trigger("expedition 0 Rexa Rolf") + Game.Run("tick 1900");
             Assert.Contains("[bounty] planted #", r);
             Assert.Contains("Target sighted: " + boss, r);
