@@ -133,6 +133,11 @@ public class SaveTests
         // Every line goes to the console and the log file.
         var line = r.Split('\n').First(l => l.Contains("[dev] snapshot → ")).Trim();
         Assert.Contains(line["RankAndFile ".Length..], File.ReadAllText(Path.Combine(LogDir, "rankandfile.log")));
+        // ModSound's log: one line per sound id in a session.
+        var played = typeof(RankAndFileMod).Assembly.GetType("RankAndFile.ModSound")!.GetMethod("Played", BindingFlags.NonPublic | BindingFlags.Static)!;
+        played.Invoke(null, new object[] { "RaF", name });
+        played.Invoke(null, new object[] { "RaF", name });
+        Assert.Single(File.ReadAllLines(Path.Combine(Path.GetTempPath(), "ashforge_sounds.log")), l => l.EndsWith(" RaF " + name));
         var before = File.Exists(theme) ? File.GetLastWriteTimeUtc(theme) : DateTime.MinValue;
         Game.Run("select Ada", "dev Dump UI theme metrics", "select");
         Assert.True(File.GetLastWriteTimeUtc(theme) > before);
