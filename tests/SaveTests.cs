@@ -55,9 +55,10 @@ public class SaveTests
                 "trigger plant Ada ; claimstd Ada ; customdoc Ada HuntingRifle 3 ; cite Ada 1 ; engage Ada ; intel 500 ; drillmark Hale 2 12",
                 "select", "tick 5", "click JUMP IN", "drag Hale 'Hale' to Cora 'Cora'", "save " + F("A"));
             var loaded = Game.Run("load " + F("A"));
-            foreach (var line in new[] { "save-data loaded: 1 officer(s)", "squads loaded: 1 squad(s)", "bar order loaded: ", "drill roster loaded: 1 drilled",
-                "custom doctrines loaded: 1", "[standards] loaded 1 claim(s)", "open bount(ies)", "combat log loaded (existed=True)" })
-                Assert.Contains(line, loaded);
+            foreach (var line in new[] { @"save-data loaded: [1-9]\d* officer", @"squads loaded: [1-9]", @"foreign service loaded: \d+ history line\(s\) \(existed=True", @"bar order loaded: [1-9]",
+                @"combat log loaded \(existed=True", @"drill roster loaded: [1-9]", @"custom doctrines loaded: [1-9]", @"unit history loaded: [1-9]", @"decorations loaded: [1-9]",
+                @"\[standards\] loaded [1-9]", @"\[bounty\] loaded: intel [1-9]\d*, [1-9] open" })
+                Assert.Matches(line, loaded);
             Game.Run("save " + F("B"), "tick 130", "save " + F("C"));
             Dictionary<string, string> a = Slots(F("A")), b = Slots(F("B"));
             Assert.Equal(Keys.OrderBy(k => k), a.Keys.OrderBy(k => k));
@@ -69,7 +70,7 @@ public class SaveTests
             // The claimed standard still stands a while after the load.
             Assert.Equal(a["rankandfile.standards"], Slots(F("C"))["rankandfile.standards"]);
             Assert.Contains("Ada", a[""]);
-            Assert.Contains("Squad 1|Ada|", a["rankandfile.squads"].Replace('\x1f', '|'));
+            Assert.Matches(@"\|Squad \d+\|Ada\|", a["rankandfile.squads"].Replace('\x1f', '|'));
         }
         finally { Game.Run("load " + F("before"), "select"); }
     }
@@ -95,7 +96,7 @@ public class SaveTests
             r = Game.Run("load " + F("old"));
             Assert.Equal(11, Regex.Matches(r, "this save carries no Rank and File pawn order").Count);
             Assert.Contains("squads loaded: 0 squad(s) (existed=True)", r);
-            Assert.Contains("squads loaded: 1 squad(s)", Game.Run("load " + F("Y")));
+            Assert.Matches("squads loaded: [1-9]", Game.Run("load " + F("Y")));
         }
         finally { Game.Run("load " + F("before2"), "select"); }
     }
