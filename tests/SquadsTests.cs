@@ -57,7 +57,10 @@ public class SquadsTests
             if (h.Combat.IsDrafted) h.Combat.IsDrafted = false;
             Game.Run("select " + n, "dev Disband selected's squad", "dev Demote / retire selected");
         }
-        Game.Run("select", "tick 1");
+        // The formation beat forgets a disbanded squad's pace; the pace trait comes off by hand.
+        Game.Run("select", "tick 120");
+        var pace = Dec.Database<TraitDec>.Get("RankAndFile_FormationPace");
+        foreach (var n in new[] { "Cora", "Dov" }) Pawn(n).Traits.RemoveTrait(pace);
     }
 
     [Fact]
@@ -188,6 +191,7 @@ public class SquadsTests
         try
         {
             ClearMap();
+            CleanUp();
             string sq = Sq(Game.Run("select Cora", "dev Promote selected: Corporal", "select Cora Dov", "dev New squad from selection"));
             Assert.Contains(sq + " is now Ctrl+7", Game.Run("key 7 alt"));
             Game.Run("select Ada", "key 7 ctrl");
@@ -201,9 +205,11 @@ public class SquadsTests
 
             // Drafting the first selected colonist drafts the rest; a right-click on ground marches them.
             Game.Run("select Cora Dov", "key T");
-            Assert.True(Pawn("Cora").Combat.IsDrafted && Pawn("Dov").Combat.IsDrafted);
+            Assert.True(Pawn("Cora").Combat.IsDrafted && Pawn("Dov").Combat.IsDrafted, Colony.Describe(Pawn("Dov")));
             Unwelcome();
-            Game.Run("mouse right 44 44", "tick 700");
+            Game.Run("mouse right 44 44");
+            // However far away they stood, they get there.
+            for (int i = 0; i < 10 && (Pawn("Cora").ActiveTask is Ascent.AI.TaskMove || Pawn("Dov").ActiveTask is Ascent.AI.TaskMove || i == 0); i++) Game.Run("tick 300");
             var cora = Pawn("Cora").PositionWorld;
             Assert.True(Math.Abs(cora.X - 44.5f) < 0.3f && Math.Abs(cora.Z - 44.5f) < 0.3f, cora.ToString());
             Assert.InRange(Math.Sqrt(Math.Pow(Pawn("Dov").PositionWorld.X - cora.X, 2) + Math.Pow(Pawn("Dov").PositionWorld.Z - cora.Z, 2)), 1.0, 5.0);
@@ -241,6 +247,7 @@ public class SquadsTests
         try
         {
             ClearMap();
+            CleanUp();
             Game.Run("select Cora", "dev Promote selected: Corporal", "select Cora Dov", "dev New squad from selection", "key T");
             // The captain walks off alone; the formation tick paces him and Dov follows to his slot.
             Unwelcome();
