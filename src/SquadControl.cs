@@ -34,6 +34,7 @@ namespace RankAndFile
         public static void Install(ModContext ctx, SquadRoster roster)
         {
             _roster = roster;
+            SquadSettings.Declare(ctx);
 
             Harmony harmony = new Harmony("ashforge.rankandfile.squadcontrol");
             // PatchAll applies every Harmony-attributed class in this assembly, including the

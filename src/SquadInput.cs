@@ -48,7 +48,7 @@ internal static class SquadInput
     {
         try
         {
-            HandleSelectAllHotkey();
+            if (SquadTunables.SelectAll) HandleSelectAllHotkey();
             UpdateDrag();
         }
         catch (Exception e) { Log.Warn($"[squad] tick error: {e.Message}"); }
@@ -183,7 +183,7 @@ internal static class SquadInput
     internal static void ArmDrag()
     {
         Node3D? main = GameRoot.MainNode;
-        if (main == null) return;
+        if (main == null || !SquadTunables.DragBox) return;
         _armed = true;
         _dragging = false;
         // The start point uses the same viewport space as UnprojectPosition and the overlay, so

@@ -202,6 +202,12 @@ public class SquadsTests
             Game.Run("key A ctrl");
             Assert.Equal(Colony.Humans().Count(h => h.Faction == FactionDecOf.Player), Selection.Entities.Count());
             Assert.Equal(focus, CameraManager.Focus);
+            // The mod's select_all setting turns Ctrl+A off.
+            var selectAll = Game.Session.Mod.Toggles.Single(t => t.Key == "select_all");
+            selectAll.Bool = false;
+            Game.Run("select Ada", "key A ctrl");
+            selectAll.Bool = true;
+            Assert.Single(Selection.Entities);
 
             // Drafting the first selected colonist drafts the rest; a right-click on ground marches them.
             Game.Run("select Cora Dov", "key T");
