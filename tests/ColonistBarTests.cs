@@ -39,8 +39,12 @@ internal static class RecordsDev
         Console.SetOut(sw);
         try
         {
-            File.WriteAllText(Example.Trigger.FilePath, line + "\n");
-            typeof(RankAndFileMod).GetMethod("RunDevTrigger", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(mod, null);
+            // The file lies in the shared temp folder: another process's mod may take it first.
+            for (int i = 0; i < 5 && !sw.ToString().Contains("[dev] trigger: "); i++)
+            {
+                File.WriteAllText(Example.Trigger.FilePath, line + "\n");
+                typeof(RankAndFileMod).GetMethod("RunDevTrigger", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(mod, null);
+            }
         }
         finally { Console.SetOut(old); }
         return sw.ToString() + Game.Run("tick 1");
@@ -196,6 +200,10 @@ public class ColonistBarTests
         var shown = (HashSet<string>)TutorialsField("Shown").GetValue(null)!;
         var queued = (List<string>)TutorialsField("Queued").GetValue(null)!;
         var show = typeof(RankAndFileMod).Assembly.GetType("RankAndFile.Tutorials")!.GetMethod("Show", BindingFlags.Public | BindingFlags.Static)!;
+        // The Squads card starts unseen, whatever opened the squad panel before this test.
+        shown.Remove("RankAndFile_Squads"); queued.Remove("RankAndFile_Squads");
+        ((List<TutorialDec>)typeof(TutorialManager).GetField("unlocked", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!)
+            .RemoveAll(t => t.DecName == "RankAndFile_Squads");
         var before = TutorialManager.UnlockedTutorials.Count();
         try
         {
@@ -211,9 +219,16 @@ public class ColonistBarTests
             Assert.Contains("RankAndFile_Squads", queued);
             Assert.Equal(before, TutorialManager.UnlockedTutorials.Count());
             Game.Run("key Escape", "tick 2");
-            // The tick surfaces the queued card once the manual is shut and the floor has passed.
-            TutorialsField("_last").SetValue(null, null);
-            string r = Game.Run("tick 121");
+            // Once the manual is shut each tutorial tick past the floor surfaces one queued card, in
+            // queue order, until this one's turn.
+            string r = "";
+            for (int i = 0; i < 10 && !r.Contains("[tutorial] showed RankAndFile_Squads."); i++)
+            {
+                TutorialsField("_last").SetValue(null, null);
+                string t = Game.Run("tick 120");
+                Assert.True(t.Split("[tutorial] showed").Length <= 2, t);
+                r += t;
+            }
             Assert.Contains("[tutorial] showed RankAndFile_Squads.", r);
             Assert.Contains(TutorialManager.UnlockedTutorials, t => t.DecName == "RankAndFile_Squads");
             Assert.Equal(1, TutorialManager.UnlockedTutorials.Count(t => t.DecName == "RankAndFile_Squads"));

@@ -170,22 +170,24 @@ namespace Ascent.Worlds
             return f;
         }
 
-        /// <summary>The relationship value of a towards b: set value, else start value, plus temporary ones.</summary>
+        /// <summary>The relationship value of a towards b: the latest temporary relationship while it
+        /// lasts, else the set value, else the start value.</summary>
         internal int ValueOf(FactionDec a, FactionDec b)
         {
             if (a == null || b == null) return 0;
             if (a == b) return 100;
-            var fa = GetOrInitializeFaction(a);
-            int v;
-            if (!fa.Relations.TryGetValue(b, out v))
-            {
-                if (a.StartRelations != null && a.StartRelations.TryGetValue(b, out var s)) v = s;
-                else if (b.StartRelations != null && b.StartRelations.TryGetValue(a, out var s2)) v = s2;
-                else v = Math.Min(a.DefaultRelation, b.DefaultRelation);
-            }
+            int v = BaseOf(a, b);
             foreach (var t in temporary)
-                if ((t.a == a && t.b == b) || (t.a == b && t.b == a)) v += t.value;
+                if ((t.a == a && t.b == b) || (t.a == b && t.b == a)) v = t.value;
             return Math.Clamp(v, -100, 100);
+        }
+
+        private int BaseOf(FactionDec a, FactionDec b)
+        {
+            if (GetOrInitializeFaction(a).Relations.TryGetValue(b, out int v)) return v;
+            if (a.StartRelations != null && a.StartRelations.TryGetValue(b, out var s)) return s;
+            if (b.StartRelations != null && b.StartRelations.TryGetValue(a, out var s2)) return s2;
+            return Math.Min(a.DefaultRelation, b.DefaultRelation);
         }
 
         public FactionRelationship GetRelationship(FactionDec a, FactionDec b)
@@ -203,13 +205,10 @@ namespace Ascent.Worlds
         {
             if (a == null || b == null || a == b) return;
             if (a.NoRelationshipChange || b.NoRelationshipChange) return;
-            int v = Math.Clamp(ValueOf(a, b) - TemporaryOf(a, b) + delta, -100, 100);
+            int v = Math.Clamp(BaseOf(a, b) + delta, -100, 100);
             GetOrInitializeFaction(a).Relations[b] = v;
             GetOrInitializeFaction(b).Relations[a] = v;
         }
-
-        private int TemporaryOf(FactionDec a, FactionDec b)
-            => temporary.Where(t => (t.a == a && t.b == b) || (t.a == b && t.b == a)).Sum(t => t.value);
 
         public IEnumerable<FactionDec> FactionsWithRelationship(FactionRelationship relationship, FactionDec of)
             => Dec.Database<FactionDec>.List.Where(f => f != of && GetRelationship(of, f) == relationship);
