@@ -103,8 +103,10 @@ public class CombatTests
                 Assert.True(Gain("ScreenCaptain") > 0);
                 Assert.Contains("instrumented 2 tree(s): Humanlike [squad nodes], HostileHumanlike [screen]", Game.Run("dev Tactical nodes"));
 
+                var at = Hostiles().Last().PositionWorld;
+                Place(at.X - 14, at.Z); // out in the open, short of the kill zone
                 Game.Run("select Esme", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance");
-                Game.Run("select Finn", "dev Suppress selected", "dev Suppress selected", "tick 60");
+                Game.Run("select Finn", "dev Suppress selected", "dev Suppress selected", "dev Suppress selected", "tick 60");
                 Assert.True(Gain("Ambush") > 0);
                 Assert.True(Gain("Suppressed") > 0);
                 r = EndFight();
@@ -167,5 +169,141 @@ public class CombatTests
         t.DecayAll(10);
         Assert.Equal(0, t.ValueOf("green"));
         Assert.Equal(SuppressionLevel.Calm, t.LevelOf("green", Rank.None, 0));
+    }
+
+    /// One colonist's combat record from the dev trigger: kills, downs, hits, dealt, taken, battles.
+    static double[] Record(string name)
+    {
+        var m = Regex.Match(Game.Run("trigger record " + name), @"kills (\d+) downs (\d+) hunts \d+ hits (\d+) dealt ([\d.]+) taken ([\d.]+) battles (\d+)");
+        return m.Success ? Enumerable.Range(1, 6).Select(i => double.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray() : new double[6];
+    }
+
+    static string Capture(Action act)
+    {
+        var old = Console.Out; var sw = new System.IO.StringWriter();
+        Console.SetOut(sw);
+        try { act(); } finally { Console.SetOut(old); }
+        return sw.ToString();
+    }
+
+    /// One hit through the game's damage path, even while the no-damage switch keeps the fight harmless.
+    static void Hit(Human victim, object? source, float amount, string part)
+    {
+        bool was = HealthTracker.debug_noDamage;
+        HealthTracker.debug_noDamage = false;
+        try { victim.Health.Damage(new DamageData { Amount = amount, Type = global::Dec.Database<DamageTypeDec>.Get("Bullet"), Source = source!, HitPart = part }); }
+        finally { HealthTracker.debug_noDamage = was; }
+    }
+
+    [Fact]
+    public void TheDamageAndKillPatchesFillTheRecordClosedPerBattle()
+    {
+        try
+        {
+            HealthTracker.debug_noDamage = true;
+            var esme0 = Record("Esme"); var finn0 = Record("Finn");
+            Assert.Contains("[fight] engagement opened", Game.Run("dev Spawn a raid"));
+            var raiders = Hostiles().Reverse().Take(2).ToList();
+            object rifle = (object?)Pawn("Esme").Inventory.PrimaryWeapon ?? Pawn("Esme");
+            Hit(raiders[0], rifle, 200, "LeftLeg");
+            foreach (var part in new[] { "LeftLeg", "RightLeg", "RightLeg" }) Hit(raiders[1], rifle, part == "LeftLeg" ? 34 : 22, part);
+            Assert.True(raiders[1].Health.IsDowned);
+            Hit(Pawn("Finn"), (object?)raiders[1].Inventory.PrimaryWeapon ?? raiders[1], 5, "LeftArm");
+            var esme = Record("Esme");
+            Assert.Equal(new[] { 1.0, 1, 4, 278 }, esme.Take(4).Zip(esme0, (a, b) => a - b));
+            Assert.Equal(5, Record("Finn")[4] - finn0[4]);
+            Assert.Equal(esme0[5], esme[5]);
+            var r = EndFight();
+            Assert.Contains("[fight] engagement over — won", r);
+            Assert.Equal(esme0[5] + 1, Record("Esme")[5]);
+        }
+        finally { EndFight(); CleanUp(); }
+    }
+
+    [Fact]
+    public void EngagementsCreditTheSquadAVeteranUnitAndItsLoss()
+    {
+        var temps = new List<Human>();
+        try
+        {
+            var sq = Sq(Game.Run("select Esme Finn", "dev New squad from selection"));
+            var r = Game.Run("select Esme", "dev Stage an engagement", "dev Stage an engagement");
+            Assert.Contains("[fight] staged engagement for " + sq + " (dev).", r);
+            Assert.Contains("[fight] engagement over — won, committed 2", r);
+            Assert.Contains("[fight] " + sq + " came through it (2 engagement(s)).", r);
+            r = Game.Run("dev Stage a LOST engagement");
+            Assert.Contains("[fight] engagement over — lost", r);
+            Assert.Contains("[dispatch] VETERAN UNIT — " + sq + " has earned its name — 3 engagements together.", r);
+            Assert.Contains("(4 engagement(s), veteran unit)", Game.Run("dev Stage a LOST engagement"));
+
+            // A veteran unit whose every man dies is lost.
+            var map = World.Active.HomeMap;
+            foreach (var n in new[] { "Uli", "Vik" }) temps.Add(map.SpawnHuman(n, FactionDecOf.Player, new Godot.Vector3I(20 + temps.Count, 0, 20)));
+            var lost = Sq(Game.Run("select Uli Vik", "dev New squad from selection"));
+            Game.Run("select Uli", "dev Stage an engagement", "dev Stage an engagement", "dev Stage an engagement");
+            r = Capture(() => { foreach (var t in temps) t.Health.Kill(); });
+            Assert.Contains("[dispatch] UNIT LOST — " + lost, r);
+        }
+        finally
+        {
+            foreach (var t in temps) t.DeSpawn();
+            CleanUp();
+        }
+    }
+
+    [Fact]
+    public void AnEngagementsEndAwardsDecorationsAndATendThatSavesAManIsALifesaver()
+    {
+        try
+        {
+            var sq = Sq(Game.Run("select Esme Finn", "dev New squad from selection"));
+            var before = Game.Run("select Esme", "dev Tactics readout");
+            var r = Game.Run("dev Stage an engagement");
+            Assert.Contains("[dispatch] DECORATIONS · " + sq.ToUpperInvariant() + " — ", r);
+            Assert.Matches(@"\[history\] " + sq + ": (Battle honour|.* for Esme)", r);
+            Assert.Matches(@"\[decor\] " + sq + ": Esme: Combat Action", r);
+            Assert.Contains("DISPATCH  ·  DECORATIONS · " + sq.ToUpperInvariant(), Game.Run("ui"));
+
+            // Finn goes down; Esme, of his squad, tends him and he gets back on his feet.
+            var finn = Pawn("Finn");
+            float need = finn.Health.CurrentHealth - 28; // just under the downing line
+            Hit(finn, null, need / 2, "LeftLeg"); Hit(finn, null, need / 2, "RightLeg");
+            Assert.True(finn.Health.IsDowned);
+            Pawn("Esme").Tasks.Enqueue(new TaskTendInjuries(Pawn("Esme"), finn), true);
+            r = Game.Run("tick 2400");
+            Assert.Contains("[decor] latch: Esme treated Finn (down).", r);
+            Assert.False(finn.Health.IsDowned);
+            Assert.Contains("Lifesaver: Esme", r);
+        }
+        finally { CleanUp(); }
+    }
+
+    [Fact]
+    public void AnNcoWhoCameThroughPinnedEarnsAFieldCommission()
+    {
+        try
+        {
+            WithoutCore(() =>
+            {
+                HealthTracker.debug_noDamage = true;
+                var sq = Sq(Game.Run("select Esme", "dev Promote selected: Corporal", "select Esme Finn", "dev New squad from selection", "key T"));
+                Game.Run("dev Spawn a raid");
+                var at = Hostiles().Last().PositionWorld;
+                Place(at.X - 14, at.Z);
+                Assert.Contains("[decor] latch: Esme pinned in the open.", Game.Run("tick 120"));
+                var r = EndFight();
+                Assert.Contains("[commission] judged Corporal Esme: alive=True standing=True broke=False pinned=True", r);
+                Assert.Contains("Corporal Esme fought on pinned down and came through standing — +300 Captaincy XP", r);
+                Assert.Contains("[history] " + sq + ": ", r);
+                var ui = Game.Run("ui");
+                int at2 = ui.IndexOf("DISPATCH  ·  FIELD COMMISSION · " + sq.ToUpperInvariant(), StringComparison.Ordinal);
+                Assert.True(at2 >= 0);
+                int n = Regex.Matches(ui[..at2], Regex.Escape("[OPEN]")).Count + 1;
+                ui = Game.Run("click OPEN #" + n, "ui");
+                Assert.Matches(@"CAPTAIN SHEET · CORPORAL\n\s+Esme", ui);
+                Game.Run("key Escape");
+            });
+        }
+        finally { EndFight(); CleanUp(); }
     }
 }
