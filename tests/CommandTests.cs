@@ -4,6 +4,7 @@ using System.Linq;
 using Ascent.AI;
 using Ascent.Entities;
 using Ascent.Worlds;
+using Example;
 using Godot;
 using RankAndFile;
 using Xunit;
@@ -12,31 +13,46 @@ using static RankAndFile.Tests.OfficersTests;
 namespace RankAndFile.Tests;
 
 /// Command: the aura and presence moods, Command points and cooldowns, the command deck and its
-/// tactics, with the combat-core stand-in linked (the example's default) and without it — on Ada
-/// and Bram, and a hostile spawned for the test and taken away after.
+/// tactics, with the combat-core stand-in linked (the example's default) and without it — on an
+/// officer Una and a soldier Tam spawned fresh for each test (unhurt by other areas' fights), and a
+/// hostile; all taken away after.
 public class CommandTests
 {
     const string Capabilities = "ashforge.native.capabilities", CoreKey = "ashforge.combat/core@1";
 
     static IEnumerable<string> Moods(Human h) => h.Mood.TimedEffects.Keys.Select(m => m.DecName);
 
-    // Ada a drafted Sergeant at full Command mid-map, Bram drafted two metres from her, no hostile on the map.
+    // Una a drafted Sergeant at full Command mid-map, Tam drafted two metres from her, no hostile on the map.
     static void Officer(string rank = "Sergeant")
     {
         // A clear field: hostiles left on the map would spring the ambush and draw the patrol.
         ClearField();
-        CleanUp();
-        Game.Run("select Ada", "dev Promote selected: " + rank, "dev Max out selected officer");
-        Pawn("Ada").PositionWorld = new Vector3(30.5f, 0, 30.5f);
-        Pawn("Bram").PositionWorld = new Vector3(32.5f, 0, 30.5f);
-        foreach (var n in new[] { "Ada", "Bram" }) Pawn(n).Combat.IsDrafted = true;
-        Game.Run("select Ada", "tick 30");
+        Gone();
+        var map = World.Active.ActiveMap;
+        foreach (var (n, x) in new[] { ("Una", 30), ("Tam", 32) })
+        {
+            var h = map.SpawnHuman(n, FactionDecOf.Player, new Vector3I(x, 0, 30));
+            h.GiveWeapon(Dec.Database<WeaponDec>.Get("HuntingRifle"), 2);
+            h.Combat.IsDrafted = true;
+        }
+        Game.Run("select Una", "dev Promote selected: " + rank, "dev Max out selected officer", "tick 30");
+    }
+
+    // Una retired, both taken off the map.
+    static void Gone()
+    {
+        foreach (var h in Colony.Humans().Where(h => Colony.NameOf(h) is "Una" or "Tam").ToList())
+        {
+            if (Colony.NameOf(h) == "Una") Game.Run("select Una", "dev Demote / retire selected");
+            h.DeSpawn();
+        }
+        Game.Run("select", "tick 1");
     }
 
     static Human Hostile(float dx)
     {
-        var ada = Pawn("Ada");
-        var at = new Vector3I((int)(ada.PositionWorld.X + dx), 0, (int)ada.PositionWorld.Z);
+        var una = Pawn("Una");
+        var at = new Vector3I((int)(una.PositionWorld.X + dx), 0, (int)una.PositionWorld.Z);
         return World.Active.ActiveMap.SpawnHuman("Zed", Dec.Database<FactionDec>.Get("Raiders"), at);
     }
 
@@ -46,20 +62,23 @@ public class CommandTests
         try
         {
             Officer();
-            Registry.TryTakePerk(Rec("Ada")!.AgentId, "steady_hand", out _);
-            // The presence mood is refreshed every 400 clock seconds; the aura scans every 15 ticks.
+            Registry.TryTakePerk(Rec("Una")!.AgentId, "steady_hand", out _);
+            // A dedicated NCO Drill Master brings the chain-of-command mood.
+            Assert.Contains("Dedicated NCO", Game.Run("dev Assign selected as Drill Master"));
+            // The presence moods are refreshed every 400 clock seconds; the aura scans every 15 ticks.
             Game.Run("tick 420");
-            var bram = Pawn("Bram");
-            Assert.Contains(AuraSpecs.UnderCommandDec, Traits(bram));
-            Assert.Contains(Traits(bram), t => t.StartsWith("RankAndFile_PerkAura_", StringComparison.Ordinal));
-            Assert.Contains("RankAndFile_Mood_CaptainPresent_Sergeant", Moods(bram));
+            var tam = Pawn("Tam");
+            Assert.Contains(AuraSpecs.UnderCommandDec, Traits(tam));
+            Assert.Contains(Traits(tam), t => t.StartsWith("RankAndFile_PerkAura_", StringComparison.Ordinal));
+            Assert.Contains("RankAndFile_Mood_CaptainPresent_Sergeant", Moods(tam));
+            Assert.Contains("RankAndFile_Mood_ChainOfCommand", Moods(tam));
             // Undrafted, the officer projects nothing: the trait and the share leave on the next scan.
-            Pawn("Ada").Combat.IsDrafted = false;
+            Pawn("Una").Combat.IsDrafted = false;
             Game.Run("tick 30");
-            Assert.DoesNotContain(AuraSpecs.UnderCommandDec, Traits(bram));
-            Assert.DoesNotContain(Traits(bram), t => t.StartsWith("RankAndFile_PerkAura_", StringComparison.Ordinal));
+            Assert.DoesNotContain(AuraSpecs.UnderCommandDec, Traits(tam));
+            Assert.DoesNotContain(Traits(tam), t => t.StartsWith("RankAndFile_PerkAura_", StringComparison.Ordinal));
         }
-        finally { CleanUp(); Game.Run("tick 30"); }
+        finally { Gone(); Game.Run("tick 30"); }
     }
 
     [Fact]
@@ -69,25 +88,25 @@ public class CommandTests
         {
             Officer();
             var r = Game.Run("key H");
-            Assert.Contains("Ada ordered Rally (−15 Command, +20 XP).", r);
+            Assert.Contains("Una ordered Rally (−15 Command, +20 XP).", r);
             // On cooldown the deck's button is shut and the key does nothing.
             Assert.Contains("[RALLY   H   15] (disabled)", Game.Run("ui"));
             Assert.DoesNotContain("ordered Rally", Game.Run("key H"));
             // 600 ticks are 600 clock seconds: 6 of the mod's tuned seconds (100 clock seconds each).
-            Rec("Ada")!.CommandCurrent = 0;
+            Rec("Una")!.CommandCurrent = 0;
             Game.Run("tick 600");
-            double outOfCombat = Rec("Ada")!.CommandCurrent;
+            double outOfCombat = Rec("Una")!.CommandCurrent;
             Assert.Contains("in-combat", Game.Run("dev Toggle in-combat"));
-            Rec("Ada")!.CommandCurrent = 0;
+            Rec("Una")!.CommandCurrent = 0;
             Game.Run("tick 600");
-            double inCombat = Rec("Ada")!.CommandCurrent;
+            double inCombat = Rec("Una")!.CommandCurrent;
             Game.Run("dev Toggle in-combat");
             Assert.InRange(outOfCombat, 14, 16);
             Assert.InRange(inCombat, 6.5, 8.5);
             Game.Run("tick 1800");
             Assert.Contains("ordered Rally", Game.Run("key H"));
         }
-        finally { CleanUp(); }
+        finally { Gone(); }
     }
 
     [Fact]
@@ -101,36 +120,36 @@ public class CommandTests
             foreach (var s in new[] { "SERGEANT", "COMMAND", "[CAPTAIN SHEET]", "[SQUAD ROSTER]", "[SQUADS]", "[FIELD MANUAL]", "[FOCUS FIRE   F   8]", "[SET AMBUSH   K   18]" })
                 Assert.Contains(s, ui);
             zed = Hostile(25);
-            var bram = Pawn("Bram");
+            var tam = Pawn("Tam");
 
             var r = Game.Run("key F", "tick 1");
             Assert.Contains("focus fire on Zed", r);
-            Assert.Contains("Ada ordered Focus Fire (−8 Command, +8 XP).", r);
-            Assert.True(bram.ActiveTask is TaskFight f && f.Target == zed);
+            Assert.Contains("Una ordered Focus Fire (−8 Command, +8 XP).", r);
+            Assert.True(tam.ActiveTask is TaskFight f && f.Target == zed);
             r = Game.Run("dev Max out selected officer", "key J", "tick 2");
             Assert.Contains("put a suppressing volley on Zed (10 s)", r);
-            Assert.True(bram.ActiveTask is TaskFight v && v.Target == zed);
+            Assert.True(tam.ActiveTask is TaskFight v && v.Target == zed);
 
             // Set Ambush: the core holds their fire.
             r = Game.Run("dev Max out selected officer", "key K", "tick 2");
-            Assert.Contains("Ada's men hold fire (2)", r);
-            Assert.IsType<TaskCombatIdle>(bram.ActiveTask);
+            Assert.Contains("Una's men hold fire (2)", r);
+            Assert.IsType<TaskCombatIdle>(tam.ActiveTask);
             // The enemy inside the 10 m kill zone springs it.
-            zed.PositionWorld = new Vector3(bram.PositionWorld.X + 8, 0, bram.PositionWorld.Z);
+            zed.PositionWorld = new Vector3(tam.PositionWorld.X + 8, 0, tam.PositionWorld.Z);
             Game.Run("tick 2");
-            Assert.True(bram.ActiveTask is TaskFight sprung && sprung.Target == zed);
+            Assert.True(tam.ActiveTask is TaskFight sprung && sprung.Target == zed);
 
             // Fall Back to a marked point: they withdraw by bounds.
             var mark = new Vector3(10, 0, 30);
-            float from = bram.PositionWorld.DistanceTo(mark);
+            float from = tam.PositionWorld.DistanceTo(mark);
             r = Game.Run("dev Max out selected officer", "key Z", "mouse left 10 30", "tick 300");
             Assert.Contains("fall back by bounds (2", r);
-            Assert.True(bram.PositionWorld.DistanceTo(mark) < from - 2, "Bram fell back: " + bram.PositionWorld);
+            Assert.True(tam.PositionWorld.DistanceTo(mark) < from - 2, "Tam fell back: " + tam.PositionWorld);
 
             // Guard Post on key K, pressed, then pressed again once off cooldown: it toggles.
-            Game.Run("dev Open captain sheet", "tick 5", "click K #8", "tick 5", "key Escape", "tick 5", "select Ada");
+            Game.Run("dev Open captain sheet", "tick 5", "click K #8", "tick 5", "key Escape", "tick 5", "select Una");
             r = Game.Run("dev Max out selected officer", "key K");
-            Assert.Contains("Ada's men hold their post (2)", r);
+            Assert.Contains("Una's men hold their post (2)", r);
             r = Game.Run("tick 600", "key K");
             Assert.True(r.Contains("stand down from their post (2)"), r);
 
@@ -151,7 +170,7 @@ public class CommandTests
         finally
         {
             if (zed != null && zed.IsSpawned) zed.DeSpawn();
-            CleanUp();
+            Gone();
         }
     }
 
@@ -161,17 +180,17 @@ public class CommandTests
         try
         {
             Officer();
-            Game.Run("dev Open captain sheet", "tick 5", "click H #9", "tick 5", "key Escape", "tick 5", "select Ada");
+            Game.Run("dev Open captain sheet", "tick 5", "click H #9", "tick 5", "key Escape", "tick 5", "select Una");
             Assert.Contains("Patrol: click at least two points", Game.Run("key H", "key H"));
             var r = Game.Run("mouse left 20 20", "mouse left 20 40", "key H");
             Assert.True(r.Contains("set out on a 2-point round (2)"), r + Game.Run("dev List squads"));
             var first = new Vector3(20, 0, 20);
-            float before = Pawn("Bram").PositionWorld.DistanceTo(first);
+            float before = Pawn("Tam").PositionWorld.DistanceTo(first);
             Game.Run("tick 300");
-            Assert.True(Pawn("Bram").PositionWorld.DistanceTo(first) < before - 3, "Bram walks the round: " + Pawn("Bram").PositionWorld);
+            Assert.True(Pawn("Tam").PositionWorld.DistanceTo(first) < before - 3, "Tam walks the round: " + Pawn("Tam").PositionWorld);
             Assert.Contains("come off patrol (2)", Game.Run("tick 300", "key H"));
         }
-        finally { CleanUp(); }
+        finally { Gone(); }
     }
 
     // ---- the rules the jobs rest on ----

@@ -211,23 +211,27 @@ public class OfficersTests
     [Fact]
     public void AnOfficersDeathHandsTheSquadToTheAideWithTheLossMoods()
     {
+        // A captain and his aide spawned for the test, so no earlier fight has downed the heir.
         CleanUp();
-        var ivo = World.Active.ActiveMap.SpawnHuman("Ivo", FactionDecOf.Player, new Vector3I(31, 0, 28));
+        var map = World.Active.ActiveMap;
+        var ivo = map.SpawnHuman("Ivo", FactionDecOf.Player, new Vector3I(31, 0, 28));
+        var jon = map.SpawnHuman("Jon", FactionDecOf.Player, new Vector3I(33, 0, 28));
         try
         {
-            var r = Game.Run("select Ivo", "dev Promote selected: Sergeant", "select Ivo Bram", "dev New squad from selection",
-                "select Bram", "dev Open squad roster", "tick 5", "click APPOINT SELECTED MEMBER AS AIDE", "tick 5");
-            Assert.True(r.Contains("[succession] Bram is now aide to Ivo"), r);
+            var r = Game.Run("select Ivo", "dev Promote selected: Sergeant", "select Ivo Jon", "dev New squad from selection",
+                "select Jon", "dev Open squad roster", "tick 5", "click APPOINT SELECTED MEMBER AS AIDE", "tick 5");
+            Assert.True(r.Contains("[succession] Jon is now aide to Ivo"), r);
             r = Captured(() => ivo.Health.Kill()) + Game.Run("tick 20");
-            Assert.True(r.Contains("[succession] Bram takes over Squad"), r);
-            Assert.Contains("[succession] Bram is confirmed Sergeant.", r);
-            Assert.Equal(Rank.Sergeant, Rec("Bram")!.Rank);
+            Assert.True(r.Contains("[succession] Jon takes over Squad"), r);
+            Assert.Contains("[succession] Jon is confirmed Sergeant.", r);
+            Assert.Equal(Rank.Sergeant, Rec("Jon")!.Rank);
             Assert.Contains(Pawn("Ada").Mood.TimedEffects.Keys, m => m.DecName.StartsWith("RankAndFile_Mood_CaptainLost_", StringComparison.Ordinal));
         }
         finally
         {
-            if (ivo.IsSpawned) ivo.DeSpawn();
             for (int i = 0; i < 3 && Game.Run("ui").Contains("SQUAD ROSTER ·"); i++) Game.Run("key Escape", "tick 5");
+            Game.Run("select Jon", "dev Disband selected's squad", "dev Demote / retire selected");
+            foreach (var h in new[] { ivo, jon }) if (h.IsSpawned) h.DeSpawn();
             CleanUp();
         }
     }

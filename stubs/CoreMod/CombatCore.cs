@@ -208,9 +208,12 @@ namespace CombatCore
                 // Another order took the man: the core lets him go.
                 if (j.Issued != null && h.ActiveTask != null && h.ActiveTask != j.Issued) { jobs.Remove(h); continue; }
                 bool idle = h.ActiveTask == null && h.Tasks.Count == 0;
+                // The core's last task for him has just ended (the game asks its tree on the next tick).
+                bool finished = idle && j.Issued != null;
+                if (finished) j.Issued = null;
                 switch (j.Kind)
                 {
-                    case "advance": case "flank": case "withdraw": Move(h, j, idle); break;
+                    case "advance": case "flank": case "withdraw": Move(h, j, idle, finished); break;
                     case "guard":
                         if (idle && Geo.FlatDist(h.PositionWorld, j.Goal) > 1.5f && NearestHostile(h, RangeOf(h)) == null)
                             Issue(h, j, new TaskMove(h, j.Goal, false, true));
@@ -238,10 +241,11 @@ namespace CombatCore
 
         /// <summary>Moving jobs: to the goal, by bounds (one half moves a leg while the other covers)
         /// or all at once; at the goal the men close with their target or stand.</summary>
-        static void Move(Human h, Job j, bool idle)
+        static void Move(Human h, Job j, bool idle, bool finished)
         {
             var p = j.Party;
             if (j.Kind == "advance" && !j.Bounding && j.Target != null && !j.Target.IsDeadOrDowned && j.Within > 1f) j.Goal = j.Target.PositionWorld;
+            bool waiting = j.Bounding && (j.Half != p.Moving || p.LegDone.Contains(h));
             if (Geo.FlatDist(h.PositionWorld, j.Goal) <= j.Within)
             {
                 if (!j.Bounding) { Finish(h, j); return; }
@@ -252,9 +256,9 @@ namespace CombatCore
                 }
                 p.LegDone.Add(h);
             }
-            else if (j.Bounding && j.Half != p.Moving) return;
+            else if (waiting) { }
             // A leg ends when his move does; a man left short of the goal (his target moved) goes on.
-            else if (j.Issued != null && idle && j.Bounding) { p.LegDone.Add(h); j.Issued = null; }
+            else if (finished && j.Bounding) p.LegDone.Add(h);
             else if (j.Issued == null || idle)
                 Issue(h, j, new TaskMove(h, j.Bounding ? Toward(h.PositionWorld, j.Goal, Leg) : j.Goal, j.Kind != "withdraw", true));
             if (j.Bounding && p.Men.Where(m => jobs.TryGetValue(m, out var mj) && mj.Party == p && mj.Half == p.Moving).All(p.LegDone.Contains))
