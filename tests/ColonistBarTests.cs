@@ -110,12 +110,14 @@ public class ColonistBarTests
             Assert.Contains("rank=1", File.ReadAllText(UserFile("colonistbar.cfg")));
 
             // Tab goes to the colonist in danger; once he dies his tile stays as a ghost.
-            var slashing = Dec.Database<DamageTypeDec>.Get("Blunt");
+            var blunt = Dec.Database<DamageTypeDec>.Get("Blunt");
             for (int i = 0; i < 80 && !bar0.Health.IsDowned && !bar0.Health.IsDead; i++)
-                bar0.Health.Damage(new DamageData { Amount = 2f, Type = slashing, HitPart = i % 2 == 0 ? "LeftLeg" : "RightLeg", ReportLabel = "test" });
-            Assert.True(bar0.Health.IsDowned, $"dead={bar0.Health.IsDead} hp={bar0.Health.CurrentHealth} nodmg={HealthTracker.debug_noDamage} t={bar0.Health.GetType().Name}");
-            string tab = Game.Run("key Tab");
-            Assert.Contains("[bar] Tab -> rt:", tab);
+                bar0.Health.Damage(new DamageData { Amount = 2f, Type = blunt, HitPart = i % 2 == 0 ? "LeftLeg" : "RightLeg", ReportLabel = "test" });
+            Assert.True(bar0.Health.IsDowned);
+            // Others in danger (the bleeding go first) are walked past until it is his turn.
+            string id = "rt:" + System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(bar0), tab = "";
+            for (int i = 0; i < 12 && !tab.Contains("[bar] Tab -> " + id); i++) tab = Game.Run("key Tab");
+            Assert.Contains("[bar] Tab -> " + id, tab);
             Assert.Equal(bar0.PositionWorld.X, CameraManager.Focus.X, 2);
             bar0.Health.Kill();
             Assert.Contains("{" + Tile("Barney") + "", Game.Run("tick 121", "ui").Split('\n').First(l => l.Contains(Tile("Barney"))));

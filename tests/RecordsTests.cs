@@ -152,15 +152,15 @@ public class RecordsTests
     }
 
     /// Allied militia guarding an area, the squad drafted inside it, a raid beaten: the deed.
-    static string FightBesideTheMilitia()
+    static string FightBesideTheMilitia(params string[] names)
     {
         var map = World.Active.ActiveMap;
         RecordsDev.Trigger("raid e 8 MilitiaPatrol hold");
         var g = map.AgentGroupManager.Groups.Last(x => x.Faction?.DecName == "Militia");
         var box = g.Objective.Bounds.ToWorldSpaceEnclosing();
         var c = box.Position + box.Size * 0.5f;
-        foreach (var h in Colony.Humans().Where(h => Colony.NameOf(h) is "Fay" or "Fenn" && h.Combat.IsDrafted)) h.Combat.IsDrafted = false;
-        Game.Run("select Fay Fenn", "key T", FormattableString.Invariant($"mouse right {c.X} {c.Z}"), "tick 400");
+        foreach (var h in Colony.Humans().Where(h => names.Contains(Colony.NameOf(h)) && h.Combat.IsDrafted)) h.Combat.IsDrafted = false;
+        Game.Run("select " + string.Join(" ", names), "key T", FormattableString.Invariant($"mouse right {c.X} {c.Z}"), "tick 400");
         // The game's no-damage switch keeps the fight bloodless while the presence sweep (every
         // fifth engagement tick) comes round; then the raiders fall.
         HealthTracker.debug_noDamage = true;
@@ -171,30 +171,41 @@ public class RecordsTests
     }
 
     [Fact]
-    public void AnAlliedSiteDefendedEarnsTheMilitiasMedalOnceProtocolsAreResearched()
+    public void AnAlliedSiteDefendedEarnsTheMilitiasMedalOnceProtocolsAreResearchedAndTheSquadItsPatch()
     {
-        var fay = Spawn("Fay", 24); Spawn("Fenn", 26);
+        var fay = Spawn("Fay", 24); Spawn("Fenn", 26); Spawn("Gil", 27); Spawn("Gus", 29); Spawn("Hex", 31);
         try
         {
             RecordsDev.CloseUi();
-            Game.Run("select Fay", "dev Promote selected: Sergeant", "select Fay Fenn", "dev New squad from selection");
-            string r = FightBesideTheMilitia();
+            foreach (var n in new[] { "Fay", "Gil", "Hex" }) Game.Run("select " + n, "dev Promote selected: Sergeant");
+            Game.Run("select Fay Fenn", "dev New squad from selection", "select Gil Gus", "dev New squad from selection", "select");
+            string r = FightBesideTheMilitia("Fay", "Fenn");
             Assert.Contains("[fs] deeds earned: DefendedAlliedSite", r);
             Assert.Contains("Foreign Service Protocols is not researched, so nothing can be accepted", r);
             Assert.DoesNotContain("RafFsCampaignRibbon", fay.Traits.GetAllTraits().Select(t => t.DecName));
 
             Research("ForeignServiceProtocols", true);
-            r = FightBesideTheMilitia();
+            r = FightBesideTheMilitia("Fay", "Fenn", "Gil", "Gus");
             Assert.Contains("[fs] ★ Hill Militia awards Campaign Ribbon (Commendation) to Fay for DefendedAlliedSite.", r);
+            Assert.Contains("[fs] ★ Hill Militia awards Campaign Ribbon (Commendation) to Gil for DefendedAlliedSite.", r);
             Assert.Contains("RafFsCampaignRibbon", fay.Traits.GetAllTraits().Select(t => t.DecName));
             string ui = Game.Run("select", "select Fay", "tick 2", "ui");
             Assert.Contains("SERVICE", ui);
             Assert.Contains("CAMPAIGN RIBBON", ui);
+
+            // Two decorated men under a new captain: his own medal makes the unit's third citation
+            // from the militia, and the squad earns its Foreign Service patch.
+            Game.Run("select Fay", "dev Disband selected's squad", "select Gil", "dev Disband selected's squad", "select Hex Fay Gil");
+            Assert.Contains("captain Hex", Game.Run("dev New squad from selection"));
+            r = FightBesideTheMilitia("Hex", "Fay", "Gil");
+            Assert.Contains("[fs] ★ Hill Militia awards Campaign Ribbon (Commendation) to Hex", r);
+            Assert.Contains("earns the Foreign Service patch", r);
+            Assert.Contains("FOREIGN SERVICE", Game.Run("ui"));
         }
         finally
         {
             Research("ForeignServiceProtocols", false);
-            Retire("Fay", "Fenn");
+            Retire("Fay", "Fenn", "Gil", "Gus", "Hex");
         }
     }
 
