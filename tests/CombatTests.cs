@@ -76,7 +76,7 @@ public class CombatTests
             Game.Run("select " + n, "dev Disband selected's squad", "dev Demote / retire selected");
         }
         Place(28.5f, 32.5f);
-        Game.Run("select", "tick 800"); // suppression wears off
+        Game.Run("select", "tick 1300"); // suppression wears off, the caught-in-the-open window passes
 
     }
 
@@ -104,7 +104,7 @@ public class CombatTests
                 Assert.Contains("instrumented 2 tree(s): Humanlike [squad nodes], HostileHumanlike [screen]", Game.Run("dev Tactical nodes"));
 
                 var at = Hostiles().Last().PositionWorld;
-                Place(at.X - 14, at.Z); // out in the open, short of the kill zone
+                Place(at.X - 20, at.Z); // out in the open, short of the kill zone
                 Game.Run("select Esme", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance", "dev Cycle stance");
                 Game.Run("select Finn", "dev Suppress selected", "dev Suppress selected", "dev Suppress selected", "tick 60");
                 Assert.True(Gain("Ambush") > 0);
@@ -305,5 +305,74 @@ public class CombatTests
             });
         }
         finally { EndFight(); CleanUp(); }
+    }
+
+    [Fact]
+    public void AnEngagementIsGradedWonOrLostAndOnlyFightsWithSurvivorsMakeVeterans()
+    {
+        var e = new EngagementTracker();
+        e.OnFriendlyDied(true); // no fight yet: not counted
+        e.Begin(4, 3, false, false, true);
+        e.NoteHostiles(7); e.NoteHostiles(2); e.NoteCommitted(6); e.OnFriendlyDied(true);
+        var won = e.End(true);
+        Assert.False(e.Active);
+        Assert.True(won.Won && won.MajorFight && !won.PlayerCaptainSurvived);
+        Assert.Equal((6, 7, 1), (won.FriendlyStrength, won.HostileStrength, won.FriendlyCasualties));
+        e.Begin(2, 2, false, false, true);
+        var lost = e.End(false);
+        Assert.False(lost.Won || lost.MajorFight);
+        Assert.True(lost.PlayerCaptainSurvived);
+        Assert.Equal(0, lost.FriendlyCasualties);
+
+        Assert.True(VeterancyPolicy.Counts(false, true));
+        Assert.False(VeterancyPolicy.Counts(true, false));
+        Assert.False(VeterancyPolicy.Graduates(2, false));
+        Assert.True(VeterancyPolicy.Graduates(4, false));
+        Assert.False(VeterancyPolicy.Graduates(3, true));
+    }
+
+    [Fact]
+    public void AwardRulesGiveRibbonsMedalsOnceAndNumberedHonours()
+    {
+        var recs = new Dictionary<string, ServiceRecord> { ["a"] = new(), ["b"] = new() };
+        var squad = new SquadDecorations();
+        SquadFacts Fight(bool won, int hostile) => new SquadFacts
+        {
+            SquadId = "s", SquadName = "Squad 9", When = "DAY 2", Won = won, Major = hostile >= 6, Friendly = 2, Hostile = hostile,
+            Members =
+            {
+                new MemberFacts { Id = "a", Name = "A", Alive = true, Standing = true, IsCaptain = true, KilledEnemyOfficer = true, TotalKills = 21, LongestKillTiles = 40 },
+                new MemberFacts { Id = "b", Name = "B", Alive = true, DownedThisFight = true },
+            },
+        };
+        var first = DecorationRules.AfterEngagement(Fight(true, 6), id => recs[id], squad).Select(a => a.ToString()).ToList();
+        Assert.Equal(new[]
+        {
+            "A: Combat Action", "A: Marksman", "A: Marksman (x2)", "A: Sharpshooter", "A: Ash Cross", "A: Iron Line", "A: Last Standing",
+            "B: Combat Action", "B: Wound Ribbon", "B: Iron Line", "Squad 9: No One Left Behind", "Squad 9: DAY 2 · HELD 2 VS 6",
+        }, first.Select(x => x.Replace(DecorationCatalog.Get("last_standing").Name, "Last Standing")));
+        var second = DecorationRules.AfterEngagement(Fight(true, 6), id => recs[id], squad).Select(a => a.ToString()).ToList();
+        Assert.DoesNotContain("A: Iron Line", second);
+        Assert.Contains("Squad 9: DAY 2 · HELD 2 VS 6 (II)", second);
+        var third = DecorationRules.AfterEngagement(Fight(false, 3), id => recs[id], squad).Select(a => a.ToString()).ToList();
+        Assert.Contains("A: Command", third);
+        Assert.DoesNotContain(third, a => a.Contains("HELD") || a.Contains("Ash Cross"));
+    }
+
+    [Fact]
+    public void FieldCommissionDeedsGoToTheFirstThatAppliesAfterAWin()
+    {
+        var f = new CommissionFacts { Alive = true, Standing = true, Pinned = true, KilledEnemyOfficer = true, SquadOthers = 3, OthersLost = 2 };
+        Assert.Equal(CommissionDeed.OfficerKill, FieldCommission.DeedOf(f, true));
+        Assert.Equal(CommissionDeed.None, FieldCommission.DeedOf(f, false));
+        f.KilledEnemyOfficer = false;
+        Assert.Equal(CommissionDeed.HeldThroughRout, FieldCommission.DeedOf(f, true));
+        f.OthersLost = 1;
+        Assert.Equal(CommissionDeed.SurvivedPinned, FieldCommission.DeedOf(f, true));
+        f.Standing = false;
+        Assert.Equal(CommissionDeed.None, FieldCommission.DeedOf(f, true));
+        f.Standing = true; f.Broke = true;
+        Assert.Equal(CommissionDeed.None, FieldCommission.DeedOf(f, true));
+        Assert.Equal("fought on pinned down and came through standing", FieldCommission.Citation(CommissionDeed.SurvivedPinned));
     }
 }
