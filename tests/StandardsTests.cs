@@ -30,7 +30,7 @@ public class StandardsTests
     {
         foreach (var dec in decs)
             foreach (var e in Structures(dec).ToList()) e.Destroy();
-        foreach (var h in Colony.Humans().Where(h => !h.Health.IsDead && h.Faction != FactionDecOf.Player).ToList()) h.Destroy();
+        foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) { if (!h.Health.IsDead) h.Health.Kill(); h.Destroy(); }
         foreach (var n in new[] { "Cora", "Dov" })
         {
             var h = Pawn(n);
@@ -155,11 +155,12 @@ public class StandardsTests
     // the map (at least 15 tiles in from every edge).
     static string Plant()
     {
-        foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) h.Destroy();
+        foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) { if (!h.Health.IsDead) h.Health.Kill(); h.Destroy(); }
         var r = Game.Run("trigger raid n 8 ; formforce boss");
         if (r.Contains("planted his standard")) return r;
         string name = Regex.Match(r, @"\[colours\] (.+) \(tier \d\) fields a standard").Groups[1].Value;
         var boss = Colony.Humans().First(h => h.Nickname == name);
+        foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player && h != boss).ToList()) { h.Health.Kill(); h.Destroy(); }
         boss.PositionWorld = new Vector3(Home.Width / 2f, 0, Home.Depth / 2f + 8);
         return r + Game.Run("tick 120");
     }
@@ -174,8 +175,8 @@ public class StandardsTests
             Assert.True(boss.Length > 0, r);
             Assert.Contains("ENEMY COLOURS — " + boss + " has planted his standard", r);
             Assert.Single(Structures("RankAndFile_EnemyStandard"));
-            // (His men leave the map at once, so the fight costs no one.)
-            foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) h.Destroy();
+            // (His men fall at once, so the fight costs no one.)
+            foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) { if (!h.Health.IsDead) h.Health.Kill(); h.Destroy(); }
             Assert.Contains("(Label)\n  " + (boss + "'s colours").ToUpperInvariant(), Game.Run("tick 30", "ui"));
 
             // Brought down: his men waver.
@@ -183,15 +184,15 @@ public class StandardsTests
             Assert.Contains(boss + "'s standard was DESTROYED — his men waver", r);
             Assert.Empty(Structures("RankAndFile_EnemyStandard"));
 
-            // A second boss; with his men gone from it, a colonist alone at it for 3 s takes it.
+            // A second boss; with his men fallen, a colonist alone at it for 3 s takes it.
             r = Plant();
             boss = Regex.Match(r, @"\[colours\] (.+) planted his standard").Groups[1].Value;
             Assert.Single(Structures("RankAndFile_EnemyStandard"));
-            foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) h.Destroy();
+            foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList()) { if (!h.Health.IsDead) h.Health.Kill(); h.Destroy(); }
             Pawn("Cora").Combat.IsDrafted = true;
             r = Game.Run("trigger tostd Cora");
             for (int i = 0; i < 10 && !r.Contains("TROPHY"); i++) r += Game.Run("tick 120");
-            Assert.Contains("[colours] CAPTURED: Cora took " + boss + "'s standard — his men waver", r);
+            Assert.Contains("[colours] CAPTURED: Cora took " + boss + "'s standard; Colours Taken ribbon", r);
             Assert.Contains("COLOURS TAKEN — Cora took " + boss + "'s standard", r);
             Assert.Contains("TROPHY — Captured colours brought home", r);
             Assert.Contains("trophy standard(s) set up near", r);
