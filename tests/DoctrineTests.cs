@@ -35,17 +35,23 @@ public class DoctrineTests
         try
         {
             Research(open);
-            foreach (var h in Colony.Humans().Where(h => h.Faction?.DecName == "Raiders").ToList()) h.DeSpawn();
-            // Heavy gear that earlier tests handed out goes back into the stock.
+            DrillTests.Quiet();
+            // The colony's gear as the start lays it out, whatever earlier tests handed out.
+            // Squads other tests left (some with nobody left in them) leave the panel to Greta's alone.
+            DrillTests.DisbandAllSquads();
+            var map = World.Active.ActiveMap;
             string[] heavy = { "HeavyMachineGun", "RocketLauncher", "PlateArmor" };
             foreach (var h in Colony.Humans())
             {
                 h.Loadout.Clear();
                 foreach (var a in h.Inventory.EquippedApparel.Where(a => heavy.Contains(a.ItemDec.DecName)).ToList()) h.Inventory.TryDropItem(a, false, false);
-                if (!heavy.Contains(h.Inventory.PrimaryWeapon?.WeaponDec.DecName)) continue;
-                h.Inventory.TryDropItem(h.Inventory.PrimaryWeapon, false, false);
-                h.GiveWeapon(Dec.Database<WeaponDec>.Get("HuntingRifle"), 2);
+                if (heavy.Contains(h.Inventory.PrimaryWeapon?.WeaponDec.DecName)) h.Inventory.TryDropItem(h.Inventory.PrimaryWeapon, false, false);
+                if (h.Inventory.PrimaryWeapon == null) h.GiveWeapon(Dec.Database<WeaponDec>.Get("HuntingRifle"), 2);
             }
+            foreach (var i in map.GetSpawnedEntities<Item>().Where(i => i is Weapon || i is Apparel).ToList()) i.DeSpawn();
+            int x = 24;
+            foreach (var dec in new[] { "HuntingRifle", "HeavyMachineGun", "RocketLauncher", "PlateArmor" })
+                map.SpawnItem(Dec.Database<ItemDec>.Get(dec), new Godot.Vector3I(x++, 0, 24), 1);
             string made = Game.Run("select Greta", "dev Promote selected: Serg", "select Greta Hale", "dev New squad", "select Greta", "click SQUADS");
             test(Regex.Match(made, @"created (Squad \d+)").Groups[1].Value);
         }
@@ -60,7 +66,7 @@ public class DoctrineTests
     {
         var launcher = World.Active.ActiveMap.GetSpawnedEntities<Weapon>().First(w => w.WeaponDec.DecName == "RocketLauncher");
         string issue = Game.Run("click > #1", "click ISSUE DOCTRINE");
-        Assert.Contains("[doctrine] " + squad + " — Marksman: issue RocketLauncher (range 40, ideal 60, 1 in stock) — 1 loadout(s) changed", issue);
+        Assert.True(issue.Contains("[doctrine] " + squad + " — Marksman: issue RocketLauncher (range 40, ideal 60, 1 in stock) — 1 loadout(s) changed"), issue);
         var greta = Pawn("Greta");
         Assert.Equal("RocketLauncher", greta.Loadout.PrimaryWeapon.Weapon.DecName);
         Assert.Equal("HuntingRifle", greta.Inventory.PrimaryWeapon.WeaponDec.DecName);   // nothing in her hand yet

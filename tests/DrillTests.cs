@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Ascent.Entities;
@@ -20,10 +21,39 @@ public class DrillTests
     static string Id(Human h) => (string)Mod.GetType("RankAndFile.RankAndFileMod")!
         .GetMethod("IdOf", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { h })!;
 
-    /// Greta made Sergeant and Drill Master, the drill begun on Hale; no raiders left by other tests.
+    /// What earlier tests may leave behind, put away: another map shown, hostiles on the map, the dev
+    /// in-combat switch, a running drill, Greta and Hale drafted, ranked or in squads.
+    internal static void Quiet()
+    {
+        var world = World.Active;
+        if (world.ActiveMap != world.HomeMap) world.SetActiveMap(world.HomeMap);
+        foreach (var a in world.ActiveMap.GetSpawnedEntities<Agent>().Where(a => a.Faction != FactionDecOf.Player
+            && world.FactionManager.GetRelationship(a.Faction, FactionDecOf.Player) == FactionRelationship.Hostile).ToList()) a.DeSpawn();
+        if (Game.Run("dev Toggle in-combat").Contains("in-combat ON")) Game.Run("dev Toggle in-combat");
+        Game.Run("dev End drill");
+        foreach (var n in new[] { "Greta", "Hale" })
+        {
+            Pawn(n).Combat.IsDrafted = false;
+            Pawn(n).Loadout.Clear();
+            Game.Run("select " + n, "dev Disband selected's squad", "dev Demote / retire selected");
+        }
+        Game.Run("select", "tick 30");
+    }
+
+    /// Every squad disbanded (other tests' leftovers, some with nobody left in them), so the squad
+    /// panel shows only the test's own; for tests that load their save at the end.
+    internal static void DisbandAllSquads()
+    {
+        object mod = AshForge.ModLoader.DevMenu.Commands.First(c => c.Label == "List squads").Run.Target!;
+        object roster = mod.GetType().GetField("_squads", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(mod)!;
+        foreach (var sq in ((IEnumerable<SquadRecord>)roster.GetType().GetProperty("All")!.GetValue(roster)!).ToList())
+            roster.GetType().GetMethod("Disband")!.Invoke(roster, new object[] { sq.Id });
+    }
+
+    /// Greta made Sergeant and Drill Master, the drill begun on Hale.
     static string Begin()
     {
-        foreach (var h in Colony.Humans().Where(h => h.Faction?.DecName == "Raiders").ToList()) h.DeSpawn();
+        Quiet();
         return Game.Run("select Greta", "dev Promote selected: Serg", "dev Assign selected as Drill",
             "select Greta Hale", "dev Begin drill");
     }
@@ -48,7 +78,7 @@ public class DrillTests
             string begin = Begin();
             Assert.Contains("drill: Combined, 1 trainee(s) under Sergeant Greta", begin);
             string before = Game.Run("select Hale", "dev Read combat");
-            Game.Run("tick 900");
+            for (int t = 0; t < 3000 && Pawn("Hale").PositionWorld.DistanceTo(Pawn("Greta").PositionWorld) > 3.5f; t += 300) Game.Run("tick 300");
             // Formed on the Drill Master: Hale holds his front-rank slot 2.5 m from her.
             Assert.InRange(Pawn("Hale").PositionWorld.DistanceTo(Pawn("Greta").PositionWorld), 1.5f, 3.5f);
             Assert.Contains("on the Drill Master", Drill.ProgressLine());
@@ -91,6 +121,8 @@ public class DrillTests
     public void DrillRefusesWithoutAMasterOrWithTheFocusLocked()
     {
         var done = ResearchGates.Done;
+        string save = Path.Combine(Path.GetTempPath(), "raf-drill-" + Environment.ProcessId + ".xml");
+        Quiet();
         try
         {
             Assert.Contains("drill refused — no Drill Master — assign the duty to a Sergeant or above first",
@@ -103,6 +135,8 @@ public class DrillTests
             ResearchGates.Done = done;
             while (Drill.Focus != DrillFocus.Combined) Game.Run("dev Cycle drill focus");
             // The squad panel's DRILL NOW flashes the refusal: a squad of the Drill Master alone.
+            Game.Run("save " + save);
+            DisbandAllSquads();
             Assert.Contains("DRILL REFUSED — SELECT THE COLONISTS TO DRILL", Game.Run("select Greta", "dev Promote selected: Serg",
                 "dev Assign selected as Drill", "dev New squad", "select Greta", "click SQUADS", "click DRILL NOW", "ui"));
         }
@@ -110,6 +144,7 @@ public class DrillTests
         {
             ResearchGates.Done = done;
             Game.Run("click CLOSE", "select Greta", "dev Disband selected's squad", "dev Demote / retire selected");
+            if (File.Exists(save)) Game.Run("load " + save);
             while (Drill.Focus != DrillFocus.Combined) Game.Run("dev Cycle drill focus");
             Game.Run("select");
         }

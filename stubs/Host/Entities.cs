@@ -186,7 +186,8 @@ namespace Ascent.Entities
 
         protected virtual void TickTrackers(double dt) => Mental.Tick(dt);
 
-        public override void DeSpawn() { FreeRenderer(); base.DeSpawn(); }
+        /// <summary>Leaves the map: the running task ends (releasing what it reserved).</summary>
+        public override void DeSpawn() { RefreshActiveTask(); FreeRenderer(); base.DeSpawn(); }
         internal override void FreeRenderer() { (Renderer as RigRenderer)?.Node.QueueFree(); Renderer = null; }
 
         internal void OnDowned() { RefreshActiveTask(); Combat.ClearTarget(); }
