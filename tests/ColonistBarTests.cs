@@ -63,6 +63,8 @@ internal static class RecordsDev
 /// example's lines. Colonists this area adds are spawned here and despawned after.
 public class ColonistBarTests
 {
+    public ColonistBarTests() => Game.Fresh();
+
     internal static Human Pawn(string name) => Colony.Humans().First(h => Colony.NameOf(h) == name);
     static string Tile(string name) => name + " '" + name + "'";
     static string UserFile(string name) => Path.Combine(OS.GetUserDataDir(), "RankAndFile", name);

@@ -17,6 +17,8 @@ namespace RankAndFile.Tests;
 /// on, so the shared colony survives them; each test ends its fight and undoes what it set up.
 public class CombatTests
 {
+    public CombatTests() => Game.Fresh();
+
     const string CoreKey = "ashforge.combat/core@1";
 
     static Human Pawn(string name) => Colony.Humans().First(h => Colony.NameOf(h) == name);

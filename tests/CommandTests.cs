@@ -18,6 +18,8 @@ namespace RankAndFile.Tests;
 /// hostile; all taken away after.
 public class CommandTests
 {
+    public CommandTests() => Game.Fresh();
+
     const string Capabilities = "ashforge.native.capabilities", CoreKey = "ashforge.combat/core@1";
 
     static IEnumerable<string> Moods(Human h) => h.Mood.TimedEffects.Keys.Select(m => m.DecName);

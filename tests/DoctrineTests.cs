@@ -16,6 +16,8 @@ namespace RankAndFile.Tests;
 /// research back; Quartermaster Corps and Support Weapons are researched or not as each test needs.
 public class DoctrineTests
 {
+    public DoctrineTests() => Game.Fresh();
+
     static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raf-doctrine-" + Environment.ProcessId)).FullName;
     static Human Pawn(string name) => Colony.Humans().First(h => Colony.NameOf(h) == name);
 

@@ -14,6 +14,8 @@ namespace RankAndFile.Tests;
 /// Drill training, drill animations and the training rifle (Greta drills, Hale trains).
 public class DrillTests
 {
+    public DrillTests() => Game.Fresh();
+
     static readonly Assembly Mod = typeof(DrillDriver).Assembly;
     static DrillDriver Drill => (DrillDriver)Mod.GetType("RankAndFile.TacticalRuntime")!
         .GetProperty("Drill", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;

@@ -15,6 +15,8 @@ namespace RankAndFile.Tests;
 /// raid and takes it off the map again.
 public class EnemyOfficersTests
 {
+    public EnemyOfficersTests() => Game.Fresh();
+
     const string Capabilities = "ashforge.native.capabilities", MindSurface = "ashforge.mind/mental-state@1";
 
     static List<Human> Hostiles() => Colony.Humans().Where(h => h.Faction != FactionDecOf.Player).ToList();

@@ -14,6 +14,7 @@ public static class Game
 {
     static Session? session;
     static string boot = "";
+    static string startSave = "";
 
     public static Session Session
     {
@@ -24,11 +25,18 @@ public static class Game
                 Godot.OS.UserDataDir = Path.Combine(Path.GetTempPath(), "raf-tests-" + Environment.ProcessId);
                 var s = new Session();
                 boot = Capture(() => s.Start());
+                startSave = Path.Combine(Godot.OS.UserDataDir, "start.xml");
+                Capture(() => s.Handle("save " + startSave));
                 session = s;
             }
             return session;
         }
     }
+
+    /// Puts the game back as the start left it, through the game's own load of the save written
+    /// right after the boot (the colony, and every record of the mod through its save slots),
+    /// then runs the 120 ticks in which the colonist bar is first built.
+    public static void Fresh() { _ = Session; Run("load " + startSave, "tick 120"); }
 
     /// What the start printed (the loader's and Init's lines).
     public static string BootLog { get { _ = Session; return boot; } }

@@ -17,6 +17,8 @@ namespace RankAndFile.Tests;
 /// test undrafts, disbands and retires what it set up.
 public class OfficersTests
 {
+    public OfficersTests() => Game.Fresh();
+
     internal static Human Pawn(string name) => Colony.Humans().First(h => Colony.NameOf(h) == name);
 
     internal static IEnumerable<string> Traits(Human h) => h.Traits.GetAllTraits().Select(t => t.DecName);

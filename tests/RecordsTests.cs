@@ -17,6 +17,8 @@ namespace RankAndFile.Tests;
 /// after; research completed for a test is taken back.
 public class RecordsTests
 {
+    public RecordsTests() => Game.Fresh();
+
     static Human Spawn(string name, int x) => (Game.Session != null ? World.Active : null)!.HomeMap.SpawnHuman(name, FactionDecOf.Player, new Vector3I(x, 0, 40));
 
     static HashSet<ResearchItemDec> Done => (HashSet<ResearchItemDec>)typeof(ResearchManager)

@@ -16,6 +16,8 @@ namespace RankAndFile.Tests;
 /// the colonists and the map back as they were.
 public class SaveTests
 {
+    public SaveTests() => Game.Fresh();
+
     static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raf-saves-" + Environment.ProcessId)).FullName;
     static string F(string name) => Path.Combine(Dir, name + ".xml");
     static string LogDir => Path.Combine(Path.GetTempPath(), "rankandfile");

@@ -15,6 +15,8 @@ namespace RankAndFile.Tests;
 /// disbands, demotes and undrafts what it set up.
 public class SquadsTests
 {
+    public SquadsTests() => Game.Fresh();
+
     static Human Pawn(string name) => Colony.Humans().First(h => Colony.NameOf(h) == name);
 
     static string Sq(string log) => Regex.Match(log, @"created (Squad \d+)").Groups[1].Value;

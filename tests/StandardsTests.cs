@@ -18,6 +18,8 @@ namespace RankAndFile.Tests;
 /// disbands, demotes, undrafts and takes down what it set up) and a raid of its own.
 public class StandardsTests
 {
+    public StandardsTests() => Game.Fresh();
+
     static Human Pawn(string name) => Colony.Humans().First(h => Colony.NameOf(h) == name);
     static Map Home => World.Active.HomeMap;
     static IEnumerable<StaticEntity> Structures(string dec) => Home.GetSpawnedEntities<StaticEntity>().Where(e => e.Dec?.DecName == dec);

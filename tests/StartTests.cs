@@ -7,6 +7,8 @@ namespace RankAndFile.Tests;
 /// The start: the loader constructs the mod, Init registers its parts, and the schedules run.
 public class StartTests
 {
+    public StartTests() => Game.Fresh();
+
     [Fact]
     public void InitRegistersItsPartsAndTheSchedulesRun()
     {
