@@ -198,7 +198,6 @@ namespace AshForge.ModLoader
     public static class Loader
     {
         public static readonly List<ModContext> Mods = new();
-        static long tick;
 
         /// <summary>
         /// Loads every class implementing IAshForgeModContext in the given assemblies; returns the
@@ -244,15 +243,14 @@ namespace AshForge.ModLoader
         {
             Mods.Clear();
             DevMenu.Commands.Clear();
-            tick = 0;
         }
 
-        static void OnWorldTicked(Ascent.Worlds.World w) => RunTick(Ascent.UI.Mouse.ActiveMode ?? (object)w);
+        static void OnWorldTicked(Ascent.Worlds.World w) => RunTick(Ascent.UI.Mouse.ActiveMode ?? (object)w, w.Ticks);
 
-        /// <summary>One game tick of mod work: the tick callbacks, then the schedules due on this tick.</summary>
-        public static void RunTick(object source)
+        /// <summary>One game tick of mod work: the tick callbacks, then the schedules due on this tick
+        /// (the world's tick number, so a loaded game runs them on the same ticks each time).</summary>
+        public static void RunTick(object source, long tick)
         {
-            tick++;
             var data = new GameTickData(source, tick);
             foreach (var ctx in Mods.ToList())
             {
