@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Example;
 using Xunit;
 
@@ -35,8 +36,19 @@ public static class Game
 
     /// Puts the game back as the start left it, through the game's own load of the save written
     /// right after the boot (the colony, and every record of the mod through its save slots),
-    /// then runs the 120 ticks in which the colonist bar is first built.
-    public static void Fresh() { _ = Session; Run("load " + startSave, "tick 120"); }
+    /// then runs the 120 ticks in which the colonist bar is first built. What the mod keeps in memory
+    /// through a load is put back as the start had it: its count of the session's raids (each raid
+    /// lands a few tiles along the edge from the last, so every test's first raid lands where the
+    /// start's would) and its per-squad contact answers, stamped by the game clock that the load
+    /// turns back (an answer from a later time would be reused for a new squad of the same id).
+    public static void Fresh()
+    {
+        var mod = RecordsDev.Mod;
+        mod.GetType().GetField("_raidsSpawned", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(mod, 0);
+        ((System.Collections.IDictionary)mod.GetType().Assembly.GetType("RankAndFile.TacticalRuntime")!
+            .GetField("_contactAsked", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
+        Run("load " + startSave, "tick 120");
+    }
 
     /// What the start printed (the loader's and Init's lines).
     public static string BootLog { get { _ = Session; return boot; } }

@@ -6,6 +6,9 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using Ascent.Entities;
+using Ascent.Worlds;
+using Example;
 using Xunit;
 
 namespace RankAndFile.Tests;
@@ -51,9 +54,17 @@ public class SaveTests
         Game.Run("save " + F("before"));
         try
         {
-            // A short fight fills the combat log; the dev lines fill the rest.
-            Game.Run("select Ada Cora Dov", "key T", "trigger raid e 1", "tick 600", "select Ada Cora Dov", "key T",
-                "select Ada", "dev Promote selected: Serg", "dev +1000 Captaincy XP", "select Ada Cora Dov", "dev New squad from selection",
+            // A short fight fills the combat log; the dev lines fill the rest. The game's no-damage
+            // switch keeps the colonists this test goes on with standing (who falls at close range
+            // turns on the raiders' rolled traits); Ada's rifle then brings the raiders down through
+            // the game's damage path.
+            HealthTracker.debug_noDamage = true;
+            try { Game.Run("select Ada Cora Dov", "key T", "trigger raid e 1", "tick 600"); }
+            finally { HealthTracker.debug_noDamage = false; }
+            var ada = Colony.Humans().First(h => Colony.NameOf(h) == "Ada");
+            foreach (var h in Colony.Humans().Where(h => h.Faction != FactionDecOf.Player && !h.Health.IsDead).ToList())
+                h.Health.Damage(new DamageData { Amount = 200, Type = global::Dec.Database<DamageTypeDec>.Get("Bullet"), Source = (object?)ada.Inventory.PrimaryWeapon ?? ada, HitPart = "LeftLeg" });
+            Game.Run("select Ada Cora Dov", "key T", "select Ada", "dev Promote selected: Serg", "dev +1000 Captaincy XP", "select Ada Cora Dov", "dev New squad from selection",
                 "trigger plant Ada ; claimstd Ada ; customdoc Ada HuntingRifle 3 ; cite Ada 1 ; engage Ada ; intel 500 ; drillmark Hale 2 12",
                 "select", "tick 5", "click JUMP IN", "drag Hale 'Hale' to Cora 'Cora'", "save " + F("A"));
             var loaded = Game.Run("load " + F("A"));
