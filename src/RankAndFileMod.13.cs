@@ -77,7 +77,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
     // Rounds each soldier has actually put on a target.
     readonly Dictionary<string, int> _hitsLandedBy = new(StringComparer.Ordinal);
     readonly HashSet<string> _boundedThisContact = new(StringComparer.Ordinal);
-    DecorationBook _decor = new();
+    DecorationBook _decor = Decor = new();  // the book the card reads (Decor) from the start
     readonly Dictionary<string, (string map, Dictionary<string, string> hold)> _fightSquads = new(StringComparer.Ordinal);
     readonly HashSet<string> _fightDowned = new(StringComparer.Ordinal);
     readonly HashSet<string> _fightDied = new(StringComparer.Ordinal);

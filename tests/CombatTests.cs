@@ -265,6 +265,10 @@ public class CombatTests
             Assert.Matches(@"\[history\] " + sq + ": (Battle honour|.* for Esme)", r);
             Assert.Matches(@"\[decor\] " + sq + ": Esme: Combat Action", r);
             Assert.Contains("DISPATCH  ·  DECORATIONS · " + sq.ToUpperInvariant(), Game.Run("ui"));
+            // Esme's card shows them on its RECORD page (the card keeps its page: back to TACTICAL).
+            var card = Game.Run("trigger card Esme", "tick 1", "click RECORD", "ui", "click TACTICAL", "key Escape", "tick 2");
+            Assert.Contains("DECORATIONS\n", card);
+            Assert.DoesNotContain("No decorations yet", card);
 
             // Finn goes down; Esme, of his squad, tends him and he gets back on his feet.
             var finn = Pawn("Finn");

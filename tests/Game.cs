@@ -16,6 +16,9 @@ public static class Game
     static Session? session;
     static string boot = "";
     static string startSave = "";
+    // Whether the start's colonist card reads the decorations book the awards write.
+    static bool decorTied;
+    static PropertyInfo Decor => typeof(RankAndFileMod).GetProperty("Decor", BindingFlags.NonPublic | BindingFlags.Static)!;
 
     public static Session Session
     {
@@ -29,6 +32,7 @@ public static class Game
                 startSave = Path.Combine(Godot.OS.UserDataDir, "start.xml");
                 Capture(() => s.Handle("save " + startSave));
                 session = s;
+                decorTied = ReferenceEquals(Decor.GetValue(null), typeof(RankAndFileMod).GetField("_decor", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(RecordsDev.Mod));
             }
             return session;
         }
@@ -40,14 +44,17 @@ public static class Game
     /// through a load is put back as the start had it: its count of the session's raids (each raid
     /// lands a few tiles along the edge from the last, so every test's first raid lands where the
     /// start's would) and its per-squad contact answers, stamped by the game clock that the load
-    /// turns back (an answer from a later time would be reused for a new squad of the same id).
+    /// turns back (an answer from a later time would be reused for a new squad of the same id),
+    /// and the card's decorations book, which a load ties to the live one, apart if the start had it so.
     public static void Fresh()
     {
         var mod = RecordsDev.Mod;
         mod.GetType().GetField("_raidsSpawned", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(mod, 0);
         ((System.Collections.IDictionary)mod.GetType().Assembly.GetType("RankAndFile.TacticalRuntime")!
             .GetField("_contactAsked", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
-        Run("load " + startSave, "tick 120");
+        Run("load " + startSave);
+        if (!decorTied) Decor.SetValue(null, new DecorationBook());
+        Run("tick 120");
     }
 
     /// What the start printed (the loader's and Init's lines).
