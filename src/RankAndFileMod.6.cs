@@ -442,7 +442,7 @@ namespace RankAndFile
 
                     // anchor the roster card on the squad's captain, else its first member
                     string anchor = !string.IsNullOrEmpty(sq.CaptainId) ? sq.CaptainId : sq.MemberIds[0];
-                    SquadRosterPanel.Open(() => BuildRosterData(anchor), RosterAction);
+                    SquadRosterPanel.Open(() => BuildRosterData(anchor), a => RosterAction(a, anchor));
                 },
                 SelectPawn = pid => SelectPawnById(pid, additive: false),
                 SelectSquad = sid =>

@@ -150,10 +150,14 @@ namespace RankAndFile
             return data;
         }
 
-        bool RosterAction(string actionId)
+        bool RosterAction(string actionId) => RosterAction(actionId, null);
+
+        // With an anchor id (a detail opened from the squad panel) the squad is that pawn's, as
+        // the roster shows it; without one it is the selected colonist's.
+        bool RosterAction(string actionId, string? anchorId)
         {
             var anchor = SelectedPlayerHuman();
-            var squad = anchor != null ? _squads.SquadOf(IdOf(anchor)) : null;
+            var squad = anchorId != null ? _squads.SquadOf(anchorId) : anchor != null ? _squads.SquadOf(IdOf(anchor)) : null;
 
             // Member selection is handled before the squad check, so clicking a name still works
             // after the anchor colonist has been deselected or left the squad.

@@ -109,6 +109,8 @@ public class SquadsTests
             Assert.Contains("[UNASSIGNED]", ui);
 
             Assert.Contains("[squads] dragged", Game.Run("drag Dov to " + b));
+            // A squad's detail, opened by its name, acts on that squad whoever is selected.
+            Assert.Contains(b + " stance → Advance.", Game.Run("select Cora", "click " + b, "click NEXT #1", "click X", "select"));
             ui = Game.Run("ui");
             Assert.Contains("[" + b + "]\n  1/4", ui);
             // Dov's row is the first in b's column: its menu moves him back, makes him lead, selects him.
