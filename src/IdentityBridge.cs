@@ -306,6 +306,17 @@ internal static class IdentityBridge
         }
     }
 
+    // Lets go of an order staged outside the game's save (the dev snapshot) once its records
+    // are written, as a save's order is let go after it.
+    internal static void ReleaseStaged()
+    {
+        lock (Gate)
+        {
+            _order = null;
+            _indexOf = null;
+        }
+    }
+
     // ------------------------------------------------------------- save hook
 
     // Stages the current pawn order + a fresh nonce. Prefixed on
@@ -404,7 +415,7 @@ internal static class IdentityBridge
     //
     // Order is sorted by runtime-id key; only live pawns that are spawned or on the
     // active expedition are kept. Collected entries are removed from Known.
-    private static void StageForSave()
+    internal static void StageForSave()
     {
         List<Human> list = new();
         Dictionary<string, int> indexOf = new(StringComparer.Ordinal);

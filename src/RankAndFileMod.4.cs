@@ -635,6 +635,8 @@ public sealed partial class RankAndFileMod
 							try { body = f(); } catch (Exception e) { body = "!! " + e.Message; }
 							sb.Append("=== ").Append(h).Append('\n').Append(body).Append('\n');
 						}
+						// The parts are written as a save writes them: with the pawn order staged.
+						IdentityBridge.StageForSave();
 						Part("blob", SaveBlob);
 						Part("squads", SaveSquads);
 						Part("foreignservice", SaveForeignService);
@@ -646,6 +648,7 @@ public sealed partial class RankAndFileMod
 						Part("decorations", SaveDecorations);
 						Part("standards", SaveStandards);
 						Part("bounties", SaveBounties);
+						IdentityBridge.ReleaseStaged();
 						sb.Append("=== live\n");
 						// Colonists are ordered by nick and their traits are sorted, so two
 						// snapshots can be diffed line by line.

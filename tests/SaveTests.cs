@@ -142,7 +142,9 @@ public class SaveTests
         Assert.False(File.Exists(Example.Trigger.FilePath));
         Assert.DoesNotContain("trigger: # a note", r);
         Assert.Contains("[dev] trigger: nosuchverb", r);
-        Assert.Contains("=== bounties", File.ReadAllText(snap));
+        // The snapshot stages the pawn order as a save does: each record's text, none skipped.
+        Assert.DoesNotContain("no pawn order staged", r);
+        Assert.Equal(11, Regex.Matches(File.ReadAllText(snap), @"=== \w+\nrankandfile\.order=[0-9a-f]{32}\nrankandfile\.").Count);
         Assert.True(File.Exists(Path.Combine(Ascent.UI.SaveMenu.SaveDir, name + ".xml")));
         // Every line goes to the console and the log file.
         var line = r.Split('\n').First(l => l.Contains("[dev] snapshot → ")).Trim();
