@@ -8,8 +8,8 @@ namespace RankAndFile;
 
 /// <summary>
 /// Reads the <b>Combat Core</b> mod's surface across assemblies, so Rank and File takes no
-/// compile dependency on it. While the core is linked it runs the tactical orders and the
-/// tactical nodes; while it is absent, <see cref="Linked"/> is false and every caller's own
+/// compile dependency on it. While the core is linked it runs the tactical orders (and the
+/// nodes it takes); while it is absent, <see cref="Linked"/> is false and every caller's own
 /// path runs (the mod's decision nodes, its own suppression store, "needs the Combat Core").
 ///
 /// <para>The contract is a table of <b>delegates</b>, read from
@@ -112,7 +112,7 @@ internal static class CoreLink
                 ["RallyBonusOf"] = (Func<string, double>)(id => RallyBonusOf != null ? RallyBonusOf(id) : 0d),
                 ["NoRun"] = (Func<string, bool>)(id => id != null && NoRun.Contains(id)),
             }));
-            Log.Info("[core] the Combat Core is linked: it runs the tactical orders and nodes.");
+            Log.Info("[core] the Combat Core is linked: it runs the tactical orders.");
         }
         else Log.Info("[core] the Combat Core is not linked: Rank and File's own tactical nodes run.");
         Rewire(_suppression);
