@@ -1,6 +1,7 @@
 // Stand-in for the game's world layer (namespace Ascent.Worlds): the running world with its maps,
-// factions and their relationships, research and the game clock. World.Tick() is the host's
-// one-tick entry point; World.CreateNew(seed) starts a fresh world.
+// factions and their relationships, research, the game clock and the weather (published for the
+// mods on the capability table). World.Tick() is the host's one-tick entry point;
+// World.CreateNew(seed) starts a fresh world.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +32,9 @@ namespace Ascent.Worlds
         public ResearchManager ResearchManager { get; private set; }
         public GameTime Time { get; private set; }
         public long Ticks { get; private set; }
+        /// <summary>The weather over the world, clear at the start: plain facts ("Storm" true; "Rain",
+        /// "Wind", "Snow" 0..1; "Temperature" °C) that the game publishes for the mods.</summary>
+        public Dictionary<string, object> Weather { get; } = new Dictionary<string, object>(StringComparer.Ordinal);
         private Map pendingMap;
 
         /// <summary>Starts a new world with one home map of the given size and makes it the active world.</summary>
@@ -46,6 +50,7 @@ namespace Ascent.Worlds
                 Time = new GameTime(),
             };
             Active = w;
+            PublishWeather();
             w.FactionManager.GetOrInitializeFaction(FactionDecOf.Player);
             foreach (var d in global::Dec.Database<Ascent.AI.DestinationDec>.List) w.ExpeditionManager.AvailableDestinations.Add(new Ascent.AI.Destination(d));
             var home = new Map(w, width, depth);
@@ -57,6 +62,16 @@ namespace Ascent.Worlds
             for (int z = 29; wall != null && z <= 32; z++) home.PlaceStructure(wall, new Vector3I(36, 0, z));
             _ = Ascent.Engine.GameRoot.MainNode;
             return w;
+        }
+
+        // The active world's weather on the capability table (AppDomain data
+        // "ashforge.native.capabilities") under "ashforge.world/weather@1": a getter answering a copy.
+        static void PublishWeather()
+        {
+            var domain = AppDomain.CurrentDomain;
+            if (domain.GetData("ashforge.native.capabilities") is not Dictionary<string, Func<object>> table)
+                domain.SetData("ashforge.native.capabilities", table = new Dictionary<string, Func<object>>());
+            lock (table) table["ashforge.world/weather@1"] = () => Active == null ? null : new Dictionary<string, object>(Active.Weather, StringComparer.Ordinal);
         }
 
         /// <summary>Drops the active world (back to the main menu).</summary>
