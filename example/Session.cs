@@ -92,15 +92,17 @@ namespace Example
                     case "type": Type(rest); break;
                     case "mouse": MouseLine(words.Skip(1).ToList()); break;
                     case "drag": DragLine(rest); break;
+                    case "slider": SliderLine(words.Skip(1).ToList()); break;
                     case "trigger": Trigger.Run(this, rest); break;
                     case "ui": PrintUi(); break;
                     case "pawns": PrintPawns(); break;
                     case "pawn": PrintPawn(rest); break;
+                    case "weather": WeatherLine(words.Skip(1).ToList()); break;
                     case "save": Colony.Save(rest); Console.WriteLine("saved to " + rest); break;
                     case "load": Colony.Load(rest); Tree.Step(World.TickSeconds); Console.WriteLine("loaded " + rest); break;
                     case "quit": return false;
                     default:
-                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT [#N] | type TEXT | mouse left|right X Z [shift] [alt] | mouse left|right|double TEXT [shift] | drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT | ui | pawns | pawn NAME | save FILE | load FILE | quit");
+                        Console.WriteLine("lines: tick N | select NAME... | dev [LABEL] | key KEY [ctrl] [shift] [alt] | click TEXT [#N] | type TEXT | mouse left|right X Z [shift] [alt] | mouse left|right|double TEXT [shift] | drag X1 Z1 X2 Z2 [shift] | drag TEXT to TEXT | slider TEXT VALUE | ui | pawns | pawn NAME | weather storm|clear|rain|wind|snow|temperature [N] | save FILE | load FILE | quit");
                         break;
                 }
             }
@@ -211,6 +213,9 @@ namespace Example
             var exact = buttons.Where(x => Shows(x).Any(t => t.Equals(text, StringComparison.OrdinalIgnoreCase))).ToList();
             var b = (exact.Count > 0 ? exact : buttons.Where(x => Shows(x).Any(t => t.StartsWith(text, StringComparison.OrdinalIgnoreCase))).ToList())
                 .Skip(nth - 1).FirstOrDefault();
+            // No such button: a text field showing text (or its placeholder) takes a click on the
+            // screen, which gives it the focus as in the game.
+            if (b == null && nth == 1 && ShowingText(text) is LineEdit) { ScreenClick(new List<string> { "left", text }); return true; }
             if (b == null) { Console.WriteLine("no visible button '" + text + "'" + (nth > 1 ? " #" + nth : "")); return false; }
             string shown = Shown(b);
             bool pressed = b.EmitPressed();
@@ -275,6 +280,19 @@ namespace Example
             Console.WriteLine((dbl ? "double-clicked " : button + " click on ") + text + (shift ? " +shift" : ""));
         }
 
+        // "weather storm", "weather clear", or "weather rain|wind|snow N" (0..1) and "weather temperature N"
+        // (°C): sets the game's weather, which the game publishes for the mods.
+        void WeatherLine(List<string> w)
+        {
+            var weather = World.Active?.Weather;
+            string key = w.Count > 0 ? char.ToUpperInvariant(w[0][0]) + w[0][1..].ToLowerInvariant() : "";
+            if (weather != null && key == "Clear") weather.Clear();
+            else if (weather != null && key == "Storm") weather["Storm"] = true;
+            else if (weather != null && w.Count == 2 && key is "Rain" or "Wind" or "Snow" or "Temperature") weather[key] = double.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture);
+            else { Console.WriteLine("weather storm|clear | weather rain|wind|snow N (0..1) | weather temperature N (°C)"); return; }
+            Console.WriteLine("weather: " + (weather.Count == 0 ? "clear" : string.Join(", ", weather.Select(kv => kv.Key + " " + Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture)))));
+        }
+
         // The view is brought over the spot first (as the player scrolls there), so the pointer is
         // on the map, not on a panel.
         static void LookAt(Vector3 p) => Ascent.UI.CameraManager.OverridePositionAndRotation(p, null, null, true);
@@ -311,13 +329,30 @@ namespace Example
             Console.WriteLine("dragged " + rest);
         }
 
-        // The visible label or button whose text is so (exact first, then the first that starts so).
+        // "slider TEXT VALUE": the visible slider with a label showing TEXT beside it (under its
+        // parent) or TEXT as its tooltip is dragged to VALUE; its own signals fire as in a drag.
+        void SliderLine(List<string> w)
+        {
+            string text = string.Join(" ", w.SkipLast(1));
+            bool Named(Godot.Slider s, Func<string, bool> match) => match(Tip(s)) || Visible(s.GetParent()).OfType<Label>().Any(l => match(l.Text.Trim()));
+            var sliders = Visible(Tree.Root).OfType<Godot.Slider>().ToList();
+            var sl = sliders.FirstOrDefault(s => Named(s, t => t.Equals(text, StringComparison.OrdinalIgnoreCase)))
+                ?? sliders.FirstOrDefault(s => Named(s, t => t.StartsWith(text, StringComparison.OrdinalIgnoreCase)));
+            if (text.Length == 0 || sl == null || !double.TryParse(w[^1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v)) { Console.WriteLine("slider TEXT VALUE (a visible slider with TEXT beside it or as its tooltip)"); return; }
+            sl.DragTo(v);
+            Settle();
+            Console.WriteLine("slider " + text + " at " + sl.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        // The visible label, button or text field (by its text or placeholder) whose text is so
+        // (exact first, then the first that starts so).
         Control ShowingText(string text)
         {
-            var shown = Visible(Tree.Root).OfType<Control>().Where(c => c is Label or Button || IsTile(c)).ToList();
-            string T(Control c) => (c is Label l ? l.Text : c is Button bt && bt.Text.Trim().Length > 0 ? bt.Text : Tip(c)).Trim();
-            return shown.FirstOrDefault(c => T(c).Equals(text, StringComparison.OrdinalIgnoreCase))
-                ?? shown.FirstOrDefault(c => T(c).StartsWith(text, StringComparison.OrdinalIgnoreCase));
+            var shown = Visible(Tree.Root).OfType<Control>().Where(c => c is Label or Button or LineEdit || IsTile(c)).ToList();
+            string[] T(Control c) => c is LineEdit e ? new[] { e.Text.Trim(), e.PlaceholderText.Trim() }
+                : new[] { (c is Label l ? l.Text : c is Button bt && bt.Text.Trim().Length > 0 ? bt.Text : Tip(c)).Trim() };
+            return shown.FirstOrDefault(c => T(c).Any(t => t.Equals(text, StringComparison.OrdinalIgnoreCase)))
+                ?? shown.FirstOrDefault(c => T(c).Any(t => t.StartsWith(text, StringComparison.OrdinalIgnoreCase)));
         }
 
         // Nodes under n in tree order (all the way down when deep), leaving out whatever is hidden
@@ -397,7 +432,8 @@ namespace Example
         // A panel with a tooltip and no text of its own (a tile of a strip, an option dots button).
         static bool IsTile(Control c) => c is Panel && !string.IsNullOrEmpty(c.TooltipText);
 
-        /// <summary>One pawn in full: its line, traits, mood and timed mood effects.</summary>
+        /// <summary>One pawn in full: its line, what its animation tree plays and the model in its
+        /// hand, traits, mood and timed mood effects.</summary>
         public void PrintPawn(string name)
         {
             var all = Colony.Agents().ToList();
@@ -405,6 +441,18 @@ namespace Example
                 ?? all.FirstOrDefault(x => Colony.NameOf(x).StartsWith(name, StringComparison.OrdinalIgnoreCase));
             if (a == null) { Console.WriteLine("no pawn named " + name); return; }
             Console.WriteLine("  " + Colony.Describe(a));
+            if (a.Renderer is RigRenderer rig)
+            {
+                var tree = rig.Node.AnimationTree;
+                var st = tree.State;
+                object clip = null;
+                if (st.ActionType != null) tree.TreeDec?.Actions.TryGetValue(st.ActionType, out clip);
+                string plays = st.IsDead ? "dead" : st.IsDowned ? "downed"
+                    : st.ActionType != null ? $"action {st.ActionType.DecName}" + (clip is Animation anim ? " (clip " + anim.ResourceName + ")" : "") + $" at {st.ActionTime:0.##}"
+                    : st.AttackType != null ? $"attack {st.AttackType.DecName} (aim {st.AimTime:0.##})" : "no action";
+                var hand = rig.Node.GetNodeOrNull<Node3D>("Attachments/RightEquip/Container")?.GetChildren();
+                Console.WriteLine("  plays " + plays + "; in hand: " + (hand?.Count > 0 ? string.Join(", ", hand.Select(n => n.Name)) : "nothing"));
+            }
             if (a is not Human h) return;
             Console.WriteLine("  traits: " + string.Join(", ", h.Traits.GetAllTraits().Select(t => t.DecName)));
             Console.WriteLine($"  mood {h.Mood.CurrentMood:0.00}; effects: "

@@ -80,15 +80,15 @@ public class DoctrineTests
     [Fact]
     public void CustomDoctrineIsWrittenEditedSavedAndDeleted() => OnSquad(true, squad =>
     {
-        string made = Game.Run("click NEW CUSTOM", "click > #1", "click + #1", "click DONE");
-        var m = Regex.Match(made, @"\[doctrine\] custom (cd\d+) '" + squad + @" Assault': (\w+) \+ \[\], 5 spare mags");
+        string made = Game.Run("click NEW CUSTOM", "click " + squad + " Assault", "type Riflemen", "click > #1", "click + #1", "click DONE");
+        var m = Regex.Match(made, @"\[doctrine\] custom (cd\d+) 'Riflemen': (\w+) \+ \[\], 5 spare mags");
         Assert.True(m.Success, made);
         string id = m.Groups[1].Value;
         string file = Path.Combine(Dir, "custom");
         Assert.Contains("custom doctrines loaded: ", Game.Run("save " + file, "load " + file));
         Assert.Equal(m.Groups[2].Value, Book.Get(id).Weapon);
         string edit = Game.Run("select Greta", "click SQUADS", "ui");
-        Assert.Contains(squad.ToUpperInvariant() + " ASSAULT", edit);
+        Assert.Contains("RIFLEMEN", edit);
         Assert.Contains("[doctrine] deleted custom " + id + " — 1 squad(s) back on their built-in doctrine",
             Game.Run("click EDIT", "click DELETE", "click CONFIRM"));
     });

@@ -101,8 +101,6 @@ public class DrillTests
     [Fact]
     public void DrillIsSuspendedUnderHostilesAndInAStorm()
     {
-        const string Table = "ashforge.native.capabilities", Weather = "ashforge.world/weather@1";
-        var table = (Dictionary<string, Func<object>>)AppDomain.CurrentDomain.GetData(Table)!;
         try
         {
             Begin();
@@ -110,13 +108,12 @@ public class DrillTests
             Assert.Contains("drill suspended — hostiles on the map", Game.Run("dev Toggle in-combat", "tick 30"));
             Assert.Contains("[SUSPENDED: hostiles]", Game.Run("dev Drill status"));
             Assert.Contains("drill resumed.", Game.Run("dev Toggle in-combat", "tick 30"));
-            lock (table) table[Weather] = () => new Dictionary<string, object> { ["Storm"] = true };
-            Assert.Contains("drill suspended — a storm over the training ground", Game.Run("tick 30"));
-            lock (table) table.Remove(Weather);
-            Assert.Contains("drill resumed.", Game.Run("tick 30"));
+            // The game's weather, published on the capability table where the mod reads it.
+            Assert.Contains("drill suspended — a storm over the training ground", Game.Run("weather storm", "tick 30"));
+            Assert.Contains("drill resumed.", Game.Run("weather clear", "tick 30"));
             Assert.Contains("drill ended (called off)", Game.Run("dev End drill"));
         }
-        finally { lock (table) table.Remove(Weather); Retire(); }
+        finally { Game.Run("weather clear"); Retire(); }
     }
 
     [Fact]
@@ -167,19 +164,12 @@ public class DrillTests
         try
         {
             Begin();
-            var hale = Pawn("Hale");
-            var rig = ((RigRenderer)hale.Renderer).Node;
-            var played = new HashSet<string>();
-            const string Held = "Attachments/RightEquip/Container/RaFTrainingRifle";
+            string played = "";
             // The ranks' rifle drill (present arms onward) comes 96 s into the program.
-            for (int i = 0; i < 1500 && rig.GetNodeOrNull<Godot.Node3D>(Held) == null; i++)
-            {
-                Game.Run("tick 10");
-                if (rig.AnimationTree.State.ActionType?.DecName is string a) played.Add(a);
-            }
-            Assert.Contains("RankAndFile_Drill_jumping_jacks", played);
-            Assert.True(Drill.UsesTrainingRifle(Id(hale)));
-            Assert.NotNull(rig.GetNodeOrNull<Godot.Node3D>(Held));
+            for (int i = 0; i < 1500 && !played.Contains("in hand: RaFTrainingRifle"); i++) played += Game.Run("tick 10", "pawn Hale");
+            Assert.Contains("plays action RankAndFile_Drill_jumping_jacks (clip RaFDrill_jumping_jacks)", played);
+            Assert.True(Drill.UsesTrainingRifle(Id(Pawn("Hale"))));
+            Assert.Contains("in hand: RaFTrainingRifle", played);
         }
         finally { stock.DeSpawn(); Retire(); }
     }

@@ -136,6 +136,9 @@ public class StandardsTests
             var img = Cloth(std);
             Assert.Equal(new Color(0x1E / 255f, 0x2A / 255f, 0x44 / 255f), img.GetPixel(25, 30));
             Assert.NotEqual(img.GetPixel(25, 30), img.GetPixel(64, 45)); // the star sits in the middle
+            // The SIZE slider dragged to 60%: the tick repaints the cloth with a smaller star.
+            Assert.Matches(sq + @" at .*\|60\|0\|", Game.Run("slider SIZE 60", "tick 30"));
+            Assert.NotEqual(img.GetData(), Cloth(std).GetData());
             // DEFAULT FLAG puts back the olive cloth.
             Game.Run("click DEFAULT FLAG", "tick 30");
             Assert.Equal(new Color(0x33 / 255f, 0x3A / 255f, 0x36 / 255f), Cloth(std).GetPixel(25, 30));
