@@ -406,6 +406,7 @@ namespace Example
             if (a == null) { Console.WriteLine("no pawn named " + name); return; }
             Console.WriteLine("  " + Colony.Describe(a));
             if (a is not Human h) return;
+            Console.WriteLine("  wears: " + string.Join(", ", h.Inventory.EquippedApparel.Select(x => x.ShortNameOrLabel)));
             Console.WriteLine("  traits: " + string.Join(", ", h.Traits.GetAllTraits().Select(t => t.DecName)));
             Console.WriteLine($"  mood {h.Mood.CurrentMood:0.00}; effects: "
                 + string.Join(", ", h.Mood.TimedEffects.Select(e => $"{e.Key.DecName} ({e.Value:0.#} h)")));

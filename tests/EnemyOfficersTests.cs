@@ -30,14 +30,16 @@ public class EnemyOfficersTests
     }
 
     // Three raids on the map, formed into one force; its officer killed, sweeps until some break.
-    static string RaidOfficerKilledAndSwept()
+    static string RaidOfficerKilledAndSwept() => RaidOfficerKilledAndSwept(out _);
+    static string RaidOfficerKilledAndSwept(out Human officer)
     {
         ClearRaid();
         var r = Game.Run("dev Spawn a raid", "dev Spawn a raid", "dev Spawn a raid", "dev Form hostile officer force");
         Assert.Contains("total=12.", r);
         Assert.Contains("kitted the retinue — officer + 2IC + 2 guard(s)", r);
         // He falls in the fight.
-        Hostiles().Single(h => Has(h, "RankAndFile_EnemyOfficer")).Health.Kill();
+        officer = Hostiles().Single(h => Has(h, "RankAndFile_EnemyOfficer"));
+        officer.Health.Kill();
         r = "";
         for (int i = 0; i < 30 && !r.Contains("[officer] morale sweep:"); i++) r += Game.Run("dev Run hostile morale sweep now");
         Assert.Matches(@"\[officer\] morale sweep: \d+ fled, \d+ berserk, \d+ held \(of \d+ checked\)\.", r);
@@ -49,13 +51,12 @@ public class EnemyOfficersTests
     {
         try
         {
-            var r = RaidOfficerKilledAndSwept();
+            var r = RaidOfficerKilledAndSwept(out var officer);
             var hostiles = Hostiles();
-            Assert.Single(hostiles, h => Has(h, "RankAndFile_EnemyOfficer"));
             Assert.Equal(3, hostiles.Count(h => Has(h, "RankAndFile_EliteGuard")));
-            // Kitted with the best armour the game has (plate, and the helmet) for him and his guards to put on.
-            foreach (var h in hostiles.Where(h => Has(h, "RankAndFile_EnemyOfficer") || Has(h, "RankAndFile_EliteGuard")))
-                Assert.Equal(new[] { "LeatherHelmet", "PlateArmor" }, h.Loadout.Outfit.Select(a => a.DecName).Intersect(new[] { "PlateArmor", "LeatherHelmet", "FlakVest" }).OrderBy(x => x));
+            // Kitted with the best armour the game has (plate, and the helmet), which he and his guards wear.
+            foreach (var h in hostiles.Where(h => Has(h, "RankAndFile_EliteGuard")).Append(officer))
+                Assert.Equal(new[] { "LeatherHelmet", "PlateArmor" }, h.Inventory.EquippedApparel.Select(a => a.ApparelDec.DecName).Intersect(new[] { "PlateArmor", "LeatherHelmet", "FlakVest" }).OrderBy(x => x));
             // The mental-states mod takes the breaks: panicked or berserk by its own states.
             Assert.Matches(@"breaks and runs \(Mental States: Panicked\)\.|loses it — berserk \(Mental States\)\.", r);
             Assert.Contains(hostiles, h => h.Mental.State?.DecName is "Mind_Panicked" or "Mind_Berserk");

@@ -1139,7 +1139,14 @@ namespace Ascent.Entities
         public Loadout(Human owner) { this.owner = owner; }
         public List<ApparelDec> Outfit { get; } = new List<ApparelDec>();
         public LoadoutWeapon PrimaryWeapon { get; private set; }
-        public void AddApparelToOutfit(ApparelDec dec) { if (dec != null && !Outfit.Contains(dec)) { Outfit.RemoveAll(o => o.ConflictsWith(dec)); Outfit.Add(dec); } }
+        public void AddApparelToOutfit(ApparelDec dec)
+        {
+            if (dec == null || Outfit.Contains(dec)) return;
+            Outfit.RemoveAll(o => o.ConflictsWith(dec));
+            Outfit.Add(dec);
+            // A non-player human is kitted at once (he has no stockpile to fetch it from).
+            if (owner.Faction != FactionDecOf.Player && !owner.Inventory.EquippedApparel.Any(a => a.ApparelDec == dec)) owner.GiveApparel(dec);
+        }
         public void AddWeaponWithDefaultAmmo(WeaponDec dec, WeaponSlot slot)
         {
             if (slot != WeaponSlot.Primary) return;
