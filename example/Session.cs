@@ -416,7 +416,10 @@ namespace Example
         {
             var all = Colony.Agents().ToList();
             foreach (var a in all) Console.WriteLine("  " + Colony.Describe(a));
-            Console.WriteLine(all.Count + " pawns on the map");
+            var bodies = World.Active?.ActiveMap?.GetSpawnedEntities<Corpse>().ToList() ?? new List<Corpse>();
+            foreach (var c in bodies) Console.WriteLine("  " + Colony.Describe(c.InnerHuman));
+            var cam = Ascent.UI.CameraManager.Focus;
+            Console.WriteLine($"{all.Count} pawns on the map, {bodies.Count} bodies; the camera on ({cam.X:0.#}, {cam.Z:0.#})");
         }
     }
 }

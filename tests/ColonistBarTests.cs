@@ -74,6 +74,7 @@ public class ColonistBarTests
     public void BarTilesSelectFocusOpenTheSheetReorderSaveTheirOrderKeepOptionsAndWalkTheDanger()
     {
         var bar0 = Spawn("Barney", 12);
+        var bar1 = Spawn("Bernie", 14);
         try
         {
             RecordsDev.CloseUi();
@@ -111,7 +112,8 @@ public class ColonistBarTests
             Game.Run("mouse left Colonist bar options", "click Rank pips", "tick 2");
             Assert.Contains("rank=1", File.ReadAllText(UserFile("colonistbar.cfg")));
 
-            // Tab goes to the colonist in danger; once he dies his tile stays as a ghost.
+            // Tab goes to the colonist in danger; once he dies his tile stays as a ghost: a click finds the body,
+            // a right-click dismisses it; another's goes after 30 s.
             var blunt = Dec.Database<DamageTypeDec>.Get("Blunt");
             for (int i = 0; i < 80 && !bar0.Health.IsDowned && !bar0.Health.IsDead; i++)
                 bar0.Health.Damage(new DamageData { Amount = 2f, Type = blunt, HitPart = i % 2 == 0 ? "LeftLeg" : "RightLeg", ReportLabel = "test" });
@@ -122,12 +124,20 @@ public class ColonistBarTests
             Assert.Contains("[bar] Tab -> " + id, tab);
             Assert.Equal(bar0.PositionWorld.X, CameraManager.Focus.X, 2);
             bar0.Health.Kill();
-            Assert.Contains("{" + Tile("Barney") + "", Game.Run("tick 121", "ui").Split('\n').First(l => l.Contains(Tile("Barney"))));
-            Assert.Contains("— died", Game.Run("ui"));
+            bar1.Health.Kill();
+            Assert.Contains("[bar] Barney died — ghost tile for 30 s", Game.Run("tick 121"));
+            Assert.Contains("— died}", Game.Run("ui").Split('\n').First(l => l.Contains(Tile("Barney"))));
+            Game.Run("mouse double " + Tile("Esme"), "mouse left " + Tile("Barney"));
+            Assert.Equal(bar0.Corpse.PositionWorld.X, CameraManager.Focus.X, 2);
+            Game.Run("mouse right " + Tile("Barney"), "tick 2");
+            Assert.DoesNotContain(Tile("Barney"), Game.Run("ui"));
+            Assert.Contains(Tile("Bernie"), Game.Run("tick 1600", "ui"));
+            Assert.DoesNotContain(Tile("Bernie"), Game.Run("tick 450", "ui"));
         }
         finally
         {
             bar0.DeSpawn();
+            bar1.DeSpawn();
             // Back to the bar's own order (squads, then rank and name) for whatever runs next.
             typeof(RankAndFileMod).Assembly.GetType("RankAndFile.ColonistBar")!.GetField("CustomOrder", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new List<string>());
             Game.Run("select", "tick 121");

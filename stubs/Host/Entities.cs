@@ -1,5 +1,5 @@
 // Stand-in for the game's entity layer (namespace Ascent.Entities): entities and their decs,
-// humans and agents with health (damage, bleeding, downing, death), combat settings, weapons that
+// humans and agents with health (damage, bleeding, downing, death, the corpse), combat settings, weapons that
 // fire projectiles, items, apparel, inventories and loadouts, traits, moods, skills, stats, needs,
 // mental states, postures and the rig/animation nodes that show an agent.
 using System;
@@ -211,7 +211,8 @@ namespace Ascent.Entities
         public Map ActiveMap => Map;
         public AttackController Attack { get; }
         public bool CanAcceptOrders => IsSpawned && !IsDeadOrDowned && !Mental.InMentalState;
-        public Entity Corpse => Health.IsDead ? this : null;
+        /// <summary>The body a dead human left on the map.</summary>
+        public Entity Corpse { get; private set; }
         public Loadout Loadout { get; }
         public MoodTracker Mood { get; }
         public NeedTracker Needs { get; }
@@ -290,6 +291,20 @@ namespace Ascent.Entities
             if (drafted) Combat.IsDrafted = true;
         }
 
+        /// <summary>Death: his body stays on the map as a corpse and he leaves the map's spawned entities
+        /// (his Map stays the corpse's: he is still of that map, and a save holds him).</summary>
+        internal void LeaveCorpse()
+        {
+            if (Map == null || Corpse != null) return;
+            FreeRenderer();
+            Map.Unregister(this);
+            Corpse = new Ascent.Entities.Corpse(this);
+            Corpse.Spawn(Map, PositionWorld, Rotation, false);
+        }
+
+        /// <summary>Leaves the map, the dead with their corpse.</summary>
+        public override void DeSpawn() { Corpse?.DeSpawn(); base.DeSpawn(); }
+
         public void MoveTo(Vector3 position) => Tasks.Enqueue(new TaskMove(this, position, false, false), true);
 
         /// <summary>Setup helper: makes a weapon of <paramref name="dec"/>, equips it loaded and stores spare magazines.</summary>
@@ -327,6 +342,14 @@ namespace Ascent.Entities
             Mood.Tick(dt);
             Posture.Tick(dt / World.ClockRate);
         }
+    }
+
+    /// <summary>A dead human's body on the map.</summary>
+    public class Corpse : Entity
+    {
+        public Human InnerHuman { get; }
+        internal Corpse(Human human) { InnerHuman = human; }
+        public override string ShortNameOrLabel => "corpse of " + InnerHuman.ShortNameOrLabel;
     }
 
     /// <summary>Who a generated human is (raid leader, scavenger, colonist): the kit it is given.</summary>
@@ -701,7 +724,7 @@ namespace Ascent.Entities
 
         public virtual void Damage(DamageData data) { }
 
-        /// <summary>Kills the owner: an agent dies (PawnDied on the bus), anything else is destroyed.</summary>
+        /// <summary>Kills the owner: an agent dies (a human leaves his corpse; PawnDied on the bus), anything else is destroyed.</summary>
         public void Kill()
         {
             if (IsDead) return;
@@ -710,6 +733,7 @@ namespace Ascent.Entities
             if (Owner is Agent a)
             {
                 a.OnDied();
+                (a as Human)?.LeaveCorpse();
                 ModBus.Publish("PawnDied", new PawnDiedEvent { Pawn = a });
             }
             else Owner?.Destroy();

@@ -192,7 +192,7 @@ namespace Ascent.Maps
             int w = write ? map?.Width ?? Bounds.X : 0, d = write ? map?.Depth ?? Bounds.Z : 0, seed = world?.Seed ?? 0;
             recorder.Record(ref seed, "Seed");
             var research = write ? world?.ResearchManager.Completed.ToList() ?? new List<ResearchItemDec>() : null;
-            var humans = write ? map?.GetSpawnedEntities<Human>().ToList() ?? new List<Human>() : null;
+            var humans = write ? map?.GetSpawnedEntities<Entity>().Select(e => e as Human ?? (e as Corpse)?.InnerHuman).Where(h => h != null).ToList() ?? new List<Human>() : null;
             recorder.Record(ref time, "Time");
             recorder.Record(ref w, "Width");
             recorder.Record(ref d, "Depth");

@@ -78,6 +78,7 @@ namespace Ascent.Worlds
                 if (h == null) continue;
                 FactionManager.GetOrInitializeFaction(h.Faction);
                 h.Spawn(HomeMap, HomeMap.Clamp(h.PositionWorld), h.Rotation, false);
+                if (h.Health.IsDead) h.LeaveCorpse();
             }
             foreach (var t in data.LoadedThings ?? new List<SavedThing>()) t.Place(HomeMap);
         }
