@@ -406,7 +406,9 @@ namespace Example
             if (a == null) { Console.WriteLine("no pawn named " + name); return; }
             Console.WriteLine("  " + Colony.Describe(a));
             if (a is not Human h) return;
-            Console.WriteLine("  wears: " + string.Join(", ", h.Inventory.EquippedApparel.Select(x => x.ShortNameOrLabel)));
+            var hand = (h.Renderer as RigRenderer)?.Node.GetNodeOrNull<Node3D>("Attachments/RightEquip/Container")?.GetChildren();
+            Console.WriteLine("  wears: " + string.Join(", ", h.Inventory.EquippedApparel.Select(x => x.ShortNameOrLabel))
+                + "; in hand: " + string.Join(", ", hand?.Select(n => n.Name.ToString()) ?? Enumerable.Empty<string>()));
             Console.WriteLine("  traits: " + string.Join(", ", h.Traits.GetAllTraits().Select(t => t.DecName)));
             Console.WriteLine($"  mood {h.Mood.CurrentMood:0.00}; effects: "
                 + string.Join(", ", h.Mood.TimedEffects.Select(e => $"{e.Key.DecName} ({e.Value:0.#} h)")));

@@ -153,7 +153,7 @@ public class DrillTests
     }
 
     [Fact]
-    public void DrillClipsPlayWithTheTrainingRifleInHand()
+    public void DrillClipsPlayWithTheTrainingRifleInHandAndTheLineVolleysWithHisOwn()
     {
         Assert.Contains("[drill-anim] 16 clip(s) from", Game.BootLog);
         Assert.Contains("[drill-anim] 16 clip(s) in the Humanoid tree", Game.BootLog);
@@ -180,6 +180,15 @@ public class DrillTests
             Assert.Contains("RankAndFile_Drill_jumping_jacks", played);
             Assert.True(Drill.UsesTrainingRifle(Id(hale)));
             Assert.NotNull(rig.GetNodeOrNull<Godot.Node3D>(Held));
+
+            // With the stock gone he drills with his own rifle, whose volleys on the fire line flash and sound at its muzzle.
+            stock.DeSpawn();
+            var flashes = World.Active.ActiveMap.VFXSpawnManager.Spawned;
+            flashes.Clear();
+            for (int i = 0; i < 600 && flashes.Count == 0; i++) Game.Run("tick 10");
+            Assert.NotNull(rig.GetNodeOrNull<Godot.Node3D>("Attachments/RightEquip/Container/HuntingRifle"));
+            Assert.Equal("MuzzleFlashVFX", flashes[0].name);
+            Assert.Contains(SoundDec.Played, p => p.sound.DecName == "RifleShotSound" && p.at == flashes[0].at.Origin);
         }
         finally { stock.DeSpawn(); Retire(); }
     }

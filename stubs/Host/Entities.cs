@@ -1522,6 +1522,9 @@ namespace Ascent.Entities
         private Node3D attachmentContainer;
         private MeshInstance3D[] bodyRenders;
         private AgentAnimationTree animTree;
+        private Node3D hand;
+        private Weapon shownInHand;
+        private MeshInstance3D handRender;
         public Skeleton3D Skeleton { get; private set; }
         public Agent TrackedAgent { get; private set; }
         public AgentAnimationTree AnimationTree => animTree;
@@ -1538,7 +1541,7 @@ namespace Ascent.Entities
             Skeleton.AddBone("HandAttachment_R");
             var rightEquip = new Node3D { Name = "RightEquip" };
             attachmentContainer.AddChild(rightEquip);
-            rightEquip.AddChild(new Node3D { Name = "Container" });
+            rightEquip.AddChild(hand = new Node3D { Name = "Container" });
             bodyRenders = new[] { new MeshInstance3D { Name = "Body" }, new MeshInstance3D { Name = "Head" } };
             foreach (var b in bodyRenders) Skeleton.AddChild(b);
             animTree = new AgentAnimationTree { Name = "AnimationTree" };
@@ -1571,6 +1574,19 @@ namespace Ascent.Entities
             Position = TrackedAgent.PositionWorld;
             RotationDegrees = new Vector3(0, TrackedAgent.Rotation.Y * 180f / MathF.PI, 0);
             CurrentAttachments = GetCurrentAttachments();
+            ShowInHand(CurrentAttachments.HeldWeapon);
+        }
+
+        /// <summary>The held weapon's model in the right hand's container (the old one goes).</summary>
+        private void ShowInHand(Weapon w)
+        {
+            if (w == shownInHand) return;
+            shownInHand = w;
+            handRender?.QueueFree();
+            handRender = null;
+            if (w?.WeaponDec.Renderer is not MeshRendererProps props) return;
+            handRender = new MeshInstance3D { Name = w.WeaponDec.DecName, Mesh = props.Mesh, MaterialOverride = props.Material };
+            hand.AddChild(handRender);
         }
     }
 
