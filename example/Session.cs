@@ -454,6 +454,7 @@ namespace Example
                 Console.WriteLine("  plays " + plays + "; in hand: " + (hand?.Count > 0 ? string.Join(", ", hand.Select(n => n.Name)) : "nothing"));
             }
             if (a is not Human h) return;
+            Console.WriteLine("  wears: " + string.Join(", ", h.Inventory.EquippedApparel.Select(x => x.ShortNameOrLabel)));
             Console.WriteLine("  traits: " + string.Join(", ", h.Traits.GetAllTraits().Select(t => t.DecName)));
             Console.WriteLine($"  mood {h.Mood.CurrentMood:0.00}; effects: "
                 + string.Join(", ", h.Mood.TimedEffects.Select(e => $"{e.Key.DecName} ({e.Value:0.#} h)")));
@@ -463,7 +464,10 @@ namespace Example
         {
             var all = Colony.Agents().ToList();
             foreach (var a in all) Console.WriteLine("  " + Colony.Describe(a));
-            Console.WriteLine(all.Count + " pawns on the map");
+            var bodies = World.Active?.ActiveMap?.GetSpawnedEntities<Corpse>().ToList() ?? new List<Corpse>();
+            foreach (var c in bodies) Console.WriteLine("  " + Colony.Describe(c.InnerHuman));
+            var cam = Ascent.UI.CameraManager.Focus;
+            Console.WriteLine($"{all.Count} pawns on the map, {bodies.Count} bodies; the camera on ({cam.X:0.#}, {cam.Z:0.#})");
         }
     }
 }

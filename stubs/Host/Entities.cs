@@ -1,5 +1,5 @@
 // Stand-in for the game's entity layer (namespace Ascent.Entities): entities and their decs,
-// humans and agents with health (damage, bleeding, downing, death), combat settings, weapons that
+// humans and agents with health (damage, bleeding, downing, death, the corpse), combat settings, weapons that
 // fire projectiles, items, apparel, inventories and loadouts, traits, moods, skills, stats, needs,
 // mental states, postures and the rig/animation nodes that show an agent.
 using System;
@@ -211,7 +211,8 @@ namespace Ascent.Entities
         public Map ActiveMap => Map;
         public AttackController Attack { get; }
         public bool CanAcceptOrders => IsSpawned && !IsDeadOrDowned && !Mental.InMentalState;
-        public Entity Corpse => Health.IsDead ? this : null;
+        /// <summary>The body a dead human left on the map.</summary>
+        public Entity Corpse { get; private set; }
         public Loadout Loadout { get; }
         public MoodTracker Mood { get; }
         public NeedTracker Needs { get; }
@@ -290,6 +291,20 @@ namespace Ascent.Entities
             if (drafted) Combat.IsDrafted = true;
         }
 
+        /// <summary>Death: his body stays on the map as a corpse and he leaves the map's spawned entities
+        /// (his Map stays the corpse's: he is still of that map, and a save holds him).</summary>
+        internal void LeaveCorpse()
+        {
+            if (Map == null || Corpse != null) return;
+            FreeRenderer();
+            Map.Unregister(this);
+            Corpse = new Ascent.Entities.Corpse(this);
+            Corpse.Spawn(Map, PositionWorld, Rotation, false);
+        }
+
+        /// <summary>Leaves the map, the dead with their corpse.</summary>
+        public override void DeSpawn() { Corpse?.DeSpawn(); base.DeSpawn(); }
+
         public void MoveTo(Vector3 position) => Tasks.Enqueue(new TaskMove(this, position, false, false), true);
 
         /// <summary>Setup helper: makes a weapon of <paramref name="dec"/>, equips it loaded and stores spare magazines.</summary>
@@ -327,6 +342,14 @@ namespace Ascent.Entities
             Mood.Tick(dt);
             Posture.Tick(dt / World.ClockRate);
         }
+    }
+
+    /// <summary>A dead human's body on the map.</summary>
+    public class Corpse : Entity
+    {
+        public Human InnerHuman { get; }
+        internal Corpse(Human human) { InnerHuman = human; }
+        public override string ShortNameOrLabel => "corpse of " + InnerHuman.ShortNameOrLabel;
     }
 
     /// <summary>Who a generated human is (raid leader, scavenger, colonist): the kit it is given.</summary>
@@ -701,7 +724,7 @@ namespace Ascent.Entities
 
         public virtual void Damage(DamageData data) { }
 
-        /// <summary>Kills the owner: an agent dies (PawnDied on the bus), anything else is destroyed.</summary>
+        /// <summary>Kills the owner: an agent dies (a human leaves his corpse; PawnDied on the bus), anything else is destroyed.</summary>
         public void Kill()
         {
             if (IsDead) return;
@@ -710,6 +733,7 @@ namespace Ascent.Entities
             if (Owner is Agent a)
             {
                 a.OnDied();
+                (a as Human)?.LeaveCorpse();
                 ModBus.Publish("PawnDied", new PawnDiedEvent { Pawn = a });
             }
             else Owner?.Destroy();
@@ -1139,7 +1163,14 @@ namespace Ascent.Entities
         public Loadout(Human owner) { this.owner = owner; }
         public List<ApparelDec> Outfit { get; } = new List<ApparelDec>();
         public LoadoutWeapon PrimaryWeapon { get; private set; }
-        public void AddApparelToOutfit(ApparelDec dec) { if (dec != null && !Outfit.Contains(dec)) { Outfit.RemoveAll(o => o.ConflictsWith(dec)); Outfit.Add(dec); } }
+        public void AddApparelToOutfit(ApparelDec dec)
+        {
+            if (dec == null || Outfit.Contains(dec)) return;
+            Outfit.RemoveAll(o => o.ConflictsWith(dec));
+            Outfit.Add(dec);
+            // A non-player human is kitted at once (he has no stockpile to fetch it from).
+            if (owner.Faction != FactionDecOf.Player && !owner.Inventory.EquippedApparel.Any(a => a.ApparelDec == dec)) owner.GiveApparel(dec);
+        }
         public void AddWeaponWithDefaultAmmo(WeaponDec dec, WeaponSlot slot)
         {
             if (slot != WeaponSlot.Primary) return;
@@ -1491,6 +1522,9 @@ namespace Ascent.Entities
         private Node3D attachmentContainer;
         private MeshInstance3D[] bodyRenders;
         private AgentAnimationTree animTree;
+        private Node3D hand;
+        private Weapon shownInHand;
+        private MeshInstance3D handRender;
         public Skeleton3D Skeleton { get; private set; }
         public Agent TrackedAgent { get; private set; }
         public AgentAnimationTree AnimationTree => animTree;
@@ -1507,7 +1541,7 @@ namespace Ascent.Entities
             Skeleton.AddBone("HandAttachment_R");
             var rightEquip = new Node3D { Name = "RightEquip" };
             attachmentContainer.AddChild(rightEquip);
-            rightEquip.AddChild(new Node3D { Name = "Container" });
+            rightEquip.AddChild(hand = new Node3D { Name = "Container" });
             bodyRenders = new[] { new MeshInstance3D { Name = "Body" }, new MeshInstance3D { Name = "Head" } };
             foreach (var b in bodyRenders) Skeleton.AddChild(b);
             animTree = new AgentAnimationTree { Name = "AnimationTree" };
@@ -1540,6 +1574,19 @@ namespace Ascent.Entities
             Position = TrackedAgent.PositionWorld;
             RotationDegrees = new Vector3(0, TrackedAgent.Rotation.Y * 180f / MathF.PI, 0);
             CurrentAttachments = GetCurrentAttachments();
+            ShowInHand(CurrentAttachments.HeldWeapon);
+        }
+
+        /// <summary>The held weapon's model in the right hand's container (the old one goes).</summary>
+        private void ShowInHand(Weapon w)
+        {
+            if (w == shownInHand) return;
+            shownInHand = w;
+            handRender?.QueueFree();
+            handRender = null;
+            if (w?.WeaponDec.Renderer is not MeshRendererProps props) return;
+            handRender = new MeshInstance3D { Name = w.WeaponDec.DecName, Mesh = props.Mesh, MaterialOverride = props.Material };
+            hand.AddChild(handRender);
         }
     }
 
