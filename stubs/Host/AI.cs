@@ -125,13 +125,19 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>Stands and watches for a while.</summary>
-    public class TaskWatch : Task
+    /// <summary>A task that ends once its seconds have run out.</summary>
+    public abstract class TimedTask : Task
     {
         private double left;
-        public TaskWatch(Human human, double seconds = 5) : base(human) { left = seconds; }
-        public override string InfoReadoutString => "watching";
+        protected TimedTask(Agent agent, double seconds) : base(agent) { left = seconds; }
         internal override bool Step(double dt) => (left -= dt) <= 0;
+    }
+
+    /// <summary>Stands and watches for a while.</summary>
+    public class TaskWatch : TimedTask
+    {
+        public TaskWatch(Human human, double seconds = 5) : base(human, seconds) { }
+        public override string InfoReadoutString => "watching";
     }
 
     public class TaskTendInjuries : Task
@@ -155,21 +161,17 @@ namespace Ascent.AI
         }
     }
 
-    public class TaskIdle : Task
+    public class TaskIdle : TimedTask
     {
-        private double left;
-        public TaskIdle(Agent agent, double seconds = 3) : base(agent) { left = seconds; }
+        public TaskIdle(Agent agent, double seconds = 3) : base(agent, seconds) { }
         public override string InfoReadoutString => "idle";
-        internal override bool Step(double dt) => (left -= dt) <= 0;
     }
 
     /// <summary>A drafted agent holds its position.</summary>
-    public class TaskCombatIdle : Task
+    public class TaskCombatIdle : TimedTask
     {
-        private double left;
-        public TaskCombatIdle(Agent agent, double seconds = 2) : base(agent) { left = seconds; }
+        public TaskCombatIdle(Agent agent, double seconds = 2) : base(agent, seconds) { }
         public override string InfoReadoutString => "standing by";
-        internal override bool Step(double dt) => (left -= dt) <= 0;
     }
 
     public class TaskSleep : Task
