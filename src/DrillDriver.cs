@@ -64,6 +64,9 @@ namespace RankAndFile
         /// <summary>The game clock when the line first started forming; the start wait is measured from here.</summary>
         private double _begunAt = double.NaN;
 
+        /// <summary>The game clock when the drill was last suspended; the program start is moved on by the time spent suspended.</summary>
+        private double _suspendedAt = double.NaN;
+
         /// <summary>The longest the line is waited on before the program starts anyway.</summary>
         private const double StartWaitRealSeconds = 20;
 
@@ -516,6 +519,7 @@ namespace RankAndFile
                     // suspension. TrySpot then returns false, so watchers drop their spots.
                     if (!wasSuspended)
                     {
+                        _suspendedAt = now;
                         Say(hostilesPresent
                             ? "drill suspended — hostiles on the map. It will resume when they are gone."
                             : "drill suspended — " + storm + " over the training ground. It will resume when it passes.");
@@ -526,7 +530,16 @@ namespace RankAndFile
                     return;
                 }
                 // Announced only on the tick that leaves suspension.
-                if (wasSuspended) Say("drill resumed.");
+                if (wasSuspended)
+                {
+                    if (!double.IsNaN(_suspendedAt) && !double.IsNaN(now))
+                    {
+                        if (!double.IsNaN(_programStart)) _programStart += now - _suspendedAt;
+                        if (!double.IsNaN(_begunAt)) _begunAt += now - _suspendedAt;
+                    }
+                    _suspendedAt = double.NaN;
+                    Say("drill resumed.");
+                }
 
                 Human master = Resolve(_session.MasterId);
                 if (master == null)
