@@ -112,7 +112,7 @@ public sealed class EnemyOfficerDriver
                 if (_askedAt.TryGetValue(m.Id, out var at) && (DateTime.UtcNow - at).TotalSeconds < 10) continue;
                 // The timestamp is taken before the verdict is applied. A refused or failed
                 // attempt still waits out the 10 seconds.
-                if (MindLink.Present) _askedAt[m.Id] = DateTime.UtcNow;
+                _askedAt[m.Id] = DateTime.UtcNow;
                 if (m.Fleeing)       TryFlee(h);
                 else if (m.Berserk)  TryBerserk(h);
             }
