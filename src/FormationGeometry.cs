@@ -374,12 +374,12 @@ namespace RankAndFile
                     }
                 }
 
-                // Captains whose squad vanished are cleared from the paced set without removing
-                // the trait, since no captain reference remains.
+                // Captains whose squad vanished are looked up among the player humans, so the
+                // trait comes off as they leave the paced set.
                 var drop = _paced.Where(id => !live.Contains(id)).ToList();
                 foreach (var id in drop)
                 {
-                    _paced.Remove(id);
+                    Unpace(id, RankAndFileMod.PlayerHumans().FirstOrDefault(h => RankAndFileMod.IdOf(h) == id));
                 }
                 // A crude cap: past 200 entries all records are dropped, losing only the
                 // stale-target check until moves are issued again.
