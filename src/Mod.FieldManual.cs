@@ -129,6 +129,7 @@ internal static class FieldManualWindow {
     } catch (Exception e) {
       // Only the first stack frame is logged, which keeps the warning to one line.
       Log.Warn("[manual] open failed: " + e.Message + " @ " + (e.StackTrace ?? "").Split('\n')[0].Trim());
+      Close();
     }
   }
 
@@ -217,7 +218,7 @@ internal static class FieldManualWindow {
 
   static void Chapter(PanelContainer panel, ManualBook book, ManualChapter ch) {
     // Clamps a page index kept from another chapter or given by GoToPage. A chapter with no pages
-    // leaves this at 0 and the next line throws, which Build catches and logs.
+    // leaves this at 0 and the next line throws, which Build catches, logs and closes.
     _page = Math.Max(0, Math.Min(_page, ch.Pages.Count - 1));
     var page = ch.Pages[_page];
     // One-based, for the heading and for the first and last chapter checks below.
