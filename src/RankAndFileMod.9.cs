@@ -674,9 +674,10 @@ namespace RankAndFile
             if (spawned == null) return;
             try
             {
-                var raiders = HostileHumans();
+                // Hostiles already serving in a force are left out of the new one.
+                var raiders = HostileHumans().Where(h => !_officers.Forces.Any(f => f.Members.Any(m => m.Id == IdOf(h)))).ToList();
                 // A group spawn only forms a force when the raid plan allows one and at least two
-                // hostiles are on the map.
+                // hostiles not yet in a force are on the map.
                 if (raiders.Count < 2) return;
                 var plan = _officers.PlanRaid(raiders.Count);
                 if (!plan.HasValue) return;
