@@ -436,7 +436,7 @@ namespace RankAndFile
             // As with caches, trophies wait for the home map; the pending count is kept until
             // then.
             if (Standards.PendingTrophies <= 0 || !StructureAdapter.OnHomeMap) return;
-            var someone = PlayerHumans().FirstOrDefault(h => h != null && !IsDeadOrDowned(h));
+            var someone = PlayerHumans().FirstOrDefault(h => h != null && !IsDeadOrDowned(h) && h.Map == World.Active.HomeMap);
             var dec = Database<StaticEntityDec>.Get("RankAndFile_SquadStandard");
             if (someone == null || dec == null) return;
             int n = Standards.PendingTrophies;
