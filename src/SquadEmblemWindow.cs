@@ -348,10 +348,12 @@ namespace RankAndFile
                 CustomMinimumSize = new Vector2(60, 26),
                 FocusMode = Control.FocusModeEnum.None, EditAlpha = false,
                 TooltipText = "Any colour" };
-            // It commits once when the popup closes, even if the colour was not changed, and then
+            var start = custom.Color;
+            // It commits once when the popup closes, only if the colour was changed, and then
             // rebuilds the window.
             custom.PopupClosed += () =>
             {
+                if (custom.Color == start) return;
                 set(EmblemRules.Hex(custom.Color.R, custom.Color.G, custom.Color.B));
                 Rebuild();
             };
