@@ -8,7 +8,7 @@ namespace RankAndFile
     // Facts about each rank: its place on the ladder, steadiness, tier, names and tags.
     public static class RankInfo
     {
-        public const Rank Highest = Rank.StaffSergeant;
+        public const Rank Highest = Rank.Commander;
 
         public static int Order(Rank r)
         {
