@@ -304,7 +304,7 @@ namespace RankAndFile
                 // no captain.
                 if (mapPawnId != null && cap != null) cap = mapPawnId(cap);
                 sb.Append(rec.Id ?? "").Append(SqFS);
-                sb.Append(rec.Name ?? "").Append(SqFS);
+                sb.Append(Clean(rec.Name)).Append(SqFS);
                 sb.Append(cap ?? "").Append(SqFS);
                 sb.Append((int)rec.Stance).Append(SqFS);
                 sb.Append((int)rec.Formation).Append(SqFS);
