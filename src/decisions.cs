@@ -128,7 +128,7 @@ internal sealed class DecisionNode_SeekCover : DecisionNode
                 if (human.PathFinder.IsPathReachable(TacticalRuntime.Vec(c.At), PathEndBehavior.ExactPosition)) { best = c; haveBest = true; break; }
             }
 
-            if (!haveBest) _noCoverUntil[idSelf] = now + 1_500; // the reachability probe already failed; retrying it now would burn it every tick
+            if (!haveBest && now >= backoffUntil) _noCoverUntil[idSelf] = now + 1_500; // the reachability probe already failed; retrying it now would burn it every tick
 
             // -1 marks "no cover" for Decide. A real distance is measured from the current
             // position, not from the slot.
