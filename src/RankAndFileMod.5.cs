@@ -22,7 +22,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         AgentGroupDec dec = Database<AgentGroupDec>.Get("WanderingScavengers");
         if (dec == null) { Warn("WanderingScavengers group dec did not resolve."); return; }
 
-        Human anchor = PlayerHumans().FirstOrDefault(h => h != null && !IsDeadOrDowned(h));
+        Human anchor = PlayerHumans().FirstOrDefault(h => h != null && !IsDeadOrDowned(h) && h.Map == map);
         if (anchor == null) { Warn("no living colonist to spawn near."); return; }
         Vector3I home = anchor.PositionWorld.ToMapSpace();
 
