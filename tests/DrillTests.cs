@@ -111,6 +111,12 @@ public class DrillTests
             // The game's weather, published on the capability table where the mod reads it.
             Assert.Contains("drill suspended — a storm over the training ground", Game.Run("weather storm", "tick 30"));
             Assert.Contains("drill resumed.", Game.Run("weather clear", "tick 30"));
+            // A long storm: the program picks up where it stopped instead of skipping ahead.
+            static int Second() => int.Parse(System.Text.RegularExpressions.Regex.Match(Drill.ProgressLine(), @" (\d+)/\d+s").Groups[1].Value);
+            Game.Run("tick 1200", "weather storm", "tick 30");
+            int stopped = Second();
+            Assert.Contains("drill resumed.", Game.Run("tick 6000", "weather clear", "tick 30"));
+            Assert.InRange(Second(), stopped, stopped + 2);
             Assert.Contains("drill ended (called off)", Game.Run("dev End drill"));
         }
         finally { Game.Run("weather clear"); Retire(); }
