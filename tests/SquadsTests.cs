@@ -269,6 +269,12 @@ public class SquadsTests
             cora.Rotation = new Godot.Vector3(0, 1.0f, 0);
             Game.Run("tick 180");
             Assert.InRange(Math.IEEERemainder(dov.Rotation.Y - 1.0, 2 * Math.PI), -0.05, 0.05);
+            // His squad disbanded while he sets the pace, he gets his full pace back.
+            string again = Game.Run("select Cora", "mouse right 44 24");
+            for (int i = 0; i < 60 && !again.Contains("[form] Cora sets the pace"); i++) again += Game.Run("tick 10");
+            Assert.Contains("[form] Cora sets the pace", again);
+            Assert.Contains("[form] Cora back to full pace", Game.Run("dev Disband selected's squad", "tick 120"));
+            Assert.DoesNotContain(cora.Traits.GetAllTraits(), t => t.DecName == "RankAndFile_FormationPace");
         }
         finally { CleanUp(); }
     }
