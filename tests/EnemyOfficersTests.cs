@@ -65,6 +65,22 @@ public class EnemyOfficersTests
     }
 
     [Fact]
+    public void ALaterRaidFormsItsForceOnlyOfTheNewcomers()
+    {
+        try
+        {
+            ClearRaid();
+            object mod = AshForge.ModLoader.DevMenu.Commands.First(c => c.Label == "List squads").Run.Target!;
+            var officers = (EnemyOfficerDriver)mod.GetType().GetField("_officers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(mod)!;
+            int before = officers.Forces.Count;
+            for (int i = 0; i < 20 && officers.Forces.Count < before + 2; i++) Game.Run("dev Spawn a raid");
+            var ids = officers.Forces.Skip(before).SelectMany(f => f.Members.Select(m => m.Id)).ToList();
+            Assert.True(ids.Count > 0 && ids.Count == ids.Distinct().Count(), string.Join(",", ids));
+        }
+        finally { ClearRaid(); }
+    }
+
+    [Fact]
     public void WithoutTheMentalStatesModTheBreaksUseTheGamesOwnStates()
     {
         var table = (Dictionary<string, Func<object>>)AppDomain.CurrentDomain.GetData(Capabilities)!;
