@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace RankAndFile
 {
-    /// <summary>One perk, opened on the officer's sheet. §3.10.</summary>
+    /// <summary>One perk, opened on the officer's sheet.</summary>
     public sealed class PerkDetailView
     {
         public string Id;
@@ -27,7 +27,7 @@ namespace RankAndFile
         /// <summary>Share in whole percent — what the rows on the sheet multiply by.</summary>
         public int AuraSharePct;
 
-        // The price of taking it back off. §3.10.1. Shown after someone clicks Respec… and asks.
+        // The price of taking it back off. Shown after someone clicks Respec… and asks.
         public bool CanRespec;
         public bool RespecAsking;
         public string RespecReason;
@@ -38,7 +38,7 @@ namespace RankAndFile
 
     /// <summary>What the player is allowed to ask for right now — folded into CaptainSheetData so it stays
     /// out of <see cref="CaptainSheet"/>'s plumbing. When no context is passed, Build uses NaN for Now,
-    /// and then no cooldown is shown (the engine still enforces it). §3.10.1</summary>
+    /// and then no cooldown is shown (the engine still enforces it).</summary>
     public sealed class RespecContext
     {
         public double Now;
@@ -51,7 +51,7 @@ namespace RankAndFile
     /// Everything the panel draws, materialised from the live registry each time the pawn changes or
     /// something changes. Building it is pure arithmetic and string work — no Godot types — so it's
     /// testable headless; <see cref="CaptainSheet"/> only assigns Text/texture and pushes input back.
-    /// §3.4 — layout derived, not saved.
+    /// Layout derived, not saved.
     /// </summary>
     public sealed class CaptainSheetData
     {
@@ -74,7 +74,7 @@ namespace RankAndFile
         public double CommandFraction;  // 0..1
         public string CommandCaption;   // e.g. "3 / 4.5"
 
-        // ---------------- colony command (§3.3, §3.5) ----------------
+        // ---------------- colony command ----------------
         public double AuraRadius;       // m; 0 for no rank
         public int CaptainsUsed;
         public int CaptainsMax;
@@ -90,11 +90,11 @@ namespace RankAndFile
         public readonly List<PromoteOption> Promotions = new List<PromoteOption>();
 
         /// <summary>The perk opened beside the tree, or null. Its aura rows spell out what the officer's
-        /// share buys, each effect being the value the sheet shows. §3.3</summary>
+        /// share buys, each effect being the value the sheet shows.</summary>
         public PerkDetailView Detail;
 
         /// <summary>Captaincy XP the officer still owes on paid-off respecs — spent before any of it levels
-        /// them. §3.10.1</summary>
+        /// them.</summary>
         public double RespecDebt;
         /// <summary>How long the officer is still retraining after a respec, or null.</summary>
         public string RetrainingFor;
@@ -102,7 +102,7 @@ namespace RankAndFile
         /// rather than just going quiet. Null when free.</summary>
         public string RespecCooldownFor;
 
-        // Perk economy (§3.10)
+        // Perk economy
         public int StagedCount;          // clicked but not yet accepted
         public int PerkPointsLeft;       // what's still to spend, staged ones included
 
@@ -124,7 +124,7 @@ namespace RankAndFile
         /// Materialise the panel from the live registry. Every number here is arithmetic on the live
         /// officer — nothing is stored. Pass null for an officer we can't see.
         /// </summary>
-        /// <param name="researchDone">Officer-prefrontal research state. §3.5.</param>
+        /// <param name="researchDone">Officer-prefrontal research state.</param>
         public static CaptainSheetData Build(CaptainRegistry reg, string agentId, string displayName,
             int colonists, bool researchDone, CooldownSet cds = null,
             PerkPlan plan = null, string detailPerkId = null, RespecContext respec = null)
@@ -149,7 +149,7 @@ namespace RankAndFile
                 d.XpFraction = Leveling.FractionIntoLevel(rec.CaptaincyXp, out _, out _, out _);
                 d.XpCaption = $"Lvl {d.Level}";
                 // A null context is one with Now = NaN — nothing comes out of the wall-clock branch then,
-                // so every caller that knows the clock passes theirs. §3.10.1
+                // so every caller that knows the clock passes theirs.
                 respec ??= new RespecContext { Now = double.NaN };
                 d.RespecDebt = rec.RespecXpDebt;
                 if (rec.RespecXpDebt > 0)
@@ -168,7 +168,7 @@ namespace RankAndFile
                 d.PerkPointsLeft = plan.PointsLeft(rec);
 
                 // The whole tree, every perk, in catalogue order. "Can this officer take it" is the
-                // engine's call — a row the player can't have is greyed, never missing. §3.6, §3.10.
+                // engine's call — a row the player can't have is greyed, never missing.
                 foreach (string treeId in PerkCatalog.TreeOrder)
                 {
                     foreach (PerkNode n in PerkCatalog.Tree(treeId))
@@ -189,7 +189,7 @@ namespace RankAndFile
                     }
                 }
 
-                // The perk the player has clicked on, if there is one in the catalogue to show. §3.10
+                // The perk the player has clicked on, if there is one in the catalogue to show.
                 PerkNode pick = PerkCatalog.Get(detailPerkId);
                 if (pick != null)
                 {
@@ -201,7 +201,7 @@ namespace RankAndFile
                         Id = pick.Id, Name = pick.Name,
                         TreeName = pick.TreeName, TreeBlurb = PerkCatalog.TreeBlurb(pick.TreeId),
                         Summary = pick.Description,
-                        // §3.10.2: both halves verbatim from the table — the label is the real trait.
+                        // Both halves verbatim from the table — the label is the real trait.
                         Effects = pick.Effects,
                         TierLabel = pick.Tier == 1 ? "Opener" : "Capstone",
                         Requires = "Captaincy level " + pick.RequiredLevel + (prereq != null ? " · " + prereq.Name : "") + " · 1 perk point",
@@ -211,7 +211,7 @@ namespace RankAndFile
                         Reason = why.Reason,
                         AuraRank = RankInfo.Name(rec.Rank),
                         // Percentage, same rounding as the sheet's share meter, so the two always agree.
-                        // The value next to each label is what the row below actually shows. §3.10.2
+                        // The value next to each label is what the row below actually shows.
                         AuraSharePct = (int)Math.Round(PerkAura.Share(rec.Rank) * 100.0),
                         AuraEffects = pick.AuraStats.Select((st, i) =>
                         {
@@ -240,7 +240,7 @@ namespace RankAndFile
                 }
                 d.CommandCurrent = rec.CommandCurrent;
                 d.CommandMax = CommandPolicy.MaxFor(rec);
-                // No aura while retraining after a respec. §3.10.1
+                // No aura while retraining after a respec.
                 d.AuraRadius = d.RetrainingFor != null ? 0.0 : AuraSpecs.For(rec).Radius;
                 // Clamped to 0..1 and guarded against a zero or negative max, so the meter never
                 // divides by zero or overflows its bar.
@@ -283,7 +283,7 @@ namespace RankAndFile
             d.NcoMax = reg.Rules.MaxLowerTier(colonists);
 
             // Promote buttons — every rank above theirs (or every rank, for the unranked), with the
-            // refusal reason attached so greyed reads as a verdict. §3.5
+            // refusal reason attached so greyed reads as a verdict.
             foreach (Rank r in Ladder)
             {
                 // Only the officer's current rank is skipped; lower ranks stay listed too, so

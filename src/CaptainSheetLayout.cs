@@ -34,13 +34,13 @@ namespace RankAndFile
             Tactics(ui, d);
             Perks(ui, d);
             Colony(ui, d);
-            // No footer here: taking a selection is the Accept button inside the perks panel. §3.10
+            // No footer here: taking a selection is the Accept button inside the perks panel.
         }
 
         /// <summary>
         /// The column layout: header across the top; service, progression and colony command down the
         /// left; the combat tactics in the middle column and the perk tree on the right. Built entirely
-        /// from existing <see cref="IPanelBuilder"/> blocks. §3.10.2 readability rule: the perk's label
+        /// from existing <see cref="IPanelBuilder"/> blocks. Readability rule: the perk's label
         /// names the exact trait it grants on the officer AND on the squad.
         /// </summary>
         public static void BuildColumns(IPanelBuilder top, IPanelBuilder left, IPanelBuilder middle,
@@ -56,7 +56,7 @@ namespace RankAndFile
             Tactics(middle, d);    // combat at a glance in the middle column…
             Perks(right, d);       // …perk rows on the right of it
 
-            // No footer: taking perks is in the perk detail's own Accept button. §3.10
+            // No footer: taking perks is in the perk detail's own Accept button.
         }
 
         // ---------------- header ----------------
@@ -123,7 +123,7 @@ namespace RankAndFile
         }
 
         // ---------------- tactics ----------------
-        // Display-only now — the deck lives with the keys, not alongside the officer sheet. §3.8
+        // Display-only now — the deck lives with the keys, not alongside the officer sheet.
         public static void Tactics(IPanelBuilder ui, CaptainSheetData d)
         {
             // Officers with no command pool get no tactics block at all, not even a greyed one.
@@ -136,12 +136,12 @@ namespace RankAndFile
 
         // ---------------- perks ----------------
         /// <summary>Each perk is a <i>selected</i> panel (not a locked flag): sticky, Take-gated, with an
-        /// in-panel why-not when it can't be taken yet. §3.10</summary>
+        /// in-panel why-not when it can't be taken yet.</summary>
         public static void Perks(IPanelBuilder ui, CaptainSheetData d)
         {
             if (!d.IsOfficer) return;
 
-            // The tree, stacked: a heading per tree, its perks in catalogue order underneath. §3.10
+            // The tree, stacked: a heading per tree, its perks in catalogue order underneath.
             string lastTree = null;
             foreach (PerkView p in d.Perks)
             {
@@ -171,7 +171,7 @@ namespace RankAndFile
                     ? d.PerkPointsLeft + " perk point" + (d.PerkPointsLeft == 1 ? "" : "s")
                       + " to spend — click a perk to read it and select it"
                     : "Click a perk to read what it does";
-            // "Reset" drops the selection; "Accept" stops being a preview. §3.10
+            // "Reset" drops the selection; "Accept" stops being a preview.
             ui.ActionBar(status,
                 new[] { PerkReset, PerkAccept },
                 new[] { "Reset", "Accept" },
@@ -179,7 +179,7 @@ namespace RankAndFile
         }
 
         /// <summary>
-        /// One perk, open: what it does to the <i>officer</i> and what it gives the <i>squad</i>. §3.10.2
+        /// One perk, open: what it does to the <i>officer</i> and what it gives the <i>squad</i>.
         /// gives each row exactly two lines, so the requirements and the tree fact never become a
         /// sentence the player has to read to find out what the perk <i>is</i>.
         /// </summary>
@@ -195,7 +195,7 @@ namespace RankAndFile
                 ui.Row(e.Label, e.Value);
 
             // What it gives the squad — the cross-tree payoff. Empty for a perk that's about the officer
-            // alone. §3.10.2
+            // alone.
             if (v.AuraEffects != null && v.AuraEffects.Length > 0)
             {
                 ui.SubHeader("Squad in the aura · " + v.AuraRank + " " + v.AuraSharePct + "%");
@@ -208,7 +208,7 @@ namespace RankAndFile
             ui.Row("Requires", v.Requires);
             ui.Note(v.TreeName + ": " + v.TreeBlurb, NoteKind.Info);
 
-            // ---- click to open → Respec… asks → the price comes off verbatim → Respec / Keep it. §3.10.1
+            // ---- click to open → Respec… asks → the price comes off verbatim → Respec / Keep it.
             if (v.Taken)
             {
                 if (v.RespecAsking)
@@ -238,7 +238,7 @@ namespace RankAndFile
                     ui.Note("Taken.", NoteKind.Good);
                     if (!v.CanRespec && !string.IsNullOrEmpty(v.RespecReason))
                         ui.Note("Respec: " + v.RespecReason + ".", NoteKind.Info);
-                    // Respec asks; it never does it in one click. §3.10.1 — Close is the safe button.
+                    // Respec asks; it never does it in one click — Close is the safe button.
                     ui.ActionBar("", new[] { PerkRespecAsk + v.Id, PerkClose },
                         new[] { "Respec…", "Close" }, new[] { v.CanRespec, true }, 1);
                 }
