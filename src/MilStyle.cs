@@ -7,13 +7,13 @@ namespace RankAndFile;
 /// <summary>
 /// The house style for the drawn UI — a company terminal, not a game menu.
 /// Stencil sans for words (Barlow Condensed, OFL), mono for every number, one cold
-/// accent, sharp corners, hairline rules in place of panel chrome (§21). Fonts are
+/// accent, sharp corners, hairline rules in place of panel chrome. Fonts are
 /// dynamic resources: they scale cleanly from 10px to 18px. All loading is guarded —
 /// a missing font pair leaves Godot's default in place.
 /// </summary>
 internal static class MilStyle
 {
-    // §21 palette: ink off-white on near-black, steel hairlines, one accent
+    // Palette: ink off-white on near-black, steel hairlines, one accent
     // and three threshold states (never rely on colour alone). The threshold states are
     // gated by the colourblind option.
     internal static readonly Color Ink = new(0.86f, 0.87f, 0.85f);
@@ -100,7 +100,7 @@ internal static class MilStyle
             }
             if (TextBold != null)
             {
-                // Button labels (§21): bold caps, +1px tracked.
+                // Button labels: bold caps, +1px tracked.
                 ButtonFont = new FontVariation { BaseFont = TextBold, SpacingGlyph = 1 };
             }
             Log.Info($"[style] RaF fonts loaded from {dir} (text={Text != null} mono={Mono != null})");
@@ -138,7 +138,7 @@ internal static class MilStyle
         return Font(new Label { Text = (text ?? "").ToUpperInvariant() }, CapsFont ?? TextBold, size, c);
     }
 
-    /// <summary>A value / read-out (§19.3: every number mono). Headers stay proportional.</summary>
+    /// <summary>A value / read-out (every number mono). Headers stay proportional.</summary>
     internal static Label MonoLabel(string text, Color c, int size = 15, bool bold = false)
     {
         LoadFonts();
@@ -149,11 +149,11 @@ internal static class MilStyle
     {
         var sb = new StyleBoxFlat { BgColor = bg, BorderColor = edge };
         sb.SetBorderWidthAll(border);
-        sb.SetCornerRadiusAll(0); // sharp corners everywhere (§21.4)
+        sb.SetCornerRadiusAll(0); // sharp corners everywhere
         return sb;
     }
 
-    /// <summary>Corner brackets instead of a box (§21.4): short L-marks at the four outer
+    /// <summary>Corner brackets instead of a box: short L-marks at the four outer
     /// corners — cards, tooltips, dialogs. Non-interactive decoration, outside any picking model.</summary>
     internal static Control Brackets(Color c, float ml, float mt, float mr, float mb, float len = 12f, float w = 2f)
     {
@@ -204,7 +204,7 @@ internal static class MilStyle
         // Focus reuses the resting box, so keyboard focus draws no extra frame.
         b.AddThemeStyleboxOverride("focus", normal);
         b.AddThemeStyleboxOverride("disabled", disabled);
-        // Button labels are CAPS with +1px tracking (§21); ButtonFont adds the tracking,
+        // Button labels are CAPS with +1px tracking; ButtonFont adds the tracking,
         // CapsFont is the fallback.
         if ((ButtonFont ?? CapsFont) != null)
         {
@@ -225,7 +225,7 @@ internal static class MilStyle
         }
     }
 
-    /// <summary>Gauge bar: track + mono status text ON the bar (§19.6 — the number lives
+    /// <summary>Gauge bar: track + mono status text ON the bar (the number lives
     /// on the meter being read), styled per instance. Callers set Value/text.</summary>
     internal static void Bar(ProgressBar bar, Color fill)
     {
@@ -244,7 +244,7 @@ internal static class MilStyle
         bar.AddThemeConstantOverride("outline_size", 4);
     }
 
-    /// <summary>One-pixel steel separator: the only structural chrome (§21.4).</summary>
+    /// <summary>One-pixel steel separator: the only structural chrome.</summary>
     internal static ColorRect Hairline()
     {
         return new ColorRect { Color = TrackEdge, CustomMinimumSize = new Vector2(0, 1), MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -262,7 +262,7 @@ internal static class MilStyle
         return sb;
     }
 
-    /// <summary>A theme for the drawn UI surfaces (§21): the game's default widget look
+    /// <summary>A theme for the drawn UI surfaces: the game's default widget look
     /// with the house kit applied — ink scrollbars, and flat checkbox/radio icons for
     /// popup menus. Scene overrides still win; this is the floor everything else inherits.</summary>
     private static Theme? _theme;
