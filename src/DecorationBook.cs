@@ -6,7 +6,7 @@ using System.Text;
 namespace RankAndFile;
 
 /// <summary>
-/// The persistent record the ceremonies read (#40): the ribbons a soldier has earned,
+/// The persistent record the ceremonies read: the ribbons a soldier has earned,
 /// the medals, the drill, the honours a squad has won. A plain value class in the
 /// shape of <see cref="SquadRecord"/> — dictionaries keyed by the stable id the rest
 /// of the mod already uses — no Godot type, no Ascent type. Serialization is a small

@@ -41,7 +41,7 @@ internal static class DevDump
         Write(sb, dec, 0, 4);
         Log.Info("[dump] " + typeName + " " + decName + ":\n" + sb);
 
-        // For an item drawn by a mesh renderer, its material (#38 / #27): what the
+        // For an item drawn by a mesh renderer, its material: what the
         // game's shaders are called and which parameters they take.
         if (dec is ItemDec it && it.Renderer is MeshRendererProps rp)
             Material(rp.Material, decName);

@@ -1,7 +1,7 @@
 namespace RankAndFile;
 
 /// <summary>
-/// The pure core of squad-mode rules (#14, disciplined soldiers). A managed squad
+/// The pure core of squad-mode rules (disciplined soldiers). A managed squad
 /// member's discipline is computed each tick from scene facts — his Captaincy, his
 /// rank, whether the squad captain is within his aura radius, how suppressed he is —
 /// and decides whether he holds under fire and how tightly he keeps his formation
@@ -42,7 +42,7 @@ public static class DisciplinePolicy
             veteran, moraleShock, 0.0);
 
     /// <summary>
-    /// [#40] ComputeAll with the proud band: decorations lift the ceiling like drill
+    /// ComputeAll with the proud band: decorations lift the ceiling like drill
     /// does. Positive only — a non-positive band adds nothing. Compute passes 0, so
     /// every existing caller keeps its value.
     /// </summary>
@@ -78,14 +78,14 @@ public static class DisciplinePolicy
     }
 
     /// <summary>
-    /// The cut-off half of the discipline curve (#14 step 2): true when the soldier's
+    /// The cut-off half of the discipline curve: true when the soldier's
     /// discipline is at least 0.5 — he holds under fire rather than breaking. The
     /// caller gates on the capability itself (PlayingSquad.IsManaged).
     /// </summary>
     public static bool HoldsUnderFire(double discipline) => discipline >= 0.5;
 
     /// <summary>
-    /// Formation tolerance (#37): how far (m, center-to-center) a soldier holds
+    /// Formation tolerance: how far (m, center-to-center) a soldier holds
     /// from his assignment point before his CHOICES defer to keeping the ring.
     /// Discipline 1 holds the ring at 1.0 m; a mediocre 0.45 about
     /// 2.4 m; the floor (0) 3.5 m.

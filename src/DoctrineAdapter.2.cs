@@ -7,7 +7,7 @@ using Ascent.Worlds;
 namespace RankAndFile;
 
 /// <summary>
-/// Doctrines (#45), the game-facing half: turn the pure planner's decision into what a
+/// Doctrines, the game-facing half: turn the pure planner's decision into what a
 /// soldier is carrying. "Apply doctrine" issues the squad's doctrine from the
 /// STOCKPILE: a weapon to each soldier whose loadout does not already say it, and
 /// the doctrine's armour to each body that has room for it.
@@ -182,7 +182,7 @@ internal static class DoctrineAdapter
         return changed;
     }
 
-    // ---- apparel doctrines (#45) -------------------------------------------
+    // ---- apparel doctrines -------------------------------------------
 
     /// <summary>The protection figure of a garment, for callers outside this class.</summary>
     internal static double ProtectionOfPublic(ApparelDec dec) => ProtectionOf(dec);
