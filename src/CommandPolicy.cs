@@ -3,7 +3,7 @@ namespace RankAndFile
     /// <summary>
     /// Command pool tuning: per-rank max, regen per second (out of combat), regen
     /// halved (×0.5) in combat, the Quartermaster perk's +50% regen, and HQ's
-    /// regen factor. Pure (D-ACCEPTED; static, no instances).
+    /// regen factor. Pure (static, no instances).
     /// </summary>
     public static class CommandPolicy
     {
