@@ -10,11 +10,11 @@ namespace RankAndFile;
 /// </summary>
 public static class DisciplinePolicy
 {
-    /// <summary>Drilled soldiers get a flat bonus toward the ceiling (Drill 1).</summary>
+    /// <summary>Drilled soldiers get a flat bonus toward the ceiling.</summary>
     public const double DrilledBonus = 0.1;
 
     /// <summary>
-    /// A chain of command (Drill 3): a flat bonus while the squad has one; also the
+    /// A chain of command: a flat bonus while the squad has one; also the
     /// per-point weight of the rank's steadiness.
     /// </summary>
     public const double ChainOfCommandBonus = 0.05;
@@ -23,7 +23,7 @@ public static class DisciplinePolicy
     public const double HoldsUnderFireCutoff = 0.5;
 
     /// <summary>
-    /// Veterancy (Drill 4): a flat bonus for a soldier whose squad has been through
+    /// Veterancy: a flat bonus for a soldier whose squad has been through
     /// it. Tunable (the wizard's squad-editor slider).
     /// </summary>
     public static double VeteranBonus = 0.05;
@@ -66,7 +66,7 @@ public static class DisciplinePolicy
         // Full suppression costs 0.4; a soldier at 0.5 with suppression 1 falls to 0.1 before the
         // clamp.
         d -= 0.4 * supp;
-        // surprise (Slice 6): a fresh casualty in the squad drops discipline
+        // surprise: a fresh casualty in the squad drops discipline
         // DURING the morale-shock window, so the squad visibly shakes even in
         // the same frame the hurt-aura notices — then the value reverts when
         // the shock ends (discipline is a per-tick transient in squad mode, so
