@@ -50,10 +50,10 @@ public static class DisciplinePolicy
         double suppression01, bool drilled, bool chainOfCommand, bool veteran,
         double moraleShock, double decorations)
     {
-        int lvl = captaincyLevel < 0 ? 0 : captaincyLevel > 20 ? 20 : captaincyLevel;
+        int lvl = captaincyLevel < 0 ? 0 : captaincyLevel > Leveling.MaxLevel ? Leveling.MaxLevel : captaincyLevel;
         double supp = suppression01 < 0 ? 0 : suppression01 > 1 ? 1 : suppression01;
         // The base runs from 0.25 to 0.75; for example, Captaincy 10 gives 0.25 + 0.5 × 0.5 = 0.5.
-        double d = 0.25 + 0.5 * (lvl / 20.0);
+        double d = 0.25 + 0.5 * (lvl / (double)Leveling.MaxLevel);
         // the rank's steadiness
         d += ChainOfCommandBonus * RankInfo.Steadiness(rank);
         if (inAura) d += 0.15;
@@ -82,7 +82,7 @@ public static class DisciplinePolicy
     /// discipline is at least 0.5 — he holds under fire rather than breaking. The
     /// caller gates on the capability itself (PlayingSquad.IsManaged).
     /// </summary>
-    public static bool HoldsUnderFire(double discipline) => discipline >= 0.5;
+    public static bool HoldsUnderFire(double discipline) => discipline >= HoldsUnderFireCutoff;
 
     /// <summary>
     /// Formation tolerance: how far (m, center-to-center) a soldier holds
