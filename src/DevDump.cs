@@ -53,7 +53,7 @@ internal static class DevDump
         foreach (var s in global::Dec.Database<CraftingStationDec>.List)
         {
             var made = s.Craftables.Select(c => c?.DecName);
-            Log.Info("[dump] station " + ((Dec.Dec)s).DecName + ": " + string.Join(", ", made));
+            Log.Info("[dump] station " + s.DecName + ": " + string.Join(", ", made));
         }
     }
 
