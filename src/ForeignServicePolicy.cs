@@ -20,8 +20,8 @@ namespace RankAndFile
             // With a zero or inverted friendly band, any friendly standing grants a Cross.
             if (friendlyWidth <= 0) return AwardTier.Cross;
             // Friendly band: the upper 40% of it is the Cross band.
-            double closeCut = minFriendly + friendlyWidth * CrossBandFraction;
-            return relationship >= closeCut ? AwardTier.Cross : AwardTier.Commendation;
+            double crossCut = minFriendly + friendlyWidth * CrossBandFraction;
+            return relationship >= crossCut ? AwardTier.Cross : AwardTier.Commendation;
         }
 
         /// <summary>Share of the friendly band that lies below the Cross cut.</summary>
