@@ -11,7 +11,7 @@ using UI.Event;
 namespace RankAndFile
 {
     // ============================================================
-    // Band 8: the watchmaker's ribbon rack and the squad's honours.
+    // The watchmaker's ribbon rack and the squad's honours.
     //
     // The catalogue of ribbons and medals, with their stripe layouts.
     // ============================================================
