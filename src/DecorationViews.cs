@@ -30,14 +30,14 @@ internal static class DecorationViews
         border.AddThemeStyleboxOverride("panel", fr);
         row.AddChild(border);
         // The count's devices, centred on the ribbon.
-        var (gold, silver) = DecorationCatalog.Devices(count);
-        int total = gold + silver;
+        var (stars, bars) = DecorationCatalog.Devices(count);
+        int total = stars + bars;
         float pr = h * 0.32f, stride = pr * 2.3f;
         // The devices are centred as a group. For example, with h = 18, pr ≈ 5.76 and stride ≈
         // 13.25. Three devices on w = 60 start at 30 − 13.25 = 16.75.
         float px0 = w / 2f - (total - 1) * stride / 2f;
         for (int k = 0; k < total; k++)
-            row.AddChild(Star(new Vector2(px0 + k * stride, h / 2f), pr, k < gold ? Hex("#b9bec2") : Hex("#9a6b3a")));
+            row.AddChild(Star(new Vector2(px0 + k * stride, h / 2f), pr, k < stars ? Hex(DecorationCatalog.Silver) : Hex(DecorationCatalog.Bronze)));
         return row;
     }
 
