@@ -37,7 +37,7 @@ namespace RankAndFile
         {
             // Zero, negative and NaN amounts are ignored, so intel never drops here. The result is
             // clamped at 200, e.g. 180 + 50 gives 200.
-            if (amount > 0) Intel = Math.Min(200, Intel + amount);
+            if (amount > 0) Intel = Math.Min(IntelPolicy.Cap, Intel + amount);
         }
 
         /// <summary>
@@ -48,16 +48,16 @@ namespace RankAndFile
         {
             // The 100 intel check comes before anything else so that a refused reveal never spends
             // intel.
-            if (!free && Intel < 100) return null;
+            if (!free && Intel < IntelPolicy.RevealAt) return null;
             // No more than two bounties may be open at once, even for a free reveal.
-            if (Open.Count() >= 2) return null;
+            if (Open.Count() >= IntelPolicy.MaxOpen) return null;
             var pick = (campDestinations ?? new List<(string, string)>())
                 .FirstOrDefault(x => OpenFor(x.key) == null && !string.IsNullOrEmpty(x.key));
             // FirstOrDefault on an empty or fully covered list gives a default tuple whose key is
             // null, which means no camp is left to pick.
             if (pick.key == null) return null;
             // Intel is deducted only after a camp has been found.
-            if (!free) Intel -= 100;
+            if (!free) Intel -= IntelPolicy.RevealAt;
             var b = new Bounty
             {
                 Id = NextId++,
