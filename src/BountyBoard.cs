@@ -111,8 +111,8 @@ namespace RankAndFile
                 intelRow.AddThemeConstantOverride("separation", 10);
                 var bar = new ProgressBar
                 {
-                    MinValue = 0, MaxValue = 100,
-                    Value = Math.Min(book.Intel, 100),
+                    MinValue = 0, MaxValue = IntelPolicy.RevealAt,
+                    Value = Math.Min(book.Intel, IntelPolicy.RevealAt),
                     ShowPercentage = false,
                     CustomMinimumSize = new Vector2(360, 14),
                     SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
@@ -121,15 +121,15 @@ namespace RankAndFile
                 bar.AddThemeStyleboxOverride("fill", MilStyle.Flat(MilStyle.Accent, MilStyle.Accent, 1));
                 intelRow.AddChild(bar);
                 intelRow.AddChild(MilStyle.MonoLabel(book.Intel.ToString("0") + " / "
-                    + 100d.ToString("0") + "   +" + daily.ToString("0.#") + " / DAY",
+                    + IntelPolicy.RevealAt.ToString("0") + "   +" + daily.ToString("0.#") + " / DAY",
                     daily > 0 ? MilStyle.Ink : MilStyle.Dim, 13));
                 col.AddChild(intelRow);
 
-                if (daily > 0 && book.Intel < 100)
+                if (daily > 0 && book.Intel < IntelPolicy.RevealAt)
                 {
                     // This rounds up to whole days. For example, 40 intel at 25 per day gives
                     // ceil(2.4) = 3.
-                    double days = Math.Ceiling((100 - book.Intel) / daily);
+                    double days = Math.Ceiling((IntelPolicy.RevealAt - book.Intel) / daily);
                     col.AddChild(MilStyle.MonoLabel("Next bounty in about " + days.ToString() + " day(s).",
                         MilStyle.Dim, 12));
                 }
@@ -141,7 +141,7 @@ namespace RankAndFile
                     research));
                 bool hqStanding = SafeB(host.HqStanding);
                 col.AddChild(Source("COMMAND HQ",
-                    hqStanding ? "standing  +" + 10d.ToString("0") + "/day"
+                    hqStanding ? "standing  +" + IntelPolicy.HqPerDay.ToString("0") + "/day"
                                : "none built", hqStanding && research));
 
                 // Scout assignment
@@ -153,7 +153,7 @@ namespace RankAndFile
                 if (scoutName == null) line = "no scout assigned";
                 else if (scoutCraft == null) line = scoutName + " · away or down — no reports";
                 else line = scoutName + " · fieldcraft " + scoutCraft.Value + "  +"
-                    + (10d + 2d * scoutCraft.Value)
+                    + (IntelPolicy.ScoutBase + IntelPolicy.ScoutPerLevel * scoutCraft.Value)
                     .ToString("0") + "/day";
                 var scoutRow = Source("SCOUT", line, scoutCraft != null && research);
                 var assign = new Button
@@ -196,12 +196,12 @@ namespace RankAndFile
                 if (!chains) interrogationLine = "needs Chains of Ashes";
                 else if (captives == 0) interrogationLine = "no captive under interrogation";
                 else interrogationLine = captives.ToString() + " captive(s)  +"
-                    + (captives * 35d).ToString("0") + "/day";
+                    + (captives * IntelPolicy.InterrogationPerDay).ToString("0") + "/day";
                 col.AddChild(Source("INTERROGATION", interrogationLine, captives > 0));
 
                 // Open bounties
                 col.AddChild(Section("OPEN BOUNTIES  ·  "
-                    + book.Open.Count().ToString() + " / " + 2.ToString()));
+                    + book.Open.Count().ToString() + " / " + IntelPolicy.MaxOpen.ToString()));
                 if (!book.Open.Any())
                     col.AddChild(MilStyle.Font(new Label
                         { Text = "None. Gather intel to put a name and a price on a raider boss." },
