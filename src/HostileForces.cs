@@ -26,7 +26,7 @@ namespace RankAndFile
         /// Keyed by member id; re-adding an id replaces that member's state, including its Dead
         /// flag.
         /// </summary>
-        private readonly Dictionary<string, HostileMemberState> _m = new Dictionary<string, HostileMemberState>(StringComparer.Ordinal);
+        private readonly Dictionary<string, HostileMemberState> _members = new Dictionary<string, HostileMemberState>(StringComparer.Ordinal);
         public OfficerRuleset Rules = new OfficerRuleset();
         public string OfficerId;
         public string SecondId;
@@ -34,9 +34,9 @@ namespace RankAndFile
         public string BossName;
         public ColoursState Colours;
 
-        public IReadOnlyCollection<HostileMemberState> Members { get { return _m.Values; } }
+        public IReadOnlyCollection<HostileMemberState> Members { get { return _members.Values; } }
 
-        public int Total { get { return _m.Count; } }
+        public int Total { get { return _members.Count; } }
 
         public HostileMemberState Add(string id, double veterancy01, bool isGuard)
         {
@@ -45,7 +45,7 @@ namespace RankAndFile
                 return null;
             }
             var s = new HostileMemberState { Id = id, Veterancy01 = Clamp01(veterancy01), IsGuard = isGuard };
-            _m[id] = s;
+            _members[id] = s;
             return s;
         }
 
@@ -71,7 +71,7 @@ namespace RankAndFile
         public void MarkDead(string id)
         {
             HostileMemberState s;
-            if (id != null && _m.TryGetValue(id, out s))
+            if (id != null && _members.TryGetValue(id, out s))
             {
                 s.Dead = true;
             }
@@ -79,10 +79,10 @@ namespace RankAndFile
 
         public int DeadCount
         {
-            get { var n = 0; foreach (var s in _m.Values) if (s.Dead) n++; return n; }
+            get { var n = 0; foreach (var s in _members.Values) if (s.Dead) n++; return n; }
         }
 
-        public int AliveCount { get { return _m.Count - DeadCount; } }
+        public int AliveCount { get { return _members.Count - DeadCount; } }
 
         public bool OfficerAlive { get { return IsAlive(OfficerId); } }
         public bool SecondAlive { get { return IsAlive(SecondId); } }
@@ -90,7 +90,7 @@ namespace RankAndFile
         public double CasualtyFraction
         {
             // Dead share of all members, e.g. 3 dead of 12 gives 0.25; an empty force gives 0.
-            get { return _m.Count > 0 ? (double)DeadCount / _m.Count : 0.0; }
+            get { return _members.Count > 0 ? (double)DeadCount / _members.Count : 0.0; }
         }
 
         public MoraleContext Context()
@@ -120,7 +120,7 @@ namespace RankAndFile
             }
             var ctx = Context();
             var commanderId = CurrentCommanderId();
-            foreach (var s in _m.Values)
+            foreach (var s in _members.Values)
             {
                 // Berserk members are checked again each sweep; only dead, fleeing and the current
                 // commander skip.
@@ -152,7 +152,7 @@ namespace RankAndFile
         private bool IsAlive(string id)
         {
             HostileMemberState s;
-            return id != null && _m.TryGetValue(id, out s) && !s.Dead;
+            return id != null && _members.TryGetValue(id, out s) && !s.Dead;
         }
 
         private static double Clamp01(double v) { return v < 0 ? 0 : (v > 1 ? 1 : v); }
