@@ -115,13 +115,13 @@ public sealed class DecorationBook
                 var r = book.Person(pid);
                 foreach (var part in f[2].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var kv = part.IndexOf('=');
+                    var eq = part.IndexOf('=');
                     // Only a name with at least one character before the equals sign and a
                     // positive count is kept, so "=3" or "x=0" adds no ribbon.
-                    if (kv > 0 && int.TryParse(part.Substring(kv + 1),
+                    if (eq > 0 && int.TryParse(part.Substring(eq + 1),
                         System.Globalization.NumberStyles.Integer,
                         System.Globalization.CultureInfo.InvariantCulture, out int n) && n > 0)
-                        r.Ribbons[part.Substring(0, kv)] = n;
+                        r.Ribbons[part.Substring(0, eq)] = n;
                 }
                 foreach (var m in f[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     r.Medals.Add(m);
