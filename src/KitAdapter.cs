@@ -219,7 +219,7 @@ internal static class KitAdapter
 
     /// <summary>Presence for the sheet: (carrying, target, stock available).
     /// The target is explicit number or, for "all", the squad roster.</summary>
-    internal static (int carrying, int target, int types) Status(
+    internal static (int carrying, int target, int available) Status(
         SquadRecord squad, string kindId,
         System.Func<string, Ascent.Entities.Human> pawnById, System.Collections.Generic.List<KitStock> stock)
     {
@@ -235,11 +235,10 @@ internal static class KitAdapter
             try { h = pawnById(id); } catch { }
             if (h != null && Carries(h).Contains(kindId)) carrying++;
         }
-        // This sums map copies across every dec of the kind (the stock available), not the dec
-        // types the tuple name suggests.
-        var types = System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(stock, s => s.KindId == kindId), s => s.Available);
+        // This sums map copies across every dec of the kind (the stock available), not dec types.
+        var available = System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(stock, s => s.KindId == kindId), s => s.Available);
         // This works out to the carrying count itself, so a member above target still shows, e.g.
         // 5 carrying against a target of 3 reports 5, not 3.
-        return (System.Math.Min(carrying, System.Math.Max(target, carrying)), target, types);
+        return (System.Math.Min(carrying, System.Math.Max(target, carrying)), target, available);
     }
 }
