@@ -155,9 +155,9 @@ namespace RankAndFile
                 if (rec.RespecXpDebt > 0)
                     d.XpCaption += $" · owes {Math.Ceiling(rec.RespecXpDebt).ToString("0", System.Globalization.CultureInfo.InvariantCulture)} XP";
                 if (PerkRespec.IsRetraining(rec, respec.Now))
-                    d.RetrainingFor = PerkRespec.DaysText((rec.RespecAt + PerkRespec.RetrainingDays * 86400.0 - respec.Now) / 86400.0);
+                    d.RetrainingFor = PerkRespec.DaysText((rec.RespecAt + PerkRespec.RetrainingDays * PerkRespec.SecondsPerDay - respec.Now) / PerkRespec.SecondsPerDay);
                 if (PerkRespec.OnCooldown(rec, respec.Now))
-                    d.RespecCooldownFor = PerkRespec.DaysText((rec.RespecAt + PerkRespec.CooldownDays * 86400.0 - respec.Now) / 86400.0);
+                    d.RespecCooldownFor = PerkRespec.DaysText((rec.RespecAt + PerkRespec.CooldownDays * PerkRespec.SecondsPerDay - respec.Now) / PerkRespec.SecondsPerDay);
 
                 // A missing plan behaves as an empty one, so StagedCount is 0 and PointsLeft
                 // counts only what the record has.
