@@ -124,7 +124,7 @@ namespace RankAndFile
         /// Materialise the panel from the live registry. Every number here is arithmetic on the live
         /// officer — nothing is stored. Pass null for an officer we can't see.
         /// </summary>
-        /// <param name="researchDone">Officer-prefrontal research state.</param>
+        /// <param name="researchDone">Officer Commission research state.</param>
         public static CaptainSheetData Build(CaptainRegistry reg, string agentId, string displayName,
             int colonists, bool researchDone, CooldownSet cds = null,
             PerkPlan plan = null, string detailPerkId = null, RespecContext respec = null)
