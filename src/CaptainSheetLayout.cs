@@ -180,7 +180,7 @@ namespace RankAndFile
 
         /// <summary>
         /// One perk, open: what it does to the <i>officer</i> and what it gives the <i>squad</i>.
-        /// gives each row exactly two lines, so the requirements and the tree fact never become a
+        /// The readability rule gives each row exactly two lines, so the requirements and the tree fact never become a
         /// sentence the player has to read to find out what the perk <i>is</i>.
         /// </summary>
         public static void PerkDetail(IPanelBuilder ui, PerkDetailView v)
