@@ -28,9 +28,9 @@ public sealed class AuraDriver
     /// <summary>The in-game-second anchor for the last presence refresh (NaN until the first).</summary>
     private double _lastPresenceAt = double.NaN;
     private const double PresenceRefreshFraction = 0.5;
-    private const double PresenceMoodHours = 0.2222222222222222;
-    private const double LossMoodHours = 6.666666666666666;
-    private const string ChainOfCommandMoodDec = "RankAndFile_Mood_ChainOfCommand";
+    private const double PresenceMoodHours = MoodPolicy.PresenceRefreshHours;
+    private const double LossMoodHours = MoodPolicy.LossDurationHours;
+    private const string ChainOfCommandMoodDec = MoodPolicy.ChainOfCommandDec;
 
     public AuraDriver(CaptainRegistry registry)
     {
