@@ -139,7 +139,7 @@ internal static class DoctrineAdapter
             return 0;
         }
 
-        int changed = 0, skipped = 0, anyloss = 0;
+        int changed = 0, skipped = 0, roundsUpdated = 0;
         // The round count is computed once per pick and is the same for every member.
         int rounds = dec.Ammo != null   // dec-sized: a weapon without ammo gets no round count
             ? DoctrinePlanner.RoundsFor(dec.MagazineSize, plan.SpareMagazines) : 0;
@@ -163,7 +163,7 @@ internal static class DoctrineAdapter
                 if (rounds > 0 && pawn.Loadout.PrimaryWeapon != null
                  && pawn.Loadout.PrimaryWeapon.Weapon == dec
                  && pawn.Loadout.PrimaryWeapon.Quantity != rounds)
-                { pawn.Loadout.PrimaryWeapon.Quantity = rounds; anyloss++; }
+                { pawn.Loadout.PrimaryWeapon.Quantity = rounds; roundsUpdated++; }
             }
             catch (Exception ex) { skipped++; Log.Warn("[doctrine] loadout write failed for " + id + ": " + ex.Message); }
         }
@@ -176,7 +176,7 @@ internal static class DoctrineAdapter
             + (plan.Shortfall > 0 ? ", " + plan.Shortfall + " left as they are (not enough in stock)" : "")
             + (plan.KitSkipped.Count > 0 ? ", " + plan.KitSkipped.Count + " on kit" : "")
             + (rounds > 0 ? ", " + rounds + " rounds each (" + plan.SpareMagazines + " spare mags, "
-                + anyloss + " updated)" : "")
+                + roundsUpdated + " updated)" : "")
             + (skipped > 0 ? ", " + skipped + " skipped" : "") + ".";
         // Only weapon swaps are counted here; round-count changes are reported but not returned.
         return changed;
