@@ -58,7 +58,7 @@ internal static class MilStyle
             Font? Load(string file)
             {
                 var f = new FontFile();
-                return f.LoadDynamicFont(Path.GetFullPath(Path.Combine(dir!, file))) == Error.Ok ? (Font)f : null;
+                return f.LoadDynamicFont(Path.GetFullPath(Path.Combine(dir!, file))) == Error.Ok ? f : null;
             }
             // If the assembly location has no directory, the candidates fall back to paths
             // relative to the working directory.
@@ -230,8 +230,7 @@ internal static class MilStyle
     internal static void Bar(ProgressBar bar, Color fill)
     {
         bar.AddThemeStyleboxOverride("background", Flat(Track, TrackEdge, 1));
-        var fillBox = Flat(fill, fill, 0);
-        bar.AddThemeStyleboxOverride("fill", fillBox);
+        bar.AddThemeStyleboxOverride("fill", Flat(fill, fill, 0));
         LoadFonts();
         if (Mono != null)
         {
