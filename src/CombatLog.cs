@@ -90,14 +90,14 @@ namespace RankAndFile
             // _dead makes a death count once: a second report for the same key returns null. Keys
             // stay in _dead for the ledger's lifetime.
             if (string.IsNullOrEmpty(victimId) || !_dead.Add(victimId)) return null;
-            if (!_lastDamager.TryGetValue(victimId, out string k)) return null;
+            if (!_lastDamager.TryGetValue(victimId, out string killer)) return null;
             // The mark is consumed, so it cannot feed a later death under the same key.
             _lastDamager.Remove(victimId);
             if (_lastHitTiles.TryGetValue(victimId, out double t)) { tiles = t; _lastHitTiles.Remove(victimId); }
-            PawnCombatRecord a = Rec(k);
+            PawnCombatRecord a = Rec(killer);
             // Hunts go to the lifetime total only, since BattleLine has no hunt count.
             if (isAnimal) a.Hunts++; else { a.Kills++; a.Current.Kills++; }
-            return k;
+            return killer;
         }
 
         public void CloseBattle()
@@ -143,11 +143,11 @@ namespace RankAndFile
 
         public static CombatLedger Deserialize(string blob, Func<string, string> mapPawnId = null)
         {
-            var k = new CombatLedger();
-            if (string.IsNullOrEmpty(blob)) return k;
+            var ledger = new CombatLedger();
+            if (string.IsNullOrEmpty(blob)) return ledger;
             string[] lines = blob.Split('\n');
             // A missing or foreign header yields an empty ledger.
-            if (lines.Length == 0 || lines[0].Trim() != Header) return k;
+            if (lines.Length == 0 || lines[0].Trim() != Header) return ledger;
             for (int n = 1; n < lines.Length; n++)
             {
                 string[] f = lines[n].Split(FS);
@@ -157,7 +157,7 @@ namespace RankAndFile
                 if (string.IsNullOrEmpty(id)) continue;
                 // A second line mapping to the same pawn overwrites the totals but appends its
                 // battles, which are then trimmed to MaxBattles.
-                PawnCombatRecord r = k.Rec(id);
+                PawnCombatRecord r = ledger.Rec(id);
                 r.Kills = PI(f[1]); r.Downs = PI(f[2]); r.Hunts = PI(f[3]); r.Hits = PI(f[4]);
                 r.Dealt = PD(f[5]); r.Taken = PD(f[6]);
                 if (f.Length > 7 && f[7].Length > 0)
@@ -168,7 +168,7 @@ namespace RankAndFile
                     }
                 while (r.Battles.Count > MaxBattles) r.Battles.RemoveAt(0);
             }
-            return k;
+            return ledger;
         }
 
         private static string I(int v) => v.ToString(CultureInfo.InvariantCulture);
