@@ -22,7 +22,7 @@ namespace RankAndFile
         /// This is the live value collection, so it reflects later adds and removes.
         /// </summary>
         public IReadOnlyCollection<CaptainRecord> All =>
-            (IReadOnlyCollection<CaptainRecord>)_byId.Values;
+            _byId.Values;
 
         public int Count => _byId.Count;
 
