@@ -88,7 +88,7 @@ internal static class DrillAnimPatches
         double stepSeconds, bool training, Weapon real)
     {
         DrillChoreography.FirePose(into, stepSeconds,
-            out var pos, out var fire, out var volley);
+            out var aim, out var fire, out var volley);
 
         // Real is non-null here, because TryDrillRifle returned true without training only when
         // LongGun found one.
@@ -96,7 +96,7 @@ internal static class DrillAnimPatches
         state.WeaponAnimType = wd.AnimationType;
         state.WeaponDraw = 1f;
         state.EquipType = null;
-        state.AimTime = pos;
+        state.AimTime = aim;
         // The attack animation is set only while fire is positive. A weapon with no ranged attack
         // gets none.
         state.AttackType = fire > 0f ? FireAnim(wd) : null;
