@@ -105,7 +105,7 @@ internal static class DrillAnimPatches
         // volley count; socketed clips keep -1 and never flash.
         Rifles.AddOrUpdate(h, new RifleState
         {
-            Clip = "fire_line",
+            Clip = DrillChoreography.FireLine,
             Seek = 0f,
             Frame = Godot.Engine.GetProcessFrames(),
             Training = training,
