@@ -318,9 +318,7 @@ namespace RankAndFile
                                 break;
                             }
                         }
-                        Human _;
-                        SquadRecord __;
-                        if (member == null || !TacticalRuntime.IsOurDraftedMember(member, out _, out __)
+                        if (member == null || !TacticalRuntime.IsOurDraftedMember(member, out _, out _)
                             || CoreLink.CoreJob(member) != null)
                         {
                             continue;
