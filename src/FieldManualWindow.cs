@@ -289,10 +289,10 @@ internal static class FieldManualWindow {
       media.AddChild(gone);
     }
     // the picture's border
-    var hatch = new Panel { Size = new Vector2(PicW, PicH), MouseFilter = Control.MouseFilterEnum.Ignore };
-    hatch.AddThemeStyleboxOverride("panel",
+    var border = new Panel { Size = new Vector2(PicW, PicH), MouseFilter = Control.MouseFilterEnum.Ignore };
+    border.AddThemeStyleboxOverride("panel",
       MilStyle.Flat(new Color(0, 0, 0, 0), MilStyle.Steel, 1));
-    media.AddChild(hatch);
+    media.AddChild(border);
     foreach (var mk in page.Marks ?? new List<ManualMark>()) {
       var badge = Badge(mk.N, 28, 17);
       // x/y are the point of the arrow the number is read from
