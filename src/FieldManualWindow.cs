@@ -468,10 +468,9 @@ internal static class FieldManualWindow {
     var grad = new GradientTexture2D {
       Gradient = g, FillFrom = new Vector2(0f, 0.25f), FillTo = new Vector2(0f, 1f), Width = 4, Height = 128
     };
-    var tr = new TextureRect {
+    return new TextureRect {
       Texture = grad, ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
       StretchMode = TextureRect.StretchModeEnum.Scale, Size = new Vector2(w, h), MouseFilter = Control.MouseFilterEnum.Ignore
     };
-    return tr;
   }
 }
