@@ -215,10 +215,10 @@ namespace RankAndFile
             // NoteTreated receives it together with the two ids.
             long stamp = _downedAt.TryGetValue(patId, out double d) && !double.IsNaN(d) ? (long)d : 0L;
             // Same squad only.
-            var sqApp = _squads.SquadOf(medicId);
+            var sqMedic = _squads.SquadOf(medicId);
             var sqPat = _squads.SquadOf(patId);
             // Both medic and patient must be in a squad, and in the same one.
-            if (sqApp == null || sqPat == null || sqApp.Id != sqPat.Id) return;
+            if (sqMedic == null || sqPat == null || sqMedic.Id != sqPat.Id) return;
             if (_lifesaves.NoteTreated(medicId, patId, stamp))
                 Info($"[decor] latch: {NameOf(h)} treated {NameOf(p)} (down).");
         }
