@@ -276,7 +276,7 @@ namespace RankAndFile
                 var rec = _decor.Person(cap.AgentId);
                 // A Commander who already has the star, or has no record, is skipped before the
                 // rules are asked.
-                if (rec == null || rec.Medals.Contains("commanders_star")) continue;
+                if (rec == null || rec.Medals.Contains(DecorationCatalog.CommandersStar)) continue;
                 var w = DecorationRules.AfterPromotedCommander(rec, cap.AgentId, NameOf(PawnById(cap.AgentId)));
                 if (w.HasValue)
                 {
