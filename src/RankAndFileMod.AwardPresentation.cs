@@ -336,10 +336,10 @@ namespace RankAndFile
                     // Built-in keys drop the extension, while user keys keep the file name with
                     // ".png". The two sets cannot collide.
                     foreach (var file in Directory.GetFiles(Path.Combine(assets, "Emblems"), "*.png").OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
-                        found.Add(("builtin:" + Path.GetFileNameWithoutExtension(file), file));
+                        found.Add((EmblemRules.Builtin + Path.GetFileNameWithoutExtension(file), file));
                 }
                 foreach (var file in Directory.GetFiles(UserEmblemDir(), "*.png").OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
-                    found.Add(("user:" + Path.GetFileName(file), file));
+                    found.Add((EmblemRules.User + Path.GetFileName(file), file));
             }
             catch (Exception ex) { Log.Warn("[emblems] library scan failed: " + ex.Message); }
             _emblemLibrary = found;
@@ -422,10 +422,10 @@ namespace RankAndFile
             if (cloth != null || trim != null || trimStyle != null)
             {
                 byte[] data = img.GetData();
-                int[] baseCloth = Rgb255("333A36");
-                int[] baseTrim = Rgb255("171A1A");
-                int[] newCloth = Rgb255(cloth ?? "333A36");
-                int[] newTrim = Rgb255(trim ?? "171A1A");
+                int[] baseCloth = Rgb255(EmblemRules.DefaultCloth);
+                int[] baseTrim = Rgb255(EmblemRules.DefaultTrim);
+                int[] newCloth = Rgb255(cloth ?? EmblemRules.DefaultCloth);
+                int[] newTrim = Rgb255(trim ?? EmblemRules.DefaultTrim);
                 for (int y = 0; y < clothH; y++)
                 {
                     for (int x = 0; x < w; x++)
@@ -507,8 +507,8 @@ namespace RankAndFile
         /// <summary>The squad's flag cloth and trim colours, or the defaults when unset.</summary>
         internal (string Cloth, string Trim) FlagColours(string squadId)
             => _squads.TryGet(squadId, out var sq) && sq != null
-               ? (sq.FlagCloth ?? "333A36", sq.FlagTrim ?? "171A1A")
-               : ("333A36", "171A1A");
+               ? (sq.FlagCloth ?? EmblemRules.DefaultCloth, sq.FlagTrim ?? EmblemRules.DefaultTrim)
+               : (EmblemRules.DefaultCloth, EmblemRules.DefaultTrim);
 
         internal void SetEmblemStyle(string squadId, string? trimStyle, int? scale, int? shift, string? tint)
         {
@@ -516,7 +516,7 @@ namespace RankAndFile
             _squads.SetEmblemStyle(squadId, trimStyle, scale, shift, tint);
             // The log reads the squad record after the update, so it shows the new values. A scale
             // of 0 is shown as 100%.
-            Info("[emblems] " + sq.Name + " flag: trim " + (sq.TrimStyle ?? "border")
+            Info("[emblems] " + sq.Name + " flag: trim " + (sq.TrimStyle ?? EmblemRules.DefaultTrimStyle)
                  + ", emblem " + (sq.EmblemScale == 0 ? 100 : sq.EmblemScale) + "% shift " + sq.EmblemShift
                  + "% tint " + (sq.EmblemTint ?? "own colours") + ".");
         }
@@ -524,10 +524,10 @@ namespace RankAndFile
         internal (string TrimStyle, int Scale, int Shift, string? Tint) EmblemStyle(string squadId)
         {
             if (!_squads.TryGet(squadId, out var sq) || sq == null)
-                return ("border", 100, 0, null);
+                return (EmblemRules.DefaultTrimStyle, 100, 0, null);
             // The same defaults as the log line: the "border" trim, scale 0 shown as 100, and no
             // tint meaning the emblem's own colours.
-            return (sq.TrimStyle ?? "border", sq.EmblemScale == 0 ? 100 : sq.EmblemScale, sq.EmblemShift, sq.EmblemTint);
+            return (sq.TrimStyle ?? EmblemRules.DefaultTrimStyle, sq.EmblemScale == 0 ? 100 : sq.EmblemScale, sq.EmblemShift, sq.EmblemTint);
         }
 
         internal void SetFlagColours(string squadId, string? cloth, string? trim)
