@@ -436,9 +436,8 @@ namespace RankAndFile
             if (key == Key.None) return "";
             try
             {
-                string pos = "   ";
                 Key physical = DisplayServer.KeyboardGetKeycodeFromPhysical(key);
-                return pos + physical.ToString();
+                return "   " + physical.ToString();
             }
             catch { return "   " + key.ToString(); }
         }
