@@ -233,12 +233,12 @@ internal static class IdentityBridge
     {
         try
         {
-            List<Human> ctx;
+            List<Human> order;
             lock (Gate)
             {
-                ctx = _order;
+                order = _order;
             }
-            if (ctx == null || ctx.Count == 0 ||
+            if (order == null || order.Count == 0 ||
                 _lastWorld == null || !_lastWorld.TryGetTarget(out Worlds.World held) ||
                 ReferenceEquals(Worlds.World.Active, held))
             {
@@ -248,7 +248,7 @@ internal static class IdentityBridge
             Worlds.World probe = null;
             // The first pawn with a reachable world stands for the whole order; if none has one,
             // probe stays null and nothing is released.
-            foreach (Human pawn in ctx)
+            foreach (Human pawn in order)
             {
                 probe = pawn?.Map?.World;
                 if (probe != null)
@@ -268,7 +268,7 @@ internal static class IdentityBridge
             {
                 // _order may have been replaced between the two locks, by a load or a new staging;
                 // only the snapshot taken above is cleared.
-                if (ReferenceEquals(_order, ctx))
+                if (ReferenceEquals(_order, order))
                 {
                     _order = null;
                     _indexOf = null;
