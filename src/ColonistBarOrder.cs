@@ -82,9 +82,9 @@ namespace RankAndFile
             {
                 return MoodState.Unknown;
             }
-            // The breaking line is a literal here, separate from MoodLowBelow; workSpeed is
+            // The breaking line is MoodPolicy's, separate from MoodLowBelow; workSpeed is
             // checked only after it, so a breaking pawn never reads Low.
-            if (mood < 0.25)
+            if (mood < MoodPolicy.BreakingBelow)
             {
                 return MoodState.Breaking;
             }
