@@ -29,7 +29,7 @@ public static class ExposurePolicy
         double shock = BaseShock / SuppressionPolicy.Resilience(rank, captaincyLevel);
         if (veteranSquad) shock -= VeteranRelief;
         // Fire and cover gives stronger relief than the drill bonus, and excludes it.
-        if (fireAndCover) shock -= 0.08;
+        if (fireAndCover) shock -= DrillEffects.FireAndCoverRelief;
         else if (drilled) shock -= DrilledRelief;
         if (!double.IsNaN(mood01))
         {
