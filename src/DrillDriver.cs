@@ -253,7 +253,7 @@ namespace RankAndFile
                 {
                     // The search stays within 2 around a training ground and widens to 8 around
                     // the Drill Master. Every slot must be reachable by the master's pathfinder.
-                    _anchor = DrillPolicy.PickAnchor(from, trainees.Count, p => Standable(masterPawn, p), LevelAt, _ground.HasValue ? 2.0 : 8.0);
+                    _anchor = DrillPolicy.PickAnchor(from, trainees.Count, p => Standable(masterPawn, p), LevelAt, _ground.HasValue ? DrillPolicy.MaxAnchorShiftAtStandard : DrillPolicy.MaxAnchorShift);
                     double moved = Math.Sqrt(_anchor.PlanarDistanceSq(from));
                     if (moved > 0.01)
                         Log.Info("[drill] formed " + moved.ToString("0.0") + " m from " + (_ground.HasValue ? "the standard" : "the Drill Master") + " — level, reachable ground for every rank slot");
@@ -559,7 +559,7 @@ namespace RankAndFile
                 }
 
                 Pos at = _ground ?? PosOf(master);
-                const double radiusSq = 36;
+                const double radiusSq = DrillPolicy.TrainingRadius * DrillPolicy.TrainingRadius;
                 // Within 6 m (36 squared) of the ground counts as on it. The master also counts as
                 // on it while the line fires, since he stands at the sideline then. Without a
                 // ground, `at` is the master himself, so he is always on it.
@@ -584,7 +584,7 @@ namespace RankAndFile
                 // The per-second rate is scaled by 72 / ProgramSeconds so a full program grants
                 // the same total as the base rate over 72 s. For example, a 144 s program earns
                 // half the base rate each second.
-                double expRate = DrillPolicy.ExpPerRealSecond(record.Level, ChainOfCommand, _ground.HasValue) * 72 / DrillChoreography.ProgramSeconds;
+                double expRate = DrillPolicy.ExpPerRealSecond(record.Level, ChainOfCommand, _ground.HasValue) * DrillPolicy.SessionRealSeconds / DrillChoreography.ProgramSeconds;
                 Func<string, bool> onGround = id =>
                 {
                     Human h = Resolve(id);
@@ -772,7 +772,7 @@ namespace RankAndFile
             foreach (string id in _session.Trainees)
             {
                 sb.Append("\n  ").Append(NameOf(id)).Append(" — ").Append(_session.AccruedFor(id).ToString("0")).Append(" exp")
-                  .Append(_session.AccruedFor(id) >= 30 ? " (drilled)" : "");
+                  .Append(_session.AccruedFor(id) >= DrillPolicy.MinExpForDrilledBuff ? " (drilled)" : "");
             }
             return sb.ToString();
         }
