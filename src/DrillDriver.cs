@@ -26,7 +26,7 @@ namespace RankAndFile
         private const double GameSecondsPerRealSecond = 100;
 
         /// <summary>Game-hours a graduate stays drilled.</summary>
-        private const double DrilledHours = 12;
+        private const double DrilledHours = DrillPolicy.DrilledDurationHours;
 
         private readonly CaptainRegistry _registry;
         private readonly Func<string, Human> _pawnById;
@@ -433,7 +433,7 @@ namespace RankAndFile
                 Human whistler = Resolve(masterId);
                 if (whistler == null) return;
 
-                if (clip == "salute")
+                if (clip == DrillChoreography.Salute)
                     ModSound.Shot(whistler.PositionWorld, 0.9f, new[] { "salute_stamp" });
                 else
                     ModSound.Shot(whistler.PositionWorld, 0.8f, new[] { "drill_whistle_1", "drill_whistle_2" });
@@ -700,7 +700,7 @@ namespace RankAndFile
                 // Markers are written before the sweep so SweepTraits finds each graduate's new
                 // focus and adds its trait.
                 _drilled.Mark(id, now, DrilledHours, s.Focus);
-                ApplyMood(Resolve(id), "RankAndFile_Mood_Drilled", DrilledHours);
+                ApplyMood(Resolve(id), MoodPolicy.DrilledDec, DrilledHours);
             }
             SweepTraits(graduates);
             foreach (string id in graduates)
@@ -718,7 +718,7 @@ namespace RankAndFile
                 + (double.IsNaN(elapsed) ? 0 : Math.Min(elapsed, DrillChoreography.ProgramSeconds)).ToString("0")
                 + "/" + DrillChoreography.ProgramSeconds.ToString("0") + "s — "
                 + graduates.Count + " of " + s.Count + " drilled"
-                + (graduates.Count > 0 ? " in " + def.Name + " (+" + 0.1.ToString("0.00") + " discipline, " + def.Effect + " for " + DrilledHours.ToString("0") + "h)" : "")
+                + (graduates.Count > 0 ? " in " + def.Name + " (+" + DisciplinePolicy.DrilledBonus.ToString("0.00") + " discipline, " + def.Effect + " for " + DrilledHours.ToString("0") + "h)" : "")
                 + ".");
         }
 
