@@ -565,16 +565,16 @@ namespace RankAndFile
                     {
                         // Each state's stylebox is duplicated before it is changed, so the skin's
                         // shared styleboxes are left untouched.
-                        var taken2 = (StyleBoxFlat)sb.Duplicate();
+                        var style = (StyleBoxFlat)sb.Duplicate();
                         // The 26-pixel left margin clears the 10-pixel tick-box drawn at x 9.
-                        taken2.ContentMarginLeft = 26f;          // clear of the tick-box
+                        style.ContentMarginLeft = 26f;          // clear of the tick-box
                         // A staged stamp wears the accent until it's struck in for real.
                         if (staged && state != "hover")
                         {
-                            taken2.BorderColor = MilStyle.Accent;
-                            taken2.BgColor = new Color(MilStyle.Accent, 0.1f);
+                            style.BorderColor = MilStyle.Accent;
+                            style.BgColor = new Color(MilStyle.Accent, 0.1f);
                         }
-                        btn.AddThemeStyleboxOverride(state, taken2);
+                        btn.AddThemeStyleboxOverride(state, style);
                     }
                 }
                 // Taken or staged perks read in accent, takeable ones in ink, and the rest in dim
