@@ -375,14 +375,14 @@ namespace RankAndFile
                 if (devices.Count > 0)
                 {
                     const float side = 54f;
-                    const float byPolyline = 1.5f;
+                    const float scale = 1.5f;
                     var holder = new Control { CustomMinimumSize = new Vector2(side, side), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
                         MouseFilter = Control.MouseFilterEnum.Pass, TooltipText = CaptainSheetLayout.RankName(insignia) };
                     foreach (var device in devices)
                     {
                         var pts = new Vector2[device.Length];
                         for (int i = 0; i < device.Length; i++)
-                            pts[i] = new Vector2((float)device[i].Item1 * byPolyline, (float)device[i].Item2 * byPolyline);
+                            pts[i] = new Vector2((float)device[i].Item1 * scale, (float)device[i].Item2 * scale);
                         holder.AddChild(new Polygon2D { Color = MilStyle.Accent, Polygon = pts, Antialiased = true });
                     }
                     row.AddChild(holder);
