@@ -591,7 +591,7 @@ namespace RankAndFile
                     : staged ? label + " — selected, press Accept to take it"
                     : takeable ? "Read " + label + " and select it"
                     : label + " — " + disabledReason;
-                string open = "perk.open:" + perkId;
+                string open = CaptainSheetLayout.PerkOpen + perkId;
                 btn.Pressed += () => _onAction?.Invoke(open);
                 Add(btn);
             }
