@@ -737,11 +737,11 @@ namespace RankAndFile
                 row.OffsetLeft = 10f;
                 row.OffsetRight = -10f;
 
-                var ladder = MilStyle.MonoLabel(tag ?? "", lead ? MilStyle.Accent : MilStyle.Dim, 12, true);
-                ladder.CustomMinimumSize = new Vector2(38f, 0f);
-                ladder.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
-                ladder.MouseFilter = Control.MouseFilterEnum.Ignore;
-                row.AddChild(ladder);
+                var tagLbl = MilStyle.MonoLabel(tag ?? "", lead ? MilStyle.Accent : MilStyle.Dim, 12, true);
+                tagLbl.CustomMinimumSize = new Vector2(38f, 0f);
+                tagLbl.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
+                tagLbl.MouseFilter = Control.MouseFilterEnum.Ignore;
+                row.AddChild(tagLbl);
                 var nameLbl = MilStyle.Font(new Label { Text = name ?? "", SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, MouseFilter = Control.MouseFilterEnum.Ignore }, MilStyle.TextBold, 15, MilStyle.Ink);
                 nameLbl.CustomMinimumSize = new Vector2(96f, 0f);
                 row.AddChild(nameLbl);
