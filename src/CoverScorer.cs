@@ -57,12 +57,12 @@ public static class CoverScorer
     /// go far for it); under fire, a man whom going prone would hide runs only for cover close
     /// by. With no cover in reach he goes to ground. <paramref name="bestDist"/> is −1 for none.
     /// </summary>
-    public static CoverAction Decide(bool exposedFire, double coverWeight, bool exposedProne,
+    public static CoverAction Decide(bool exposedFire, double coverWeight, bool proneHides,
         bool haveBest, double bestDist, bool underFire, double maxRun)
     {
         if (!exposedFire || coverWeight <= 0) return CoverAction.None;
         double reach = maxRun * Math.Min(1.0, coverWeight);
-        if (underFire && exposedProne) reach = Math.Min(reach, PinnedRunTiles);
+        if (underFire && proneHides) reach = Math.Min(reach, PinnedRunTiles);
         if (haveBest && bestDist >= 0 && bestDist <= reach) return CoverAction.Move;
         return CoverAction.GoProneHere;
     }

@@ -94,7 +94,7 @@ internal sealed class DecisionNode_SeekCover : DecisionNode
             }
             // This is true when a prone body here would not be seen, i.e. going prone in place
             // would hide him.
-            var exposedProne = !TacticalRuntime.SeenAt(human, threats, human.PositionWorld, PostureTypeOf.Prone);
+            var proneHides = !TacticalRuntime.SeenAt(human, threats, human.PositionWorld, PostureTypeOf.Prone);
 
             // ---- Find cover within the drill's run of here ------------------------------------
             var now = Time.GetTicksMsec();
@@ -133,13 +133,13 @@ internal sealed class DecisionNode_SeekCover : DecisionNode
             // -1 marks "no cover" for Decide. A real distance is measured from the current
             // position, not from the slot.
             double bestDist = haveBest ? System.Math.Sqrt(best.At.PlanarDistanceSq(formPos)) : -1;
-            if (Debug) Trace(idSelf, $"candidates={raw.Count} hiding={System.Linq.Enumerable.Count(raw, c => c.BreaksLos)} reachableBest={haveBest} dist={bestDist:0.0} proneHere={exposedProne}");
+            if (Debug) Trace(idSelf, $"candidates={raw.Count} hiding={System.Linq.Enumerable.Count(raw, c => c.BreaksLos)} reachableBest={haveBest} dist={bestDist:0.0} proneHere={proneHides}");
 
             bool underFire = false;
             // Either suppression on this soldier or an enemy with guns on him counts. Any error in
             // these probes is swallowed and leaves underFire false.
             try { underFire = (TacticalRuntime.Suppression != null && TacticalRuntime.Suppression.ValueOf(idSelf) > 0) || System.Linq.Enumerable.Any(threats, e => TacticalRuntime.HasPawnUnderGuns(e, human)); } catch { }
-            var act = CoverScorer.Decide(exposedFire, coverWeight, exposedProne, haveBest, bestDist, underFire, maxRun);
+            var act = CoverScorer.Decide(exposedFire, coverWeight, proneHides, haveBest, bestDist, underFire, maxRun);
             if (Debug) Trace(idSelf, $"underFire={underFire} maxRun={maxRun:0}");
             if (act == CoverAction.Move)
             {
