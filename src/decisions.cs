@@ -79,11 +79,11 @@ internal sealed class DecisionNode_SeekCover : DecisionNode
             // ---- LOW ONLY AS FAR AS NEEDED -------------------------------------------------
             // Crouch when a crouched body is hidden where it stands; otherwise look for cover
             // or go prone.
-            var exposedAt = TacticalRuntime.SeenAt(human, threats, human.PositionWorld, PostureTypeOf.Crouching);
+            var exposedCrouching = TacticalRuntime.SeenAt(human, threats, human.PositionWorld, PostureTypeOf.Crouching);
             // If a crouched body is hidden where it stands, crouching is enough. A soldier already
             // crouching or prone is left as he is, so this never raises a prone one. Returning
             // false lets later nodes still give him a task.
-            if (!exposedAt)
+            if (!exposedCrouching)
             {
                 if (human.Combat.DesiredPosture != PostureTypeOf.Crouching && human.Combat.DesiredPosture != PostureTypeOf.Prone)
                 {
@@ -115,8 +115,8 @@ internal sealed class DecisionNode_SeekCover : DecisionNode
             if (formOn)
             {
                 // This is a squared distance: 25 keeps cover within 5 tiles of the slot.
-                double ok = 25;
-                raw = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(raw, c => c.At.PlanarDistanceSq(slot) <= ok));
+                double reachSq = 25;
+                raw = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(raw, c => c.At.PlanarDistanceSq(slot) <= reachSq));
             }
 
             // Rank the candidates and take the first reachable one of the best six.
