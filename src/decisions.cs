@@ -325,7 +325,7 @@ internal sealed class DecisionNode_Ambush : DecisionNode
             if (!AmbushGate.ShouldHoldFire(squad.Stance, TacticalRuntime.PosOf(human), threats, killRange)) return false;
 
             // Hold fire by giving the body a task: walk to its slot, or stay where it is.
-            task = new Ascent.AI.TaskMove(human, TacticalRuntime.SlotFor(human, squad, out var islot) ? TacticalRuntime.Vec(islot) : agent.PositionWorld, false, false);
+            task = new Ascent.AI.TaskMove(human, TacticalRuntime.SlotFor(human, squad, out var slot) ? TacticalRuntime.Vec(slot) : agent.PositionWorld, false, false);
             return task != null && task.CanComplete() && TacticalRuntime.Fired("Ambush");
         }
         catch (System.Exception e) { Log.Warn("[tac] Ambush passed on error: " + e.Message); return false; }
