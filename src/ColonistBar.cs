@@ -1716,7 +1716,7 @@ namespace RankAndFile
         private static Color Ink => MilStyle.Ink;
         private static Color Dim => MilStyle.Dim;
         private static Color Steel => MilStyle.Steel;
-        private static Color Crimson => MilStyle.Accent;
+        private static Color Accent => MilStyle.Accent;
         private static Color GoodC => MilStyle.Good;
         private static Color WarnC => MilStyle.Warn;
         private static Color BadC => MilStyle.Bad;
@@ -1920,7 +1920,7 @@ namespace RankAndFile
             if (SafeDowned(h)) return ("DOWN", BadC);
             if (InMental(h)) return ("BROKEN", MentalEdge);
             Activity act = ActivityNow(h);
-            if (act == Activity.Fighting) return ("ENGAGED", Crimson);
+            if (act == Activity.Fighting) return ("ENGAGED", Accent);
             if (th.Enemy != null && th.SeenBy > 0) return ("EXPOSED", WarnC);
             if (th.Enemy != null) return ("CONCEALED", GoodC);
             if (SafeDrafted(h)) return ("DRAFTED", DraftedEdge);
@@ -1999,7 +1999,7 @@ namespace RankAndFile
             else
             {
                 bool inRange = wd != null && th.Distance <= wd.Range;
-                _cardBody.AddChild(KeyValue(Cap(th.Enemy.ShortNameOrLabel), Num(th.Distance, "0") + " m  ·  " + (wd == null ? "unarmed" : inRange ? "IN RANGE" : "out of range"), inRange ? Crimson : Dim));
+                _cardBody.AddChild(KeyValue(Cap(th.Enemy.ShortNameOrLabel), Num(th.Distance, "0") + " m  ·  " + (wd == null ? "unarmed" : inRange ? "IN RANGE" : "out of range"), inRange ? Accent : Dim));
                 string sight = th.SeenBy == 0
                     ? "Hidden from all " + th.Considered + " nearby"
                     : "Seen by " + th.SeenBy + " of " + th.Considered + (th.ProneHides ? "  ·  going prone would hide" : "");
@@ -2119,13 +2119,13 @@ namespace RankAndFile
             Section("SERVICE");
             if (raf.IsOfficer)
             {
-                _cardBody.AddChild(Meter((raf.Rank ?? "Officer") + " · L" + raf.Level, raf.XpFraction, PawnCard.Pct(raf.XpFraction) + " to next level", Crimson));
+                _cardBody.AddChild(Meter((raf.Rank ?? "Officer") + " · L" + raf.Level, raf.XpFraction, PawnCard.Pct(raf.XpFraction) + " to next level", Accent));
                 if (raf.CommandMax > 0)
                     _cardBody.AddChild(Meter("Command", raf.CommandCurrent / raf.CommandMax, Num(Math.Floor(raf.CommandCurrent), "0") + " / " + Num(Math.Floor(raf.CommandMax), "0"), Ink));
             }
             else _cardBody.AddChild(KeyValue("Rank", raf.EnlistedLine(), Dim));
             if (raf.HasSquad)
-                _cardBody.AddChild(KeyValue(raf.SquadName, raf.SquadBattles + " battle(s)" + (raf.SquadVeteran ? "  ·  VETERAN UNIT" : ""), raf.SquadVeteran ? Crimson : Ink));
+                _cardBody.AddChild(KeyValue(raf.SquadName, raf.SquadBattles + " battle(s)" + (raf.SquadVeteran ? "  ·  VETERAN UNIT" : ""), raf.SquadVeteran ? Accent : Ink));
 
             Section("DECORATIONS");
             ServiceRecord sr = null;
@@ -2402,7 +2402,7 @@ namespace RankAndFile
                 // The bright ring matches the posture label by its start, so "Standing" matches
                 // "stand".
                 bool active = current.StartsWith(name);
-                Line2D ring = new Line2D { Width = active ? 2 : 1, DefaultColor = active ? Crimson : new Color(Dim, 0.8f), Closed = true };
+                Line2D ring = new Line2D { Width = active ? 2 : 1, DefaultColor = active ? Accent : new Color(Dim, 0.8f), Closed = true };
                 Vector2[] pts = new Vector2[32];
                 for (int i = 0; i < 32; i++)
                 {
@@ -2412,7 +2412,7 @@ namespace RankAndFile
                 ring.Points = pts;
                 plate.AddChild(ring);
             }
-            plate.AddChild(new ColorRect { Color = Crimson, Position = new Vector2(35.5f, 35.5f), Size = new Vector2(3, 3), MouseFilter = Godot.Control.MouseFilterEnum.Ignore });
+            plate.AddChild(new ColorRect { Color = Accent, Position = new Vector2(35.5f, 35.5f), Size = new Vector2(3, 3), MouseFilter = Godot.Control.MouseFilterEnum.Ignore });
 
             plate.TooltipText = "Spread rings: stand (outer) · crouch · prone (inner). The bright ring is the current posture.";
             plate.MouseFilter = Godot.Control.MouseFilterEnum.Pass;   // hover the rings for the legend
