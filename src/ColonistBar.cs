@@ -75,7 +75,7 @@ namespace RankAndFile
         private static string _lastDanger;            // the pawn Tab last jumped to
         private static HashSet<string> _sweep;        // pawns picked up by a shift-drag sweep, or null
         private const int PortraitRedrawsPerPass = 4;
-        private static int _unblobbed;                // meshes repainted for the last portrait
+        private static int _repaintedMeshes;          // meshes repainted for the last portrait
 
         private const string PortraitShaderCode = "shader_type spatial;\nrender_mode unshaded;\nuniform sampler2D ColorMask : source_color, filter_linear_mipmap, repeat_enable;\nuniform sampler2D AlbedoMask : source_color, filter_linear_mipmap, repeat_enable;\nuniform vec4 PrimaryColor : source_color = vec4(1.0);\nuniform vec4 SecondaryColor : source_color = vec4(1.0);\nuniform bool enableTintMask = true;\nuniform vec4 FillColor : source_color = vec4(0.58, 0.64, 0.78, 1.0);\nuniform vec4 RimColor : source_color = vec4(0.66, 0.74, 0.88, 1.0);\nvoid fragment() {\n  vec4 finalAlbedo = texture(AlbedoMask, UV);\n  if (enableTintMask) {\n    vec4 m = texture(ColorMask, UV);\n    finalAlbedo *= (m.r * PrimaryColor) + (m.g * SecondaryColor) + (m.b * vec4(1.0));\n  }\n  vec3 n = normalize(NORMAL);\n  vec3 key = normalize(vec3(0.38, 0.42, 0.82));\n  vec3 fill = normalize(vec3(-0.55, 0.10, 0.55));\n  float kd = clamp(dot(n, key), 0.0, 1.0);\n  float fd = clamp(dot(n, fill), 0.0, 1.0);\n  vec3 lit = finalAlbedo.rgb * (0.66 + 0.50 * kd);\n  lit += finalAlbedo.rgb * FillColor.rgb * (0.16 * fd);\n  float rim = pow(1.0 - clamp(dot(n, vec3(0.0, 0.0, 1.0)), 0.0, 1.0), 4.0);\n  lit += RimColor.rgb * rim * 0.18;\n  ALBEDO = clamp(lit, vec3(0.0), vec3(1.0));\n}\n";
         private const string BackdropShaderCode = "shader_type spatial;\nrender_mode unshaded, cull_disabled, depth_draw_never;\nuniform vec4 TopColor : source_color;\nuniform vec4 BottomColor : source_color;\nvoid fragment() {\n  vec3 g = mix(BottomColor.rgb, TopColor.rgb, clamp(UV.y, 0.0, 1.0));\n  float v = smoothstep(0.95, 0.20, length(UV - vec2(0.5)));\n  ALBEDO = g * (0.62 + 0.38 * v);\n}\n";
@@ -1588,7 +1588,7 @@ namespace RankAndFile
                         // A material override wins over each surface's own material, and is spread
                         // onto every surface before being cleared below.
                         Material m = PortraitVersion(over ?? mi.GetSurfaceOverrideMaterial(s) ?? mi.Mesh.SurfaceGetMaterial(s));
-                        if (m != null) { mi.SetSurfaceOverrideMaterial(s, m); _unblobbed++; }
+                        if (m != null) { mi.SetSurfaceOverrideMaterial(s, m); _repaintedMeshes++; }
                     }
                     // The override is cleared because it would otherwise cover the per-surface
                     // portrait materials.
@@ -1673,13 +1673,13 @@ namespace RankAndFile
                 {
                     // The rig may already be freed if a rebuild dropped the tile within the delay.
                     if (!GodotObject.IsInstanceValid(node)) return;
-                    _unblobbed = 0;
+                    _repaintedMeshes = 0;
                     Repaint(node);
                     if (GodotObject.IsInstanceValid(vp)) vp.RenderTargetUpdateMode = SubViewport.UpdateMode.Once;
                     // The copied rig stops processing, since the frozen frame no longer needs
                     // animation.
                     node.ProcessMode = Node.ProcessModeEnum.Disabled;
-                    DiagOnce("ready", "portrait: repainted " + _unblobbed + " mesh(es) for " + (displayName ?? "?"));
+                    DiagOnce("ready", "portrait: repainted " + _repaintedMeshes + " mesh(es) for " + (displayName ?? "?"));
                 };
                 DiagOnce("plive", "portrait live for " + (displayName ?? "?") + " (" + pw + "x" + ph + ")");
             }
