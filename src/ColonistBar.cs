@@ -2013,7 +2013,7 @@ namespace RankAndFile
             double cond = hc != null ? Math.Max(0f, 1f - hc.Pain) : 1f;
             _cardBody.AddChild(Meter("Condition", cond, PawnCard.Pct(cond) + (cond <= 0 ? " · down" : ""), cond < 0.35 ? BadC : cond < 0.65 ? WarnC : GoodC));
             if (!double.IsNaN(raf.Discipline))
-                _cardBody.AddChild(Meter("Discipline", raf.Discipline, PawnCard.Pct(raf.Discipline) + (raf.Discipline >= 0.5 ? " · holds" : " · may break"), raf.Discipline >= 0.5 ? GoodC : WarnC, 0.5));
+                _cardBody.AddChild(Meter("Discipline", raf.Discipline, PawnCard.Pct(raf.Discipline) + (raf.Discipline >= DisciplinePolicy.HoldsUnderFireCutoff ? " · holds" : " · may break"), raf.Discipline >= DisciplinePolicy.HoldsUnderFireCutoff ? GoodC : WarnC, DisciplinePolicy.HoldsUnderFireCutoff));
             if (raf.MoraleShock > 0.005)
                 _cardBody.AddChild(Meter("Morale shock", raf.MoraleShock / 0.5, "-" + PawnCard.Pct(raf.MoraleShock) + " · pinned", BadC));
             double supp = TacticalRuntime.Suppression != null ? TacticalRuntime.Suppression.FractionOf(RankAndFileMod.IdOf(h)) : 0;
@@ -2025,7 +2025,7 @@ namespace RankAndFile
                 // MIN", never under 1.
                 Section("LAST " + Math.Max(1, (int)Math.Round(hist.Condition.Count * 2 / 60.0)) + " MIN");
                 _cardBody.AddChild(Spark("Condition", hist.Condition.Values(), GoodC, double.NaN));
-                if (raf.HasSquad) _cardBody.AddChild(Spark("Discipline", hist.Discipline.Values(), Ink, 0.5));
+                if (raf.HasSquad) _cardBody.AddChild(Spark("Discipline", hist.Discipline.Values(), Ink, DisciplinePolicy.HoldsUnderFireCutoff));
                 _cardBody.AddChild(Spark("Suppression", hist.Suppression.Values(), WarnC, double.NaN));
             }
 
