@@ -2555,17 +2555,17 @@ namespace RankAndFile
                 Button open = new Button { Text = "OPEN", FocusMode = Control.FocusModeEnum.None, TooltipText = "Open the squad panel" };
                 MilStyle.Button(open, true);
                 open.AddThemeColorOverride("font_color", MilStyle.Accent);
-                Button x = new Button { Text = "DISMISS", FocusMode = Control.FocusModeEnum.None };
-                MilStyle.Button(x, true);
+                Button dismissBtn = new Button { Text = "DISMISS", FocusMode = Control.FocusModeEnum.None };
+                MilStyle.Button(dismissBtn, true);
                 acts.AddChild(open);
-                acts.AddChild(x);
+                acts.AddChild(dismissBtn);
 
                 // either one dismisses
                 void dismiss() { if (!GodotObject.IsInstanceValid(card)) return; card.GetParent()?.RemoveChild(card); card.QueueFree(); }
                 // The card is dismissed before the open action, so a throwing action still leaves
                 // it gone.
                 open.Pressed += () => { dismiss(); try { onClick?.Invoke(); } catch (Exception e) { Log.Warn("[dispatch] open failed: " + e.Message); } };
-                x.Pressed += dismiss;
+                dismissBtn.Pressed += dismiss;
 
                 _dispatchBox.AddChild(card);
                 PlaceDispatches();
