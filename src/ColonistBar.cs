@@ -25,8 +25,8 @@ namespace RankAndFile
     internal static class ColonistBar
     {
         private const int LayerNum = 12;         // above the game's top bar, below system UI
-        private const float BarTopY = 8, BarInsetLeft = 8, BarInsetRight = 150, Spacing = 3;
-        private const int MaxRows = 2;
+        private const float BarTopY = ColonistBarLayout.BarTopY, BarInsetLeft = ColonistBarLayout.BarInsetLeft, BarInsetRight = ColonistBarLayout.BarInsetRight, Spacing = ColonistBarLayout.ChipSpacing;
+        private const int MaxRows = ColonistBarLayout.MaxRows;
         private const float HeadHeight = 1.56f, CameraDistance = 1.08f;   // to the eye line, backed off
         private const float PortraitYaw = 21f;                 // turned three-quarters
         private const float DragSlopPx = 6f;                   // how far a press must travel before it is a drag
@@ -141,9 +141,9 @@ namespace RankAndFile
             {
                 Godot.Viewport vp = GameUI.Instance?.GetViewport();
                 float w = vp == null ? 0 : vp.GetVisibleRect().Size.X;
-                return w > 100 ? w : 1920;
+                return w > 100 ? w : ColonistBarLayout.ReferenceWidth;
             }
-            catch { return 1920; }
+            catch { return ColonistBarLayout.ReferenceWidth; }
         }
 
         internal static void Drop()
