@@ -44,19 +44,19 @@ public static class PawnCard
 		}
 		// Fraction of the aim time paid per burst, capped at 1. Example: burst 3, recoil 0.1,
 		// control 0.5 gives 0.6.
-		double num = System.Math.Min(1.0, (double)burst * System.Math.Max(0.0, baseRecoil) / recoilControl);
+		double aimShare = System.Math.Min(1.0, burst * System.Math.Max(0.0, baseRecoil) / recoilControl);
 		// Burst cycle time: gaps between shots plus the scaled aim time, never under 0.5 s, so
 		// zero delays cannot divide by zero.
-		double num2 = (double)(burst - 1) * System.Math.Max(0.0, delayBetweenShots) + System.Math.Max(num * System.Math.Max(0.0, aimTime), 0.5);
-		double num3 = (double)burst * (double)projectiles * damage;
+		double cycleSeconds = (burst - 1) * System.Math.Max(0.0, delayBetweenShots) + System.Math.Max(aimShare * System.Math.Max(0.0, aimTime), MinCycleSeconds);
+		double burstDamage = (double)burst * projectiles * damage;
 		if (!usesAmmo || magazine <= 0)
 		{
-			return num3 / num2;
+			return burstDamage / cycleSeconds;
 		}
 		// Bursts per magazine, at least 1. Example: magazine 30, burst 3 gives 10 cycles, then one
 		// reload is added to their total time.
-		double num4 = System.Math.Max(1.0, (double)magazine / (double)burst);
-		return num4 * num3 / (num4 * num2 + System.Math.Max(0.0, reload));
+		double cycles = System.Math.Max(1.0, (double)magazine / burst);
+		return cycles * burstDamage / (cycles * cycleSeconds + System.Math.Max(0.0, reload));
 	}
 
 	/// <summary>
@@ -129,10 +129,10 @@ public static class PawnCard
 	public static List<CardRow> ResolveRows(RafCardFacts f)
 	{
 		List<CardRow> list = new List<CardRow>();
-		// NaN discipline hides the row. The 0.5 threshold matches DisciplineHoldsAt.
+		// NaN discipline hides the row.
 		if (!double.IsNaN(f.Discipline))
 		{
-			list.Add(CardRow.R("Discipline", Pct(f.Discipline) + ((f.Discipline >= 0.5) ? " · holds under fire" : " · may break under fire"), (f.Discipline < 0.5) ? CardTone.Warn : CardTone.Normal));
+			list.Add(CardRow.R("Discipline", Pct(f.Discipline) + ((f.Discipline >= DisciplineHoldsAt) ? " · holds under fire" : " · may break under fire"), (f.Discipline < DisciplineHoldsAt) ? CardTone.Warn : CardTone.Normal));
 		}
 		if (!string.IsNullOrEmpty(f.Suppression))
 		{
@@ -178,41 +178,41 @@ public static class PawnCard
 		{
 			CardRow.H("WOUNDS")
 		};
-		bool flag = false;
+		bool anyRow = false;
 		if (pain > 0.005)
 		{
-			flag = true;
+			anyRow = true;
 			list.Add(CardRow.R("Pain", Pct(pain) + ((pain >= 1.0) ? " · downed" : " of downed"), (pain < 0.35) ? CardTone.Normal : ((pain < 0.75) ? CardTone.Warn : CardTone.Bad)));
 		}
 		if (bleedRate > 0.0)
 		{
-			flag = true;
+			anyRow = true;
 			list.Add(CardRow.R("Bleeding", string.IsNullOrEmpty(bleedOut) ? "yes" : ("bleeds out in " + bleedOut), CardTone.Bad));
 		}
-		List<KeyValuePair<string, double>> list2 = new List<KeyValuePair<string, double>>();
+		List<KeyValuePair<string, double>> hurt = new List<KeyValuePair<string, double>>();
 		if (partDamage != null)
 		{
 			foreach (KeyValuePair<string, double> item in partDamage)
 			{
 				if (item.Value > 0.005)
 				{
-					list2.Add(item);
+					hurt.Add(item);
 				}
 			}
 		}
 		// Sorts by damage in descending order, so the cut at maxParts keeps the worst parts.
-		list2.Sort((KeyValuePair<string, double> a, KeyValuePair<string, double> b) => b.Value.CompareTo(a.Value));
-		for (int i = 0; i < list2.Count && i < maxParts; i++)
+		hurt.Sort((KeyValuePair<string, double> a, KeyValuePair<string, double> b) => b.Value.CompareTo(a.Value));
+		for (int i = 0; i < hurt.Count && i < maxParts; i++)
 		{
-			flag = true;
-			double value = list2[i].Value;
-			list.Add(CardRow.R(list2[i].Key, Pct(value) + " damaged" + ((value >= 0.75) ? " · near lost" : ""), (value < 0.4) ? CardTone.Normal : ((value < 0.75) ? CardTone.Warn : CardTone.Bad)));
+			anyRow = true;
+			double value = hurt[i].Value;
+			list.Add(CardRow.R(hurt[i].Key, Pct(value) + " damaged" + ((value >= 0.75) ? " · near lost" : ""), (value < 0.4) ? CardTone.Normal : ((value < 0.75) ? CardTone.Warn : CardTone.Bad)));
 		}
-		if (list2.Count > maxParts)
+		if (hurt.Count > maxParts)
 		{
-			list.Add(CardRow.R("", "+" + (list2.Count - maxParts).ToString(Inv) + " more part(s) hurt", CardTone.Muted));
+			list.Add(CardRow.R("", "+" + (hurt.Count - maxParts).ToString(Inv) + " more part(s) hurt", CardTone.Muted));
 		}
-		if (!flag)
+		if (!anyRow)
 		{
 			list.Add(CardRow.R("", "unhurt", CardTone.Muted));
 		}
@@ -229,39 +229,39 @@ public static class PawnCard
 		{
 			return System.Math.Max(0.0, 1.0 - resist);
 		}
-		double num = 0.0;
-		foreach (IList<ArmorLayer> item in layersPerPart)
+		double sum = 0.0;
+		foreach (IList<ArmorLayer> part in layersPerPart)
 		{
-			double num2 = 1.0;
-			double num3 = System.Math.Max(0.0, penetration);
-			if (item != null)
+			double through = 1.0;
+			double pen = System.Math.Max(0.0, penetration);
+			if (part != null)
 			{
-				foreach (ArmorLayer item2 in item)
+				foreach (ArmorLayer layer in part)
 				{
 					// Armor is at full strength from 80% condition upward and falls off linearly
 					// below that. Example: condition 0.4 gives half armor.
-					double num4 = item2.Armor * System.Math.Max(0.0, System.Math.Min(1.0, item2.Condition / 0.8));
-					double num5 = System.Math.Max(0.0, System.Math.Min(1.0, item2.Coverage));
-					if (num4 <= 0.0 || num5 <= 0.0)
+					double armor = layer.Armor * System.Math.Max(0.0, System.Math.Min(1.0, layer.Condition / 0.8));
+					double coverage = System.Math.Max(0.0, System.Math.Min(1.0, layer.Coverage));
+					if (armor <= 0.0 || coverage <= 0.0)
 					{
 						continue;
 					}
 					// Chance the hit is stopped outright halves with each armor-worth of
 					// penetration. Example: penetration equal to armor gives 0.5.
-					double num6 = System.Math.Pow(0.5, num3 / num4);
+					double stopped = System.Math.Pow(0.5, pen / armor);
 					// A hit that is not stopped passes in full when penetration exceeds the armor,
 					// and at half otherwise.
-					double num7 = (1.0 - num6) * ((num4 >= num3) ? 0.5 : 1.0);
+					double passed = (1.0 - stopped) * ((armor >= pen) ? 0.5 : 1.0);
 					// Coverage blends the layer's effect with a clean miss of the layer.
 					// Penetration is reduced the same way before the next layer, so layer order
 					// matters.
-					num2 *= 1.0 - num5 + num5 * num7;
-					num3 *= 1.0 - num5 + num5 * num6;
+					through *= 1.0 - coverage + coverage * passed;
+					pen *= 1.0 - coverage + coverage * stopped;
 				}
 			}
-			num += num2;
+			sum += through;
 		}
-		return num / (double)layersPerPart.Count * System.Math.Max(0.0, 1.0 - resist);
+		return sum / layersPerPart.Count * System.Math.Max(0.0, 1.0 - resist);
 	}
 
 	/// <summary>
@@ -272,17 +272,17 @@ public static class PawnCard
 	public static List<(double X, double Y)> SparkPoints(IList<double> values, double w, double h, double lo, double hi)
 	{
 		List<(double, double)> list = new List<(double, double)>();
-		int num = ((values != null) ? values.Count : 0);
-		if (num == 0 || hi <= lo)
+		int count = ((values != null) ? values.Count : 0);
+		if (count == 0 || hi <= lo)
 		{
 			return list;
 		}
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < count; i++)
 		{
-			double num2 = (double.IsNaN(values[i]) ? lo : System.Math.Max(lo, System.Math.Min(hi, values[i])));
-			double item = ((num == 1) ? w : ((double)i * w / (double)(num - 1)));
-			double item2 = h - (num2 - lo) / (hi - lo) * h;
-			list.Add((item, item2));
+			double v = (double.IsNaN(values[i]) ? lo : System.Math.Max(lo, System.Math.Min(hi, values[i])));
+			double x = ((count == 1) ? w : (i * w / (count - 1)));
+			double y = h - (v - lo) / (hi - lo) * h;
+			list.Add((x, y));
 		}
 		return list;
 	}
@@ -294,22 +294,22 @@ public static class PawnCard
 	public static List<double> BarHeights(IList<double> values, double h)
 	{
 		List<double> list = new List<double>();
-		double num = 0.0;
+		double max = 0.0;
 		if (values != null)
 		{
-			foreach (double item in values)
+			foreach (double v in values)
 			{
-				if (item > num)
+				if (v > max)
 				{
-					num = item;
+					max = v;
 				}
 			}
 		}
 		if (values != null)
 		{
-			foreach (double item2 in values)
+			foreach (double v in values)
 			{
-				list.Add((num <= 0.0) ? 0.0 : (System.Math.Max(0.0, item2) / num * h));
+				list.Add((max <= 0.0) ? 0.0 : (System.Math.Max(0.0, v) / max * h));
 			}
 		}
 		return list;
