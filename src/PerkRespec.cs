@@ -34,17 +34,16 @@ public static class PerkRespec
 	/// </summary>
 	public static double DebtPerPerk(int level)
 	{
-		int num = System.Math.Max(0, System.Math.Min(level, 18));
-		return Leveling.XpForLevel(num + 2) - Leveling.XpForLevel(num);
+		int lvl = System.Math.Max(0, System.Math.Min(level, 18));
+		return Leveling.XpForLevel(lvl + DebtLevels) - Leveling.XpForLevel(lvl);
 	}
 
 	public static bool IsRetraining(CaptainRecord rec, double now)
 	{
 		if (rec != null && !double.IsNaN(rec.RespecAt) && !double.IsNaN(now))
 		{
-			// 2.0 and 10.0 here match RetrainingDays and CooldownDays. A NaN RespecAt means the
-			// officer has never retrained.
-			return now < rec.RespecAt + 2.0 * 86400.0;
+			// A NaN RespecAt means the officer has never retrained.
+			return now < rec.RespecAt + RetrainingDays * SecondsPerDay;
 		}
 		return false;
 	}
@@ -53,7 +52,7 @@ public static class PerkRespec
 	{
 		if (rec != null && !double.IsNaN(rec.RespecAt) && !double.IsNaN(now))
 		{
-			return now < rec.RespecAt + 10.0 * 86400.0;
+			return now < rec.RespecAt + CooldownDays * SecondsPerDay;
 		}
 		return false;
 	}
@@ -105,7 +104,7 @@ public static class PerkRespec
 		if (OnCooldown(rec, now))
 		{
 			// Days left in the cooldown. Example: 3.5 days shows as "4 days".
-			double days = (rec.RespecAt + 10.0 * 86400.0 - now) / 86400.0;
+			double days = (rec.RespecAt + CooldownDays * SecondsPerDay - now) / SecondsPerDay;
 			return Fail(RespecStatus.Cooldown, "retrained recently — again in " + DaysText(days));
 		}
 		List<string> list = Cascade(rec, perkNode.Id);
@@ -113,9 +112,9 @@ public static class PerkRespec
 		{
 			Status = RespecStatus.Ok,
 			Removed = list,
-			XpDebt = DebtPerPerk(rec.Level) * (double)list.Count,
-			CooldownEnds = now + 864000.0,
-			RetrainingEnds = now + 172800.0
+			XpDebt = DebtPerPerk(rec.Level) * list.Count,
+			CooldownEnds = now + CooldownDays * SecondsPerDay,
+			RetrainingEnds = now + RetrainingDays * SecondsPerDay
 		};
 	}
 
@@ -147,13 +146,13 @@ public static class PerkRespec
 		{
 			return amount;
 		}
-		double num = System.Math.Min(rec.RespecXpDebt, amount);
-		rec.RespecXpDebt -= num;
+		double paid = System.Math.Min(rec.RespecXpDebt, amount);
+		rec.RespecXpDebt -= paid;
 		if (rec.RespecXpDebt < 1E-06)
 		{
 			rec.RespecXpDebt = 0.0;
 		}
-		return amount - num;
+		return amount - paid;
 	}
 
 	public static string DaysText(double days)
@@ -161,11 +160,11 @@ public static class PerkRespec
 		if (days < 1.0)
 		{
 			// Under a day, shows whole hours rounded up, at least 1.
-			int num = System.Math.Max(1, (int)System.Math.Ceiling(days * 24.0));
-			return num + ((num == 1) ? " hour" : " hours");
+			int hours = System.Math.Max(1, (int)System.Math.Ceiling(days * 24.0));
+			return hours + ((hours == 1) ? " hour" : " hours");
 		}
-		int num2 = (int)System.Math.Ceiling(days);
-		return num2 + ((num2 == 1) ? " day" : " days");
+		int whole = (int)System.Math.Ceiling(days);
+		return whole + ((whole == 1) ? " day" : " days");
 	}
 
 	private static RespecQuote Fail(RespecStatus s, string why)
