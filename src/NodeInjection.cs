@@ -93,7 +93,7 @@ internal static class NodeInjection
                     int at = IndexOfDraftedBranch(tree.Nodes);
                     if (at < 0)
                     {
-                        Log.Warn("[tac] '" + (((Dec.Dec)tree).DecName ?? "?") + "' has no drafted branch — squad nodes NOT injected rather than guessing a position.");
+                        Log.Warn("[tac] '" + (tree.DecName ?? "?") + "' has no drafted branch — squad nodes NOT injected rather than guessing a position.");
                         continue;
                     }
                     // Inserted at the drafted branch's index, so the five nodes come before it in
@@ -115,7 +115,7 @@ internal static class NodeInjection
                     tree.Nodes.Insert(0, new DecisionNode_ScreenCaptain());
                 }
                 found++;
-                string label = (((Dec.Dec)tree).DecName ?? "(unnamed)") + (agent ? " [squad nodes]" : " [screen]");
+                string label = (tree.DecName ?? "(unnamed)") + (agent ? " [squad nodes]" : " [screen]");
                 _injected.Add(label);
                 Log.Info($"[tac] instrumented behaviour tree '{label}' ({_injected.Count} total).");
             }
@@ -208,7 +208,7 @@ internal static class NodeInjection
             {
                 _loggedTreeCount = trees.Length;
                 Log.Info($"[tac] BehaviorTreeDec enumeration returned {trees.Length} tree(s): "
-                         + string.Join(", ", trees.Where(t => t != null).Select(t => ((Dec.Dec)t).DecName)));
+                         + string.Join(", ", trees.Where(t => t != null).Select(t => t.DecName)));
             }
             return trees;
         }

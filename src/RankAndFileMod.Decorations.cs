@@ -269,7 +269,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         {
             // Null entries are dropped; a pawn with no trait set gives an empty list, never null.
             return pawn?.Traits is { } tt
-                ? tt.GetAllTraits().Where(t => t != null).Select(t => ((Dec.Dec)t).DecName).ToList()
+                ? tt.GetAllTraits().Where(t => t != null).Select(t => t.DecName).ToList()
                 : new System.Collections.Generic.List<string>();
         }
         catch { return new System.Collections.Generic.List<string>(); }
