@@ -6,7 +6,7 @@ using System.Text;
 namespace RankAndFile
 {
     /// <summary>
-    /// SquadRoster — pure, the player's named groups (blueprint §3.1 "Squad"). Zero Unity/Godot imports: the host owns
+    /// SquadRoster — pure, the player's named groups. Zero Unity/Godot imports: the host owns
     /// membership side effects at the boundary, this class owns who is in what, who leads, and which order stance the
     /// squad takes — and it round-trips exactly.
     /// </summary>
@@ -110,7 +110,7 @@ namespace RankAndFile
                 // Returning early here matters: falling through would call RemoveMember on this
                 // very squad and vacate its captaincy on a harmless re-add.
                 if (from == rec.Id) return true;          // already a member — nothing to do
-                RemoveMember(pawnId);                     // leaves `from` (captaincy vacates with it, per §3.10)
+                RemoveMember(pawnId);                     // leaves `from` (captaincy vacates with it)
             }
             // Order matters: the old squad is left before this one is joined, so _squadOfPawn
             // never points at two squads.
@@ -119,7 +119,7 @@ namespace RankAndFile
             return true;
         }
 
-        /// <summary>Add under a size ceiling — a transfer never pushes a squad past the rifleman cap (§3.1). Re-adding an
+        /// <summary>Add under a size ceiling — a transfer never pushes a squad past the rifleman cap. Re-adding an
         /// existing member is always allowed.</summary>
         public bool AddMember(string squadId, string pawnId, int cap)
         {
@@ -131,7 +131,7 @@ namespace RankAndFile
             return AddMember(squadId, pawnId);
         }
 
-        /// <summary>Pull a pawn out of whatever squad it is in. Captaincy vacates — it is never silently inherited (§3.1/§3.10).</summary>
+        /// <summary>Pull a pawn out of whatever squad it is in. Captaincy vacates — it is never silently inherited.</summary>
         public bool RemoveMember(string pawnId)
         {
             if (string.IsNullOrEmpty(pawnId)) return false;
@@ -174,7 +174,7 @@ namespace RankAndFile
             return true;
         }
 
-        /// <summary>Attach a drill Custom (blueprint §3.5), or clear it with a null/empty id to return to the built-in
+        /// <summary>Attach a drill Custom, or clear it with a null/empty id to return to the built-in
         /// Doctrine baseline.</summary>
         public bool SetCustomDoctrine(string squadId, string customId)
         {
@@ -184,7 +184,7 @@ namespace RankAndFile
             return true;
         }
 
-        /// <summary>Player-owned unit identity (blueprint §4.4 "Identity"). Pure label — no mechanical effect.
+        /// <summary>Player-owned unit identity. Pure label — no mechanical effect.
         /// Null/empty clears it.</summary>
         public bool SetEmblem(string squadId, string emblemKey)
         {
@@ -194,7 +194,7 @@ namespace RankAndFile
             return true;
         }
 
-        /// <summary>Per-company FLAG COLOUR (blueprint §4.4) — the cloth and trim colours for this company. Each argument is
+        /// <summary>Per-company FLAG COLOUR — the cloth and trim colours for this company. Each argument is
         /// independent (a null leaves that half untouched, an empty string clears it); other input goes through the hex
         /// cleaner. Pure label: no mechanical effect, order-safe.</summary>
         public bool SetFlagColours(string squadId, string cloth, string trim)
@@ -206,9 +206,9 @@ namespace RankAndFile
             return true;
         }
 
-        /// <summary>Tint and trim STYLE of the company colours (blueprint §4.4): the trim edge geometry, the tint scale and
+        /// <summary>Tint and trim STYLE of the company colours: the trim edge geometry, the tint scale and
         /// shift, and the tint colour. Each argument is independent (null leaves that field untouched); empty or default
-        /// input clears the field back to the house default. Order-safe (§0).</summary>
+        /// input clears the field back to the house default. Order-safe.</summary>
         public bool SetEmblemStyle(string squadId, string trimStyle, int? scale, int? shift, string tint)
         {
             SquadRecord rec;
@@ -231,7 +231,7 @@ namespace RankAndFile
             return true;
         }
 
-        /// <summary>The player's "leave my drill alone" switch (blueprint §4.5). Pure flag — order-safe (§0).</summary>
+        /// <summary>The player's "leave my drill alone" switch. Pure flag — order-safe.</summary>
         public bool SetFormationOff(string squadId, bool off)
         {
             SquadRecord rec;
@@ -248,7 +248,7 @@ namespace RankAndFile
             return true;
         }
 
-        /// <summary>Credit one finished engagement to a squad's veterancy meter (blueprint §3.4), when the policy counts it,
+        /// <summary>Credit one finished engagement to a squad's veterancy meter, when the policy counts it,
         /// graduating per <see cref="VeterancyPolicy"/>. Returns whether THIS call graduated it. Pure.</summary>
         public bool CreditEngagement(string squadId, bool won, bool anyMemberSurvived)
         {
@@ -315,20 +315,20 @@ namespace RankAndFile
                 // Writing always emits every tail field; the version notes mark which load index
                 // each one occupies (7 onward).
                 sb.Append(SqFS).Append((int)rec.Doctrine);                                 // v2 tail field
-                sb.Append(SqFS).Append(rec.Battles.ToString(CultureInfo.InvariantCulture)); // v3 tail (blueprint §3.4)
+                sb.Append(SqFS).Append(rec.Battles.ToString(CultureInfo.InvariantCulture)); // v3 tail
                 sb.Append(SqFS).Append(rec.IsVeteran ? "1" : "0");                         // v3 tail
-                sb.Append(SqFS).Append(KitToString(rec.Kit));                              // v5 tail (blueprint §3.5, Kit)
-                sb.Append(SqFS).Append(rec.AutoMaintain ? "1" : "0");                      // v6 tail (blueprint §3.5 Auto-drill)
-                sb.Append(SqFS).Append(Clean(rec.CustomDoctrineId));                       // v7 tail (blueprint §3.5, the shared Doctrine)
-                sb.Append(SqFS).Append(KitToString(rec.ForeignCitations));                 // v8 tail (blueprint §3.5 scoping)
-                sb.Append(SqFS).Append(rec.FormationOff ? "1" : "0");                      // v9 tail (blueprint §4.5 player-owned)
-                sb.Append(SqFS).Append(Clean(rec.Emblem));                                 // v10 tail (blueprint §4.4 "Identity", player-owned)
-                sb.Append(SqFS).Append(Clean(rec.FlagCloth));                              // v13 tail (blueprint §4.4 — per-company flag cloth)
-                sb.Append(SqFS).Append(Clean(rec.FlagTrim));                               // v13 tail (blueprint §4.4 — per-company flag trim)
-                sb.Append(SqFS).Append(Clean(rec.TrimStyle));                              // v14 tail (blueprint §4.4 — trim edge geometry)
-                sb.Append(SqFS).Append(rec.EmblemScale.ToString(CultureInfo.InvariantCulture)); // v14 tail (blueprint §4.4 — tint scale)
-                sb.Append(SqFS).Append(rec.EmblemShift.ToString(CultureInfo.InvariantCulture)); // v14 tail (blueprint §4.4 — tint shift)
-                sb.Append(SqFS).Append(Clean(rec.EmblemTint));                             // v14 tail (blueprint §4.4 — tint colour)
+                sb.Append(SqFS).Append(KitToString(rec.Kit));                              // v5 tail (Kit)
+                sb.Append(SqFS).Append(rec.AutoMaintain ? "1" : "0");                      // v6 tail (Auto-drill)
+                sb.Append(SqFS).Append(Clean(rec.CustomDoctrineId));                       // v7 tail (the shared Doctrine)
+                sb.Append(SqFS).Append(KitToString(rec.ForeignCitations));                 // v8 tail (scoping)
+                sb.Append(SqFS).Append(rec.FormationOff ? "1" : "0");                      // v9 tail (player-owned)
+                sb.Append(SqFS).Append(Clean(rec.Emblem));                                 // v10 tail (player-owned)
+                sb.Append(SqFS).Append(Clean(rec.FlagCloth));                              // v13 tail (per-company flag cloth)
+                sb.Append(SqFS).Append(Clean(rec.FlagTrim));                               // v13 tail (per-company flag trim)
+                sb.Append(SqFS).Append(Clean(rec.TrimStyle));                              // v14 tail (trim edge geometry)
+                sb.Append(SqFS).Append(rec.EmblemScale.ToString(CultureInfo.InvariantCulture)); // v14 tail (tint scale)
+                sb.Append(SqFS).Append(rec.EmblemShift.ToString(CultureInfo.InvariantCulture)); // v14 tail (tint shift)
+                sb.Append(SqFS).Append(Clean(rec.EmblemTint));                             // v14 tail (tint colour)
                 sb.Append('\n');
             }
             return sb.ToString();

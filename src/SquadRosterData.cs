@@ -10,7 +10,7 @@ namespace RankAndFile
         public string AgentId;
         public string Name;          // the host's name for the member, or the agent id as a fallback
         public Rank Rank;            // NCO badge rank; None for privates/vacant
-        public EnlistedGrade Grade;  // the enlisted grade in its own right (blueprint §3.3)
+        public EnlistedGrade Grade;  // the enlisted grade in its own right
         public bool IsCaptain, IsDrillMaster, IsDrilled;
         public double Discipline;    // 0..1, colony-calibrated
         public SuppressionLevel Suppression;
@@ -50,7 +50,7 @@ namespace RankAndFile
     }
 
     /// <summary>
-    /// Everything the Squad modal (blueprint §6) renders, derived from the owning squad's record and the captain
+    /// Everything the Squad modal renders, derived from the owning squad's record and the captain
     /// registry. Pure — the host builds it with plain delegates from whatever math it already has (its discipline
     /// lens, its drill-service sets, its suppression map), so this stays engine-light and testable.
     /// </summary>
@@ -61,7 +61,7 @@ namespace RankAndFile
         public string SquadId, SquadName;
         public Stance Stance;
         public FormationShape Formation;
-        public bool FormationOff;        // player-owned "leave my drill alone" switch (blueprint §4.5)
+        public bool FormationOff;        // player-owned "leave my drill alone" switch
         public Doctrine Doctrine;
         public int Hotkey;               // 0 unbound, else 1..10 (10 = Ctrl+0)
         public bool Leaderless;          // no captain recorded, or the captain id resolves to no member
@@ -69,20 +69,20 @@ namespace RankAndFile
         public Rank CaptainRank;
         public string SuccessorName;     // the highest-rank non-captain member, a stand-in for a real succession model
         public Rank SuccessorRank;
-        public string AideId, AideName;  // the captain's recorded aide (blueprint §3.3 command chain; null when none)
+        public string AideId, AideName;  // the captain's recorded aide (command chain; null when none)
         public bool AideInSquad;         // the aide is a member of this squad
-        public int Battles;               // engagements credited to this squad (blueprint §3.4)
-        public bool IsVeteran;            // the veterancy meter crossed its threshold (§3.4)
-        public DrillFocus DrillFocus;  // what the squad's first Drill slot drills for (blueprint §3.4)
+        public int Battles;               // engagements credited to this squad
+        public bool IsVeteran;            // the veterancy meter crossed its threshold
+        public DrillFocus DrillFocus;  // what the squad's first Drill slot drills for
         public bool DrillRunning;      // the squad's Drill grid has something switched on
-        public bool ChainOfCommand;    // the player's switch (blueprint §3.3 command chain)
-        public string CustomDoctrineName;   // the attached Custom's name (blueprint §3.5), or null when on a built-in
+        public bool ChainOfCommand;    // the player's switch (command chain)
+        public string CustomDoctrineName;   // the attached Custom's name, or null when on a built-in
 
         public readonly List<SquadMemberView> Members = new List<SquadMemberView>();
 
         public string StanceName { get { return StanceCatalog.Get(Stance).Name; } }
         public string StanceBlurb { get { return StanceCatalog.Get(Stance).Blurb; } }
-        public string DoctrineName { get { return CustomDoctrineName ?? DoctrineCatalog.Get(Doctrine).Name; } }   // an attached Custom stands in for the built-in (blueprint §3.5)
+        public string DoctrineName { get { return CustomDoctrineName ?? DoctrineCatalog.Get(Doctrine).Name; } }   // an attached Custom stands in for the built-in
         public string DoctrineBlurb { get { return DoctrineCatalog.Get(Doctrine).Blurb; } }
         public string DrillFocusName { get { return DrillCatalog.Get(DrillFocus).Name; } }
         /// <summary>
@@ -145,7 +145,7 @@ namespace RankAndFile
             // Leaderless also covers a CaptainId naming someone not in MemberIds, since no row
             // matches it.
             d.Leaderless = string.IsNullOrEmpty(squad.CaptainId) || d.CaptainName == null;
-            // The command chain (blueprint §3.3): captain's recorded aide, resolved even when the aide is NOT in this
+            // The command chain: captain's recorded aide, resolved even when the aide is NOT in this
             // squad.
             CaptainRecord capRec;
             if (!string.IsNullOrEmpty(squad.CaptainId) && registry != null && registry.TryGet(squad.CaptainId, out capRec)
