@@ -37,7 +37,7 @@ namespace RankAndFile
                 double cx = humans.Average(h => h.PositionWorld.X), cz = humans.Average(h => h.PositionWorld.Z);
                 var cmap = new Vector3((float)cx, humans[0].PositionWorld.Y, (float)cz).ToMapSpace();
                 var bnd = map.Data.Bounds; // map extent in map-space (X = width, Z = depth)
-                // §3.8 real deployment + operations: the compass bearing picks the
+                // Real deployment + operations: the compass bearing picks the
                 // edge, `distance` (tiles, 0 = the edge) moves the landing point
                 // INWARD toward the colony.
                 int dx = 0, dz = 0;
@@ -76,7 +76,7 @@ namespace RankAndFile
                 // A holding raid swaps the colony box for an 11x11 knot centred on the landing
                 // point. The guard or visit objective then never reaches the colony unless the
                 // landing point is near it.
-                if (hold) { // GROUPED_ASSAULT (§3.8): a tight knot around the
+                if (hold) { // GROUPED_ASSAULT: a tight knot around the
                             // landing point only.
                             minX = spawn.X - 5; minZ = spawn.Z - 5;
                             maxX = spawn.X + 5; maxZ = spawn.Z + 5; }
@@ -86,7 +86,7 @@ namespace RankAndFile
 
                 if (visit)
                 {
-                    // §3.8 VISIT: an ARRIVAL, not a blockade — they come to the
+                    // VISIT: an ARRIVAL, not a blockade — they come to the
                     // area, stay for one in-game hour, and leave.
                     var end = World.Active.Time.CurrentTime;
                     // Only a copy of the current time is advanced, assuming the time value is a
@@ -238,7 +238,7 @@ namespace RankAndFile
             => _perkPlans.TryGetValue(id ?? "", out var p) ? p : (_perkPlans[id ?? ""] = new PerkPlan());
 
         /// <summary>
-        /// The CAPTAIN_SHEET.md management screen for one colonist. The sheet is
+        /// The CaptainSheet management screen for one colonist. The sheet is
         /// rebuilt after every action so the screen reflects the new state.
         /// </summary>
         private void ShowSheet(Human pawn)
@@ -408,7 +408,7 @@ namespace RankAndFile
                 : " ⚠ Also a Captain — redundancy bonus FORFEIT (see §3.8)."));
         }
 
-        // ------------------------------------------------------------ drill (§3.7)
+        // ------------------------------------------------------------ drill
 
         private void BeginDrillSelected()
         {
@@ -467,8 +467,7 @@ namespace RankAndFile
             foreach (var p in PlayerHumans()) { var id = IdOf(p); var f = _drill.FocusOf(id); Info("[dev]   " + NickOf(p) + " drilled=" + (f.HasValue ? DrillCatalog.Get(f.Value).Name + " " + _drill.DrilledHoursLeft(id).ToString("0.00") + "h" : "no") + " traits=[" + string.Join(", ", TraitNames(p).Where(t => t.StartsWith("RankAndFile_Drilled"))) + "] acc=" + ((p.Stats?.GetValue(StatDecOf.ShootingAccuracy) ?? 0f)).ToString("0.000") + " sup=" + (_suppression?.ValueOf(id) ?? 0).ToString("0.0") + " toStandard=" + (StructureAdapter.Standards().Count == 0 ? "-" : Math.Sqrt(StructureAdapter.Standards().Min(s => s.PlanarDistanceSq(new Pos(p.PositionWorld.X, p.PositionWorld.Y, p.PositionWorld.Z)))).ToString("0.0"))); }
         }
         /// <summary>
-        /// Dev: credit a pawn's drilled time directly (GROUNDWORK_DUTIES.md §
-        /// "debt until relief").
+        /// Dev: credit a pawn's drilled time directly.
         /// </summary>
         private void DevDrillMark(string nick, int focus, double hours)
         {
@@ -550,7 +549,7 @@ namespace RankAndFile
             if (_registry.Count == 0) { Info("no officers yet."); return; }
             foreach (var r in _registry.All)
                 Info("  " + r.Rank + (r.Role == Role.DrillMaster ? " [Drill Master]" : "") + " — id=" + r.AgentId + " lvl " + r.Level + " xp " + r.CaptaincyXp.ToString("0"));
-            ApplyResearchTunables(); // the cap is a CONSEQUENCE of rule+colonists (§6), not a memorised number.
+            ApplyResearchTunables(); // the cap is a CONSEQUENCE of rule+colonists, not a memorised number.
             Info("caps: captains " + _registry.CountCaptainTier() + "/" + _registry.Rules.MaxCaptains(ColonistCount(), CaptainResearchDone) + ", NCOs " + _registry.CountLowerTier() + "  (research=" + CaptainResearchDone + ", colonists=" + ColonistCount() + ")");
         }
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace RankAndFile
 {
-    /// <summary>A card's definition (Command cost + cooldown per GAME_DESIGN.md).</summary>
+    /// <summary>A card's definition (Command cost + cooldown).</summary>
     public sealed class TacticDef
     {
         public readonly string Id;
@@ -28,7 +28,7 @@ namespace RankAndFile
         }
     }
 
-    /// <summary>The tactics (GAME_DESIGN.md §Tactics; ranks from D-220).</summary>
+    /// <summary>The tactics.</summary>
     public static class TacticCatalog
     {
         /// <summary>
