@@ -31,7 +31,7 @@ internal static class PatchBadges
         switch (p.Kind)
         {
             case PatchKind.Veteran: // the shield with three chevrons.
-                Cloth_(box, SquadPatches.Shield(w, h, 0), SquadPatches.Shield(w, h, 3.5), p.Earned, rim, stitch);
+                AddCloth(box, SquadPatches.Shield(w, h, 0), SquadPatches.Shield(w, h, 3.5), p.Earned, rim, stitch);
                 // Three chevrons stacked downward: their centres sit at 42%, 53% and 64% of the
                 // height. With h = 40 that puts them at about 16.8, 21.2 and 25.6.
                 for (int k = 0; k < 3; k++)
@@ -41,7 +41,7 @@ internal static class PatchBadges
                 box.AddChild(Mark(p.Mark, w, 1, h * 0.36f, device, 10));
                 break;
             case PatchKind.ForeignService: // the tab with a star.
-                Cloth_(box, SquadPatches.Tab(w, h, 7, 0), SquadPatches.Tab(w, h, 7, 3.5), p.Earned, rim, stitch);
+                AddCloth(box, SquadPatches.Tab(w, h, 7, 0), SquadPatches.Tab(w, h, 7, 3.5), p.Earned, rim, stitch);
                 var star = new Polygon2D
                 {
                     Color = device,
@@ -55,9 +55,9 @@ internal static class PatchBadges
                 break;
             default: // Holdfast and the service trees share the shield; other honours wear a tab.
                 if (p.Kind == PatchKind.Holdfast || p.Kind == PatchKind.Tree)
-                    Cloth_(box, SquadPatches.Shield(w, h, 0), SquadPatches.Shield(w, h, 3.5), p.Earned, rim, stitch);
+                    AddCloth(box, SquadPatches.Shield(w, h, 0), SquadPatches.Shield(w, h, 3.5), p.Earned, rim, stitch);
                 else
-                    Cloth_(box, SquadPatches.Tab(w, h, 7, 0), SquadPatches.Tab(w, h, 7, 3.5), p.Earned, rim, stitch);
+                    AddCloth(box, SquadPatches.Tab(w, h, 7, 0), SquadPatches.Tab(w, h, 7, 3.5), p.Earned, rim, stitch);
                 // The emblem, not the lettering, is the patch. Tree badges draw their trade's device;
                 // the other honours draw their own.
                 Emblem(box, p.Kind == PatchKind.Tree ? "tree:" + p.Mark : p.Kind.ToString(), w, h, device);
@@ -177,7 +177,7 @@ internal static class PatchBadges
         => p.Earned ? p.Name + "\n" + p.Detail
                     : p.Name + " — NOT YET EARNED\n" + p.Reason + "\n" + p.Detail;
 
-    private static void Cloth_(Control box, List<(double, double)> outer, List<(double, double)> inner, bool earned, Color rim, Color stitch)
+    private static void AddCloth(Control box, List<(double, double)> outer, List<(double, double)> inner, bool earned, Color rim, Color stitch)
     {
         // Fill first, then the rim, then the inner stitch. Children draw in add order, so the
         // lines stay on top of the cloth.
