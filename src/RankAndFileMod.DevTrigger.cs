@@ -95,7 +95,7 @@ public sealed partial class RankAndFileMod
 						// covers both a missing and an unknown pawn.
 						var xpPawn = DevPawn(a.Length > 1 ? a[1] : null);
 						var xpAmount = a.Length > 2 && double.TryParse(a[2], System.Globalization.NumberStyles.Float,
-							System.Globalization.CultureInfo.InvariantCulture, out var xv) ? xv : 300.0;
+							System.Globalization.CultureInfo.InvariantCulture, out var xpParsed) ? xpParsed : 300.0;
 						if (xpPawn == null) { Warn("[dev] xp: need <pawn> [amount]"); break; }
 						var xg = _registry.GrantXp(IdOf(xpPawn), xpAmount);
 						// a[1] is safe here because xpPawn was non-null, which needs a[1] to
@@ -164,11 +164,11 @@ public sealed partial class RankAndFileMod
 					case "deckslot":
 						var dsPawn = DevPawn(a.Length > 1 ? a[1] : null);
 						if (dsPawn == null || a.Length < 4 || !int.TryParse(a[3], out var dsSlot)
-							|| !_registry.TryGet(IdOf(dsPawn), out var dsy))
+							|| !_registry.TryGet(IdOf(dsPawn), out var dsRec))
 						{ Warn("deckslot <nick> <tacticId> <slot 0-5>"); break; }
 						// The slot is passed on unchecked; the log below prints "?" for a slot
 						// outside 0..SlotCount-1 and reports whatever Assign returned.
-						var dsOk = TacticLoadout.Assign(dsy, a[2], dsSlot);
+						var dsOk = TacticLoadout.Assign(dsRec, a[2], dsSlot);
 						Info($"[dev] deckslot {a[2]} → {(dsSlot >= 0 && dsSlot < TacticLoadout.SlotCount ? TacticLoadout.SlotKeys[dsSlot] : "?")}: {(dsOk ? "done" : "no change")}");
 						break;
 					case "cast":
@@ -932,14 +932,14 @@ public sealed partial class RankAndFileMod
 						// (default 1).
 						var rgPawn = DevPawn(a.Length > 1 ? a[1] : null);
 						var rgDays = a.Length > 2 && double.TryParse(a[2], System.Globalization.NumberStyles.Float,
-							System.Globalization.CultureInfo.InvariantCulture, out var rgd) ? rgd : 1.0;
+							System.Globalization.CultureInfo.InvariantCulture, out var rgParsed) ? rgParsed : 1.0;
 						// A NaN RespecAt means the officer has never respecced, and there is
 						// nothing to age.
 						if (rgPawn == null || !_registry.TryGet(IdOf(rgPawn), out var rgRec) || double.IsNaN(rgRec.RespecAt))
 						{ Warn("[dev] respecage: need an officer who has respecced"); break; }
 						// Days are converted to game-clock seconds at 86400 per day, so 1.5 days
 						// moves the time back 129600 s.
-						rgRec.RespecAt -= rgDays * 86400.0;
+						rgRec.RespecAt -= rgDays * PerkRespec.SecondsPerDay;
 						Info($"[dev] respecage {NickOf(rgPawn)}: the respec is now {rgDays} day(s) older");
 						break;
 					}
@@ -1048,7 +1048,7 @@ public sealed partial class RankAndFileMod
 					case "holdform":
 						// Formation holding is set for every squad at once; "off" turns holding
 						// off.
-						foreach (var zq in _squads.All) _squads.SetFormationOff(zq.Id, a.Length > 1 && a[1] == "off");
+						foreach (var hfSquad in _squads.All) _squads.SetFormationOff(hfSquad.Id, a.Length > 1 && a[1] == "off");
 						Info($"[dev] hold formation {(a.Length > 1 && a[1] == "off" ? "OFF" : "ON")} for every squad");
 						break;
 					default:
