@@ -1,7 +1,7 @@
 namespace RankAndFile;
 
 // ====================================================================
-// SquadRosterLayout — the Squad Roster sheet on the shared panel (VM-C3),
+// SquadRosterLayout — the Squad Roster sheet on the shared panel,
 // in the Captain's Sheet's idiom.
 //
 // This touches nothing in the world: a FIGURE (pure data → IPanelBuilder), so

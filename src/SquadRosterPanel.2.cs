@@ -4,7 +4,7 @@ using Godot;
 namespace RankAndFile;
 
 // ====================================================================
-// SquadRosterPanel — the Squad Roster, on the SHARED panel widget set (VM-C3).
+// SquadRosterPanel — the Squad Roster, on the SHARED panel widget set.
 //
 // Built on <see cref="CaptainSheet.WideFrame"/>, the host the captain's sheet
 // uses, so the two read alike.

@@ -59,11 +59,11 @@ namespace RankAndFile
             new TacticResult { Status = s, Reason = reason };
     }
 
-    /// <summary>Command-pool regen and tactic casting. Pure (D-ACCEPTED).</summary>
+    /// <summary>Command-pool regen and tactic casting. Pure.</summary>
     public static class TacticEngine
     {
         /// <summary>Advance an officer's Command pool by dt seconds
-        /// (no change for dt ≤ 0; caller-driven clock per D-ARCH-CLOCK).</summary>
+        /// (no change for dt ≤ 0; caller-driven clock).</summary>
         public static void CommandTick(CaptainRecord rec, double dt,
             bool inCombat, bool hqPresent)
         {
