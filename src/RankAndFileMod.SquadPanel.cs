@@ -68,8 +68,8 @@ namespace RankAndFile
                     return SquadPanelData.Build(_squads.All, pawns,
                         st => StanceCatalog.Get(st).Name,
                         sq => DoctrineAdapter.EffectiveOf(sq).Name,
-                        SquadPatchesFor, // G6 uniform as patches
-                        HonoursOf, // G10 honours
+                        SquadPatchesFor, // uniform as patches
+                        HonoursOf, // honours
                         CapOf);
                 },
                 // ---- kit --------------------------------------------
@@ -100,7 +100,7 @@ namespace RankAndFile
                         return;
                     }
 
-                    // Gate the grant, not the panel (G3). want==0 always clears.
+                    // Gate the grant, not the panel. want==0 always clears.
                     if (want != 0 && !ResearchGates.IsOpen(GatedFeature.KitSlots))
                     {
                         ColonistBar.Flash(ResearchGates.Locked(GatedFeature.KitSlots));
@@ -335,7 +335,7 @@ namespace RankAndFile
                     }
 
                     // Switching it on re-points a squad's doctrine/kit each dispatch —
-                    // a capability to gate, same shape as every other panel action (G3).
+                    // a capability to gate, same shape as every other panel action.
                     if (!sq.AutoMaintain && !ResearchGates.IsOpen(GatedFeature.AutoMaintain))
                     {
                         ColonistBar.Flash(ResearchGates.Locked(GatedFeature.AutoMaintain));
@@ -357,7 +357,7 @@ namespace RankAndFile
                         return null;
                     }
 
-                    // G3: issuing a non-empty kit is the capability; the editor stays open.
+                    // Issuing a non-empty kit is the capability; the editor stays open.
                     if (!ResearchGates.IsOpen(GatedFeature.KitSlots))
                     {
                         return ResearchGates.Locked(GatedFeature.KitSlots);
