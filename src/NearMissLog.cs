@@ -106,12 +106,12 @@ namespace RankAndFile
                     var rel = World.Active.FactionManager.GetRelationship(shooter.Faction, h.Faction);
                     if (rel != FactionRelationship.Hostile) continue;
                     // Aim point height above the feet depends on the current posture.
-                    double r2 = 1.1;
+                    double aimHeight = NearMissPolicy.ChestHeight;
                     // Blend 1 gives 1.1 and blend 0 gives 0.7. It stays 1.1 when no posture can be
                     // read.
-                    try { var ps = h.Posture?.GetCurrentPosture(); if (ps != null) r2 = 0.7 + 0.4 * ps.BlendValue; }
+                    try { var ps = h.Posture?.GetCurrentPosture(); if (ps != null) aimHeight = 0.7 + 0.4 * ps.BlendValue; }
                     catch { }
-                    var (d, along) = NearMissPolicy.Closest(a.X, a.Y, a.Z, b.X, b.Y, b.Z, pos.X, pos.Y + r2, pos.Z);
+                    var (d, along) = NearMissPolicy.Closest(a.X, a.Y, a.Z, b.X, b.Y, b.Z, pos.X, pos.Y + aimHeight, pos.Z);
                     if (!NearMissPolicy.IsNearMiss(d, along)) continue;
                     int hk = H(h);
                     // A hit landed this frame by the same shooter on this man is not also counted
