@@ -86,7 +86,7 @@ public static class SquadRosterLayout
             new[] { d.Members.Count.ToString(), d.Battles.ToString(),
                 d.AverageDiscipline.ToString("0.00"), d.HotkeyCaption },
             new[] { null,
-                    d.IsVeteran ? "veteran" : d.Battles + " of " + 3,
+                    d.IsVeteran ? "veteran" : d.Battles + " of " + VeterancyPolicy.BattlesToGraduate,
                     "discipline", null });
     }
 
@@ -128,7 +128,7 @@ public static class SquadRosterLayout
             ui.Note("A named veteran unit. They have come through " + d.Battles
                     + " engagement(s) together, and it shows.", NoteKind.Good);
         else if (d.Battles > 0)
-            ui.Note(d.Battles + " of " + 3
+            ui.Note(d.Battles + " of " + VeterancyPolicy.BattlesToGraduate
                     + " engagements toward becoming a veteran unit.");
         if (d.ChainOfCommand)
             ui.Note("Chain of Command active — a dedicated Drill Master is steadying the whole colony.",
