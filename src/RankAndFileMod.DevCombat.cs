@@ -180,7 +180,7 @@ namespace RankAndFile
                 p.LaunchAt(past, Vector2.Zero, shooter);
             }
             // report once the rounds have had time to fly
-            ((Engine.GetMainLoop() as SceneTree).CreateTimer(CaptureReach)).Timeout += () =>
+            ((Engine.GetMainLoop() as SceneTree).CreateTimer(1.5)).Timeout += () =>
                 Info($"[dev] volley: {n} round(s) from {shooter.ShortNameOrLabel} at {Math.Sqrt(shooter.PositionWorld.DistanceSquaredTo(nickPawn.PositionWorld)):0} m, {offset:0.0} m wide of {nick} → near misses +{NearMissLog.Count - nm0}, suppression {sup0:0} → {_suppression.ValueOf(nickId):0} ({TacticalRuntime.SuppressionOf(nickPawn)}), health {nickPawn.Health.HealthRatio:0.00}");
         }
 
