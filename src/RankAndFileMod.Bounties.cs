@@ -341,7 +341,7 @@ namespace RankAndFile
                     var b = map.Data.Bounds;
                     // At the colony the officer must be at least 15 tiles from every edge; in a
                     // 100-wide map, t.X = 90 leaves 100 − 1 − 90 = 9 and is skipped.
-                    if (Math.Min(Math.Min(t.X, t.Z), Math.Min(b.X - 1 - t.X, b.Z - 1 - t.Z)) < 15) continue;
+                    if (Math.Min(Math.Min(t.X, t.Z), Math.Min(b.X - 1 - t.X, b.Z - 1 - t.Z)) < RaidPlantMinFromEdge) continue;
                 }
                 var dec = Database<StaticEntityDec>.Get(EnemyStandardDec);
                 // A missing dec stops planting for every force this tick, not only this one.
@@ -351,7 +351,7 @@ namespace RankAndFile
                 force.Colours = ColoursState.Standing;
                 _enemyStandards.Add(new EnemyStandard { Force = force, Ent = ent, Map = map, Name = force.BossName });
                 Info("[colours] " + force.BossName + " planted his standard at " + t.X + "," + t.Z
-                    + (atCamp ? " (his camp)." : " (" + 15 + "+ tiles in from the edge)."));
+                    + (atCamp ? " (his camp)." : " (" + RaidPlantMinFromEdge + "+ tiles in from the edge)."));
                 try { ColonistBar.Dispatch("ENEMY COLOURS", force.BossName + " has planted his standard",
                     "While it stands his men hold. Take it — stand at it with no enemy close — or bring it down."); } catch { }
             }
@@ -385,7 +385,7 @@ namespace RankAndFile
                 var near = PlayerHumans().Where(h => h != null && !IsDeadOrDowned(h))
                     .OrderBy(h => h.PositionWorld.DistanceSquaredTo(at)).FirstOrDefault(h => Planar(h.PositionWorld, at) <= CaptureReach);
                 // Any living hostile within 6 units stops the capture.
-                bool safe = !HostileHumans().Any(h => h != null && !IsDeadOrDowned(h) && Planar(h.PositionWorld, at) <= 6.0);
+                bool safe = !HostileHumans().Any(h => h != null && !IsDeadOrDowned(h) && Planar(h.PositionWorld, at) <= CaptureClearRadius);
                 // With no holder, a nearby enemy or no game clock, the hold resets fully.
                 if (near == null || !safe || double.IsNaN(now)) { s.HoldSince = double.NaN; s.HolderId = null; continue; }
                 var holder = IdOf(near);
@@ -393,7 +393,7 @@ namespace RankAndFile
                 // alone.
                 if (double.IsNaN(s.HoldSince) || s.HolderId != holder) { s.HoldSince = now; s.HolderId = holder; continue; }
                 // Three game seconds of unbroken hold by one colonist takes the standard.
-                if (now - s.HoldSince >= 3.0)
+                if (now - s.HoldSince >= CaptureSeconds)
                     CaptureEnemyStandard(s, near);
             }
         }
