@@ -872,7 +872,7 @@ public sealed partial class RankAndFileMod: IAshForgeModContext
             {
                 case "RankAndFile_Overview":
                     // Short in-map grace beat before the first card appears.
-                    return _tutorialTicks >= 15;
+                    return _tutorialTicks >= OverviewAfterTicks;
                 case "RankAndFile_Combat":
                     return _engagement.Active;
                 case "RankAndFile_EnemyOfficers":

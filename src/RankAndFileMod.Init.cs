@@ -246,8 +246,8 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         StandardFlags.Hook();
         RebindDrivers();
 
-        ctx.ScheduleEvery(15, () => _aura?.Scan());
-        ctx.ScheduleEvery(30, CommandTick);
+        ctx.ScheduleEvery(AuraScanIntervalTicks, () => _aura?.Scan());
+        ctx.ScheduleEvery(CommandTickIntervalTicks, CommandTick);
         try
         {
             // This is repeated before SquadControl so that a failure in the identity block does
@@ -291,10 +291,10 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 
         CommandDeck.InstallRibbons(
             pawn => ForeignServiceView.BuildRibbons(_foreign.AwardsOf(IdOf(pawn)),
-                factionId => ForeignServiceAdapter.FactionHasUnitsOnMap(factionId), _foreign.Hidden, 4),
-            pawn => ForeignServiceView.OverflowCount(_foreign.AwardsOf(IdOf(pawn)), _foreign.Hidden, 4));
+                factionId => ForeignServiceAdapter.FactionHasUnitsOnMap(factionId), _foreign.Hidden, MaxRibbonsOnDeck),
+            pawn => ForeignServiceView.OverflowCount(_foreign.AwardsOf(IdOf(pawn)), _foreign.Hidden, MaxRibbonsOnDeck));
 
-        ctx.ScheduleEvery(30, SuppressionTick);
+        ctx.ScheduleEvery(SuppressionDecayIntervalTicks, SuppressionTick);
         ctx.ScheduleEvery(30, FormationTick);
         ctx.ScheduleEvery(1, Facer.Tick);
         ColonistBar.InstallResolver(PawnById);
@@ -308,7 +308,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
                 catch { return false; }
             },
             SafeHealth01);
-        ctx.ScheduleEvery(120, ColonistBar.Rebuild);
+        ctx.ScheduleEvery(ColonistBarRebuildIntervalTicks, ColonistBar.Rebuild);
         ctx.ScheduleEvery(120, RunDevTrigger);
         ctx.ScheduleEvery(120, TutorialTick);
         WireManual();
@@ -318,11 +318,11 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         try { NodeInjection.InstallOnce(); }
         catch (Exception ex) { Log.Warn($"[tac] node injection skipped: {ex.GetType().Name} — {ex.Message}"); }
         ctx.ScheduleEvery(30, NodeInjection.InstallOnce);
-        ctx.ScheduleEvery(120, () => _officers?.BreakTick());
+        ctx.ScheduleEvery(BreakCheckIntervalTicks, () => _officers?.BreakTick());
         // Research can finish at any time during play. Re-applying every 120 ticks picks up Field
         // Command, the foreign service flags and the published gates without needing an event.
         ctx.ScheduleEvery(120, ApplyResearchTunables);
-        ctx.ScheduleEvery(30, DrillTick);
+        ctx.ScheduleEvery(DrillTickIntervalTicks, DrillTick);
         ctx.ScheduleEvery(120, EngagementTick);
         ctx.ScheduleEvery(120, StandardsTick);
         ctx.ScheduleEvery(30, EmblemTick);

@@ -346,7 +346,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
     {
         // The welcome waits until the tutorial has ticked twice. _welcomeTried is set before the
         // attempt, so a failure is not retried this session.
-        if (_welcomeTried || _tutorialTicks < 2) return;
+        if (_welcomeTried || _tutorialTicks < WelcomeAfterTicks) return;
         _welcomeTried = true;
         try
         {
