@@ -603,7 +603,7 @@ namespace RankAndFile
                         true, true, true))
                     .Take(4)
                     .ToList()
-                : TacticalRuntime.CoverCandidatesNear(h, threats, 7).Where(c => c.HiddenStanding)
+                : TacticalRuntime.CoverCandidatesNear(h, threats, TacticalRuntime.CoverRadiusTiles).Where(c => c.HiddenStanding)
                     .Take(4).ToList();
 
             // same walk with the hidden filter OFF, as a control for the selector

@@ -914,7 +914,7 @@ namespace RankAndFile
         /// Candidate cover tiles around a pawn, hidden from the threats when prone, with the
         /// crouching and standing checks already answered. Unsorted.
         /// </summary>
-        public static List<CoverCandidate> CoverCandidatesNear(Human pawn, List<Agent> threats, int radiusTiles = 7)
+        public static List<CoverCandidate> CoverCandidatesNear(Human pawn, List<Agent> threats, int radiusTiles = CoverRadiusTiles)
         {
             var candidates = new List<CoverCandidate>();
             try
@@ -944,7 +944,7 @@ namespace RankAndFile
                         }
 
                         // Every tile within three, then every other tile further out.
-                        if (d2 <= 9 || ((dx & 1) == 0 && (dz & 1) == 0))
+                        if (d2 <= CoverDenseTiles * CoverDenseTiles || ((dx & 1) == 0 && (dz & 1) == 0))
                         {
                             probe.Add(new Vector3I(here.X + dx, here.Y, here.Z + dz));
                         }
@@ -956,7 +956,7 @@ namespace RankAndFile
                     (((a.X - here.X) * (a.X - here.X)) + ((a.Z - here.Z) * (a.Z - here.Z)))
                         .CompareTo(((b.X - here.X) * (b.X - here.X)) + ((b.Z - here.Z) * (b.Z - here.Z))));
 
-                foreach (var tile in probe.Take(radiusTiles > 7 ? CoverMaxTilesWide : CoverMaxTiles))
+                foreach (var tile in probe.Take(radiusTiles > CoverRadiusTiles ? CoverMaxTilesWide : CoverMaxTiles))
                 {
                     var pos = tile.ToWorldSpace();
                     // Only tiles hidden when prone become candidates. The crouching and standing
