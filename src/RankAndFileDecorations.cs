@@ -369,7 +369,7 @@ namespace RankAndFile
         {
             // Counts each id across the whole sequence. For example, ids a, b, a, a give ["a"].
             return (captainTreeIds ?? Enumerable.Empty<string>()).GroupBy(t => t)
-                .Where(g => g.Count() >= 3).Select(g => g.Key).OrderBy(t => t, StringComparer.Ordinal).ToList();
+                .Where(g => g.Count() >= PerksForTreePatch).Select(g => g.Key).OrderBy(t => t, StringComparer.Ordinal).ToList();
         }
     }
 

@@ -370,7 +370,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
             // Enlisted men draw on their combat-action ribbons; officers do not.
             if (!_registry.IsOfficer(id)) d += EnlistedGrades.Discipline(EnlistedGrades.For(CombatActionsOf(id)));
             // The unit half, worn by his squad only.
-            if (sq != null && _decor.Squads.TryGetValue(sq.Id, out var sr) && sr.Patches.Contains("unbroken")) d += 0.03;
+            if (sq != null && _decor.Squads.TryGetValue(sq.Id, out var sr) && sr.Patches.Contains("unbroken")) d += DecorationRules.UnbrokenDiscipline;
             return d;
         };
     }

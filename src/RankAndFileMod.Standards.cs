@@ -231,7 +231,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         ColonistBar.Dispatch(
             "VETERAN UNIT",
             sq.Name + " has earned its name",
-            sq.Battles + " engagements together. Every member now carries +" + 0.05.ToString("0.00") + " discipline, and the unit wears the veteran patch.",
+            sq.Battles + " engagements together. Every member now carries +" + VeterancyPolicy.VeteranDiscipline.ToString("0.00") + " discipline, and the unit wears the veteran patch.",
             patch, OpenSquadPanelFromDispatch);
     }
 

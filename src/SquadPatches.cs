@@ -92,12 +92,12 @@ namespace RankAndFile
 
             // Engagements left before 3. Example: 1 battle leaves 2; this floors at 0 once Battles
             // passes 3.
-            int remaining = Math.Max(0, 3 - squad.Battles);
+            int remaining = Math.Max(0, VeterancyPolicy.BattlesToGraduate - squad.Battles);
             patches.Add(new PatchView
             {
                 Id = "veteran", Kind = PatchKind.Veteran, Name = "VETERAN UNIT",
                 Mark = squad.Battles.ToString(CultureInfo.InvariantCulture), Earned = squad.IsVeteran,
-                Detail = "+" + 0.05.ToString("0.00", CultureInfo.InvariantCulture) +
+                Detail = "+" + VeterancyPolicy.VeteranDiscipline.ToString("0.00", CultureInfo.InvariantCulture) +
                          " discipline for every member · " + squad.Battles + " engagement"
                              + (squad.Battles == 1 ? "" : "s"),
                 Reason = squad.IsVeteran ? null :
@@ -146,7 +146,7 @@ namespace RankAndFile
             {
                 patches.Add(new PatchView { Id = "tree:" + tree, Kind = PatchKind.Tree,
                                             Name = tree.ToUpperInvariant() + " TREE", Mark = tree, Earned = true,
-                                            Detail = "The captain holds " + 3 +
+                                            Detail = "The captain holds " + DecorationRules.PerksForTreePatch +
                                                      "+ perks in the " + tree + " tree; the squad feels their auras" });
             }
 
