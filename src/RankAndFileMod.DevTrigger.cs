@@ -215,9 +215,9 @@ public sealed partial class RankAndFileMod
 						break;
 					case "drillmark":
 						DevDrillMark(a.Length > 1 ? a[1] : null,
-							a.Length > 2 && int.TryParse(a[2], out var mStations) ? mStations : 2,
+							a.Length > 2 && int.TryParse(a[2], out var mFocus) ? mFocus : 2,
 							a.Length > 3 && double.TryParse(a[3], System.Globalization.NumberStyles.Float,
-								System.Globalization.CultureInfo.InvariantCulture, out var mSecs) ? mSecs : 12.0);
+								System.Globalization.CultureInfo.InvariantCulture, out var mHours) ? mHours : DrillPolicy.DrilledDurationHours);
 						break;
 					case "bar":
 						// Only the exact token "off" disables the bar; anything else, including
