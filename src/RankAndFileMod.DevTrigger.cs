@@ -106,7 +106,7 @@ public sealed partial class RankAndFileMod
 							+ (_registry.IsOfficer(IdOf(xpPawn)) ? "" : " (not an officer: nothing granted)"));
 						break;
 					case "drill":
-						DevDrill(a.Length > 1 && int.TryParse(a[1], out var need) ? need : 2,
+						DevDrill(a.Length > 1 && int.TryParse(a[1], out var drFocus) ? drFocus : 2,
 							a.Length > 2 ? a[2] : "");
 						break;
 					case "drillend":
@@ -437,23 +437,23 @@ public sealed partial class RankAndFileMod
 						break;
 					case "snipe":
 						DevSnipe(a.Length > 1 ? a[1] : null,
-							a.Length > 2 && int.TryParse(a[2], out var snIndex) ? snIndex : 3,
+							a.Length > 2 && int.TryParse(a[2], out var snRounds) ? snRounds : 3,
 							a.Length > 3 && a[3] == "boss");
 						break;
 					case "expreturn":
 					{
 						// expreturn: pulls the player's colonists home through the expedition's own
 						// LeaveExpeditionMap.
-						var dsWorld = Ascent.Worlds.World.Active;
-						var dsExp = dsWorld?.ExpeditionManager?.Current;
+						var erWorld = Ascent.Worlds.World.Active;
+						var erExp = erWorld?.ExpeditionManager?.Current;
 						// Leaving is allowed only while the expedition is on its map. Any other
 						// state gets the warning.
-						if (dsExp == null || dsExp.State != Ascent.Maps.Expedition.ExpeditionState.OnExpeditionMap)
+						if (erExp == null || erExp.State != Ascent.Maps.Expedition.ExpeditionState.OnExpeditionMap)
 						{
 							Warn("[dev] expreturn: no active expedition.");
 							break;
 						}
-						dsExp.LeaveExpeditionMap();
+						erExp.LeaveExpeditionMap();
 						Info("[dev] expedition leaving the map (the game's own Return).");
 						break;
 					}
@@ -527,8 +527,8 @@ public sealed partial class RankAndFileMod
 						else { KitAdapter.DevKindOverride.Clear(); Info("[dev] kit dev overrides cleared"); }
 						break;
 					case "spawnitem":
-						DevSpawnItem(a.Length > 1 ? a[1] : null, a.Length > 2 && int.TryParse(a[2], out var si) ? si : 1,
-							a.Length > 3 ? a[3] : null, a.Length > 4 && int.TryParse(a[4], out var radius) ? radius : 1);
+						DevSpawnItem(a.Length > 1 ? a[1] : null, a.Length > 2 && int.TryParse(a[2], out var siCount) ? siCount : 1,
+							a.Length > 3 ? a[3] : null, a.Length > 4 && int.TryParse(a[4], out var siStack) ? siStack : 1);
 						break;
 					case "customdoc":
 					{
@@ -722,9 +722,9 @@ public sealed partial class RankAndFileMod
 							}
 						break;
 					case "arm":
-						// "arm <nick> <weapon> [magazines]" equips a colonist directly.
+						// "arm <nick> <weapon> [rounds]" equips a colonist directly.
 						DevArm(a.Length > 1 ? a[1] : "", a.Length > 2 ? a[2] : "HuntingRifle",
-							a.Length > 3 && int.TryParse(a[3], out var armMags) ? armMags : 60);
+							a.Length > 3 && int.TryParse(a[3], out var armRounds) ? armRounds : 60);
 						break;
 					case "weapons":
 						var ws = Dec.Database<Ascent.Entities.WeaponDec>.List;
@@ -767,11 +767,11 @@ public sealed partial class RankAndFileMod
 						break;
 					}
 					case "volley":
-						// "volley <nick>[,<nick>] [shots] [seconds]" gets the named colonists firing at once.
+						// "volley <nick>[,<nick>] [shots] [offset m]" gets the named colonists firing at once.
 						DevVolley(a.Length > 1 ? a[1] : null,
-							a.Length > 2 && int.TryParse(a[2], out var vn) ? vn : 5,
+							a.Length > 2 && int.TryParse(a[2], out var vShots) ? vShots : 5,
 							a.Length > 3 && double.TryParse(a[3], System.Globalization.NumberStyles.Float,
-														System.Globalization.CultureInfo.InvariantCulture, out var vs) ? vs : 1.0);
+														System.Globalization.CultureInfo.InvariantCulture, out var vOffset) ? vOffset : 1.0);
 						break;
 					case "trstock":
 						Info($"[dev] training rifles owned: {TrainingRifle.Stock()}");
