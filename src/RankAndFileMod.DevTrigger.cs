@@ -118,11 +118,11 @@ public sealed partial class RankAndFileMod
 					case "plant":
 					case "plantmast":
 						// Both commands share one path; only the structure name differs. The
-						// facing defaults to 0.
+						// X offset defaults to 0.
 						PlaceStructure(a[0] == "plantmast" ? "RankAndFile_RallyMast" : "RankAndFile_SquadStandard",
 							DevPawn(a.Length > 1 ? a[1] : null),
 							a.Length > 2 && float.TryParse(a[2], System.Globalization.NumberStyles.Float,
-								System.Globalization.CultureInfo.InvariantCulture, out var face) ? face : 0f);
+								System.Globalization.CultureInfo.InvariantCulture, out var plantOffsetX) ? plantOffsetX : 0f);
 						break;
 					case "stance":
 						var stancePawn = DevPawn(a.Length > 1 ? a[1] : null);
@@ -285,11 +285,11 @@ public sealed partial class RankAndFileMod
 						FormHostileForce(a.Length > 1 && a[1] == "boss");
 						break;
 					case "raid":
-						// The defaults are "e", a count of 0 and "RaidersLow". The fifth token
+						// The defaults are "e", a distance of 0 and "RaidersLow". The fifth token
 						// picks hold or visit, and the two are exclusive because both test the
 						// same token.
 						SpawnRaid(a.Length > 1 ? a[1] : "e",
-							a.Length > 2 && int.TryParse(a[2], out var raidCount) ? raidCount : 0,
+							a.Length > 2 && int.TryParse(a[2], out var raidDistance) ? raidDistance : 0,
 							a.Length > 3 ? a[3] : "RaidersLow",
 							a.Length > 4 && a[4] == "hold", a.Length > 4 && a[4] == "visit");
 						break;
