@@ -850,12 +850,12 @@ public sealed partial class RankAndFileMod
 					case "perkdetail":
 					{
 						// "perkdetail <nick> <perkId>" opens the officer's sheet on a perk's detail.
-						var pid = a.Length > 1 ? DevPawn(a[1]) : null;
-						if (pid == null || a.Length < 3) { Warn("perkdetail <nick> <perkId>"); break; }
+						var pdPawn = a.Length > 1 ? DevPawn(a[1]) : null;
+						if (pdPawn == null || a.Length < 3) { Warn("perkdetail <nick> <perkId>"); break; }
 						// These fields tell ShowSheet which perk detail to open for which officer.
-						_perkDetailFor = IdOf(pid);
+						_perkDetailFor = IdOf(pdPawn);
 						_perkDetailId = a[2];
-						ShowSheet(pid);
+						ShowSheet(pdPawn);
 						break;
 					}
 					case "takeperk":
