@@ -406,15 +406,15 @@ public sealed partial class RankAndFileMod
 						}
 						// The name match ignores case against the library entries, and the
 						// library's own spelling is what gets stored.
-						string emTrim = a[2] == "none" ? null
+						string emName = a[2] == "none" ? null
 							: EmblemLibrary().Select(e => e.Item1).FirstOrDefault(t => string.Equals(t, a[2], StringComparison.OrdinalIgnoreCase));
-						if (a[2] != "none" && emTrim == null)
+						if (a[2] != "none" && emName == null)
 						{
 							Warn($"[dev] no emblem '{a[2]}' ({EmblemLibrary().Count} in the library)");
 							break;
 						}
-						_squads.SetEmblem(emSquad.Id, emTrim);
-						Info($"[dev] {emSquad.Name} emblem → {EmblemRules.Label(emTrim)}");
+						_squads.SetEmblem(emSquad.Id, emName);
+						Info($"[dev] {emSquad.Name} emblem → {EmblemRules.Label(emName)}");
 						break;
 					case "releasestd":
 						var claimOwner = a.Length > 1 ? a[1] : null;
