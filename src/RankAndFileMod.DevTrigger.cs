@@ -541,14 +541,14 @@ public sealed partial class RankAndFileMod
 							Warn("customdoc <nick> <weapon|-> <mags> [apparel,apparel]");
 							break;
 						}
-						var chBook = DoctrineAdapter.Book.Create($"Dev {a[2]}",
+						var chDoctrine = DoctrineAdapter.Book.Create($"Dev {a[2]}",
 							a[2] == "-" ? null : a[2], int.TryParse(a[3], out var chMags) ? chMags : 3);
-						if (a.Length > 4) chBook.Outfit.AddRange(a[4].Split(',').Where(x => x.Length > 0));
-						_squads.SetCustomDoctrine(chSquad.Id, chBook.Id);
+						if (a.Length > 4) chDoctrine.Outfit.AddRange(a[4].Split(',').Where(x => x.Length > 0));
+						_squads.SetCustomDoctrine(chSquad.Id, chDoctrine.Id);
 						// The preview is logged before ApplyDoctrine, so it shows the plan rather
 						// than the result.
 						var chPlan = DoctrineAdapter.Preview(chSquad, PawnById);
-						Info($"[dev] custom {chBook.Id} on {chSquad.Name} — preview: {DoctrinePlanner.Summary(chPlan, null)} · outfit [{string.Join(", ", chPlan.Outfit)}]");
+						Info($"[dev] custom {chDoctrine.Id} on {chSquad.Name} — preview: {DoctrinePlanner.Summary(chPlan, null)} · outfit [{string.Join(", ", chPlan.Outfit)}]");
 						ApplyDoctrine(chSquad);
 						break;
 					}
