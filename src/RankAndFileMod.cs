@@ -322,21 +322,21 @@ namespace RankAndFile
                 _bounties.DropMissing(known.Select(k => k.Key).ToList());
 
             var raiders = known.Where(k => k.Raider).Select(k => (k.Key, k.Label)).ToList();
-            Bounty unsafeMap =
+            Bounty revealed =
             _bounties.TryReveal(raiders, GameDateNow(), free);
 
-            if (unsafeMap == null) return null;
-            Info("[bounty] REVEALED #" + unsafeMap.Id + ": " + unsafeMap.OfficerName
-                + " holds the " + unsafeMap.DestLabel + " (" + unsafeMap.DestKey + ").");
+            if (revealed == null) return null;
+            Info("[bounty] REVEALED #" + revealed.Id + ": " + revealed.OfficerName
+                + " holds the " + revealed.DestLabel + " (" + revealed.DestKey + ").");
             try
             {
-                ColonistBar.Dispatch("INTEL · BOUNTY", "Bounty: " + unsafeMap.OfficerName,
-                    "A raider boss, " + unsafeMap.OfficerName + ", holds the " + unsafeMap.DestLabel
+                ColonistBar.Dispatch("INTEL · BOUNTY", "Bounty: " + revealed.OfficerName,
+                    "A raider boss, " + revealed.OfficerName + ", holds the " + revealed.DestLabel
                     + " with his guard.\nSend an expedition there and kill or capture him.",
                     onClick: () => BountyBoard.Open(BountyBoardHostFor()));
             }
             catch (Exception e) { Log.Warn("[bounty] dispatch failed: " + e.Message); }
-            return unsafeMap;
+            return revealed;
         }
 
         /// <summary>Accrues intel, settles claims, and plants the bounty officer once
