@@ -569,7 +569,7 @@ namespace RankAndFile
 
                 if (pid != null && _registry.TryGet(pid, out _))
                 {
-                    XpGrant grant = _registry.GrantXp(pid, 400.0);
+                    XpGrant grant = _registry.GrantXp(pid, BountyRewards.CaptaincyXp);
                     creditedCaptain = NameOf(PawnById(pid));
                     lines.Add("+400 Captaincy XP for " + creditedCaptain
                         + (grant.NewLevel > grant.OldLevel ? " (level " + grant.NewLevel + ")" : ""));
@@ -590,7 +590,7 @@ namespace RankAndFile
                     if (!ForeignServiceAdapter.AcceptsRelationshipChange(dec)) continue;
                     Faction f = fm.GetOrInitializeFaction(dec);
                     if (f == null || player == null) continue;
-                    player.AdjustRelationship(f, 5);
+                    player.AdjustRelationship(f, BountyRewards.AllyStanding);
                     awarded.Add(dec.DisplayName ?? source.FactionId);
                 }
             }
