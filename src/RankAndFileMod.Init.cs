@@ -158,7 +158,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         _registry.TryGet(id, out var rec);
         // XP is topped up only to the level-20 threshold. An officer already past it gains 0
         // rather than a negative amount, because of Math.Max.
-        var grant = _registry.GrantXp(id, Math.Max(0, Leveling.XpForLevel(20) - rec!.CaptaincyXp));
+        var grant = _registry.GrantXp(id, Math.Max(0, Leveling.XpForLevel(Leveling.MaxLevel) - rec!.CaptaincyXp));
         // Command is set after the XP grant, so the maximum reflects the new level.
         rec.CommandCurrent = CommandPolicy.MaxFor(rec);
         Info($"[dev] {NameOf(h)}: {RankInfo.Name(rec.Rank)}, level {grant.NewLevel}, {PerkEconomy.PointsAvailable(rec)} perk point(s), Command full.");
