@@ -600,9 +600,9 @@ public sealed partial class RankAndFileMod: IAshForgeModContext
                      + "there is nobody to decorate.");
                 return;
             }
-            ForeignServiceAdapter.ReadBands(out double senior,
-                                            out double junior,
-                                            out double temporary);
+            ForeignServiceAdapter.ReadBands(out double minNeutral,
+                                            out double minFriendly,
+                                            out double maxStanding);
             long now = ForeignServiceAdapter.NowTicks();
             bool printedRefusals = false;
             foreach (KeyValuePair<string, string> recipient in recipients)
@@ -610,7 +610,7 @@ public sealed partial class RankAndFileMod: IAshForgeModContext
                 IssuancePlan plan = ForeignServiceIssuance.Plan(
                     deeds, candidates, _defendedSiteFactionId,
                     _foreign.AwardsOf(recipient.Key),
-                    senior, junior, temporary, now, 518400L, null);
+                    minNeutral, minFriendly, maxStanding, now, ForeignServiceAdapter.BaseCooldownTicks, null);
                 // The same refusals would repeat for every recipient in a
                 // big engagement; the line is about the engagement, so it
                 // prints once.
@@ -666,13 +666,13 @@ public sealed partial class RankAndFileMod: IAshForgeModContext
         // The citation credit for this holder and faction feeds the
         // standing effect.
         double credited = CreditCitation(holderId, factionId);
-        Ascent.Worlds.FactionDec relations = ForeignServiceAdapter.FactionDecFor(factionId);
-        if (relations == null)
+        Ascent.Worlds.FactionDec factionDec = ForeignServiceAdapter.FactionDecFor(factionId);
+        if (factionDec == null)
         {
             Warn("[fs] could not resolve " + factionId
                  + " — the medal stands, its standing effect does not.");
         }
-        else if (!ForeignServiceAdapter.ApplyGrantEffects(relations, medal, tier,
+        else if (!ForeignServiceAdapter.ApplyGrantEffects(factionDec, medal, tier,
                                                           credited))
         {
             Info("[fs] " + factionId + " does not move on relations, so "
