@@ -137,9 +137,8 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
     }
     private void DevKill(string nick)
     {
-        // Despite its name, this list holds living non-hostile non-player humans, used to resolve
-        // visitorN.
-        List<Human> hostiles = NonPlayerHumans().Where(v => !IsHostileToPlayer(v.Faction) && !IsDeadOrDowned(v)).ToList();
+        // Living non-hostile non-player humans, used to resolve visitorN.
+        List<Human> visitors = NonPlayerHumans().Where(v => !IsHostileToPlayer(v.Faction) && !IsDeadOrDowned(v)).ToList();
 
         // `kill visitor1` — the 1st non-hostile visitor by distance to the nearest colonist
         if (nick != null && nick.StartsWith("visitor", StringComparison.OrdinalIgnoreCase) && int.TryParse(nick.Substring(7), out int vn) && vn >= 1)
@@ -147,7 +146,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
             List<Human> col = PlayerHumans().Where(c => c != null).ToList();
             // Visitors are ranked by squared distance to their closest colonist, and N is 1-based,
             // so visitor1 is the nearest.
-            Human pick = col.Count == 0 ? null : hostiles.OrderBy(v => col.Min(c => c.PositionWorld.DistanceSquaredTo(v.PositionWorld))).Skip(vn - 1).FirstOrDefault();
+            Human pick = col.Count == 0 ? null : visitors.OrderBy(v => col.Min(c => c.PositionWorld.DistanceSquaredTo(v.PositionWorld))).Skip(vn - 1).FirstOrDefault();
             if (pick == null) { Warn($"[dev] no {nick}"); return; }
             Info($"[dev] {nick} = {NickOf(pick)} ({pick.Faction?.DecName})");
             // The resolved visitor's nickname replaces the argument so the search below finds that
