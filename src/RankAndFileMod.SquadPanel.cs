@@ -85,11 +85,11 @@ namespace RankAndFile
                     }
                     // one stock walk shared by the panel rows until the next refresh
                     List<KitStock> stock = _kitStockCache ??= KitAdapter.Stock();
-                    (int have, int short_, int other) = KitAdapter.Status(sq, kind, PawnById, stock);
+                    (int have, int need, int inStock) = KitAdapter.Status(sq, kind, PawnById, stock);
                     // A kind with no entry in the squad's kit wants zero. This matches SetKit,
                     // which removes the key instead of storing zero.
                     int want = sq.Kit.TryGetValue(kind, out int w) ? w : 0;
-                    return (want, have, short_, other);
+                    return (want, have, need, inStock);
                 },
                 SetKit = (sid, kind, want) =>
                 {
