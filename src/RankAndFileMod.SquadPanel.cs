@@ -607,7 +607,7 @@ namespace RankAndFile
                     .Take(4).ToList();
 
             // same walk with the hidden filter OFF, as a control for the selector
-            List<(Pos At, bool FiltersOff)> visible = new List<(Pos, bool)>();
+            List<(Pos At, bool Filtered)> visible = new List<(Pos, bool)>();
             Vector3I hMap = home.ToMapSpace();
             // The control scan covers the 7×7 square around the colonist, minus its own tile, and
             // stops at the first 3 tiles where it would be seen standing.
@@ -630,7 +630,7 @@ namespace RankAndFile
                 }
             }
 
-            List<(Pos At, bool FiltersOff)> all =
+            List<(Pos At, bool Filtered)> all =
                 hidden.Select(c => (c.At, true)).Concat(visible).ToList();
 
             Info("[probe] " + (core ? "(Combat Core) " : "") + nick + ": " + threats.Count
@@ -653,7 +653,7 @@ namespace RankAndFile
             void ShowMarkers()
             {
                 var root = tree.Root;
-                List<(Pos At, bool FiltersOff)> dots = all;
+                List<(Pos At, bool Filtered)> dots = all;
 
                 void Place()
                 {
