@@ -653,16 +653,15 @@ namespace RankAndFile
             void ShowMarkers()
             {
                 var root = tree.Root;
-                List<(Pos At, bool Filtered)> dots = all;
 
                 void Place()
                 {
-                    if (i >= dots.Count || h.ActiveMap == null)
+                    if (i >= all.Count || h.ActiveMap == null)
                     {
                         return;
                     }
 
-                    (Pos at, bool filtered) = dots[i];
+                    (Pos at, bool filtered) = all[i];
                     Vector3I t = TacticalRuntime.Vec(at).ToMapSpace();
                     Tile tile = h.ActiveMap.GetTileAt(t);
                     if (tile == null)
@@ -675,7 +674,7 @@ namespace RankAndFile
                     // Markers count down from the list length. With 5 tiles, the first placed
                     // reads 5 and the last reads 1. "·S" marks a selector tile and "·F" a control
                     // tile.
-                    num.Text = (dots.Count - i).ToString() + (filtered ? "·S" : "·F");
+                    num.Text = (all.Count - i).ToString() + (filtered ? "·S" : "·F");
                     num.Modulate = filtered ? Colors.Lime : Colors.Red;
                     num.OutlineModulate = Colors.Black;
                     num.FontSize = 96;
