@@ -237,7 +237,7 @@ namespace RankAndFile
         /// <summary>Hurt one colonist by a known amount per hit (dev tooling): `hurt Rowan 8`, or `hurt visitor3` for the third-nearest friendly non-colonist. Without `untilDowned` it stops once health is under a quarter; with it, it keeps hitting the body part with the most health left until the game's own tracker downs the pawn.</summary>
         private void DevHurt(string nick, float amount, bool untilDowned, string typeName = null)
         {
-            var world = NonPlayerHumans().Where(v => !IsHostileToPlayer(v.Faction) && !IsDeadOrDowned(v)).ToList();
+            var visitors = NonPlayerHumans().Where(v => !IsHostileToPlayer(v.Faction) && !IsDeadOrDowned(v)).ToList();
             // The text after the 7 characters of "visitor" must parse as an index of 1 or more.
             // "visitor" alone or "visitor0" falls through to a plain nickname lookup.
             if (nick != null && nick.StartsWith("visitor", StringComparison.OrdinalIgnoreCase) && int.TryParse(nick.Substring(7), out int idx) && idx >= 1)
@@ -245,7 +245,7 @@ namespace RankAndFile
                 var colony = PlayerHumans().Where(c => c != null).ToList();
                 // Visitors are ranked by their distance to the nearest colonist, so visitor1 is
                 // the closest. Squared distances keep the same order.
-                var who = colony.Count == 0 ? null : world.OrderBy(v => colony.Min(c => c.PositionWorld.DistanceSquaredTo(v.PositionWorld))).Skip(idx - 1).FirstOrDefault();
+                var who = colony.Count == 0 ? null : visitors.OrderBy(v => colony.Min(c => c.PositionWorld.DistanceSquaredTo(v.PositionWorld))).Skip(idx - 1).FirstOrDefault();
                 if (who == null) { Warn($"[dev] no {nick}"); return; }
                 Info($"[dev] {nick} = {NickOf(who)} ({who.Faction?.DecName})");
                 // The pick is turned back into its nickname, so if two pawns share that name the
