@@ -282,8 +282,8 @@ namespace RankAndFile
                     if (BeforeCast(pawn, tacticId)) { ShowSheet(pawn); return; }
                     // Without a command driver the cast fails as NotOfficer instead of throwing.
                     var r = _command?.TryCast(id, tacticId) ?? TacticResult.Fail(TacticStatus.NotOfficer, "no driver");
-                    var deftact = TacticCatalog.Get(tacticId);
-                    if (r.Succeeded) Info(NameOf(pawn) + " ordered " + (deftact != null ? deftact.Name : tacticId) + " (−" + r.CommandSpent.ToString("0") + " Command, +" + r.XpGained.ToString("0") + " XP).");
+                    var def = TacticCatalog.Get(tacticId);
+                    if (r.Succeeded) Info(NameOf(pawn) + " ordered " + (def != null ? def.Name : tacticId) + " (−" + r.CommandSpent.ToString("0") + " Command, +" + r.XpGained.ToString("0") + " XP).");
                     else Warn("tactic refused — " + r.Reason);
                     ShowSheet(pawn);
                 },
@@ -428,7 +428,7 @@ namespace RankAndFile
             Info(msg);
         }
 
-        // ------------------------------------------------------ GROUNDWORK_DUTIES
+        // ------------------------------------------------------ dev
 
         private Human? DevPawn(string nick)
         {
