@@ -540,8 +540,8 @@ namespace RankAndFile
             var pawn = SelectedPlayerHuman();
             if (pawn == null) { Warn("select an officer first."); return; }
             // Remove returns the removed record, or null when the pawn had none.
-            var ok = _registry.Remove(IdOf(pawn));
-            Info(ok == null ? "that pawn was not an officer." : NameOf(pawn) + " (" + ok.Rank + ") retired — slot freed.");
+            var removed = _registry.Remove(IdOf(pawn));
+            Info(removed == null ? "that pawn was not an officer." : NameOf(pawn) + " (" + removed.Rank + ") retired — slot freed.");
         }
 
         private void ListOfficers()
