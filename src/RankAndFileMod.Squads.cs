@@ -37,8 +37,8 @@ namespace RankAndFile
         {
             // With no captain, or a captain who can't be resolved, the cap is a flat 4; otherwise
             // the captain's rank sets it.
-            if (s == null || string.IsNullOrEmpty(s.CaptainId)) return 4;
-            if (!_registry.TryGet(s.CaptainId, out var captain)) return 4;
+            if (s == null || string.IsNullOrEmpty(s.CaptainId)) return SquadLimits.Leaderless;
+            if (!_registry.TryGet(s.CaptainId, out var captain)) return SquadLimits.Leaderless;
             return SquadLimits.MaxFor(captain.Rank);
         }
 
