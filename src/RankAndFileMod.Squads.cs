@@ -260,11 +260,11 @@ namespace RankAndFile
         /// </summary>
         private void ApplyDoctrine(SquadRecord s)
         {
-            var stock = DoctrineAdapter.ApplyToSquad(s, PawnById, out var ledger);
-            Info("[doctrine] " + s.Name + " — " + ledger);
+            var stock = DoctrineAdapter.ApplyToSquad(s, PawnById, out var why);
+            Info("[doctrine] " + s.Name + " — " + why);
 
-            var wear = DoctrineAdapter.ApplyApparelToSquad(s, PawnById, out var kit);
-            Info("[doctrine] " + s.Name + " — " + kit);
+            var wear = DoctrineAdapter.ApplyApparelToSquad(s, PawnById, out var outfitWhy);
+            Info("[doctrine] " + s.Name + " — " + outfitWhy);
 
             // The closing note only appears when at least one stock or apparel item was assigned.
             if (stock > 0 || wear > 0)
@@ -302,8 +302,8 @@ namespace RankAndFile
             // The lowest unbound group from 1 to 10 is used. Group 10 shows as Ctrl+0, and 0 means
             // none is free.
             int free = 0;
-            for (int values = 1; values <= 10; values++)
-                if (_squads.ByHotkey(values) == null) { free = values; break; }
+            for (int hotkey = 1; hotkey <= 10; hotkey++)
+                if (_squads.ByHotkey(hotkey) == null) { free = hotkey; break; }
             if (free == 0) { Warn("all control groups 1–10 are bound."); return false; }
             _squads.BindHotkey(s.Id, free);
             Info(s.Name + " bound to control group " + free + " (Ctrl+" + (free == 10 ? 0 : free) + " selects it).");
