@@ -707,18 +707,17 @@ namespace RankAndFile
                 Log.Warn("[raid] RaidSpawned arrived with no readable Count (" + (e.Data?.GetType().Name ?? "null") + ") — no engagement opened.");
                 return;
             }
-            var raid = new { Count = count };
             // The engagement opens before any force is formed, so a raid too small for an officer,
             // or with fewer than two hostiles on the map, is still tracked for decorations.
-            _engagement.Begin(PlayerCombatants(), raid.Count, AlliedUnitsOnMap(),
+            _engagement.Begin(PlayerCombatants(), count, AlliedUnitsOnMap(),
                               ForeignServiceAdapter.DefendedAlliedSite() != null, StructureAdapter.AnyStandardPlanted());
-            var plan = _officers.PlanRaid(raid.Count);
+            var plan = _officers.PlanRaid(count);
             if (!plan.HasValue) return;
             var raiders = HostileHumans();
             if (raiders.Count < 2) return;
             var force = FormForce(raiders, plan.Value);
             if (force != null)
-                Log.Info("[officer] a " + raid.Count + "-raider attack fields an officer + retinue (" + force.Total + " strong).");
+                Log.Info("[officer] a " + count + "-raider attack fields an officer + retinue (" + force.Total + " strong).");
         }
     }
 }
