@@ -110,12 +110,12 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 		SuppressionLevel sl = _suppression.LevelOf(id, rank, level);
 		if (squad is null)
 		{
-			// frac is scaled by GameSecondsPerRealSecond to give the displayed percentage.
-			Info(NameOf(h) + ": no squad — suppression " + sl + " (" + (int)(frac * GameSecondsPerRealSecond) + "%).");
+			// frac is scaled by 100 to give the displayed percentage.
+			Info(NameOf(h) + ": no squad — suppression " + sl + " (" + (int)(frac * 100.0) + "%).");
 			return;
 		}
 		double disc = TacticalRuntime.DisciplineOf(h, squad);
-		Info(NameOf(h) + " — squad " + squad.Name + " [" + StanceCatalog.Get(squad.Stance).Name + "/" + squad.Formation + "/" + DoctrineAdapter.EffectiveOf(squad).Name + "], discipline " + disc.ToString("0.00") + (DisciplinePolicy.HoldsUnderFire(disc) ? " (holds)" : " (green)") + ", suppression " + sl + " (" + (int)(frac * GameSecondsPerRealSecond) + "%).");
+		Info(NameOf(h) + " — squad " + squad.Name + " [" + StanceCatalog.Get(squad.Stance).Name + "/" + squad.Formation + "/" + DoctrineAdapter.EffectiveOf(squad).Name + "], discipline " + disc.ToString("0.00") + (DisciplinePolicy.HoldsUnderFire(disc) ? " (holds)" : " (green)") + ", suppression " + sl + " (" + (int)(frac * 100.0) + "%).");
 	}
 
 	/// <summary>The first selected player-faction human (drafted or not), or null.</summary>
@@ -149,15 +149,15 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 		{
 			// Captain records are indexed by id once, so each colonist lookup below is constant
 			// time. If two records share an id, the later one wins.
-			var prec = new Dictionary<string, CaptainRecord>(StringComparer.Ordinal);
+			var recordsById = new Dictionary<string, CaptainRecord>(StringComparer.Ordinal);
 			foreach (CaptainRecord r in _registry.All)
-				if (r is not null && !string.IsNullOrEmpty(r.AgentId)) prec[r.AgentId] = r;
+				if (r is not null && !string.IsNullOrEmpty(r.AgentId)) recordsById[r.AgentId] = r;
 			foreach (Human h in PlayerHumans())
 			{
 				if (h is null) continue;
 				string pid = IdOf(h);
 				if (string.IsNullOrEmpty(pid)) continue;
-				prec.TryGetValue(pid, out CaptainRecord rec);
+				recordsById.TryGetValue(pid, out CaptainRecord rec);
 				list.Add(new ColonistFact
 				{
 					AgentId = pid,
