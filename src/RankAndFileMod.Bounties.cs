@@ -104,7 +104,7 @@ namespace RankAndFile
             // unparsable amount adds nothing but still prints the report.
             if (a.Length > 1 && double.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double g))
                 _bounties.AddIntel(g);
-            Info("[dev] intel " + _bounties.Intel.ToString("0") + "/" + GameSecondsPerRealSecond + ", +"
+            Info("[dev] intel " + _bounties.Intel.ToString("0") + "/" + IntelPolicy.RevealAt + ", +"
                 + IntelPerDay().ToString("0.0") + "/day (research " + ResearchGates.IsOpen(GatedFeature.FieldIntelligence)
                 + ", HQ " + StructureAdapter.CommandPostPresent() + ", scout fieldcraft " + (ScoutFieldcraft()?.ToString() ?? "-")
                 + ", interrogated " + CaptivesUnderInterrogation() + ", chains " + ChainsLoaded + ").");
