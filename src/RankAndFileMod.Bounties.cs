@@ -90,10 +90,10 @@ namespace RankAndFile
             var dests = KnownDestinations();
             if (dests.Count == 0) { Info("[dev] dests: the colony knows no destinations."); return; }
             int i = 0;
-            foreach (var (dest, classification, name, raider) in dests)
+            foreach (var (dest, key, name, raider) in dests)
             {
-                var b = _bounties.OpenFor(classification);
-                Info("[dev] dest " + (i++) + ": " + name + " (" + classification + ")"
+                var b = _bounties.OpenFor(key);
+                Info("[dev] dest " + (i++) + ": " + name + " (" + key + ")"
                     + (raider ? " — raider camp" : "") + (b != null ? " — BOUNTY: " + b.OfficerName : ""));
             }
         }
@@ -153,10 +153,10 @@ namespace RankAndFile
             var officer = HostileHumans().FirstOrDefault(x => _bountyOfficers.ContainsKey(IdOf(x) ?? ""));
             if (h == null || officer == null) { Warn("[dev] bountykill <nick>: need a colonist and a planted bounty officer on this map."); return; }
             // Distance is planar (X and Z only), matching Planar below.
-            double d = (h.PositionWorld.X - officer.PositionWorld.X), e = (h.PositionWorld.Z - officer.PositionWorld.Z);
+            double dx = (h.PositionWorld.X - officer.PositionWorld.X), dz = (h.PositionWorld.Z - officer.PositionWorld.Z);
             // The attacker is recorded before the lethal hit so the kill is credited to this
             // colonist.
-            CombatLog.Ledger.MarkAttacker(IdOf(h), true, CombatLog.KeyOf(officer), Math.Sqrt(d * d + e * e));
+            CombatLog.Ledger.MarkAttacker(IdOf(h), true, CombatLog.KeyOf(officer), Math.Sqrt(dx * dx + dz * dz));
             LethalHit(officer, NickOf(officer));
         }
 
