@@ -375,7 +375,7 @@ namespace RankAndFile
                     {
                         s.Force.Colours = ColoursState.Lost;
                         Info("[colours] " + s.Name + "'s standard was DESTROYED — his men waver (morale −"
-                            + 0.35.ToString("0.00") + ").");
+                            + HostileMorale.StandardLostShock.ToString("0.00") + ").");
                         try { ColonistBar.Dispatch("ENEMY COLOURS", s.Name + "'s standard is down", "His men waver."); } catch { }
                     }
                     continue;
@@ -422,7 +422,7 @@ namespace RankAndFile
             var squad = _squads.SquadOf(id);
             RecordHistory(squad, HistoryKind.ColoursTaken, nick + " took " + s.Name + "'s standard");
             Info("[colours] CAPTURED: " + nick + " took " + s.Name + "'s standard"
-                + (contested ? " — his men waver (morale −" + 0.35.ToString("0.00") + ")" : "")
+                + (contested ? " — his men waver (morale −" + HostileMorale.StandardLostShock.ToString("0.00") + ")" : "")
                 + "; Colours Taken ribbon; a trophy standard goes home.");
             try { ColonistBar.Dispatch("COLOURS TAKEN", nick + " took " + s.Name + "'s standard",
                 (contested ? "His men waver.\n" : "") + "It goes home as a squad standard for you to claim."); } catch { }
