@@ -292,12 +292,12 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 		string name = officer is not null ? NickOf(officer) : "the officer";
 		if (pawns.Count == 0)
 			return "Set Ambush: nobody drafted in " + name + "'s squad.";
-		string? clamp = CoreLink.HoldFire(pawns, AmbushKillZoneM);
-		if (clamp is null)
+		string? refusal = CoreLink.HoldFire(pawns, AmbushKillZoneM);
+		if (refusal is null)
 			Info(name + "'s " + (squad is not null ? squad.Name : "men") + " hold fire (" + pawns.Count
 				+ ") — the ambush springs when the enemy is " + AmbushKillZoneM.ToString("0") + " m out, "
 				+ "or they come under fire.");
-		return clamp is null ? null : "Set Ambush: " + clamp;
+		return refusal is null ? null : "Set Ambush: " + refusal;
 	}
 
 	/// <summary>The Ambush stance's standing tick: a squad in the Ambush stance whose ready
@@ -418,14 +418,14 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 		int straggler = pawns.Count(h => _squads.SquadOf(IdOf(h)) is null && IdOf(h) != officerId);
 		// Falling back replaces any standing order.
 		CoreLink.StandDown(pawns);
-		string? clamp = CoreLink.Withdraw(pawns, _fallBackTo);
-		if (clamp is null)
+		string? refusal = CoreLink.Withdraw(pawns, _fallBackTo);
+		if (refusal is null)
 			Info(name + "'s " + (squad is not null ? squad.Name : "men")
 				+ " fall back by bounds (" + pawns.Count
 				+ (straggler > 0 ? ", " + straggler + " unsquadded with them" : "") + ") "
 				+ (_fallBackTo.HasValue ? "to the marked point" : "away from the enemy")
 				+ ": half cover while half move.");
-		return clamp is null ? null : "Fall Back: " + clamp;
+		return refusal is null ? null : "Fall Back: " + refusal;
 	}
 
 	/// <summary>Before each cast: Fall Back and Patrol run their own mouse flows, Patrol and
@@ -593,14 +593,14 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 	{
 		string name = PartyName(officerId, out Human? officer, out List<Human> pawns);
 		CoreLink.StandDown(pawns);
-		string? clamp = CoreLink.Charge(pawns);
+		string? refusal = CoreLink.Charge(pawns);
 		// Advancing men are counted after Charge, by their core job. Men the core could not put on
 		// "advance" are reported as busy.
 		int advancing = pawns.Count(h => CoreLink.CoreJob(h) == "advance");
-		if (clamp is null)
+		if (refusal is null)
 			Info(name + " charge (" + advancing + (advancing < pawns.Count ? " of " + pawns.Count + ": the rest are busy" : "")
 				+ "): all at once, on the enemy.");
-		return clamp is null ? null : "Charge: " + clamp;
+		return refusal is null ? null : "Charge: " + refusal;
 	}
 
 	/// <summary>Suppressing Volley: the party puts suppressing fire on the target for
@@ -610,11 +610,11 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 		string name = PartyName(officerId, out Human? officer, out List<Human> pawns);
 		Agent? t = officer is not null ? TargetOf(officer) : null;
 		// With no target, Suppress is never called and the order is refused. The null-forgiving t!
-		// below is reached only when clamp is null, and that requires a target.
-		string? clamp = t is null ? "no enemy to fire on" : CoreLink.Suppress(pawns, t, VolleySeconds);
-		if (clamp is null)
+		// below is reached only when refusal is null, and that requires a target.
+		string? refusal = t is null ? "no enemy to fire on" : CoreLink.Suppress(pawns, t, VolleySeconds);
+		if (refusal is null)
 			Info(name + " put a suppressing volley on " + t!.ShortNameOrLabel + " (" + VolleySeconds.ToString("0") + " s).");
-		return clamp is null ? null : "Suppressing Volley: " + clamp;
+		return refusal is null ? null : "Suppressing Volley: " + refusal;
 	}
 
 	/// <summary>Flank: the party flanks the target, or the nearest enemy.</summary>
@@ -623,10 +623,10 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 		string name = PartyName(officerId, out Human? officer, out List<Human> pawns);
 		Agent? t = officer is not null ? TargetOf(officer) : null;
 		CoreLink.StandDown(pawns);
-		string? clamp = CoreLink.Flank(pawns, t);
-		if (clamp is null)
+		string? refusal = CoreLink.Flank(pawns, t);
+		if (refusal is null)
 			Info(name + " flank " + (t is not null ? t.ShortNameOrLabel : "the nearest enemy") + " (" + pawns.Count + ").");
-		return clamp is null ? null : "Flank: " + clamp;
+		return refusal is null ? null : "Flank: " + refusal;
 	}
 
 	/// <summary>Guard Post: the party holds its post; Guard Post again stands it down
@@ -635,15 +635,15 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 	{
 		string name = PartyName(officerId, out Human? officer, out List<Human> pawns);
 		CoreLink.StandDown(pawns);
-		string? clamp = CoreLink.Guard(pawns);
+		string? refusal = CoreLink.Guard(pawns);
 		// Men are counted after Guard, so the line reports how many actually took the post rather
 		// than the party size.
 		int men = pawns.Count(CoreLink.Guarding);
-		if (clamp is null)
+		if (refusal is null)
 			Info(name + " hold their post (" + men + (men < pawns.Count ? " of " + pawns.Count : "")
 				+ (men < pawns.Count ? ": the rest are busy — pinned, wounded or tending a man" : "")
 				+ ") — Guard Post again to stand down.");
-		return clamp is null ? null : "Guard Post: " + clamp;
+		return refusal is null ? null : "Guard Post: " + refusal;
 	}
 
 	// ------------------------------------------------------ Patrol / round ---
@@ -711,14 +711,14 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
 		if (_patrolPoints is null || _patrolPoints.Count < 2)
 			return "Patrol: no round marked.";
 		CoreLink.StandDown(pawns);
-		string? clamp = CoreLink.Patrol(pawns, _patrolPoints);
+		string? refusal = CoreLink.Patrol(pawns, _patrolPoints);
 		// Men are counted after Patrol in the same way, so only those actually set out are
 		// reported.
 		int patrolling = pawns.Count(CoreLink.Patrolling);
-		if (clamp is null)
+		if (refusal is null)
 			Info(name + " set out on a " + _patrolPoints.Count + "-point round (" + patrolling
 				+ (patrolling < pawns.Count ? " of " + pawns.Count : "")
 				+ ") — Patrol again to bring them in.");
-		return clamp is null ? null : "Patrol: " + clamp;
+		return refusal is null ? null : "Patrol: " + refusal;
 	}
 }
