@@ -46,12 +46,12 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
             bool press = sq.Stance == Stance.Advance;
             // Both calls return null on success and a reason string otherwise, and the log line
             // below branches on that.
-            string ok = press ? CoreLink.Press(members) : CoreLink.Advance(members);
+            string refusal = press ? CoreLink.Press(members) : CoreLink.Advance(members);
             Log.Info("[tac] " + sq.Name + (press ? " (Advance) in contact: "
                 : " (Bounding Overwatch) in contact: ")
-                + (ok == null ? (press ? "pushes forward on the enemy together"
+                + (refusal == null ? (press ? "pushes forward on the enemy together"
                                        : "advance by bounds on the enemy")
-                              + " (" + members.Count + ")" : "no " + (press ? "push" : "advance") + " — " + ok));
+                              + " (" + members.Count + ")" : "no " + (press ? "push" : "advance") + " — " + refusal));
         }
     }
 
