@@ -325,7 +325,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
                 if (!_fightLongestKill.TryGetValue(killer, out var prev) || tiles > prev)
                 {
                     _fightLongestKill[killer] = tiles;
-                    if (tiles >= 40.0) Info("[decor] latch: " + NameOf(PawnById(killer)) + " killed at " + tiles.ToString("0") + " tiles.");
+                    if (tiles >= DecorationRules.SharpshooterTiles) Info("[decor] latch: " + NameOf(PawnById(killer)) + " killed at " + tiles.ToString("0") + " tiles.");
                 }
             }
             string vid = IdOf(vh);
@@ -344,15 +344,15 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         {
             var decision = DecorationRules.AfterDrill(_decor.Person(id), id, NameOf(PawnById(id)), (int)focus);
             if (decision is { } award) Info("[decor] " + award);
-            var sq2 = _squads.SquadOf(id);
-            if (sq2 != null
-                && DecorationRules.CheckDrilledUnit(_decor.Squad(sq2.Id),
-                    sq2.MemberIds.Select(_decor.Person)))
-                AnnounceDecorations(sq2.Name, new List<Award>
+            var squad = _squads.SquadOf(id);
+            if (squad != null
+                && DecorationRules.CheckDrilledUnit(_decor.Squad(squad.Id),
+                    squad.MemberIds.Select(_decor.Person)))
+                AnnounceDecorations(squad.Name, new List<Award>
                 {
                     new Award { Kind = AwardKind.Patch, Id = "drilled_unit",
-                        Name = "Drilled Unit", HolderId = sq2.Id, HolderName = sq2.Name, Count = 1 },
-                }, sq2);
+                        Name = "Drilled Unit", HolderId = squad.Id, HolderName = squad.Name, Count = 1 },
+                }, squad);
         };
 
         TacticalRuntime.Pinned = (id) =>
