@@ -40,8 +40,8 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
                 string name = entity?.Dec?.DecName;
                 // Enemy standards are let through even though they are not standards by
                 // StructurePolicy.
-                bool ownFlag = name == EnemyStandardDec; // an enemy standard
-                if (!StructurePolicy.IsStandard(name) && !ownFlag) continue;
+                bool enemyFlag = name == EnemyStandardDec; // an enemy standard
+                if (!StructurePolicy.IsStandard(name) && !enemyFlag) continue;
                 MeshInstance3D node = (entity.Renderer as MeshRenderer) is MeshRenderer mr
                     ? RenderNodeField.GetValue(mr) as MeshInstance3D : null;
                 if (node == null || !GodotObject.IsInstanceValid(node)) continue;
@@ -56,7 +56,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
                 if (mat.CullMode != BaseMaterial3D.CullModeEnum.Disabled) mat.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
                 if (mat.SpecularMode != BaseMaterial3D.SpecularModeEnum.Disabled) mat.SpecularMode = BaseMaterial3D.SpecularModeEnum.Disabled;
                 Glow(mat, mat.AlbedoTexture);
-                if (ownFlag) continue; // enemy standards get no squad emblem
+                if (enemyFlag) continue; // enemy standards get no squad emblem
                 Vector3 flagPos = entity.PositionWorld;
                 squadByKey.TryGetValue(StandardKey.Of(new Pos(flagPos.X, flagPos.Y, flagPos.Z)), out SquadRecord flagBearer);
                 string emblem = flagBearer?.Emblem;
