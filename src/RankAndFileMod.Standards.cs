@@ -484,7 +484,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         {
             // A squared planar distance of at most 3600 means within 60 tiles of the master's
             // spot.
-            if (Standards.OwnStandard(sqId, StructureAdapter.Standards(), out Pos owned) && owned.PlanarDistanceSq(master) <= 3600d)
+            if (Standards.OwnStandard(sqId, StructureAdapter.Standards(), out Pos owned) && owned.PlanarDistanceSq(master) <= DrillPolicy.MaxGroundDistance * DrillPolicy.MaxGroundDistance)
                 return owned;
         }
         return null;
@@ -542,7 +542,7 @@ public sealed partial class RankAndFileMod : IAshForgeModContext
         Info("[standards] " + sq.Name + " LOST its standard at " + key + " in battle — " + hit + " member(s) shaken (discipline −" + StandardLostShock.ToString("0.00") + ").");
         // A failed dispatch is logged and does not undo the shock or the history entry above.
         try { ColonistBar.Dispatch("STANDARDS · " + sq.Name.ToUpperInvariant(), "Colours lost", sq.Name + "'s standard has fallen. The squad is shaken.", null, () => UnitHistoryWindow.Open(UnitHistoryHostFor())); }
-        catch (Exception lootEx) { Log.Warn("[standards] dispatch failed: " + lootEx.Message); }
+        catch (Exception ex) { Log.Warn("[standards] dispatch failed: " + ex.Message); }
     }
 
     // Floating labels: the enemy standards, then each claimed standard with its squad's name.
