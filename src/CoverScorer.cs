@@ -23,7 +23,7 @@ public struct CoverCandidate
 }
 
 /// <summary>
-/// The pure half of Law 3: which cover is best, whether to run for it or go to ground, and how
+/// The pure half of seeking cover: which cover is best, whether to run for it or go to ground, and how
 /// low to get once there. No Ascent type: DecisionNode_SeekCover gathers the scene facts and
 /// acts on the answer.
 /// </summary>
