@@ -10,12 +10,12 @@ using Godot;
 
 namespace RankAndFile;
 
-// ---- Laws 2 and 3, as decisions -----------------------------------------------------------
+// ---- Formation and cover, as decisions ----------------------------------------------------
 // A decision node is Ascent's priority system: nodes are tried in order, the first one to
 // hand back a task wins, and a node that returns false lets the next one have a turn.
 
 /// <summary>
-/// Law 3. A drafted soldier in a firefight goes to ground — hides behind cover if there is
+/// A drafted soldier in a firefight goes to ground — hides behind cover if there is
 /// any to have, drops prone if there isn't.
 /// </summary>
 //
@@ -224,7 +224,7 @@ internal sealed class DecisionNode_DrillHold : DecisionNode
 }
 
 /// <summary>
-/// Law 2. A drafted member out of contact keeps his slot in the formation; in place, he faces
+/// A drafted member out of contact keeps his slot in the formation; in place, he faces
 /// the way his captain does.
 /// </summary>
 internal sealed class DecisionNode_HoldFormation : DecisionNode
@@ -275,7 +275,7 @@ internal sealed class DecisionNode_HoldFormation : DecisionNode
 }
 
 /// <summary>
-/// Law 3 when pinned: a pinned soldier takes cover if there is any, and otherwise stops where
+/// When pinned: a pinned soldier takes cover if there is any, and otherwise stops where
 /// he is.
 /// </summary>
 internal sealed class DecisionNode_Suppressed : DecisionNode
@@ -306,7 +306,7 @@ internal sealed class DecisionNode_Suppressed : DecisionNode
 }
 
 /// <summary>
-/// Law 2 at the ambush stance: a hostile is in the kill zone. Hold fire and keep to the
+/// At the ambush stance: a hostile is in the kill zone. Hold fire and keep to the
 /// slot.
 /// </summary>
 internal sealed class DecisionNode_Ambush : DecisionNode
