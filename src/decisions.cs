@@ -115,7 +115,7 @@ internal sealed class DecisionNode_SeekCover : DecisionNode
             if (formOn)
             {
                 // This is a squared distance: 25 keeps cover within 5 tiles of the slot.
-                double reachSq = 25;
+                double reachSq = FormationLayout.CoverReachFromSlot * FormationLayout.CoverReachFromSlot;
                 raw = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(raw, c => c.At.PlanarDistanceSq(slot) <= reachSq));
             }
 
