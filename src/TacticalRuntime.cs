@@ -248,10 +248,10 @@ namespace RankAndFile
 
         public static double FormationToleranceFor(Human member, SquadRecord squad, double discipline)
         {
-            // Discipline sets the base tolerance, and 3.0 is passed as the second argument. The
+            // Discipline sets the base tolerance, at the default spacing. The
             // member and squad parameters are not read here.
             return FormationLayout.SlotTolerance(
-                DisciplinePolicy.FormationTolerance(discipline), 3.0);
+                DisciplinePolicy.FormationTolerance(discipline), FormationLayout.DefaultSpacing);
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace RankAndFile
             }
 
             // A non-finite clock reads as no contact.
-            double now = RankAndFileMod.GameClockSeconds() / 100.0;
+            double now = RankAndFileMod.GameClockSeconds() / RankAndFileMod.GameSecondsPerRealSecond;
             // A NaN clock would make the age comparison below always false, so this returns early
             // instead of caching a NaN timestamp.
             if (double.IsNaN(now))
