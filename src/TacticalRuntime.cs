@@ -657,8 +657,7 @@ namespace RankAndFile
                 }
 
                 Vector3 ep = enemy.PositionWorld;
-                double r = contactR;
-                if (ep.DistanceSquaredTo(pawn.PositionWorld) > r * r)
+                if (ep.DistanceSquaredTo(pawn.PositionWorld) > contactR * contactR)
                 {
                     return false;
                 }
