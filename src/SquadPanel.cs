@@ -470,9 +470,9 @@ internal static class SquadPanel
                 box.AddChild(Section("STANDARD"));
                 var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
                 row.AddThemeConstantOverride("separation", 6);
-                var stl_ = MilStyle.MonoLabel(status.Value.text, owned ? MilStyle.Accent : MilStyle.Dim, 12);
-                stl_.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-                row.AddChild(stl_);
+                var standardLabel = MilStyle.MonoLabel(status.Value.text, owned ? MilStyle.Accent : MilStyle.Dim, 12);
+                standardLabel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+                row.AddChild(standardLabel);
                 var claim = new Button
                 {
                     Text = owned ? "RELEASE" : "CLAIM NEAREST",
@@ -502,18 +502,18 @@ internal static class SquadPanel
                 if (_host?.OpenEmblemEditor != null)
                 {
                     string esid = c.SquadId;
-                    var em_ = _host.EmblemOf.Invoke(esid);
+                    var currentEmblem = _host.EmblemOf.Invoke(esid);
                     box.AddChild(Section("EMBLEM"));
                     var er = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
                     er.AddThemeConstantOverride("separation", 8);
-                    er.AddChild(new TextureRect { Texture = em_.tex, CustomMinimumSize = new Vector2(40, 40),
+                    er.AddChild(new TextureRect { Texture = currentEmblem.tex, CustomMinimumSize = new Vector2(40, 40),
                                                   ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                                                   StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
                                                   MouseFilter = Control.MouseFilterEnum.Ignore });
-                    er.AddChild(MilStyle.Font(new Label { Text = em_.label, VerticalAlignment = VerticalAlignment.Center,
+                    er.AddChild(MilStyle.Font(new Label { Text = currentEmblem.label, VerticalAlignment = VerticalAlignment.Center,
                                                           SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                                                           MouseFilter = Control.MouseFilterEnum.Ignore },
-                                              MilStyle.TextBold, 15, em_.tex != null ? MilStyle.Accent : MilStyle.Dim));
+                                              MilStyle.TextBold, 15, currentEmblem.tex != null ? MilStyle.Accent : MilStyle.Dim));
                     var eb = new Button { Text = "EDIT EMBLEM", FocusMode = Control.FocusModeEnum.None,
                                           TooltipText = "The squad's emblem and colours — on its standard and beside its name" };
                     MilStyle.Button(eb, hover: true);
