@@ -588,8 +588,8 @@ internal static class SquadPanel
             autoBtn.Pressed += () => { _host?.ToggleAutoMaintain?.Invoke(sidD); Refresh(); };
             customRow.AddChild(autoBtn);
             box.AddChild(customRow);
-            var customRow2 = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
-            customRow2.AddThemeConstantOverride("separation", 6);
+            var customEditRow = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
+            customEditRow.AddThemeConstantOverride("separation", 6);
             string writeLocked = ResearchGates.Locked(GatedFeature.CustomDoctrines);
             var newCustom = new Button { Text = writeLocked != null ? "CUSTOM: LOCKED" : "NEW CUSTOM",
                      FocusMode = Control.FocusModeEnum.None, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
@@ -599,15 +599,15 @@ internal static class SquadPanel
             // The editor opens only when NewCustom returns something. A null result leaves the
             // preview showing.
             newCustom.Pressed += () => { if (_host?.NewCustom?.Invoke(sidD) != null) { _editDoctrine = sidD; _confirmDeleteDoctrine = false; } Refresh(); };
-            customRow2.AddChild(newCustom);
+            customEditRow.AddChild(newCustom);
             if (_host?.CustomOf?.Invoke(sidD) != null)
             {
                 var edit = new Button { Text = "EDIT", FocusMode = Control.FocusModeEnum.None, TooltipText = "Edit this custom doctrine" };
                 MilStyle.Button(edit, hover: true);
                 edit.Pressed += () => { _editDoctrine = sidD; _confirmDeleteDoctrine = false; Refresh(); };
-                customRow2.AddChild(edit);
+                customEditRow.AddChild(edit);
             }
-            box.AddChild(customRow2);
+            box.AddChild(customEditRow);
             } // end: the preview is showing (editing replaces it wholesale)
             box.AddChild(new Control { CustomMinimumSize = new Vector2(0, 4), MouseFilter = Control.MouseFilterEnum.Ignore });
 
