@@ -1132,9 +1132,9 @@ internal static class SquadPanel
             // an empty ghost.
             _ghost = MilStyle.Caps(label ?? "", MilStyle.Accent, 14);
             var box = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore, Name = "Drag Ghost" };
-            var gst = MilStyle.Flat(new Color(0.035f, 0.04f, 0.045f, 0.95f), MilStyle.Accent);
-            gst.ContentMarginLeft = gst.ContentMarginRight = 8; gst.ContentMarginTop = gst.ContentMarginBottom = 2;
-            box.AddThemeStyleboxOverride("panel", gst);
+            var ghostStyle = MilStyle.Flat(new Color(0.035f, 0.04f, 0.045f, 0.95f), MilStyle.Accent);
+            ghostStyle.ContentMarginLeft = ghostStyle.ContentMarginRight = 8; ghostStyle.ContentMarginTop = ghostStyle.ContentMarginBottom = 2;
+            box.AddThemeStyleboxOverride("panel", ghostStyle);
             box.AddChild(_ghost);
             _canvas?.AddChild(box);
         }
