@@ -77,7 +77,7 @@ internal static class SquadPanel
         var key = sid + "|" + index;
         if (_renamingHonour == key)
         {
-            var edit = new LineEdit { Text = text, MaxLength = 32, SelectAllOnFocus = true,
+            var edit = new LineEdit { Text = text, MaxLength = DecorationRules.MaxHonourName, SelectAllOnFocus = true,
                                       SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                                       PlaceholderText = "empty = automatic name" };
             MonoStyle(edit);
@@ -836,7 +836,7 @@ internal static class SquadPanel
         box.AddThemeConstantOverride("separation", 4);
 
         box.AddChild(MilStyle.Caps("NAME", MilStyle.Dim, 11));
-        var name = new LineEdit { Text = cd.Name, MaxLength = 24, SelectAllOnFocus = true };
+        var name = new LineEdit { Text = cd.Name, MaxLength = DoctrineBook.MaxNameLength, SelectAllOnFocus = true };
         if (MilStyle.TextBold != null) name.AddThemeFontOverride("font", MilStyle.TextBold);
         name.AddThemeFontSizeOverride("font_size", 16);
         name.AddThemeStyleboxOverride("normal", MilStyle.Flat(MilStyle.Track, MilStyle.TrackEdge));
