@@ -124,12 +124,12 @@ namespace RankAndFile
 
                 // How the emblem sits on the cloth.
                 var sty = host.EmblemStyle?.Invoke(squadId) ?? ("border", 100, 0, null);
-                left.AddChild(Slider("SIZE", 50, 120, 5, sty.size,
+                left.AddChild(Slider("SIZE", EmblemRules.MinScale, EmblemRules.MaxScale, 5, sty.size,
                     v => v + "%",
                     v => _host?.SetEmblemStyle?.Invoke(_sid, null, v, null, null)));
                 // Positive values move the emblem down and negative values move it up; for example
                 // -7 reads "UP 7" and 0 reads "CENTRE".
-                left.AddChild(Slider("POSITION", -25, 25, 1, sty.down,
+                left.AddChild(Slider("POSITION", -EmblemRules.MaxShift, EmblemRules.MaxShift, 1, sty.down,
                     v => v == 0 ? "CENTRE" : v > 0 ? "DOWN " + v : "UP " + (-v),
                     v => _host?.SetEmblemStyle?.Invoke(_sid, null, null, v, null)));
 
