@@ -317,8 +317,8 @@ namespace RankAndFile
             // Rgb's three channels are used directly as Godot's 0–1 float components.
             Color C(string hex)
             {
-                var (rr, gg, b) = EmblemRules.Rgb(hex);
-                return new Color((float)rr, (float)gg, (float)b);
+                var (r, g, b) = EmblemRules.Rgb(hex);
+                return new Color((float)r, (float)g, (float)b);
             }
             var box = new VBoxContainer();
             box.AddThemeConstantOverride("separation", 2);
