@@ -365,7 +365,7 @@ public static class SuppressionPolicy
     public static double Resilience(Rank rank, int captaincyLevel)
     {
         // For example, -5 reads as 0 and 30 reads as 20, so level adds at most 0.2.
-        int lvl = captaincyLevel < 0 ? 0 : (captaincyLevel > 20 ? 20 : captaincyLevel);
+        int lvl = captaincyLevel < 0 ? 0 : (captaincyLevel > Leveling.MaxLevel ? Leveling.MaxLevel : captaincyLevel);
         return 1.0 + 0.05 * RankInfo.Steadiness(rank) + 0.01 * lvl;
     }
 
