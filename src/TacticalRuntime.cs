@@ -749,7 +749,7 @@ namespace RankAndFile
                     + ", mood " + (double.IsNaN(mood) ? "?" : mood.ToString("0.00"))
                     + ") — discipline −" + shock.ToString("0.00")
                     + " (shock now " + total.ToString("0.00")
-                    + "), suppression +" + (near * 18).ToString("0")
+                    + "), suppression +" + (near * SuppressionPolicy.NearMissAccrual).ToString("0")
                     + " → " + SuppressionOf(h) + ", status 'pinned down in the open'");
             }
             catch (Exception e)
