@@ -653,7 +653,7 @@ internal static class SquadPanel
                     minus.Pressed += () => { _host?.SetKit?.Invoke(sidK, kid, Step(st.Want, members, -1)); Refresh(); };
                     krow.AddChild(minus);
                     // A Want of -1 means every member and is shown as ALL.
-                    krow.AddChild(MilStyle.MonoLabel(st.Want == -1 ? "ALL" : st.Want == 0 ? " 0 " : " " + st.Want + " ",
+                    krow.AddChild(MilStyle.MonoLabel(st.Want == SquadRecord.KitAll ? "ALL" : st.Want == 0 ? " 0 " : " " + st.Want + " ",
                                                      st.Want != 0 ? MilStyle.Accent : MilStyle.Dim, 13));
                     // Only adding slots is blocked by the research lock. − stays usable, so slots
                     // asked for earlier can still be reduced while kit slots are locked.
@@ -734,8 +734,8 @@ internal static class SquadPanel
         // step 0 → 1 → ALL. With 3 members, + goes 0, 1, 2, 3, ALL and stays at ALL; − goes ALL,
         // 3, 2, 1, 0 and stays at 0.
         int max = Math.Max(1, members);
-        if (dir > 0) return want == -1 ? -1 : want < max ? want + 1 : -1;    // 0→1→…→max→ALL
-        return want == -1 ? max : Math.Max(0, want - 1);                     // ALL→max→…→0
+        if (dir > 0) return want == SquadRecord.KitAll ? SquadRecord.KitAll : want < max ? want + 1 : SquadRecord.KitAll;    // 0→1→…→max→ALL
+        return want == SquadRecord.KitAll ? max : Math.Max(0, want - 1);                     // ALL→max→…→0
     }
 
     // Group divider used throughout the column: a small left tick, the title and a hairline,

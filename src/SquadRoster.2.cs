@@ -458,7 +458,7 @@ namespace RankAndFile
             var keys = new List<string>();
             // -1 means "all". Other negative values are written out, but KitFromString drops them
             // on load; zero is never written.
-            foreach (var kv in kit) if (!string.IsNullOrEmpty(kv.Key) && kv.Value != 0) keys.Add(kv.Key + "=" + (kv.Value == -1
+            foreach (var kv in kit) if (!string.IsNullOrEmpty(kv.Key) && kv.Value != 0) keys.Add(kv.Key + "=" + (kv.Value == SquadRecord.KitAll
                                                                                                                ? "all" : kv.Value.ToString(CultureInfo.InvariantCulture)));
             // Sorting makes the output independent of dictionary order, so identical kits
             // serialise to identical text.
@@ -478,8 +478,8 @@ namespace RankAndFile
                 string key = pair.Substring(0, eq);
                 string v = pair.Substring(eq + 1);
                 // Unparsable targets parse as 0 and are dropped with the zeros and negatives.
-                int target = v == "all" ? -1 : ParseInt(v);
-                if (target == -1 || target > 0) into[key] = target;
+                int target = v == "all" ? SquadRecord.KitAll : ParseInt(v);
+                if (target == SquadRecord.KitAll || target > 0) into[key] = target;
             }
         }
 
