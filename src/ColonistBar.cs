@@ -2070,7 +2070,7 @@ namespace RankAndFile
                         string label = hc.Props.Body.AllParts.TryGetValue(part.Key, out BodyPartData bp) && bp != null ? bp.Label : part.Key;
                         // Damage share is total damage over scaled max health for that part; parts
                         // with zero max are skipped.
-                        if (max > 0) wounds.Add(new KeyValuePair<string, double>(label, (double)(hc.GetTotalDamageFor(part.Key) / max)));
+                        if (max > 0) wounds.Add(new KeyValuePair<string, double>(label, (double)hc.GetTotalDamageFor(part.Key) / max));
                     }
                 }
                 catch { }
