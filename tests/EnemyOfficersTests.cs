@@ -70,8 +70,7 @@ public class EnemyOfficersTests
         try
         {
             ClearRaid();
-            object mod = AshForge.ModLoader.DevMenu.Commands.First(c => c.Label == "List squads").Run.Target!;
-            var officers = (EnemyOfficerDriver)mod.GetType().GetField("_officers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(mod)!;
+            var officers = (EnemyOfficerDriver)typeof(RankAndFileMod).GetField("_officers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(RecordsDev.Mod)!;
             int before = officers.Forces.Count;
             for (int i = 0; i < 20 && officers.Forces.Count < before + 2; i++) Game.Run("dev Spawn a raid");
             var ids = officers.Forces.Skip(before).SelectMany(f => f.Members.Select(m => m.Id)).ToList();
